@@ -1,0 +1,40 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.StartupServices;
+
+namespace Oblatix.CyveTor.Server.Host;
+
+/// <summary>
+/// What both hosts share: the data folder, the settings file, the listening address and the
+/// Autofac container.
+/// </summary>
+public static class HostBuilderFactory
+{
+    public const string SettingsFileName = "settings.json";
+
+    public static string DataFolder { get; private set; } = "";
+
+    public static WebApplicationBuilder Create(string[] args, Action<ContainerBuilder> configureContainer)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var dataFolder = Path.GetFullPath(builder.Configuration["CyveTor:DataFolder"] ?? Path.Combine(Directory.GetCurrentDirectory(), "Data"));
+        Directory.CreateDirectory(dataFolder);
+        DataFolder = dataFolder;
+
+        var settingsFile = new SettingsFileUpdater(Path.Combine(dataFolder, SettingsFileName));
+        if (string.IsNullOrEmpty(builder.Configuration[WebHostDefaults.ServerUrlsKey]))
+        {
+            builder.WebHost.UseUrls(new WebHostConfiguration(settingsFile.GetSnapshot()).ListenUrl);
+        }
+
+        builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+        builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+        {
+            container.RegisterInstance(settingsFile);
+            container.RegisterType<StartupServiceController>().AsSelf().As<IHostedService>().SingleInstance();
+            configureContainer(container);
+        });
+        return builder;
+    }
+}

@@ -1,0 +1,17 @@
+namespace Oblatix.CyveTor.Server.Host;
+
+/// <summary>
+/// The setup wizard.
+/// </summary>
+public static class SetupHost
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = HostBuilderFactory.Create(args, container =>
+        {
+        });
+
+        var app = builder.Build();
+        return app;
+    }
+}
