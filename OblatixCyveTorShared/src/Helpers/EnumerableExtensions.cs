@@ -1,0 +1,12 @@
+namespace Oblatix.CyveTor.Shared.Helpers;
+
+public static class EnumerableExtensions
+{
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items)
+        where T : class
+        => items.Where(x => x != null)!;
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items)
+        where T : struct
+        => items.Where(x => x.HasValue).Select(x => x!.Value);
+}
