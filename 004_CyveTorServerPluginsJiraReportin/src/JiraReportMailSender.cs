@@ -33,7 +33,7 @@ public class JiraReportMailSender(
             return;
         }
         var newSyncReports = await syncReportService.GetNewSyncReports(cancellationToken).ConfigureAwait(false);
-        var translation = await translationCache.GetTranslationAsync(currentlyLoggedIn: false, cancellationToken).ConfigureAwait(false);
+        var translation = await translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
         var mailAddresses = emailSettings.Emails.Select(x => new System.Net.Mail.MailAddress(x)).ToArray();
         var from = settings.GetFromMailAddressFromSettings();
         // Flattens all new reports into one item list, treating null reports or null item lists as

@@ -28,7 +28,7 @@ public class TranslationCache
         _translationCache.Clear();
     }
 
-    public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation, CancellationToken cancellationToken)
+    public async Task<Translation> GetTranslationAsync(bool withInvoiceTranslation = false, CancellationToken cancellationToken = default)
     {
         // The language comes from the current snapshot, so a language change selects another cache
         // entry.

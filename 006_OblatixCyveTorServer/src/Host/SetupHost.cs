@@ -1,3 +1,6 @@
+using Autofac;
+using Oblatix.CyveTor.Server.TranslationServices;
+
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
@@ -9,6 +12,8 @@ public static class SetupHost
     {
         var builder = HostBuilderFactory.Create(args, container =>
         {
+            container.RegisterType<TranslationService>().SingleInstance();
+            container.RegisterType<LanguagesEnumerator>().SingleInstance();
         });
 
         var app = builder.Build();

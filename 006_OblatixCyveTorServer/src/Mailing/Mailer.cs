@@ -410,7 +410,7 @@ namespace Oblatix.CyveTor.Server.Mailing
             var fromEmail = snapshot.GetFromMailAddress();
             var timeZone = snapshot.GetTimeZoneInfoOrLocal();
 
-            var translation = await _translationCache.GetTranslationAsync(ignoreTeams: false, cancellationToken).ConfigureAwait(false);
+            var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
             foreach (var er in emailReports)
             {
                 // SingleOrDefault throws if two states share an Id; the catch in the caller then
@@ -510,7 +510,7 @@ namespace Oblatix.CyveTor.Server.Mailing
         {
             var snapshot = _globalAppSettings.GetSnapshot();
             var fromEmail = snapshot.GetFromMailAddress();
-            var translation = await _translationCache.GetTranslationAsync(ignoreTeams: false, cancellationToken).ConfigureAwait(false);
+            var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
             foreach (var reportType in reportTypes)
             {
                 var viewModel = await _mailTemplateViewModelBuilder.BuildAsync(
@@ -536,7 +536,7 @@ namespace Oblatix.CyveTor.Server.Mailing
 
         public async Task SendTestMailAsync(string recipients, CancellationToken cancellationToken)
         {
-            var translation = await _translationCache.GetTranslationAsync(ignoreTeams: false, cancellationToken).ConfigureAwait(false);
+            var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
             var viewModel = new MailTestTemplateViewModel
             {
                 ServerUrl = _mailUrlBuilder.GetServerUrlAsync(),

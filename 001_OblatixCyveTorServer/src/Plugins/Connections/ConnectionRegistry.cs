@@ -39,9 +39,8 @@ public class ConnectionRegistry
 
     public async Task<Connection[]> GetMyConnections()
     {
-        // The translation is fetched with force set to true on every call, so the providers get
-        // the current translation rather than a cached one.
-        var translation = await _translationCache.GetTranslationAsync(force: true, CancellationToken.None).ConfigureAwait(false);
+        // The providers get the translation with invoice texts.
+        var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: true, CancellationToken.None).ConfigureAwait(false);
         var timelines = await _timelineService.Value.GetTimelinesAsync(CancellationToken.None);
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, timelines);
         // Only registered objects that implement IConnectionProvider contribute. Others are
@@ -51,7 +50,7 @@ public class ConnectionRegistry
 
     public async Task<ConnectionType[]> GetConnectionTypes()
     {
-        var translation = await _translationCache.GetTranslationAsync(force: true, CancellationToken.None).ConfigureAwait(false);
+        var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: true, CancellationToken.None).ConfigureAwait(false);
         var timelines = await _timelineService.Value.GetTimelinesAsync(CancellationToken.None);
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, timelines);
 
@@ -61,7 +60,7 @@ public class ConnectionRegistry
 
     public async Task<Connection[]> GetConnectionsConfiguration()
     {
-        var translation = await _translationCache.GetTranslationAsync(force: true, CancellationToken.None).ConfigureAwait(false);
+        var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: true, CancellationToken.None).ConfigureAwait(false);
         // Timelines is passed as null here, so configuration providers must not rely on it.
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, null);
         // Providers may return null for no configuration, and those entries are dropped.
@@ -70,7 +69,7 @@ public class ConnectionRegistry
 
     public async Task<HelpConnection[]> GetConnectionsForHelp()
     {
-        var translation = await _translationCache.GetTranslationAsync(force: true, CancellationToken.None).ConfigureAwait(false);
+        var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: true, CancellationToken.None).ConfigureAwait(false);
         // Timelines is null here too, and providers returning no help entry are filtered out.
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, null);
 

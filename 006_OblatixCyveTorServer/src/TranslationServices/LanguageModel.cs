@@ -1,0 +1,3 @@
+namespace Oblatix.CyveTor.Server.TranslationServices;
+
+public record LanguageModel(string ShortName, string LongName);

@@ -1,0 +1,5 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace Oblatix.CyveTor.Server.TranslationServices;
+
+public record TranslationForHttp(string ETag, FileContentResult Content);
