@@ -1,0 +1,9 @@
+namespace Oblatix.CyveTor.Server.Plugins.Connections;
+
+public enum UrlMessageType
+{
+    Error,
+    Success,
+    Information,
+    Warning,
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Server.Licensing;
+
+internal enum LicenseType
+{
+    LicenseKey,
+    DeveloperLicense,
+}
