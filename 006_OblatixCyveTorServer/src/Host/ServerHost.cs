@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Server.AppInsights;
+
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
@@ -11,8 +13,11 @@ public static class ServerHost
         {
         });
         builder.Services.AddControllers();
+        builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);
+        builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("ApplicationInsights:Sampling"));
 
         var app = builder.Build();
+        app.ConfigureAppInsights();
         app.MapControllers();
         return app;
     }
