@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.TranslationServices;
 
 namespace Oblatix.CyveTor.Server.Host;
@@ -16,8 +17,11 @@ public static class ServerHost
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
         });
         builder.Services.AddControllers();
+        builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);
+        builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("ApplicationInsights:Sampling"));
 
         var app = builder.Build();
+        app.ConfigureAppInsights();
         app.MapControllers();
         return app;
     }
