@@ -1,3 +1,6 @@
+using Autofac;
+using Oblatix.CyveTor.Server.Databases;
+
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
@@ -9,6 +12,7 @@ public static class SetupHost
     {
         var builder = HostBuilderFactory.Create(args, container =>
         {
+            container.RegisterModule<StorageModule>();
         });
 
         var app = builder.Build();

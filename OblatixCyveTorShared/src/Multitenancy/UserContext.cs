@@ -8,6 +8,8 @@ namespace Oblatix.CyveTor.Shared.Multitenancy;
 /// </summary>
 public record UserContext(SettingsScope[] SettingsScopes)
 {
+    public int? UserId { get; init; }
+
     private static readonly AsyncLocal<UserContext?> Ambient = new();
 
     public static UserContext? Current

@@ -41,6 +41,6 @@ public class ProductivityAssignments
 
     private static bool IsAssignmentBrowser(Assignment assignment)
     {
-        return assignment.Key.Group.GroupType == GroupType.Process && Browsers.IsBrowser(assignment.Key.Group.GroupKey);
+        return assignment.Key.Group.GroupType == AssignmentGroupType.Application && Browsers.IsBrowser(assignment.Key.Group.GroupKey);
     }
 }

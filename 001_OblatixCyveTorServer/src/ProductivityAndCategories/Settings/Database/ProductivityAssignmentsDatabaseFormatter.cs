@@ -30,10 +30,10 @@ public static class ProductivityAssignmentsDatabaseFormatter
                 ParseAssignee(document.AssigneeType, document.AssigneeId),
                 new AssignmentGroup(ParseGroupType(document.GroupType), document.GroupKey)),
             new AssignmentValue(
-                ProductivitySettingsFormatter.ParseProductivityType(document.ProductivityType, nullable: true),
+                ProductivitySettingsFormatter.ParseProductivityType(document.ProductivityType, includeIgnores: true),
                 document.CategoryId,
                 ProductivitySettingsFormatter.ParseProductivityType(document.AutomaticProductivityType,
-                    nullable: true), document.AutomaticCategoryId));
+                    includeIgnores: true), document.AutomaticCategoryId));
     }
 
     /// <summary>

@@ -1,0 +1,13 @@
+namespace Oblatix.CyveTor.Shared.Helpers;
+
+public static class StringExtensions
+{
+    /// <summary>
+    /// The text before the first separator and the rest after it; the rest is null when there is no separator.
+    /// </summary>
+    public static (string, string?) SplitFirst(this string text, string separator)
+    {
+        var index = text.IndexOf(separator, StringComparison.Ordinal);
+        return index < 0 ? (text, null) : (text[..index], text[(index + separator.Length)..]);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.CyveTor.Shared.TranslationServices;
+
+public interface ITranslation
+{
+    string Translate(string key);
+}
