@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.Databases;
 
 namespace Oblatix.CyveTor.Server.Host;
@@ -15,8 +16,11 @@ public static class ServerHost
             container.RegisterModule<StorageModule>();
         });
         builder.Services.AddControllers();
+        builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);
+        builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("ApplicationInsights:Sampling"));
 
         var app = builder.Build();
+        app.ConfigureAppInsights();
         app.MapControllers();
         return app;
     }
