@@ -1,6 +1,7 @@
 using Autofac;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.Databases;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -15,6 +16,7 @@ public static class ServerHost
         {
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
+            container.RegisterModule<StorageModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);

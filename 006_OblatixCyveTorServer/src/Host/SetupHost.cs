@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.Databases;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -14,6 +15,7 @@ public static class SetupHost
         {
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
+            container.RegisterModule<StorageModule>();
         });
 
         var app = builder.Build();
