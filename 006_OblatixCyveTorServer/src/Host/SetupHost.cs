@@ -1,11 +1,18 @@
+using System.Reactive.Subjects;
 using Autofac;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
+using Oblatix.CyveTor.Server.Setup;
+using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
+using Oblatix.CyveTor.Shared.AppSettings;
 
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
-/// The setup wizard.
+/// The setup wizard: the Blazor pages under Setup/Pages, rendered interactively on the server.
+/// The database services live in a child container that exists once the databases are chosen.
 /// </summary>
 public static class SetupHost
 {
@@ -15,10 +22,31 @@ public static class SetupHost
         {
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
-            container.RegisterModule<StorageModule>();
+            container.Register(c => new SetupDatabaseServiceProvider(
+                    c.Resolve<ILifetimeScope>(), c.Resolve<SettingsFileUpdater>(), RegisterDatabaseServices, c.Resolve<ILogger<SetupDatabaseServiceProvider>>()))
+                .AsSelf().As<ISetupDatabaseServiceProvider>().As<IHostedService>().SingleInstance();
+            container.RegisterType<DatabaseServiceProviderFactory>().SingleInstance();
+            container.RegisterType<DatabaseConnectionHandler>().SingleInstance();
+            container.RegisterType<DatabaseSetupState>().InstancePerLifetimeScope();
+            container.RegisterType<Subject<LoadingContextChanged>>()
+                .As<IObservable<LoadingContextChanged>>().As<IObserver<LoadingContextChanged>>().InstancePerLifetimeScope();
         });
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        // The static assets (blazor.web.js) are listed under this program's name, also when a test
+        // host runs it; UseStaticWebAssets serves them from a build output, not only a published one.
+        builder.Environment.ApplicationName = typeof(SetupHost).Assembly.GetName().Name!;
+        builder.WebHost.UseStaticWebAssets();
 
         var app = builder.Build();
+        app.UseAntiforgery();
+        app.MapStaticAssets();
+        // The setup has no sign-in (it runs before any user exists), so Index's role requirement is not enforced here.
+        app.MapRazorComponents<App>().AddInteractiveServerRenderMode().AllowAnonymous();
         return app;
+    }
+
+    private static void RegisterDatabaseServices(ContainerBuilder container)
+    {
+        container.RegisterModule<StorageModule>();
     }
 }

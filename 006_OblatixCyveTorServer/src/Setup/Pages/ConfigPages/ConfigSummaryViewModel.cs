@@ -7,4 +7,4 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 /// button is pressed.
 /// </summary>
 public record ConfigSummaryViewModel(string Title, string Value, string Description, 
-    Action<NavigationManager> Action, string ButtonText, bool IsRequired);
+    Action<NavigationManager> Action, string ButtonText, bool IsRequired = false);

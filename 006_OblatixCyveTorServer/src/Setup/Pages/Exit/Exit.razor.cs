@@ -2,7 +2,7 @@ using Oblatix.CyveTor.Server.Host.WindowsService;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.Web;
+using Oblatix.CyveTor.Server.Host;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.StartupServices;

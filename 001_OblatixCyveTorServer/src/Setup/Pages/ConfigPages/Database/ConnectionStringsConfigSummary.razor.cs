@@ -31,7 +31,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database
                 (globalAppSettings.Get<string>("database.provider") ?? "SQLite") != "SQLite" ? "" : translation.Mapper.GetValueOrDefault("setup.databaseDescription"),
                 nm => nm.NavigateTo(Urls.ConnectionStrings()),
                 translation.Mapper.GetValueOrDefault("change"),
-                isExternal: false);
+                false);
         }
     }
 }

@@ -1,5 +1,4 @@
 using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Server.Translations;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.AspNetCore.Components;
 

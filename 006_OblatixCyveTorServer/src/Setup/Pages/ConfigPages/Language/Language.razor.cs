@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.General.Models;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 using Oblatix.CyveTor.Server.TranslationServices;

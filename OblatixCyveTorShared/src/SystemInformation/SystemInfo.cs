@@ -1,0 +1,8 @@
+namespace Oblatix.CyveTor.Shared.SystemInformation;
+
+public class SystemInfo
+{
+    public static readonly SystemInfo Current = new();
+
+    public bool IsWindows() => OperatingSystem.IsWindows();
+}

@@ -1,0 +1,68 @@
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.CyveTor.Server.Setup.ErrorMessageHandling;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Xunit;
+
+namespace Oblatix.CyveTor.Server.Tests;
+
+public class SetupTests
+{
+    [Fact]
+    public async Task FirstRunServesTheWizardAndSqliteStartsTheDatabaseServices()
+    {
+        await using var server = await RunningServer.StartAsync("setup");
+        var services = server.App.Services;
+        var databaseServices = services.GetRequiredService<ISetupDatabaseServiceProvider>();
+        Assert.False(databaseServices.IsInitialized);
+        Assert.Contains("_framework/blazor.web.js", await server.Client.GetStringAsync("/portNumber"));
+
+        var next = await services.GetRequiredService<DatabaseConnectionHandler>().HandleDatabaseProviderSelectedAndGetNavigationUrlAsync("SQLite", true);
+
+        Assert.Equal(Urls.Index(), next);
+        Assert.True(databaseServices.IsInitialized);
+        Assert.Equal("SQLite", services.GetRequiredService<SettingsFileUpdater>().GetSnapshot().GetDatabaseProvider());
+        Assert.True(File.Exists(Path.Combine(server.DataFolder, "CyveTorReports.db")));
+        Assert.Equal("en", databaseServices.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDisplayLanguage());
+    }
+
+    [Fact]
+    public async Task PostgreSqlNewDatabasesThenExistingOnes()
+    {
+        var admin = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
+            ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does"));
+        var name = "setup" + Guid.NewGuid().ToString("N")[..8];
+        var info = new DatabaseSetupConnectionInfo("PostgreSql", $"{admin.Host}:{admin.Port}", name, "p'w;=", name + "core", name + "reports");
+
+        await using (var server = await RunningServer.StartAsync("setup"))
+        {
+            var handler = server.App.Services.GetRequiredService<DatabaseConnectionHandler>();
+            Assert.Equal(Urls.Index(), await handler.HandleCreateDatabaseAndGetNavigationUrl(info, admin.Username, admin.Password, default));
+            Assert.True(server.App.Services.GetRequiredService<ISetupDatabaseServiceProvider>().IsInitialized);
+        }
+
+        await using (var server = await RunningServer.StartAsync("setup"))
+        {
+            var handler = server.App.Services.GetRequiredService<DatabaseConnectionHandler>();
+            await Assert.ThrowsAsync<PostgresException>(() => handler.HandleExistingDatabaseAndGetNavigationUrl(info with { Password = "wrong" }, default));
+            Assert.Null(server.App.Services.GetRequiredService<SettingsFileUpdater>().GetSnapshot().GetDatabaseProvider());
+
+            Assert.Equal(Urls.Index(), await handler.HandleExistingDatabaseAndGetNavigationUrl(info, default));
+            Assert.Contains(name + "reports", server.App.Services.GetRequiredService<SettingsFileUpdater>().GetSnapshot().Get<string>("reporting.database.connectionString"));
+        }
+    }
+
+    [Fact]
+    public async Task WrongAdministratorPasswordIsRefusedWithTheServersMessage()
+    {
+        var admin = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
+            ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does"));
+        using var services = new DatabaseServiceProviderFactory().Create("PostgreSql");
+
+        var error = await Assert.ThrowsAsync<PostgresException>(() =>
+            services.GetRequiredService<ISetupDatabaseProvider>().OpenConnectionAsync($"{admin.Host}:{admin.Port}", admin.Username, "wrong", default));
+
+        Assert.Contains("password authentication failed", ErrorMessageHelper.GetMessage(error, null));
+    }
+}
