@@ -1,5 +1,10 @@
 using Autofac;
+using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.UiRequests;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 
@@ -17,14 +22,24 @@ public static class ServerHost
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterModule<StorageModule>();
+            container.RegisterModule<UsersModule>();
         });
         builder.Services.AddControllers();
+        builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
+            .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
+        builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()
+            .RequireAssertion(c => c.Resource is HttpContext http && !http.RequestServices.GetRequiredService<IMultitenancySettings>().Enabled)));
         builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);
         builder.Services.Configure<AppInsightsSamplingSettings>(builder.Configuration.GetSection("ApplicationInsights:Sampling"));
 
         var app = builder.Build();
         app.ConfigureAppInsights();
+        app.Use(ExceptionStatusCodes.Handle);
+        app.UseAuthentication();
+        app.Use(BasicAuthenticationHandler.UseUserContext);
+        app.UseAuthorization();
         app.MapControllers();
+        UiRequestEndpoint.Map(app);
         return app;
     }
 }

@@ -12,7 +12,7 @@ namespace Oblatix.CyveTor.Server.Users
   #nullable enable
   public partial class UserService : IUserService
   {
-    private async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
+    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
     {
       using var task = Profiler.Task($"{nameof(UserService)}.{nameof(SetMailErrorAsync)}");
       var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
@@ -27,7 +27,7 @@ namespace Oblatix.CyveTor.Server.Users
       await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
+    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
     {
       using var profilerTask = Profiler.Task($"{nameof(UserService)}.{nameof(SetPrimaryTeamAsync)}");
       var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
@@ -37,7 +37,7 @@ namespace Oblatix.CyveTor.Server.Users
       return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
     }
 
-    private async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
+    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
       using var task = Profiler.Task($"{nameof(UserService)}.{nameof(UnlockUserAsync)}");
       var su = (CyveTorUser)user;
@@ -50,13 +50,13 @@ namespace Oblatix.CyveTor.Server.Users
       var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(su.UserType, su.UserKey), CancellationToken.None).ConfigureAwait(false);
       var currentUser = users.SingleOrDefault();
       // Returns null rather than throwing when the account is missing, was never locked, or the
-      // supplied lock secret differs from the stored one after unprotecting it.
-      if (currentUser?.LockSecret == null || SecretProtector.Unprotect(currentUser.LockSecret) != su.LockSecret)
+      // supplied lock secret does not match the stored hash.
+      if (currentUser?.LockSecret == null || CyveTorSecret.Create(currentUser.LockSecret) != su.LockSecret)
         return null;
-      // The password is stored hashed, while the token and cookie secret are stored protected.
+      // The password is stored hashed, the token and cookie secret as secret hashes.
       var hashedPassword = _passwordHasher.HashPassword(su.Password);
-      var token = SecretProtector.Protect(su.Token);
-      var cookieSecret = SecretProtector.Protect(su.CookieSecret);
+      var token = CyveTorSecret.Token(su.Token);
+      var cookieSecret = CyveTorSecret.Token(su.CookieSecret);
       var updatedUser = currentUser.Unlock(hashedPassword, token, cookieSecret);
       return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
     }

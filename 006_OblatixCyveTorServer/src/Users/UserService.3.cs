@@ -8,23 +8,16 @@ using System.Threading.Tasks;
 using Autofac.Features.OwnedInstances;
 
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
-using Oblatix.CyveTor.Server.ServerTagging;
+using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Server.Teams;
-using Oblatix.CyveTor.Server.Timelines;
-using Oblatix.CyveTor.Server.UsersGrouping;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
 
 using Microsoft.Extensions.Logging;
-using Oblatix.CyveTor.Server.Notifications.EmailNotifications;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.CyveTor.Server.LeaveOfAbsence.UsedLeaves;
-using Oblatix.CyveTor.Server.CentralSettings;
 using Oblatix.CyveTor.Shared.Timelines;
-using Oblatix.CyveTor.Server.CustomWorkCalendar;
 
 namespace Oblatix.CyveTor.Server.Users
 {
@@ -47,7 +40,7 @@ namespace Oblatix.CyveTor.Server.Users
 				user = user.Update(email, user.Name, email);
 				if (user.Password != null)
 				{
-					user = user.ResetPasswordHard(user.Password, _tokenGenerator.Generate().WithSha256Hash(), _tokenGenerator.Generate().WithSha256Hash());
+					user = user.ResetPasswordHard(user.Password, _tokenGenerator.Generate().ToSecretHash(), _tokenGenerator.Generate().ToSecretHash());
 				}
 				await _userDatabase.SaveAsync(user, CancellationToken.None).ConfigureAwait(false);
 				_logger.LogInformation("User updated: {userId},{userKey},{userName}", user.UserId, user.UserKey, user.Username);
@@ -59,7 +52,7 @@ namespace Oblatix.CyveTor.Server.Users
 			string authenticationType = _globalAppSettings.GetSnapshot(null, false).AuthenticationType();
 			bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 			UsersAllowedOperationsBuilder usersAllowedOperationsBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(authenticationType, currentUserId, isUserCountBelowLicenseLimit));
-			return usersAllowedOperationsBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+			return usersAllowedOperationsBuilder.Build(user).Contains(serverUserOperation);
 		}
 
 		public async Task<ServerUser> CreateUserAsync(IUserSource cyveTorUser, CancellationToken cancellationToken)
@@ -71,8 +64,8 @@ namespace Oblatix.CyveTor.Server.Users
 				{
 					throw new ArgumentException("CreateUser arguments are invalid or missing.");
 				}
-				string password = newUser.LockSecret.WithSha256Hash();
-				ServerUser serverUser = ServerUser.CreateNew("CyveTor", newUser.UserKey, newUser.Username, newUser.DisplayName, null, null, null, password, 1, null);
+				string lockSecret = newUser.LockSecret.ToSecretHash();
+				ServerUser serverUser = ServerUser.CreateNew("CyveTor", newUser.UserKey, newUser.Username, newUser.DisplayName, null, null, null, lockSecret, 1, null);
 				bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 				if (!isUserCountBelowLicenseLimit)
 				{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Users;
 

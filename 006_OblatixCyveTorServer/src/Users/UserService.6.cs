@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Shared.Users;
 using Oblatix.CyveTor.Shared.Profiling;
-using Oblatix.CyveTor.Shared.Utils;
 
 namespace Oblatix.CyveTor.Server.Users
 {
@@ -103,13 +102,13 @@ namespace Oblatix.CyveTor.Server.Users
                 return null;
 
             // Only the SHA-256 hash of the secret is stored.
-            var updatedUser = serverUser.Lock(mtUser.LockSecret.ToSHA256());
+            var updatedUser = serverUser.Lock(mtUser.LockSecret.ToSecretHash());
             var response = await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
             
             return response;
         }
 
-        private async Task<bool> IsUserCountBelowLicenseLimitAsync (CancellationToken cancellationToken)
+        public async Task<bool> IsUserCountBelowLicenseLimitAsync (CancellationToken cancellationToken)
         {
             var userLicense = _licenseReader.GetUserLicense ();
 

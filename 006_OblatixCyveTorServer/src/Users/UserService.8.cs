@@ -3,33 +3,19 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using Oblatix.CyveTor.Server.AppSettings;
-using Oblatix.CyveTor.Server.ClientAppSettings;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.CyveTor.Server.LeaveOfAbsence.Types;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Server;
-using Oblatix.CyveTor.Server.Server.ActiveDirectory;
-using Oblatix.CyveTor.Server.Server.Manic;
-using Oblatix.CyveTor.Server.Server.ServerRoles;
-using Oblatix.CyveTor.Server.Teams;
-using Oblatix.CyveTor.Server.Timeline;
-using Oblatix.CyveTor.Server.TimelineOrganization.DefaultTimelines;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.ClientAppSettings;
-using Oblatix.CyveTor.Shared.ClientAppSettings.DynamicSettings;
-using Oblatix.CyveTor.Shared.Navigation;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;
-using Oblatix.CyveTor.Shared.Timeline;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using ILogger = Oblatix.CyveTor.Server.Logging.ILogger;
 
 namespace Oblatix.CyveTor.Server.Users
 {
@@ -132,13 +118,13 @@ namespace Oblatix.CyveTor.Server.Users
                     await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
 
-                // team assignments
+                // user assignments
                 if (!_multitenancySettings.Enabled)
                 {
                     // Runs only without multitenancy, which makes it the other branch of the
-                    // earlier DeleteAll. Only team assignments with ListId 0 are removed.
+                    // earlier DeleteAll. Only the assignments made to the user are removed.
                     using var assignmentUpdater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
-                    assignmentUpdater.DeleteRange(assigment => assigment.RecordTypeId == RecordType.Team && assigment.ListId == 0);
+                    assignmentUpdater.DeleteRange(assigment => assigment.Key.Assignee == new Assignee(AssigneeType.User, user.UserId));
                     await assignmentUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
                 }
             }

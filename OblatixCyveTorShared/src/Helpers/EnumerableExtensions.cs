@@ -9,4 +9,12 @@ public static class EnumerableExtensions
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items)
         where T : struct
         => items.Where(x => x.HasValue).Select(x => x!.Value);
+
+    public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+        {
+            list.Remove(item);
+        }
+    }
 }

@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Shared.AppSettings;
+
+public static class AuthenticationSettingsExtensions
+{
+    /// <summary>
+    /// web.authentication.type: "CyveTor" (server users with passwords), "Windows" or "OpenIdConnect";
+    /// by default Windows on Windows and CyveTor elsewhere.
+    /// </summary>
+    public static string AuthenticationType(this IGlobalAppSettingsSnapshot settings) =>
+        settings.Get<string>("web.authentication.type") ?? (OperatingSystem.IsWindows() ? "Windows" : "CyveTor");
+}
