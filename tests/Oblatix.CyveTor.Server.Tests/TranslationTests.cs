@@ -20,6 +20,23 @@ public class TranslationTests
     }
 
     [Fact]
+    public async Task CacheServesTheDisplayLanguageAndReloadsOnANewKey()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var cache = server.App.Services.GetRequiredService<TranslationCache>();
+
+        var first = await cache.GetTranslationAsync(false, CancellationToken.None);
+        Assert.Same(first, await cache.GetTranslationAsync(false, CancellationToken.None));
+        Assert.NotEqual(first.Key, (await cache.GetTranslationAsync(true, CancellationToken.None)).Key);
+
+        File.SetLastWriteTimeUtc(Path.Combine(AppContext.BaseDirectory, "Translations", "en.json"), DateTime.UtcNow);
+        var reloaded = await cache.GetTranslationAsync(false, CancellationToken.None);
+
+        Assert.NotSame(first, reloaded);
+        Assert.Equal("Authentication", reloaded.Translate("setup.authTitle"));
+    }
+
+    [Fact]
     public async Task LanguagesListEnglish()
     {
         await using var server = await RunningServer.StartAsync();

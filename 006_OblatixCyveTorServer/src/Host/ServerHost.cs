@@ -16,6 +16,7 @@ public static class ServerHost
         {
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
+            container.RegisterType<TranslationCache>().SingleInstance();
             container.RegisterModule<StorageModule>();
         });
         builder.Services.AddControllers();
