@@ -1,5 +1,5 @@
 using Autofac;
-using Oblatix.CyveTor.Server.Host;
+using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
 using Oblatix.CyveTor.Shared;
@@ -19,7 +19,7 @@ public class StorageModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
-        builder.Register(c => new SqlDatabases(c.Resolve<SettingsFileUpdater>(), HostBuilderFactory.DataFolder)).SingleInstance();
+        builder.Register(c => new SqlDatabases(c.Resolve<SettingsFileUpdater>(), Paths.DataFolder)).SingleInstance();
         builder.RegisterType<SqlCoreDocumentDatabase>().SingleInstance();
         builder.RegisterType<GlobalAppSettings>().SingleInstance();
         builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();

@@ -1,5 +1,6 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.StartupServices;
 
@@ -13,14 +14,12 @@ public static class HostBuilderFactory
 {
     public const string SettingsFileName = "settings.json";
 
-    public static string DataFolder { get; private set; } = "";
-
     public static WebApplicationBuilder Create(string[] args, Action<ContainerBuilder> configureContainer)
     {
         var builder = WebApplication.CreateBuilder(args);
         var dataFolder = Path.GetFullPath(builder.Configuration["CyveTor:DataFolder"] ?? Path.Combine(Directory.GetCurrentDirectory(), "Data"));
         Directory.CreateDirectory(dataFolder);
-        DataFolder = dataFolder;
+        Paths.DataFolder = dataFolder;
 
         var settingsFile = new SettingsFileUpdater(Path.Combine(dataFolder, SettingsFileName));
         if (string.IsNullOrEmpty(builder.Configuration[WebHostDefaults.ServerUrlsKey]))

@@ -2,6 +2,7 @@ using Autofac;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
+using Oblatix.CyveTor.Server.Modules;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -18,6 +19,7 @@ public static class ServerHost
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
             container.RegisterModule<StorageModule>();
+            container.RegisterModule<ServiceRegistrationModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);

@@ -1,6 +1,7 @@
 using Autofac;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
+using Oblatix.CyveTor.Server.Modules;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -16,6 +17,7 @@ public static class SetupHost
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterModule<StorageModule>();
+            container.RegisterModule<ServiceRegistrationModule>();
         });
 
         var app = builder.Build();

@@ -89,6 +89,10 @@ internal sealed class ServiceRegistrationModule : Module
     {
         builder.RegisterType<LicenseRepository>().SingleInstance();
         builder.RegisterType<LicenseChecker>().As<ILicenseChecker>().SingleInstance();
+        builder.RegisterType<LicenseDataProvider>().SingleInstance();
+        builder.RegisterType<LicenseReader>().AsSelf().As<ILicenseHandler>().SingleInstance();
+        builder.RegisterType<LicenseWriter>().AsSelf().As<ILicenseUpdater>().SingleInstance();
+        builder.RegisterType<LicenseEncryptor>().SingleInstance();
     }
 }
 
