@@ -43,7 +43,7 @@ public class GlobalAppSettings
     /// <paramref name="useCurrentUser" /> is set, else the global scope.
     /// </summary>
     public IGlobalAppSettingsSnapshot GetSnapshot(int? userId, bool useCurrentUser) =>
-        userId != null ? CreateSnapshot([SettingsScope.Global, new SettingsScope("User", userId.Value.ToString())])
+        userId != null ? CreateSnapshot(Server.AppSettings.SettingsScopesFactory.Create(userId.Value))
         : useCurrentUser ? GetSnapshot()
         : GetSnapshotForGlobalScope();
 
