@@ -7,6 +7,7 @@ using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
+using Oblatix.CyveTor.Server.Modules;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -21,7 +22,9 @@ public static class ServerHost
         {
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
+            container.RegisterType<TranslationCache>().SingleInstance();
             container.RegisterModule<StorageModule>();
+            container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
         });
         builder.Services.AddControllers();
