@@ -1,4 +1,10 @@
+using System.Net.Http.Headers;
+using System.Text;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,5 +43,32 @@ public sealed class RunningServer : IAsyncDisposable
         Client.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
+    }
+
+    /// <summary>
+    /// A client that signs in with HTTP Basic.
+    /// </summary>
+    public HttpClient SignIn(string username, string secret)
+    {
+        var client = new HttpClient { BaseAddress = Client.BaseAddress };
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(username + ":" + secret)));
+        return client;
+    }
+
+    public async Task<HttpClient> AddAdministratorAsync(string email = "admin@example.com", string password = "admin-pw")
+    {
+        await App.Services.GetRequiredService<SecurityServiceFactory>().Create("CyveTor").AddAdministratorAsync(email, password, default);
+        return SignIn(email, password);
+    }
+
+    /// <summary>
+    /// A user without roles, created locked and unlocked with the password and device token.
+    /// </summary>
+    public async Task<ServerUser> AddUserAsync(string email, string password = "user-pw", string token = "device-token")
+    {
+        var users = App.Services.GetRequiredService<IUserService>();
+        var source = new CyveTorUser(email, null, password, token, "cookie", "lock");
+        await users.CreateUserAsync(source, default);
+        return (await users.UnlockUserAsync(source, default))!;
     }
 }

@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Server.Screenshots;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Shared.Profiling;
 using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.Users;
