@@ -11,16 +11,9 @@ using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;
 
+/// <summary>
+/// GroupKey is matched as given against the stored group key, so a key that matches no group gives
+/// an empty Assignments array.
+/// </summary>
 [UiRequest(UiRequestAccess.AllowRest)]
 public record GetProductivityAssignmentsForGroupRequest(int GroupType, string GroupKey) : IRequest<GetProductivityAssignmentsForGroupResponse>;
-
-/// <summary>
-/// The team and user lists are returned alongside the assignments, so one response carries the
-/// names and the assignments of the group.
-/// </summary>
-public record GetProductivityAssignmentsForGroupResponse(
-    AssigneeTypeNameModel[] AssigneeTypeNames,
-    AssigneeNameModel[] Teams,
-    AssigneeNameModel[] Users,
-    GroupAssignmentModel[] Assignments
-);
