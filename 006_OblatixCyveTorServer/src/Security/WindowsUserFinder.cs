@@ -24,8 +24,6 @@ public record WindowsUser(string Sid, string Username) : IUserSource
 
     public string UserKey => Sid;
 
-    string? IUserSource.Username => Username;
-
     public ServerUserSource SourceType => ServerUserSource.CyveTorNativeWindows;
 
     public bool BelongsToServerMultitenancyDomain => false;

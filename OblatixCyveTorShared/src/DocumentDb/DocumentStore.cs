@@ -25,10 +25,10 @@ public abstract class DocumentStore<T>
         return await _database.GetAsync<T>(connection, query, cancellationToken).ConfigureAwait(false);
     }
 
-    protected async Task<T> SaveAsync(T item, int id, Func<int, T> withId, CancellationToken cancellationToken)
+    protected async Task<T> SaveAsync(T item, Func<int, T> withId, CancellationToken cancellationToken)
     {
         using var saveLock = await _saveLock.LockAsync(cancellationToken).ConfigureAwait(false);
-        if (id == 0)
+        if (_getId(item) == 0)
         {
             var all = await GetAsync(DocumentQuery.All, cancellationToken).ConfigureAwait(false);
             item = withId(all.Select(_getId).DefaultIfEmpty().Max() + 1);

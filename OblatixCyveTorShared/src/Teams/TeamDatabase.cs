@@ -16,5 +16,5 @@ public class TeamDatabase(SqlCoreDocumentDatabase database) : DocumentStore<Team
     /// Stores the team; a team with id 0 is created and given the next free id.
     /// </summary>
     public Task<Team> SaveAsync(Team team, CancellationToken cancellationToken = default) =>
-        SaveAsync(team, team.TeamId, id => team with { TeamId = id }, cancellationToken);
+        SaveAsync(team, id => team with { TeamId = id }, cancellationToken);
 }

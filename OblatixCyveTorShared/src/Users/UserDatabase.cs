@@ -16,7 +16,7 @@ public class UserDatabase(SqlCoreDocumentDatabase database) : DocumentStore<Serv
     public Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken = default) => GetAsync(UserDatabaseQuery.All, cancellationToken);
 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken = default) =>
-        SaveAsync(user, user.UserId, id => user with { UserId = id }, cancellationToken);
+        SaveAsync(user, id => user with { UserId = id }, cancellationToken);
 
     public Task DeleteAsync(int userId, CancellationToken cancellationToken = default) =>
         DeleteAsync(DocumentQuery.All.WithIds(userId.ToString()), cancellationToken);

@@ -13,9 +13,8 @@ public class ServerRoleDatabase(SqlCoreDocumentDatabase database)
 
     public async Task AddAsync(int userId, ServerRoleAssignment assignment, CancellationToken cancellationToken = default)
     {
-        var roles = await GetUserRolesAsync(userId, cancellationToken).ConfigureAwait(false);
-        await SaveAsync(new UserServerRoles(userId, roles.Append(assignment).Distinct().ToArray()), userId, _ => throw new InvalidOperationException(), cancellationToken)
-            .ConfigureAwait(false);
+        var roles = new UserServerRoles(userId, (await GetUserRolesAsync(userId, cancellationToken).ConfigureAwait(false)).Append(assignment).Distinct().ToArray());
+        await SaveAsync(roles, id => roles with { UserId = id }, cancellationToken).ConfigureAwait(false);
     }
 
     public Task RemoveUserFromAllServerRolesAsync(int userId, CancellationToken cancellationToken = default) =>
