@@ -1,6 +1,12 @@
+using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Security.SecurityTypes;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 using Oblatix.CyveTor.Server.Setup.ErrorMessageHandling;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Xunit;
@@ -10,21 +16,32 @@ namespace Oblatix.CyveTor.Server.Tests;
 public class SetupTests
 {
     [Fact]
-    public async Task FirstRunServesTheWizardAndSqliteStartsTheDatabaseServices()
+    public async Task SqliteSetupAndAnAdministratorWhoThenSignsInToTheServer()
     {
-        await using var server = await RunningServer.StartAsync("setup");
-        var services = server.App.Services;
-        var databaseServices = services.GetRequiredService<ISetupDatabaseServiceProvider>();
-        Assert.False(databaseServices.IsInitialized);
-        Assert.Contains("_framework/blazor.web.js", await server.Client.GetStringAsync("/portNumber"));
+        var dataFolder = Directory.CreateTempSubdirectory("cyvetor-test-").FullName;
+        await using (var server = await RunningServer.StartAsync("setup", dataFolder))
+        {
+            var services = server.App.Services;
+            var databaseServices = services.GetRequiredService<ISetupDatabaseServiceProvider>();
+            Assert.False(databaseServices.IsInitialized);
+            Assert.Contains("_framework/blazor.web.js", await server.Client.GetStringAsync("/addAdmin"));
 
-        var next = await services.GetRequiredService<DatabaseConnectionHandler>().HandleDatabaseProviderSelectedAndGetNavigationUrlAsync("SQLite", true);
+            Assert.Equal(Urls.Index(), await services.GetRequiredService<DatabaseConnectionHandler>().HandleDatabaseProviderSelectedAndGetNavigationUrlAsync("SQLite", true));
+            Assert.True(databaseServices.IsInitialized);
+            Assert.True(File.Exists(Path.Combine(dataFolder, "CyveTorReports.db")));
+            Assert.True((await services.GetRequiredService<IConfigSummary[]>()[1].GetViewModelAsync()).IsRequired);
 
-        Assert.Equal(Urls.Index(), next);
-        Assert.True(databaseServices.IsInitialized);
-        Assert.Equal("SQLite", services.GetRequiredService<SettingsFileUpdater>().GetSnapshot().GetDatabaseProvider());
-        Assert.True(File.Exists(Path.Combine(server.DataFolder, "CyveTorReports.db")));
-        Assert.Equal("en", databaseServices.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetDisplayLanguage());
+            var added = await databaseServices.GetRequiredService<SecurityServiceFactory>().Create(services.GetRequiredService<SettingsFileUpdater>().GetSnapshot().GetAuthenticationTypeOrDefault())
+                .AddAdministratorAsync("admin@example.com", "admin-pw", default);
+            Assert.Equal(AddAdministratorResult.Created, added);
+            Assert.Equal(["admin@example.com"], await services.GetRequiredService<SetupAdministrationService>().GetAdministratorsAsync(default));
+        }
+
+        await using (var server = await RunningServer.StartAsync("start", dataFolder))
+        {
+            var response = await server.SignIn("admin@example.com", "admin-pw").PostAsJsonAsync("ui-request/GetUserClientSettingsRequest", new { });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        }
     }
 
     [Fact]

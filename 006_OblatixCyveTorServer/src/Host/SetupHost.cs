@@ -7,6 +7,8 @@ using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
 using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.Users;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -28,9 +30,11 @@ public static class SetupHost
             container.RegisterType<DatabaseServiceProviderFactory>().SingleInstance();
             container.RegisterType<DatabaseConnectionHandler>().SingleInstance();
             container.RegisterType<DatabaseSetupState>().InstancePerLifetimeScope();
+            container.RegisterType<SetupAdministrationService>().SingleInstance();
             container.RegisterType<Subject<LoadingContextChanged>>()
                 .As<IObservable<LoadingContextChanged>>().As<IObserver<LoadingContextChanged>>().InstancePerLifetimeScope();
         });
+        builder.Services.AddConfigSummaries();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         // The static assets (blazor.web.js) are listed under this program's name, also when a test
         // host runs it; UseStaticWebAssets serves them from a build output, not only a published one.
@@ -48,5 +52,7 @@ public static class SetupHost
     private static void RegisterDatabaseServices(ContainerBuilder container)
     {
         container.RegisterModule<StorageModule>();
+        container.RegisterModule<ServiceRegistrationModule>();
+        container.RegisterModule<UsersModule>();
     }
 }

@@ -1,4 +1,4 @@
-using Oblatix.CyveTor.Server.Host;
+using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Databases;
@@ -44,7 +44,7 @@ public class DatabaseConnectionHandler(
         {
             var info = settings.GetConnectionInfo(databaseType);
             var dialect = SqlDialect.ForProvider(info.Provider);
-            var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(HostBuilderFactory.DataFolder, databaseType)
+            var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(Paths.DataFolder, databaseType)
                 ?? throw new InvalidOperationException($"No connection string for the {databaseType} database");
             await using var connection = dialect.CreateConnection(connectionString);
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);

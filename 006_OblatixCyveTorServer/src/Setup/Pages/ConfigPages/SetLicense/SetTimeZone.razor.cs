@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.ErrorMessageHandling;
 using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
-using Oblatix.CyveTor.Server.Setup.Shared.ComponentPrototypes;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Logging;
