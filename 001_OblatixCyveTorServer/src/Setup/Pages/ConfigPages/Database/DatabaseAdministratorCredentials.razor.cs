@@ -45,7 +45,8 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database
             Translation = await TranslationService.GetTranslationWithoutInvoice("en", CancellationToken.None);
             if (DatabaseSetupState.DatabaseProvider == "MsSql")
             {
-                AuthenticationType = "Windows";
+                // The choice is offered only on Windows; elsewhere the login is a database one.
+                AuthenticationType = SystemInfo.Current.IsWindows() ? "Windows" : "Database";
             }
             // Values from an earlier pass through this page win over the defaults, so going back
             // and forth keeps the user's input.

@@ -67,9 +67,11 @@ public partial class Https
 
         try
         {
-            // This store is the machine's personal ("My") store.
+            // This store is the machine's personal ("My") store. It opens only on Windows; an
+            // unopened store lists no certificates.
             var store = new X509Store(StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadOnly);
+            if (OperatingSystem.IsWindows())
+                store.Open(OpenFlags.ReadOnly);
             Certificates = store.Certificates
                 .Select(a => new CertificateOption
                     { Title = a.Subject ?? string.Empty, Certificate = a }).ToArray();
