@@ -1,4 +1,8 @@
+using System.Net;
+using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.ClientSettings.Dto;
+using Oblatix.CyveTor.Shared.AppSettings;
 using Xunit;
 
 namespace Oblatix.CyveTor.Server.Tests;
@@ -21,4 +25,38 @@ public class LicenseTests
         Assert.Null(reader.GetUserLicense());
         Assert.Null(services.GetRequiredService<ILicenseHandler>().GetActiveLicense());
     }
+
+    [Fact]
+    public async Task LicenseApiFindsEveryKeyInvalidAndNeedsEditSettings()
+    {
+        await using (var userServer = await RunningServer.StartAsync())
+        {
+            await userServer.AddUserAsync("ann@example.com");
+            var user = userServer.SignIn("ann@example.com", "user-pw");
+            Assert.Null((await user.GetFromJsonAsync<LicenseCheckView>("ui-api/license/check?licenseName=Example&licenseKey=ABCD"))!.ErrorMessage);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).StatusCode);
+        }
+
+        await using var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.GetAsync("ui-api/license")).StatusCode);
+        Assert.Equal("Invalid", (await admin.GetFromJsonAsync<LicenseCheckView>("ui-api/license/check?licenseName=Example&licenseKey=ABCD"))!.ErrorMessage);
+
+        (await admin.PostAsJsonAsync("ui-api/license", new { licenseType = "trial" })).EnsureSuccessStatusCode();
+        Assert.Equal("trial", (await admin.GetFromJsonAsync<Dictionary<string, object>>("ui-api/license"))!["licenseType"].ToString());
+    }
+
+    [Fact]
+    public async Task ClientLicenseIsWrittenIntoTheClientSettings()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+
+        (await admin.PostAsJsonAsync("ui-api/clientSettings/license", new { licenseKey = "ABCD" })).EnsureSuccessStatusCode();
+
+        var settings = server.App.Services.GetRequiredService<GlobalAppSettings>().GetSnapshotForGlobalScope().GetClientSettings();
+        Assert.NotNull(settings.DeserializeGlobal().Licensing);
+    }
+
+    private record LicenseCheckView(string? ErrorMessage);
 }

@@ -10,7 +10,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 namespace Oblatix.CyveTor.Server.ClientSettings;
 
 
-internal class ClientSettingsService
+public class ClientSettingsService
 {
     private readonly GlobalAppSettings _globalAppSettings;
     private readonly LicenseEncryptor _licenseEncryptor;

@@ -16,7 +16,7 @@ public static class HostBuilderFactory
 
     public static WebApplicationBuilder Create(string[] args, Action<ContainerBuilder> configureContainer)
     {
-        var builder = WebApplication.CreateBuilder(args);
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name });
         var dataFolder = Path.GetFullPath(builder.Configuration["CyveTor:DataFolder"] ?? Path.Combine(Directory.GetCurrentDirectory(), "Data"));
         Directory.CreateDirectory(dataFolder);
         Paths.DataFolder = dataFolder;

@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
@@ -26,6 +27,7 @@ public static class ServerHost
             container.RegisterModule<StorageModule>();
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
+            container.RegisterModule<ClientSettingsModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

@@ -41,7 +41,7 @@ public class LicenseController : Controller
         }
 
         // Trial responses carry only the quantity; name, key, hash and expiry are omitted.
-        if (license.Info.LicenseType == LicenseInfoType.Trial)
+        if (license.Info.LicenseType == LicenseTypeEnum.Trial)
         {
             return new LicenseViewModel
             {
@@ -53,8 +53,8 @@ public class LicenseController : Controller
         return new LicenseViewModel
         {
             LicenseType = "license",
-            LicenseName = license.Info.OrganizationName,
-            LicenseKey = license.Info.LicenseKey,
+            LicenseName = license.Info.Name,
+            LicenseKey = license.Info.Key,
             FreeUpgradeExpirationDate = license.Properties.FreeUpgradeExpirationDate?.ToDateTime(TimeOnly.MinValue),
             Quantity = license.Properties.Quantity,
             LicenseKeyHash = license.Properties.LicenseKeyHash
