@@ -30,12 +30,15 @@ public sealed class RunningServer : IAsyncDisposable
 
     public HttpClient Client { get; }
 
+    private bool OwnsDataFolder { get; init; }
+
     public static async Task<RunningServer> StartAsync(string command = "start", string? dataFolder = null)
     {
+        var ownsDataFolder = dataFolder == null;
         dataFolder ??= Directory.CreateTempSubdirectory("cyvetor-test-").FullName;
         var app = Program.BuildApp([command, "--urls", "http://127.0.0.1:0", "--CyveTor:DataFolder=" + dataFolder])!;
         await app.StartAsync();
-        return new RunningServer(app, dataFolder);
+        return new RunningServer(app, dataFolder) { OwnsDataFolder = ownsDataFolder };
     }
 
     public async ValueTask DisposeAsync()
@@ -43,6 +46,11 @@ public sealed class RunningServer : IAsyncDisposable
         Client.Dispose();
         await App.StopAsync();
         await App.DisposeAsync();
+        if (OwnsDataFolder)
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(DataFolder, true);
+        }
     }
 
     /// <summary>
