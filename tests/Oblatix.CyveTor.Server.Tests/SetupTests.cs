@@ -42,6 +42,9 @@ public class SetupTests
             var response = await server.SignIn("admin@example.com", "admin-pw").PostAsJsonAsync("ui-request/GetUserClientSettingsRequest", new { });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         }
+
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dataFolder, true);
     }
 
     [Fact]

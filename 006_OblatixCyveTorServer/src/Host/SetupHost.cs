@@ -36,9 +36,7 @@ public static class SetupHost
         });
         builder.Services.AddConfigSummaries();
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
-        // The static assets (blazor.web.js) are listed under this program's name, also when a test
-        // host runs it; UseStaticWebAssets serves them from a build output, not only a published one.
-        builder.Environment.ApplicationName = typeof(SetupHost).Assembly.GetName().Name!;
+        // Serves the static assets (blazor.web.js) from a build output too, not only a published one.
         builder.WebHost.UseStaticWebAssets();
 
         var app = builder.Build();
