@@ -29,7 +29,7 @@ public class SqlDatabases
         var dialect = SqlDialect.ForProvider(info.Provider);
         var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(_dataFolder, databaseType)
             ?? throw new InvalidOperationException($"The settings file has no connection string for the {databaseType} database");
-        return new SqlDatabase(dialect, connectionString, databaseType == DatabaseTypes.Core ? [dialect.CreateDocumentsTable] : []);
+        return new SqlDatabase(dialect, connectionString, databaseType == DatabaseTypes.Core ? [dialect.CreateDocumentsTable] : dialect.CreateReportsTables);
     }
 }
 

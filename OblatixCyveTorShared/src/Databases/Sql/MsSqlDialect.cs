@@ -19,4 +19,14 @@ public class MsSqlDialect : SqlDialect
         "INSERT INTO Documents (DocumentType, DocumentId, Owner, Content, DocumentTimestamp, UpdatedUtcTime) " +
         "SELECT @type, @id, @owner, @content, @timestamp, @updated WHERE NOT EXISTS " +
         "(SELECT 1 FROM Documents WITH (UPDLOCK, HOLDLOCK) WHERE DocumentType = @type AND DocumentId = @id)";
+
+    protected override string KeyType => "nvarchar(100)";
+
+    protected override string TextType => "nvarchar(max)";
+
+    protected override string DateTimeType => "datetime2";
+
+    protected override string BoolType => "bit";
+
+    protected override string CreateTable(string name, string columns) => $"IF OBJECT_ID(N'{name}', N'U') IS NULL CREATE TABLE {name} ({columns})";
 }

@@ -34,4 +34,29 @@ public abstract class SqlDialect
     public virtual string InsertDocument =>
         "INSERT INTO Documents (DocumentType, DocumentId, Owner, Content, DocumentTimestamp, UpdatedUtcTime) " +
         "VALUES (@type, @id, @owner, @content, @timestamp, @updated) ON CONFLICT DO NOTHING";
+
+    /// <summary>
+    /// Creates the Reports database's tables unless they exist: the timelines' activities and the
+    /// groups (folders, groups, group lists) they belong to.
+    /// </summary>
+    public string[] CreateReportsTables =>
+    [
+        CreateTable("Activities", $"PublishKey {KeyType} NOT NULL, OwnerId int NOT NULL, ActivityId int NOT NULL, " +
+            $"StartTime {DateTimeType} NOT NULL, EndTime {DateTimeType} NOT NULL, GroupId int NULL, GroupType int NULL, " +
+            $"GroupKey {TextType} NULL, GroupName {TextType} NULL, Name {TextType} NULL, Notes {TextType} NULL, " +
+            $"IsActive {BoolType} NOT NULL, PRIMARY KEY (PublishKey, ActivityId)"),
+        CreateTable("ActivityGroups", $"PublishKey {KeyType} NOT NULL, GroupId int NOT NULL, EntityType {KeyType} NOT NULL, " +
+            $"GroupType int NOT NULL, GroupKey {TextType} NULL, Name {TextType} NULL, Color {KeyType} NULL, " +
+            $"GroupIds {TextType} NULL, PRIMARY KEY (PublishKey, GroupId)"),
+    ];
+
+    protected virtual string KeyType => "varchar(100)";
+
+    protected virtual string TextType => "text";
+
+    protected virtual string DateTimeType => "timestamp";
+
+    protected virtual string BoolType => "boolean";
+
+    protected virtual string CreateTable(string name, string columns) => $"CREATE TABLE IF NOT EXISTS {name} ({columns})";
 }

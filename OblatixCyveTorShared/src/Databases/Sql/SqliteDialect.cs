@@ -13,4 +13,6 @@ public class SqliteDialect : SqlDialect
     public override string CreateDocumentsTable =>
         "CREATE TABLE IF NOT EXISTS Documents (DocumentType TEXT NOT NULL, DocumentId TEXT NOT NULL, Owner TEXT NULL, " +
         "Content TEXT NOT NULL, DocumentTimestamp TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (DocumentType, DocumentId))";
+
+    protected override string DateTimeType => "TEXT";
 }
