@@ -33,11 +33,6 @@ public static class RandomColorGenerator
     }
 }
 
-public static class ArrayExtensions
-{
-    public static bool Any<T>(T[]? items) => items is { Length: > 0 };
-}
-
 public static class CaseExtensions
 {
     public static string ToCamelCase(this string text) => text.Length == 0 ? text : char.ToLowerInvariant(text[0]) + text[1..];
