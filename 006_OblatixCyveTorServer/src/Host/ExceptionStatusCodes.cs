@@ -1,3 +1,4 @@
+using System.Security;
 using System.Text.Json;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared;
@@ -29,7 +30,7 @@ public static class ExceptionStatusCodes
 
     private static int? GetStatusCode(Exception exception) => exception switch
     {
-        OperationNotAuthorizedException => StatusCodes.Status403Forbidden,
+        OperationNotAuthorizedException or SecurityException => StatusCodes.Status403Forbidden,
         NotFoundException => StatusCodes.Status404NotFound,
         OperationValidationException or ArgumentException or JsonException => StatusCodes.Status400BadRequest,
         _ => null,

@@ -2,6 +2,7 @@ using Autofac;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Multitenancy;
@@ -26,6 +27,7 @@ public static class ServerHost
             container.RegisterModule<StorageModule>();
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
+            container.RegisterModule<TimelinesModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

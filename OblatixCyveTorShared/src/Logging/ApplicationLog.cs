@@ -17,6 +17,8 @@ public static class ApplicationLog
 
     public static void WriteInfo(string message) => _logger.LogInformation("{Message}", message);
 
+    public static void WriteInfo(string format, params object?[] args) => WriteInfo(string.Format(format, args));
+
     public static void WriteError(string message) => _logger.LogError("{Message}", message);
 
     public static void WriteError(Exception exception) => _logger.LogError(exception, "{Message}", exception.Message);

@@ -6,6 +6,8 @@ public interface IUserDatabase
 
     Task<ServerUser?> GetUserAsync(int userId, CancellationToken cancellationToken = default);
 
+    Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds) => GetAsync(UserDatabaseQuery.All.WithUserIds(userIds), cancellationToken);
+
     /// <summary>
     /// Every user not marked as deleted, archived ones too.
     /// </summary>

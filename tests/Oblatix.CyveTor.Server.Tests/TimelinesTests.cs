@@ -1,0 +1,100 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Shared.Reporting;
+using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
+using Oblatix.CyveTor.Shared.Timelines.Locking;
+using Xunit;
+
+namespace Oblatix.CyveTor.Server.Tests;
+
+public class TimelinesTests
+{
+    /// <summary>
+    /// A device's timeline of the schema: its legacy id and key.
+    /// </summary>
+    public static async Task<(int Id, string Key)> GetTimelineAsync(HttpClient device, string schema = "CyveTor/Applications", string environmentId = "laptop-1")
+    {
+        var state = await ReadAsync(await device.PostAsJsonAsync("api/timelines", new { schemaName = schema, environmentId, deviceName = "Laptop" }));
+        return (state["timelineId"]!.GetValue<int>(), state["timelineKey"]!.GetValue<string>());
+    }
+
+    /// <summary>
+    /// One application and one web-site activity on each of two days.
+    /// </summary>
+    public static object TwoDays(string timelineKey, string? currentKey, string newKey) => new
+    {
+        timelineKey, currentUpdateKey = currentKey, newUpdateKey = newKey, updateData = "sent-" + newKey,
+        clientEnvironment = new { deviceName = "Laptop", deviceAddress = "forged" },
+        groups = new object[]
+        {
+            new { id = "g1", displayName = "Visual Studio Code", displayKey = "code;Visual Studio Code", groupType = 1 },
+            new { id = "g2", displayName = "example.org", displayKey = "example.org", groupType = 3 },
+        },
+        activities = new object[]
+        {
+            new { groupId = "g1", displayName = "Program.cs", startTime = "2025-03-03T09:00:00", endTime = "2025-03-03T11:00:00" },
+            new { groupId = "g2", displayName = "Docs", startTime = "2025-03-03T11:00:00", endTime = "2025-03-03T11:30:00" },
+            new { groupId = "g1", displayName = "Test.cs", startTime = "2025-03-04T08:00:00", endTime = "2025-03-04T12:00:00" },
+            new { groupId = "g2", displayName = "News", startTime = "2025-03-04T13:00:00", endTime = "2025-03-04T13:15:00" },
+        },
+    };
+
+    public static async Task<JsonNode> ReadAsync(HttpResponseMessage response) =>
+        JsonNode.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync())!;
+
+    [Fact]
+    public async Task DeviceGetsItsTimelineUploadsTwoDaysAndReadsBackItsState()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var device = await server.AddAdministratorAsync();
+        var (id, key) = await GetTimelineAsync(device);
+
+        var posted = await ReadAsync(await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
+        var state = await ReadAsync(await device.GetAsync($"api/timelines/{id}/activityUpdates"));
+
+        Assert.Equal("k1", posted["updateKey"]!.GetValue<string>());
+        Assert.Equal("sent-k1", state["updateData"]!.GetValue<string>());
+        Assert.Equal(id, (await GetTimelineAsync(device)).Id);
+        var publishKey = state["publishKey"]!.GetValue<string>();
+        var rows = await server.App.Services.GetRequiredService<IActivityReportDatabase>().GetActivitiesAsync([publishKey], null, null);
+        Assert.Equal([ReportGroupType.Application, ReportGroupType.WebSite, ReportGroupType.Application, ReportGroupType.WebSite], rows.Select(r => r.Group!.ReportGroupType));
+        Assert.Equal("example.org", rows[3].Group!.Key);
+        Assert.Equal(new DateTime(2025, 3, 4, 13, 15, 0), rows[3].EndTime);
+    }
+
+    [Fact]
+    public async Task AStaleUpdateKeyOrAHeldLockGets409AndChangesNothing()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var device = await server.AddAdministratorAsync();
+        var (id, key) = await GetTimelineAsync(device);
+        await ReadAsync(await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
+
+        Assert.Equal(HttpStatusCode.Conflict, (await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k2"))).StatusCode);
+        using (await server.App.Services.GetRequiredService<TimelineLockService>().LockTimelineForUpdateAsync(key, TimeSpan.Zero, default))
+        {
+            Assert.True((await ReadAsync(await device.GetAsync($"api/timelines/{id}/activityUpdates")))["isLocked"]!.GetValue<bool>());
+            Assert.Equal(HttpStatusCode.Conflict, (await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, "k1", "k2"))).StatusCode);
+        }
+
+        Assert.Equal("k1", (await ReadAsync(await device.GetAsync($"api/timelines/{id}/activityUpdates")))["updateKey"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task OnlyTheOwnerUploadsAndOnlyViewersReadTheState()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+        await server.AddUserAsync("ann@example.com");
+        var ann = server.SignIn("ann@example.com", "device-token");
+        var (id, key) = await GetTimelineAsync(ann);
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1"))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"api/timelines/{id}/activityUpdates")).StatusCode);
+        var (adminId, _) = await GetTimelineAsync(admin);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ann.GetAsync($"api/timelines/{adminId}/activityUpdates")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await ann.GetAsync("api/timelines/999/activityUpdates")).StatusCode);
+    }
+}
