@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.UiRequests;
@@ -28,6 +29,7 @@ public static class ServerHost
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
             container.RegisterModule<TimelinesModule>();
+            container.RegisterModule<ClientSettingsModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
