@@ -12,5 +12,5 @@ public class Clock : IClock
 {
     public DateTime Now => DateTime.Now;
 
-    public static DateTime DateTimeUtcNow() => DateTime.UtcNow;
+    public static readonly Func<DateTime> DateTimeUtcNow = () => DateTime.UtcNow;
 }

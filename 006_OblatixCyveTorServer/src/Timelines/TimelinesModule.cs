@@ -1,5 +1,13 @@
 using Autofac;
+using Oblatix.CyveTor.Server.Controllers.Api;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.CyveTor.Server.LegacyTimelines;
+using Oblatix.CyveTor.Server.Links;
+using Oblatix.CyveTor.Server.Notifications;
+using Oblatix.CyveTor.Server.Reporting.Activities;
+using Oblatix.CyveTor.Server.ServerTagging;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Tagging;
@@ -30,5 +38,15 @@ public class TimelinesModule : Module
         builder.RegisterType<ErrorHelper>().SingleInstance();
         builder.RegisterType<TagService>().SingleInstance();
         builder.RegisterType<TagImportService>().SingleInstance();
+        builder.RegisterType<Uris>().As<IUris>().SingleInstance();
+        builder.RegisterType<TagCombinationListControllerHelper>().SingleInstance();
+        builder.RegisterType<ServerTagTimelineService>().SingleInstance();
+        builder.RegisterType<ServerAutoTagTimelineService>().SingleInstance();
+        builder.RegisterType<TagEditorService>().SingleInstance();
+        builder.RegisterType<LocalActivityReaderWithCaching>().SingleInstance();
+        builder.RegisterType<AutoTagActivityReader>().SingleInstance();
+        builder.RegisterType<LongRunningTaskRunner>().SingleInstance();
+        builder.RegisterType<TransferAutoTagsToTagsForRangeService>().SingleInstance();
+        builder.RegisterModule<MyTimelinesModule>();
     }
 }

@@ -31,12 +31,24 @@ public class SystemEnvironment : Dictionary<string, string?>
     }
 
     /// <summary>
-    /// The environment object a device sent with its upload; values that are not text are kept as their text.
+    /// The environment object a device sent with its upload (read as an expando or a JSON object);
+    /// values that are not text are kept as their text.
     /// </summary>
-    public static SystemEnvironment? CreateFromLegacy(object? clientEnvironment) =>
-        clientEnvironment is IDictionary<string, object?> values
-            ? new SystemEnvironment(values.ToDictionary(v => v.Key, v => v.Value?.ToString()))
-            : null;
+    public static SystemEnvironment? CreateFromLegacy(dynamic? clientEnvironment)
+    {
+        if (clientEnvironment == null)
+        {
+            return null;
+        }
+
+        var environment = new SystemEnvironment();
+        foreach (var value in clientEnvironment)
+        {
+            environment[(string)value.Key] = value.Value?.ToString();
+        }
+
+        return environment;
+    }
 }
 
 public record SystemInfo(string MachineName, string OperatingSystem)

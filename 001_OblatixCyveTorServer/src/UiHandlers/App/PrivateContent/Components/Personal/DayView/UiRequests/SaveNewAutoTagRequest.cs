@@ -1,5 +1,5 @@
 using Oblatix.CyveTor.Shared.AutoTags;
-using Oblatix.CyveTor.Shared.Clock;
+using static Oblatix.CyveTor.Shared.Clock;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.SystemInformation;
@@ -22,7 +22,7 @@ public record SaveNewAutoTagRequest(string TimelineKey, int? UserId, string Auto
         // The color is chosen from the display key of the tag name.
         return new AutoTag(Guid.NewGuid().ToString(), AutoTagName, Notes, IsBillable, RandomColorGenerator.GetRandomColor(TagUtil.GetTagCombinationDisplayKeyFromName(AutoTagName)),
             new[] { new AutoTagRule(Guid.NewGuid().ToString(), CreateAutoTagRuleTimeline(timeline), IsGroupKey, Group, Title, CustomRule, DateTimeUtcNow.Invoke()) },
-            AutoTagType.Default2, ApplyTo.NextEvent, null, IsActive: true);
+            AutoTagType.Default2, ApplyTo.NextEvent, null, IsEnabled: true);
     }
 
     /// <summary>

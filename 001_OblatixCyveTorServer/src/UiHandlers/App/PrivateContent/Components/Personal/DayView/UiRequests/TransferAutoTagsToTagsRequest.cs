@@ -1,7 +1,5 @@
-using Oblatix.CyveTor.Server.ApplicationViews;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
 using Oblatix.CyveTor.Server.ServerTagging;
-using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
@@ -15,7 +13,6 @@ using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Server.Reporting.Activities;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Time;
 using Microsoft.AspNetCore.Authorization;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;

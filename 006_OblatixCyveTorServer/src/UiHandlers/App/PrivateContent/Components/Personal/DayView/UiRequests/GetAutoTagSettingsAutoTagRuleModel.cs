@@ -1,5 +1,5 @@
 using Oblatix.CyveTor.Shared.AutoTags;
-using Oblatix.CyveTor.Shared.Clock;
+using static Oblatix.CyveTor.Shared.Clock;
 using Oblatix.CyveTor.Shared.Display;
 using System;
 

@@ -75,6 +75,8 @@ public record GetAutoTagSettingsAutoTagModel(
                 return GetAutoTagSettingsAutoTagModelType.Append;
             case AutoTagType.Prepend:
                 return GetAutoTagSettingsAutoTagModelType.Prepend;
+            case AutoTagType.Default2:
+                return GetAutoTagSettingsAutoTagModelType.Default2;
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), type, null);
         }
@@ -92,6 +94,8 @@ public record GetAutoTagSettingsAutoTagModel(
                 return GetAutoTagSettingsAutoTagModelApplyTo.Selected;
             case ApplyTo.NotSelected:
                 return GetAutoTagSettingsAutoTagModelApplyTo.NotSelected;
+            case ApplyTo.NextEvent:
+                return GetAutoTagSettingsAutoTagModelApplyTo.NextEvent;
             default:
                 throw new ArgumentOutOfRangeException(nameof(applyTo), applyTo, null);
         }

@@ -47,6 +47,7 @@ public record SaveAutoTagSettingsAutoTagModel(
             SaveAutoTagSettingsAutoTagModelType.Absorb => AutoTagType.Absorb,
             SaveAutoTagSettingsAutoTagModelType.Append => AutoTagType.Append,
             SaveAutoTagSettingsAutoTagModelType.Prepend => AutoTagType.Prepend,
+            SaveAutoTagSettingsAutoTagModelType.Default2 => AutoTagType.Default2,
             _ => throw new ArgumentOutOfRangeException("type", a, null)
         };
 
@@ -59,6 +60,7 @@ public record SaveAutoTagSettingsAutoTagModel(
             SaveAutoTagSettingsAutoTagModelApplyTo.All => ApplyTo.All,
             SaveAutoTagSettingsAutoTagModelApplyTo.Selected => ApplyTo.Selected,
             SaveAutoTagSettingsAutoTagModelApplyTo.NotSelected => ApplyTo.NotSelected,
+            SaveAutoTagSettingsAutoTagModelApplyTo.NextEvent => ApplyTo.NextEvent,
             _ => throw new ArgumentOutOfRangeException("applyTo", a, null)
         };
 }

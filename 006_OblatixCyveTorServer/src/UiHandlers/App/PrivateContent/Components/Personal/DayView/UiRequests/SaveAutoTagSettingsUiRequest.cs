@@ -1,8 +1,4 @@
 using Oblatix.CyveTor.Shared.AutoTags;
-using Oblatix.CyveTor.Server.Client;
-using Oblatix.CyveTor.Shared.Models.Requests;
-using Oblatix.CyveTor.Server.Client.Models.Gen;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
 
