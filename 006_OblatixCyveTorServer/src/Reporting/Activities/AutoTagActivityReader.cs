@@ -103,8 +103,8 @@ public class AutoTagActivityReader(TimelineDatabase timelineDatabase, LocalActiv
             return false;
         }
 
-        var group = rule.IsGroupKey ? string.Equals(activity.Group?.Key, rule.Group, StringComparison.OrdinalIgnoreCase) : Contains(activity.Group?.Name, rule.Group);
-        return (string.IsNullOrEmpty(rule.Group) || group)
+        return (string.IsNullOrEmpty(rule.Group)
+                || (rule.IsGroupKey ? string.Equals(activity.Group?.Key, rule.Group, StringComparison.OrdinalIgnoreCase) : Contains(activity.Group?.Name, rule.Group)))
             && (string.IsNullOrEmpty(rule.Title) || Contains(activity.Name, rule.Title))
             && (string.IsNullOrEmpty(rule.CustomRule) || Regex.IsMatch(activity.Name ?? "", rule.CustomRule, RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1)));
     }
