@@ -5,8 +5,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Server.LegacyTimelines;
+using Oblatix.CyveTor.Server.Reporting.Activities;
+using Oblatix.CyveTor.Shared.SystemInformation;
 using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
+using Oblatix.CyveTor.Shared.Timelines.ExternalSources;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Xunit;
 
@@ -99,5 +102,29 @@ public class TimelinesTests
         Assert.Equal(HttpStatusCode.Forbidden, (await ann.GetAsync($"api/timelines/{id}/activityUpdates")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await ann.GetAsync("api/timelines/999/activityUpdates")).StatusCode);
         Assert.Null((await timelines.GetTimelineAsync("bobs"))!.DeviceUpdateState.UpdateKey);
+    }
+
+    [Fact]
+    public async Task AnExternalTimelineIsReadThroughTheReaderOfItsSource()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var services = server.App.Services;
+        services.GetRequiredService<TimelineSourceRegistry>().RegisterExternalSourceActivityReader("Test/Calendar", new CalendarReader());
+        var timeline = await services.GetRequiredService<ITimelineService>().CreateTimelineAsync(CreateTimeline.External("cal", null, new SystemEnvironment(), 1, "Calendar",
+            ChangeLogSchemas.Group.CreateInherited("Test/Calendar", new Version(1, 0)), null, SystemEnvironment.CreateCurrent(SystemInfo.Current), new TimelineSource("Test/Calendar", null)));
+
+        var activities = await services.GetRequiredService<LocalActivityReaderWithCaching>().GetActivitiesAsync(timeline, new DateTime(2025, 3, 3), new DateTime(2025, 3, 4), null, default);
+
+        var activity = Assert.Single(activities);
+        Assert.Equal(("Standup", "Calendar", new DateTime(2025, 3, 3, 9, 0, 0)), (activity.Name, activity.Group!.Name, activity.StartTime));
+    }
+
+    /// <summary>
+    /// A calendar with a standup from nine to ten on the first day asked for.
+    /// </summary>
+    private class CalendarReader : IExternalSourceActivityReader
+    {
+        public Task<ExternalSourceActivity[]> GetActivitiesAsync(Timeline timeline, DateTime fromLocalTime, DateTime toLocalTime, CancellationToken cancellationToken) =>
+            Task.FromResult(new[] { new ExternalSourceActivity("1", new ExternalSourceGroup("g", timeline.Name!, "#000000"), "Standup", fromLocalTime.AddHours(9), fromLocalTime.AddHours(10)) });
     }
 }

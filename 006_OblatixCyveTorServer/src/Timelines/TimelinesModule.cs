@@ -7,6 +7,7 @@ using Oblatix.CyveTor.Server.Links;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.Reporting.Activities;
 using Oblatix.CyveTor.Server.ServerTagging;
+using Oblatix.CyveTor.Server.Timelines.Filtering;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.DayView.UiRequests;
 using Oblatix.CyveTor.Server.Web;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
@@ -30,6 +31,7 @@ public class TimelinesModule : Module
         builder.RegisterType<SqlActivityReportDatabase>().As<IActivityReportDatabase>().SingleInstance();
         builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
         builder.RegisterType<TimelineServiceHelper>().SingleInstance();
+        builder.RegisterType<TimelineFilterFuncFactory>().SingleInstance();
         builder.RegisterType<TimelineLockService>().SingleInstance();
         builder.RegisterType<TimelineSourceRegistry>().SingleInstance();
         builder.RegisterType<LegacyTimelineChangeGenerator>().SingleInstance();
