@@ -40,7 +40,6 @@ public class UsersModule : Module
         UiRequestEndpoint.RegisterHandlers(builder);
 
         // Stand-ins of the services of other parts until those parts are written.
-        builder.RegisterType<NoTimelinesYet>().As<ITimelineService>().SingleInstance();
         builder.RegisterType<LeaveService>().SingleInstance();
         builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
         builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
