@@ -25,10 +25,7 @@ public static class ServerHost
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
-            container.RegisterModule<StorageModule>();
-            container.RegisterModule<ServiceRegistrationModule>();
-            container.RegisterModule<UsersModule>();
-            container.RegisterModule<TimelinesModule>();
+            SetupHost.RegisterDatabaseServices(container);
             container.RegisterModule<ClientSettingsModule>();
         });
         builder.Services.AddControllers();

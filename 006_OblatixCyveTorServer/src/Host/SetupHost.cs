@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Server.Setup.Pages.ConfigPages;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Users;
+using Oblatix.CyveTor.Server.Timelines;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -47,10 +48,14 @@ public static class SetupHost
         return app;
     }
 
-    private static void RegisterDatabaseServices(ContainerBuilder container)
+    /// <summary>
+    /// The services over the databases: the server's, and the setup's once the databases are chosen.
+    /// </summary>
+    public static void RegisterDatabaseServices(ContainerBuilder container)
     {
         container.RegisterModule<StorageModule>();
         container.RegisterModule<ServiceRegistrationModule>();
         container.RegisterModule<UsersModule>();
+        container.RegisterModule<TimelinesModule>();
     }
 }
