@@ -1,6 +1,7 @@
 using Oblatix.CyveTor.Server.ChatMessage;
 using Oblatix.CyveTor.Server.Controllers.Monitors.Camera.Bluetooth;
 using Oblatix.CyveTor.Server.Events.Base;
+using Oblatix.CyveTor.Shared;
 
 namespace Oblatix.CyveTor.Server.BluetoothMonitoring;
 

@@ -10,4 +10,9 @@ public static class StringExtensions
         var index = text.IndexOf(separator, StringComparison.Ordinal);
         return index < 0 ? (text, null) : (text[..index], text[(index + separator.Length)..]);
     }
+
+    public static bool EqualsIgnoringCase(this string? text, string? other) => string.Equals(text, other, StringComparison.OrdinalIgnoreCase);
+
+    public static string[] SplitIntoLines(this string text, StringSplitOptions options = StringSplitOptions.None) =>
+        text.Split(["\r\n", "\r", "\n"], options);
 }
