@@ -28,7 +28,7 @@ public static class ServerHost
             container.RegisterModule<AdminModule>();
             container.RegisterModule<UsersModule>();
         });
-        builder.Services.AddControllers();
+        builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()

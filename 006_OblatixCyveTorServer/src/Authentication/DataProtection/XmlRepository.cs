@@ -54,11 +54,11 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
             {
                 throw new ArgumentNullException(nameof(element));
             }
-            // Restricting the name to letters and digits keeps it from adding path separators or
-            // leaving the key folder.
-            if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(char.IsLetterOrDigit))
+            // Restricting the name to letters, digits and dashes ("key-{id}") keeps it from adding
+            // path separators or leaving the key folder.
+            if (string.IsNullOrEmpty(friendlyName) || !friendlyName.All(c => char.IsLetterOrDigit(c) || c == '-'))
             {
-                throw new InvalidOperationException("Invalid file name " + friendlyName + ". Must be non-empty and letters and digits only.");
+                throw new InvalidOperationException("Invalid file name " + friendlyName + ". Must be non-empty and letters, digits and dashes only.");
             }
 
             DirectoryInfo di = GetKeyStorageDirectory();
