@@ -8,11 +8,12 @@ namespace Oblatix.CyveTor.Server;
 public static class Urls
 {
     /// <summary>
-    /// The page that shows <paramref name="message" />, then returns to <paramref name="returnUrl" />.
+    /// The page that shows <paramref name="message" /> (already URL-encoded), then returns to
+    /// <paramref name="returnUrl" />.
     /// </summary>
     public static string Message(string message, UrlMessageType messageType, string? returnUrl = null)
     {
-        var url = $"public/message?message={Uri.EscapeDataString(message)}&messageType={messageType.ToString().ToLowerInvariant()}";
+        var url = $"public/message?message={message}&messageType={messageType.ToString().ToLowerInvariant()}";
         return returnUrl == null ? url : url + "&returnUrl=" + Uri.EscapeDataString(returnUrl);
     }
 }

@@ -1,24 +1,27 @@
 namespace Oblatix.CyveTor.Shared;
 
 /// <summary>
-/// A thread-safe cache whose entries expire after <c>slidingExpiry</c> without use, and which keeps at
-/// most <c>capacity</c> entries, dropping the least recently used.
+/// A thread-safe cache whose entries expire after <c>slidingExpiry</c> without use or
+/// <c>maxLifetime</c> after being set, and which keeps at most <c>capacity</c> entries, dropping the
+/// least recently used.
 /// </summary>
 public class LruCache<TKey, TValue>
     where TKey : notnull
 {
-    private readonly Dictionary<TKey, (TValue Value, DateTime LastUse)> _items = new();
+    private readonly Dictionary<TKey, (TValue Value, DateTime LastUse, DateTime Added)> _items = new();
     private readonly int _capacity;
     private readonly TimeSpan? _slidingExpiry;
+    private readonly TimeSpan? _maxLifetime;
 
-    public LruCache(int capacity = int.MaxValue, TimeSpan? slidingExpiry = null)
+    public LruCache(int? capacity = null, TimeSpan? slidingExpiry = null, TimeSpan? maxLifetime = null)
     {
-        _capacity = capacity;
+        _capacity = capacity ?? int.MaxValue;
         _slidingExpiry = slidingExpiry;
+        _maxLifetime = maxLifetime;
     }
 
     public LruCache(TimeSpan slidingExpiry)
-        : this(int.MaxValue, slidingExpiry)
+        : this(null, slidingExpiry)
     {
     }
 
@@ -27,9 +30,10 @@ public class LruCache<TKey, TValue>
         lock (_items)
         {
             var now = DateTime.UtcNow;
-            if (_items.TryGetValue(key, out var item) && (_slidingExpiry == null || now - item.LastUse < _slidingExpiry))
+            if (_items.TryGetValue(key, out var item) && (_slidingExpiry == null || now - item.LastUse < _slidingExpiry)
+                && (_maxLifetime == null || now - item.Added < _maxLifetime))
             {
-                _items[key] = (item.Value, now);
+                _items[key] = (item.Value, now, item.Added);
                 value = item.Value;
                 return true;
             }
@@ -47,7 +51,7 @@ public class LruCache<TKey, TValue>
         {
             lock (_items)
             {
-                _items[key] = (value, DateTime.UtcNow);
+                _items[key] = (value, DateTime.UtcNow, DateTime.UtcNow);
                 if (_items.Count > _capacity)
                 {
                     _items.Remove(_items.MinBy(x => x.Value.LastUse).Key);
@@ -55,6 +59,8 @@ public class LruCache<TKey, TValue>
             }
         }
     }
+
+    public void Add(TKey key, TValue value) => this[key] = value;
 
     public bool Remove(TKey key)
     {

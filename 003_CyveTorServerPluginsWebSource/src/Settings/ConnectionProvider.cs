@@ -50,7 +50,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 				result.Add(new Connection(connection.Name,
 					context.Translation["webSource.descriptionIfConnected"],
 					context.Translation["webSource.name"],
-					actions:
+					Actions:
 						[
 							new ConnectionAction(context.Translation["webSource.editSettings"],
 								_connectionUrls.MyConnectionsForm("settings", connection.Id), default(ConnectionActionType)),

@@ -54,6 +54,12 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 
             updater.SetWebSourceConnections(webSourceConnections);
         }
+
+        public static void SaveWebSourceConnection(this IGlobalAppSettingsUpdater updater, string id, WebSourceConnection connection)
+        {
+            updater.SetWebSourceConnection(connection with { Id = id });
+        }
+
         public static void DeleteWebSourceConnection(this IGlobalAppSettingsUpdater updater, string id)
         {
             // An unknown id leaves the list unchanged, but it is still written back.

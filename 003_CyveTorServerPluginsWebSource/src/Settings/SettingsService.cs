@@ -110,14 +110,14 @@ public class SettingsService(
         // An existing connection keeps its timeline key. A new one gets a key packed from a fresh
         // Guid.
         var timelineKey = !isNew ? settings!.TimelineKey! : TimelineIdConverter.FromPack(Guid.NewGuid().ToString());
-        await CreateTimelineAsync(timelineKey, form.TimelineName, cancellationToken).ConfigureAwait(false);
+        await CreateTimelineAsync(timelineKey, form.Title, cancellationToken).ConfigureAwait(false);
         // CancellationToken.None is used here. Once the timeline exists, a cancelled request
         // cannot leave its settings entry unwritten.
         var updater = await globalAppSettings.GetUpdaterAsync(CancellationToken.None)
             .ConfigureAwait(false);
         try
         {
-            var connection = new WebSourceConnection(DeviceId, id, timelineKey,
+            var connection = new WebSourceConnection(id, form.Title, timelineKey,
                 new WebSourceSettings(form.Url));
             updater.SaveWebSourceConnection(id, connection);
             await updater.CommitAsync(CancellationToken.None).ConfigureAwait(false);
@@ -175,7 +175,7 @@ public class SettingsService(
                 connectionUrls.Message(
                     CreateErrorMessage(
                         translation,
-                        translation.Mapper["webSource.testConnectionSuccessful"]),
+                        translation.Mapper["webSource.urlRequired"]),
                     UrlMessageType.Warning),
                 ConnectionActionType.Html);
         }

@@ -57,10 +57,10 @@ namespace CyveTor.Server.Plugins.Office365Calendar.Authentication
             return "https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" +
                 "client_id=" + session.Configuration.ClientId + 
                 "&response_type=code" + 
-                "&redirect_uri=" + session.Configuration.RedirectUri + 
+                "&redirect_uri=" + Uri.EscapeDataString(session.Configuration.RedirectUri) + 
                 "&response_mode=query" +
-                "&scope=" + SettingsService.Scopes + 
-                "&state=" + sessionKey +
+                "&scope=" + Uri.EscapeDataString(SettingsService.Scopes) + 
+                "&state=" + Uri.EscapeDataString(sessionKey) +
                 "&code_challenge=" + codeChallenge +
                 "&code_challenge_method=S256";
         }

@@ -20,6 +20,7 @@ public static class ServerHost
             container.RegisterType<TranslationCache>().SingleInstance();
             container.RegisterModule<StorageModule>();
             container.RegisterModule<ServiceRegistrationModule>();
+            container.RegisterModule<Plugins.PluginsModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddApplicationInsightsTelemetry(builder.Configuration);

@@ -10,4 +10,6 @@ public static class StringExtensions
         var index = text.IndexOf(separator, StringComparison.Ordinal);
         return index < 0 ? (text, null) : (text[..index], text[(index + separator.Length)..]);
     }
+
+    public static bool IsNullOrEmpty(this string? text) => string.IsNullOrEmpty(text);
 }

@@ -1,8 +1,11 @@
+using System.Text.Json.Serialization;
+
 namespace Oblatix.CyveTor.Server.Plugins.Connections;
 
 /// <summary>
 /// How the client runs a connection action.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<ConnectionActionType>))]
 public enum ConnectionActionType
 {
     Default,
@@ -10,4 +13,5 @@ public enum ConnectionActionType
     Api,
     Redirect,
     DialogClose,
+    Html,
 }
