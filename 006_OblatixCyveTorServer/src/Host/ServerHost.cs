@@ -27,6 +27,7 @@ public static class ServerHost
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<AdminModule>();
             container.RegisterModule<UsersModule>();
+            container.RegisterModule<Plugins.PluginsModule>();
         });
         builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

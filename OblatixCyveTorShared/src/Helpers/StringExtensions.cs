@@ -15,4 +15,6 @@ public static class StringExtensions
 
     public static string[] SplitIntoLines(this string text, StringSplitOptions options = StringSplitOptions.None) =>
         text.Split(["\r\n", "\r", "\n"], options);
+
+    public static bool IsNullOrEmpty(this string? text) => string.IsNullOrEmpty(text);
 }
