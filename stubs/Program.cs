@@ -13,6 +13,7 @@ public static class StubsProgram
         var app = WebApplication.Create(args);
         WebSourceFeed.Map(app);
         Office365.Map(app);
+        ErrorReportCollector.Map(app);
         return app;
     }
 }

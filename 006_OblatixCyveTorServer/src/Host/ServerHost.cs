@@ -29,7 +29,7 @@ public static class ServerHost
             container.RegisterModule<UsersModule>();
             container.RegisterModule<Plugins.PluginsModule>();
         });
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddControllers().AddApplicationPart(typeof(ServerHost).Assembly).AddNewtonsoftJson();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()

@@ -12,12 +12,13 @@ using Oblatix.CyveTor.Shared.AppSettings;
 namespace Oblatix.CyveTor.Server.Modules;
 
 /// <summary>
-/// Error reports, events with their handlers, the chat sender and the data-protection key ring.
+/// The settings snapshot of the caller, error reports, events with their handlers, the chat sender and the data-protection key ring.
 /// </summary>
 public class AdminModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
         builder.RegisterType<ErrorReportService>().As<IErrorReportService>().SingleInstance();
         builder.RegisterType<EventDispatcher>().InstancePerLifetimeScope();
         builder.RegisterAssemblyTypes(ThisAssembly).AsClosedTypesOf(typeof(IEventHandler<>));

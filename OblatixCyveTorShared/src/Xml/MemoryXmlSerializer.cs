@@ -7,7 +7,8 @@ using System.Xml.Serialization;
 namespace Oblatix.CyveTor.Shared.Xml;
 
 /// <summary>
-/// XmlSerializer output as UTF-8 text. Nil elements (values not set) are left out.
+/// XmlSerializer output as the text of its UTF-8 bytes, so it starts with the byte order mark.
+/// Nil elements (values not set) are left out.
 /// </summary>
 public class MemoryXmlSerializer<T>
 {
@@ -29,7 +30,7 @@ public class MemoryXmlSerializer<T>
         }
 
         using var stream = new MemoryStream();
-        using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false), OmitXmlDeclaration = omitXmlDeclaration, Indent = indent }))
+        using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { OmitXmlDeclaration = omitXmlDeclaration, Indent = indent }))
         {
             document.Save(writer);
         }
