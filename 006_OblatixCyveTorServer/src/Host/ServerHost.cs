@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
+using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
@@ -28,8 +29,9 @@ public static class ServerHost
             container.RegisterModule<AdminModule>();
             container.RegisterModule<UsersModule>();
             container.RegisterModule<Plugins.PluginsModule>();
+            container.RegisterModule<ClientSettingsModule>();
         });
-        builder.Services.AddControllers().AddApplicationPart(typeof(ServerHost).Assembly).AddNewtonsoftJson();
+        builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()
