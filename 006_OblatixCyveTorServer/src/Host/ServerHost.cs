@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Multitenancy;
@@ -30,6 +31,7 @@ public static class ServerHost
             container.RegisterModule<UsersModule>();
             container.RegisterModule<Plugins.PluginsModule>();
             container.RegisterModule<ClientSettingsModule>();
+            container.RegisterModule<TimelinesModule>();
         });
         builder.Services.AddControllers().AddNewtonsoftJson();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
