@@ -4,6 +4,9 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
+using Oblatix.CyveTor.Server.LegacyTimelines;
+using Oblatix.CyveTor.Shared.Timelines;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs.Schema;
 using Oblatix.CyveTor.Shared.Timelines.Locking;
 using Xunit;
 
@@ -86,15 +89,15 @@ public class TimelinesTests
     public async Task OnlyTheOwnerUploadsAndOnlyViewersReadTheState()
     {
         await using var server = await RunningServer.StartAsync();
-        var admin = await server.AddAdministratorAsync();
         await server.AddUserAsync("ann@example.com");
         var ann = server.SignIn("ann@example.com", "device-token");
-        var (id, key) = await GetTimelineAsync(ann);
+        var timelines = server.App.Services.GetRequiredService<ITimelineService>();
+        var bobs = await timelines.CreateTimelineAsync(new CreateTimeline("bobs", null, null, 99, null, ChangeLogSchemas.Application, null, null, null));
+        var id = await server.App.Services.GetRequiredService<LegacyTimelineDatabase>().GetLegacyTimelineIdAsync(bobs.PublishKey);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1"))).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"api/timelines/{id}/activityUpdates")).StatusCode);
-        var (adminId, _) = await GetTimelineAsync(admin);
-        Assert.Equal(HttpStatusCode.Forbidden, (await ann.GetAsync($"api/timelines/{adminId}/activityUpdates")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ann.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays("bobs", null, "k1"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ann.GetAsync($"api/timelines/{id}/activityUpdates")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await ann.GetAsync("api/timelines/999/activityUpdates")).StatusCode);
+        Assert.Null((await timelines.GetTimelineAsync("bobs"))!.DeviceUpdateState.UpdateKey);
     }
 }
