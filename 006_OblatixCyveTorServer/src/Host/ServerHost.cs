@@ -33,7 +33,7 @@ public static class ServerHost
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<TimelinesModule>();
         });
-        builder.Services.AddControllers().AddNewtonsoftJson();
+        builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()

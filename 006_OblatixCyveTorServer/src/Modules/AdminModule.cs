@@ -1,9 +1,12 @@
 using System.Security.Cryptography;
 using Autofac;
 using Microsoft.AspNetCore.DataProtection.KeyManagement;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Options;
 using Oblatix.CyveTor.Server.Authentication.DataProtection;
 using Oblatix.CyveTor.Server.ChatMessage;
+using Oblatix.CyveTor.Server.Controllers;
 using Oblatix.CyveTor.Server.ErrorReports;
 using Oblatix.CyveTor.Server.Events.Base;
 using Oblatix.CyveTor.Shared;
@@ -12,13 +15,15 @@ using Oblatix.CyveTor.Shared.AppSettings;
 namespace Oblatix.CyveTor.Server.Modules;
 
 /// <summary>
-/// The settings snapshot of the caller, error reports, events with their handlers, the chat sender and the data-protection key ring.
+/// The settings snapshot of the caller, JSON results written with Newtonsoft settings, error
+/// reports, events with their handlers, the chat sender and the data-protection key ring.
 /// </summary>
 public class AdminModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
         builder.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+        builder.RegisterDecorator<NewtonsoftJsonResultExecutor, IActionResultExecutor<JsonResult>>();
         builder.RegisterType<ErrorReportService>().As<IErrorReportService>().SingleInstance();
         builder.RegisterType<EventDispatcher>().InstancePerLifetimeScope();
         builder.RegisterAssemblyTypes(ThisAssembly).AsClosedTypesOf(typeof(IEventHandler<>));
