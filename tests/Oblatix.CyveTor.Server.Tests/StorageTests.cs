@@ -121,7 +121,7 @@ public class StorageTests
     /// <summary>
     /// Creates a Core and a Reports database on the PostgreSQL server that .ci/run starts.
     /// </summary>
-    private static async Task PointSettingsFileAtNewPostgresDatabasesAsync(string dataFolder)
+    internal static async Task PointSettingsFileAtNewPostgresDatabasesAsync(string dataFolder)
     {
         var server = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
             ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does");

@@ -50,10 +50,18 @@ public class TimelinesTests
     public static async Task<JsonNode> ReadAsync(HttpResponseMessage response) =>
         JsonNode.Parse(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync())!;
 
-    [Fact]
-    public async Task DeviceGetsItsTimelineUploadsTwoDaysAndReadsBackItsState()
+    [Theory]
+    [InlineData("SQLite")]
+    [InlineData("PostgreSql")]
+    public async Task DeviceGetsItsTimelineUploadsTwoDaysAndReadsBackItsState(string provider)
     {
-        await using var server = await RunningServer.StartAsync();
+        var dataFolder = provider == "PostgreSql" ? Directory.CreateTempSubdirectory("cyvetor-test-").FullName : null;
+        if (dataFolder != null)
+        {
+            await StorageTests.PointSettingsFileAtNewPostgresDatabasesAsync(dataFolder);
+        }
+
+        await using var server = await RunningServer.StartAsync(dataFolder: dataFolder);
         var device = await server.AddAdministratorAsync();
         var (id, key) = await GetTimelineAsync(device);
 
