@@ -44,19 +44,19 @@ public class SetLicenseConfigSummary(TranslationService translationService, ISet
             description.Append("<br/>");
         }
         // Written with the "dddd, MMMM dd yyyy" pattern under the current culture.
-        if (license?.Dates.FreeUpgradeExpirationDate != null) {
+        if (license?.Properties.FreeUpgradeExpirationDate != null) {
             description.Append(tr.Mapper.GetValueOrDefault("administration.license.freeUpgradeExpirationDate"));
             description.Append(": ");
             description.Append("<b>");
-            description.Append(license.Dates.FreeUpgradeExpirationDate.Value.ToString("dddd, MMMM dd yyyy"));
+            description.Append(license.Properties.FreeUpgradeExpirationDate.Value.ToString("dddd, MMMM dd yyyy"));
             description.Append("</b>");
             description.Append("<br/>");
         }
-        if (license?.Dates.NumberOfLicenses != null) {
+        if (license?.Properties.Quantity != null) {
             description.Append(tr.Mapper.GetValueOrDefault("administration.license.noOfLicenses"));
             description.Append(": ");
             description.Append("<b>");
-            description.Append(license.Dates.NumberOfLicenses.Value.ToString());
+            description.Append(license.Properties.Quantity.Value.ToString());
             description.Append("</b>");
         }
         return description.ToString();
