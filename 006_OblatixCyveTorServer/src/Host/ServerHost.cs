@@ -26,6 +26,8 @@ public static class ServerHost
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
             SetupHost.RegisterDatabaseServices(container);
+            container.RegisterModule<AdminModule>();
+            container.RegisterModule<Plugins.PluginsModule>();
             container.RegisterModule<ClientSettingsModule>();
         });
         builder.Services.AddControllers();
