@@ -52,5 +52,6 @@ public static class SetupHost
         container.RegisterModule<StorageModule>();
         container.RegisterModule<ServiceRegistrationModule>();
         container.RegisterModule<UsersModule>();
+        container.RegisterModule<Timelines.TimelinesModule>();
     }
 }

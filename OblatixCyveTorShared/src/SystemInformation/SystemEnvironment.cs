@@ -55,4 +55,6 @@ public record SystemInfo(string MachineName, string OperatingSystem)
 {
     public static readonly SystemInfo Current = new(Environment.MachineName,
         System.OperatingSystem.IsWindows() ? "Windows" : System.OperatingSystem.IsMacOS() ? "macOS" : RuntimeInformation.OSDescription.Split(' ')[0]);
+
+    public bool IsWindows() => System.OperatingSystem.IsWindows();
 }
