@@ -14,7 +14,7 @@ public class PluginsModule : Module
     protected override void Load(ContainerBuilder builder)
     {
         builder.RegisterType<OutsideHosts>().SingleInstance();
-        // builder.RegisterType<ConnectionRegistry>().SingleInstance();
+        builder.RegisterType<ConnectionRegistry>().SingleInstance();
         builder.RegisterType<PluginSchedulerRegistry>().SingleInstance();
         builder.RegisterType<PluginSchedulersStartUpService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<PluginHost>().AsSelf().As<IPluginServiceProvider>().SingleInstance();
