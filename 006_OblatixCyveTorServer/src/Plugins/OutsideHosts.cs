@@ -18,7 +18,7 @@ public class OutsideHosts(IConfiguration configuration)
         return new UriBuilder(uri) { Scheme = target.Scheme, Host = target.Host, Port = target.Port }.Uri;
     }
 
-    public string Rewrite(string url) => Rewrite(new Uri(url)).ToString();
+    public string Rewrite(string url) => Rewrite(new Uri(url)).AbsoluteUri;
 
     public class Handler(OutsideHosts outsideHosts) : DelegatingHandler
     {
