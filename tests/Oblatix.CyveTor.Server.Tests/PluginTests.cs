@@ -6,9 +6,10 @@ using CyveTor.Server.Plugins.Office365Calendar.Settings;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Plugins.Scheduler;
+using Oblatix.CyveTor.Server.Reporting.Activities;
 using Oblatix.CyveTor.Shared.Plugins;
+using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Timelines;
-using Oblatix.CyveTor.Shared.Timelines.ExternalSources;
 using Xunit;
 
 namespace Oblatix.CyveTor.Server.Tests;
@@ -58,7 +59,7 @@ public class PluginTests
         var timeline = (await server.App.Services.GetRequiredService<ITimelineService>().GetTimelinesAsync()).Single();
         var activities = await ReadAsync(server, timeline, new DateTime(2025, 3, 10, 9, 0, 0), new DateTime(2025, 3, 11));
         Assert.Equal([("Ticket", "Support", 9, 10), ("Team", "Team", 23, 0)],
-            activities.Select(a => (a.Title, a.Group.Name, a.ActivityStartTime.Hour, a.ActivityEndTime.Hour)));
+            activities.Select(a => (a.Name, a.Group!.Name, a.StartTime.Hour, a.EndTime.Hour)));
 
         await admin.GetAsync("ui-api/webSource/disconnect?id=c1");
         Assert.Equal("[]", await admin.GetStringAsync("ui-api/connections/my"));
@@ -94,8 +95,8 @@ public class PluginTests
         var timeline = (await server.App.Services.GetRequiredService<ITimelineService>().GetTimelineAsync(signedIn.TimelineKey))!;
         var activities = await ReadAsync(server, timeline, new DateTime(2025, 3, 10), new DateTime(2025, 3, 10, 19, 45, 0));
         Assert.Equal(11, activities.Length);
-        Assert.Equal(new DateTimeOffset(2025, 3, 10, 9, 0, 0, TimeSpan.FromHours(1)), activities[0].ActivityStartTime);
-        Assert.Equal("Meeting (Room 1) [Blue]", activities[0].Title);
+        Assert.Equal(new DateTime(2025, 3, 10, 9, 0, 0), activities[0].StartTime);
+        Assert.Equal("Meeting (Room 1) [Blue]", activities[0].Name);
         Assert.NotEqual(signedIn.RefreshToken, settings.GetConnection()!.RefreshToken);
     }
 
@@ -127,8 +128,8 @@ public class PluginTests
         return stubs;
     }
 
-    private static Task<ExternalSourceActivity[]> ReadAsync(RunningServer server, Timeline timeline, DateTime from, DateTime to) =>
-        server.App.Services.GetRequiredService<TimelineSourceRegistry>().GetReader(timeline)!.GetActivitiesAsync(timeline, from, to, default);
+    private static Task<ActivityReportActivity[]> ReadAsync(RunningServer server, Timeline timeline, DateTime from, DateTime to) =>
+        server.App.Services.GetRequiredService<LocalActivityReaderWithCaching>().GetActivitiesAsync(timeline, from, to, null, default);
 
     private static async Task<JsonNode> GetAsync(HttpClient client, string url) => JsonNode.Parse(await client.GetStringAsync(url))!;
 
