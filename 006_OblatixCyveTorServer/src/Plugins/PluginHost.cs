@@ -1,7 +1,6 @@
 using System.Reflection;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
-using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Shared.Plugins;
@@ -11,10 +10,10 @@ namespace Oblatix.CyveTor.Server.Plugins;
 /// <summary>
 /// Starts every <see cref="PluginAttribute" /> class: its part's <see cref="IServiceConfigurator" />
 /// (the one whose namespace, ".Plugins" aside, is the plug-in's) fills a child scope of the server's
-/// container, from which the plug-in class is created; its controllers are served, and its services
-/// are found by its <c>Id</c>.
+/// container, from which the plug-in class is created, and its services are found by its <c>Id</c>.
+/// The plug-ins are compiled into the program, whose controllers the server serves.
 /// </summary>
-public class PluginHost(ILifetimeScope container, OutsideHosts outsideHosts, ApplicationPartManager applicationParts, ILogger<PluginHost> logger)
+public class PluginHost(ILifetimeScope container, OutsideHosts outsideHosts, ILogger<PluginHost> logger)
     : IPluginServiceProvider
 {
     private readonly Dictionary<string, IServiceProvider> _plugins = new();
@@ -46,11 +45,6 @@ public class PluginHost(ILifetimeScope container, OutsideHosts outsideHosts, App
                 var scope = container.BeginLifetimeScope(id, b => b.Populate(services));
                 scope.Resolve(pluginType);
                 _plugins[id] = scope.Resolve<IServiceProvider>();
-                if (!applicationParts.ApplicationParts.OfType<AssemblyPart>().Any(p => p.Assembly == pluginType.Assembly))
-                {
-                    applicationParts.ApplicationParts.Add(new AssemblyPart(pluginType.Assembly));
-                }
-
                 logger.LogInformation("Plug-in {Id} started", id);
             }
             catch (Exception ex)
