@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Multitenancy;
@@ -27,6 +28,7 @@ public static class ServerHost
             container.RegisterModule<StorageModule>();
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
+            container.RegisterModule<TimelinesModule>();
             container.RegisterModule<ClientSettingsModule>();
         });
         builder.Services.AddControllers();
