@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.Reporting;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -30,6 +31,7 @@ public static class ServerHost
             container.RegisterModule<UsersModule>();
             container.RegisterModule<TimelinesModule>();
             container.RegisterModule<ClientSettingsModule>();
+            container.RegisterModule<ReportsModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

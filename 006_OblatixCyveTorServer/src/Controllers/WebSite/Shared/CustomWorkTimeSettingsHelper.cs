@@ -1,6 +1,7 @@
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
+using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 
@@ -70,7 +71,7 @@ public static class CustomWorkTimeSettingsHelper
         return null;
     }
 
-    public static Dictionary<int, int> GetExpectedWorkHoursByUser(IGlobalAppSettingsSnapshot settingsSnapshot)
+    public static Dictionary<int, int> GetExpectedWorkHoursByUser(this IGlobalAppSettingsSnapshot settingsSnapshot)
     {
         var workTimeExpectedWorkHours = settingsSnapshot.GetWorkTimeExpectedWorkHours();
         // An empty map when the feature is off or custom work time cannot be updated, so every
@@ -90,7 +91,7 @@ public static class CustomWorkTimeSettingsHelper
         return expectedUserWorkHoursByUser;
     }
 
-    public static Dictionary<int, Tuple<int, int>> GetExpectedPresenceByUser(IGlobalAppSettingsSnapshot settingsSnapshot)
+    public static Dictionary<int, Tuple<int, int>> GetExpectedPresenceByUser(this IGlobalAppSettingsSnapshot settingsSnapshot)
     {
         var workTimeRequiredPresence = settingsSnapshot.GetWorkTimeRequiredPresence();
         var dayStartShift = settingsSnapshot.GetDayStartShift();

@@ -1,20 +1,15 @@
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Shared.DayStartShifting;
-
-/// <summary>
-/// The hour at which a working day starts, so that work past midnight counts to the day before.
-/// </summary>
-public readonly record struct DayStartShift(int Hours)
-{
-    public static readonly DayStartShift Zero = new(0);
-}
 
 public static class DayStartShiftExtensions
 {
     private const string Key = "general.dayStartShift";
 
     public static DayStartShift GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot) => new(snapshot.Get<int>(Key));
+
+    public static void SetDayStartShift(this IGlobalAppSettingsUpdater updater, DayStartShift dayStartShift) => updater.Update(Key, dayStartShift.Hours);
 
     public static DateTime RealDayStartTime(this DateOnly date, DayStartShift shift) => date.ToDateTime(TimeOnly.MinValue).AddHours(shift.Hours);
 

@@ -1,0 +1,7 @@
+namespace Oblatix.CyveTor.Shared.Display;
+
+public enum DisplayHourFormat
+{
+    Hour24,
+    Hour12,
+}
