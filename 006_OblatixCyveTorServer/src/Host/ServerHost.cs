@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -28,6 +29,7 @@ public static class ServerHost
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
             container.RegisterModule<ClientSettingsModule>();
+            container.RegisterModule<LeaveModule>();
         });
         builder.Services.AddControllers();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

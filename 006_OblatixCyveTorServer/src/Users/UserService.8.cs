@@ -50,7 +50,7 @@ namespace Oblatix.CyveTor.Server.Users
                     // All annual leave records are loaded and filtered by owner in memory; ToArray
                     // takes the list before any deletion starts.
                     var annualLeaves = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
-                        .Where(al => al.OwnerUserId == user.UserId)
+                        .Where(al => al.UserId == user.UserId)
                         .ToArray();
 
                     foreach (var annualLeave in annualLeaves)

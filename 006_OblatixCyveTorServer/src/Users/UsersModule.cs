@@ -1,8 +1,6 @@
 using Autofac;
 using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Personal.DayView;
-using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.CyveTor.Server.Notifications;
 using Oblatix.CyveTor.Server.Plugins.TagCombinationsStore;
 using Oblatix.CyveTor.Server.Screenshots;
@@ -41,9 +39,6 @@ public class UsersModule : Module
 
         // Stand-ins of the services of other parts until those parts are written.
         builder.RegisterType<NoTimelinesYet>().As<ITimelineService>().SingleInstance();
-        builder.RegisterType<LeaveService>().SingleInstance();
-        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
-        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
         builder.RegisterType<NotificationService>().SingleInstance();
         builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
