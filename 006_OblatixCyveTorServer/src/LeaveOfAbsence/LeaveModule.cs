@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Leave;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
 
 namespace Oblatix.CyveTor.Server.LeaveOfAbsence;
@@ -16,5 +17,6 @@ public class LeaveModule : Module
         builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
         builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
         builder.RegisterType<LeaveTypeControllerService>().SingleInstance();
+        builder.RegisterType<LeaveControllerService>().SingleInstance();
     }
 }
