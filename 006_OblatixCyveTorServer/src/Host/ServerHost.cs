@@ -9,6 +9,7 @@ using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.Mailing;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -28,8 +29,9 @@ public static class ServerHost
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
             container.RegisterModule<ClientSettingsModule>();
+            container.RegisterModule<MailingModule>();
         });
-        builder.Services.AddControllers();
+        builder.Services.AddControllersWithViews();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()
