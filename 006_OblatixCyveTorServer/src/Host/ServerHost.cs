@@ -11,6 +11,8 @@ using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Reporting;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
+using Oblatix.CyveTor.Server.Mailing;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -32,8 +34,10 @@ public static class ServerHost
             container.RegisterModule<TimelinesModule>();
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<ReportsModule>();
+            container.RegisterModule<LeaveModule>();
+            container.RegisterModule<MailingModule>();
         });
-        builder.Services.AddControllers();
+        builder.Services.AddControllersWithViews();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()
