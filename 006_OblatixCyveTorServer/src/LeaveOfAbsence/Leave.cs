@@ -24,3 +24,8 @@ public static class LeaveExtensions
     public static IEnumerable<Leave> OnlyApproved(this IEnumerable<Leave> leaves, bool onlyApproved, Func<bool> approvalRequired) =>
         onlyApproved && approvalRequired() ? leaves.Where(l => l.Approved == true) : leaves;
 }
+
+/// <summary>
+/// The days of a user's leave, stored or about to be.
+/// </summary>
+public record UserLeaveInterval(int UserId, DateOnly From, DateOnly To);

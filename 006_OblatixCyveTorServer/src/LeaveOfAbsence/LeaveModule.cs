@@ -2,6 +2,7 @@ using Autofac;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Leave;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Leave;
 using Oblatix.CyveTor.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.CyveTor.Server.LeaveOfAbsence.AnnualLeaveDays;
 
 namespace Oblatix.CyveTor.Server.LeaveOfAbsence;
 
@@ -18,5 +19,7 @@ public class LeaveModule : Module
         builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
         builder.RegisterType<LeaveTypeControllerService>().SingleInstance();
         builder.RegisterType<LeaveControllerService>().SingleInstance();
+        builder.RegisterType<AnnualLeaveReader>().SingleInstance();
+        builder.RegisterType<AnnualLeaveControllerService>().SingleInstance();
     }
 }

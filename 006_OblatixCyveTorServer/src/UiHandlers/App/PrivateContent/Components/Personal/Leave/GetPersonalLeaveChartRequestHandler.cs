@@ -42,9 +42,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
 
             var rangeService = _rangeServiceProvider.Create();
 
-            // Receives the raw request year, so a 0 is passed through here rather than the
-            // resolved year.
-            var result = await _leaveControllerService.GetLeavesForYearForCurrentUserAsync(request.Year, currentUserId, cancellationToken).ConfigureAwait(false);
+            // Receives the resolved year, so a 0 reads this year's leaves.
+            var result = await _leaveControllerService.GetLeavesForYearForCurrentUserAsync(from.Year, currentUserId, cancellationToken).ConfigureAwait(false);
 
             var settings = _appSettings.GetSnapshot();
             // Only days inside the chart year are kept, so day types are classified from the same
@@ -83,7 +82,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
             // yields a single item.
             var dates = weekends.Union(workFreeDays.Keys.Select(p => p.ToDateTime()))
                 .Select(r => new LeaveChartModelItem(r.Date,
-                    DayWorkTypeInfoViewModel.CreateFromModel(DayWorkTypeInfoModel.Create(r.ToDateOnly(), workFreeDays, additionalWorkDays, rangeService.IsWeekend(r)))));
+                    DayWorkTypeInfoViewModel.CreateFromModel(DayWorkTypeInfoModel.Create(r.ToDateOnly(), workFreeDays, additionalWorkDays, rangeService.IsWeekend(r))), [], null));
 
             return dates.ToArray();
         }

@@ -1,0 +1,25 @@
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Attendance;
+
+namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.WorkDay;
+
+public enum DayWorkTypeModel
+{
+    WorkDay,
+    WorkFreeDay,
+    Weekend,
+}
+
+public record DayWorkTypeInfoViewModel(DayWorkTypeModel Type, string? Name)
+{
+    public static DayWorkTypeInfoViewModel CreateFromModel(DayWorkTypeInfoModel model) => new(model.Type.ToDayWorkTypeModel(), model.Name);
+}
+
+public static class DayWorkTypeModelExtensions
+{
+    public static DayWorkTypeModel ToDayWorkTypeModel(this DayWorkType type) => type switch
+    {
+        DayWorkType.WorkFreeDay => DayWorkTypeModel.WorkFreeDay,
+        DayWorkType.Weekend => DayWorkTypeModel.Weekend,
+        _ => DayWorkTypeModel.WorkDay,
+    };
+}
