@@ -2,17 +2,15 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Leave;
 
 public enum LeaveApprovalStatusModel
 {
-    Pending,
     Approved,
     Rejected,
 }
 
 public static class LeaveApprovalStatusModelExtensions
 {
-    public static LeaveApprovalStatusModel ToLeaveApprovalStatusModel(this bool? approved) => approved switch
-    {
-        true => LeaveApprovalStatusModel.Approved,
-        false => LeaveApprovalStatusModel.Rejected,
-        null => LeaveApprovalStatusModel.Pending,
-    };
+    /// <summary>
+    /// For a leave that has a decision.
+    /// </summary>
+    public static LeaveApprovalStatusModel ToLeaveApprovalStatusModel(this bool? approved) =>
+        approved == true ? LeaveApprovalStatusModel.Approved : LeaveApprovalStatusModel.Rejected;
 }
