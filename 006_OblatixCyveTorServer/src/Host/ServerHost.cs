@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication;
 using Oblatix.CyveTor.Server.AppInsights;
 using Oblatix.CyveTor.Server.ClientSettings;
 using Oblatix.CyveTor.Server.Security;
+using Oblatix.CyveTor.Server.Timelines;
 using Oblatix.CyveTor.Server.UiRequests;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.Multitenancy;
@@ -10,6 +11,7 @@ using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.Reporting;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -28,8 +30,10 @@ public static class ServerHost
             container.RegisterModule<StorageModule>();
             container.RegisterModule<ServiceRegistrationModule>();
             container.RegisterModule<UsersModule>();
+            container.RegisterModule<TimelinesModule>();
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<MailingModule>();
+            container.RegisterModule<ReportsModule>();
         });
         builder.Services.AddControllersWithViews();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
