@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Shared.Login;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.TimeZone;
