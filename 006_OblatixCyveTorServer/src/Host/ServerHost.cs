@@ -11,7 +11,6 @@ using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Reporting;
-using Oblatix.CyveTor.Server.LeaveOfAbsence;
 using Oblatix.CyveTor.Server.Mailing;
 
 namespace Oblatix.CyveTor.Server.Host;
@@ -28,13 +27,9 @@ public static class ServerHost
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
-            container.RegisterModule<StorageModule>();
-            container.RegisterModule<ServiceRegistrationModule>();
-            container.RegisterModule<UsersModule>();
-            container.RegisterModule<TimelinesModule>();
+            SetupHost.RegisterDatabaseServices(container);
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<ReportsModule>();
-            container.RegisterModule<LeaveModule>();
             container.RegisterModule<MailingModule>();
         });
         builder.Services.AddControllersWithViews();

@@ -8,4 +8,8 @@ public static class AuthenticationSettingsExtensions
     /// </summary>
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot settings) =>
         settings.Get<string>("web.authentication.type") ?? (OperatingSystem.IsWindows() ? "Windows" : "CyveTor");
+
+    public static string GetAuthenticationTypeOrDefault(this IGlobalAppSettingsSnapshot settings) => settings.AuthenticationType();
+
+    public static bool IsWindowsAuthentication(this IGlobalAppSettingsSnapshot settings) => settings.AuthenticationType() == "Windows";
 }
