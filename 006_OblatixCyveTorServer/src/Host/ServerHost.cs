@@ -28,6 +28,8 @@ public static class ServerHost
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
             SetupHost.RegisterDatabaseServices(container);
+            container.RegisterModule<AdminModule>();
+            container.RegisterModule<Plugins.PluginsModule>();
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<ReportsModule>();
             container.RegisterModule<MailingModule>();
