@@ -10,30 +10,16 @@ public enum DayWorkType
 }
 
 /// <summary>
-/// What kind of day a date is in the work calendar, with the name the calendar gives it.
+/// What kind of day a date is, with the name the calendar gives it.
 /// </summary>
 public record DayWorkTypeInfoModel(DayWorkType Type, string? Name)
 {
     /// <summary>
-    /// An additional work day is a work day even on a weekend or a work-free day; a work-free day
-    /// on a weekend is a work-free day.
+    /// An additional work day is a work day, else a work-free day is one, else a weekend day is one.
     /// </summary>
-    public static DayWorkTypeInfoModel Create(
-        DateOnly date,
-        IReadOnlyDictionary<DateOnly, WorkDayWithName> workFreeDays,
-        IReadOnlyDictionary<DateOnly, WorkDayWithName> additionalWorkDays,
-        bool isWeekend)
-    {
-        if (additionalWorkDays.TryGetValue(date, out var additionalWorkDay))
-        {
-            return new DayWorkTypeInfoModel(DayWorkType.WorkDay, additionalWorkDay.Name);
-        }
-
-        if (workFreeDays.TryGetValue(date, out var workFreeDay))
-        {
-            return new DayWorkTypeInfoModel(DayWorkType.WorkFreeDay, workFreeDay.Name);
-        }
-
-        return new DayWorkTypeInfoModel(isWeekend ? DayWorkType.Weekend : DayWorkType.WorkDay, null);
-    }
+    public static DayWorkTypeInfoModel Create(DateOnly date, IReadOnlyDictionary<DateOnly, WorkDayWithName> workFreeDays,
+        IReadOnlyDictionary<DateOnly, WorkDayWithName> additionalWorkDays, bool isWeekend) =>
+        additionalWorkDays.TryGetValue(date, out var additional) ? new(DayWorkType.WorkDay, additional.Name)
+        : workFreeDays.TryGetValue(date, out var workFree) ? new(DayWorkType.WorkFreeDay, workFree.Name)
+        : new(isWeekend ? DayWorkType.Weekend : DayWorkType.WorkDay, null);
 }

@@ -14,12 +14,7 @@ public record DayWorkTypeInfoViewModel(DayWorkTypeModel Type, string? Name)
     public static DayWorkTypeInfoViewModel CreateFromModel(DayWorkTypeInfoModel model) => new(model.Type.ToDayWorkTypeModel(), model.Name);
 }
 
-public static class DayWorkTypeModelExtensions
+public static class DayWorkTypeExtensions
 {
-    public static DayWorkTypeModel ToDayWorkTypeModel(this DayWorkType type) => type switch
-    {
-        DayWorkType.WorkFreeDay => DayWorkTypeModel.WorkFreeDay,
-        DayWorkType.Weekend => DayWorkTypeModel.Weekend,
-        _ => DayWorkTypeModel.WorkDay,
-    };
+    public static DayWorkTypeModel ToDayWorkTypeModel(this DayWorkType type) => (DayWorkTypeModel)(int)type;
 }
