@@ -10,6 +10,8 @@ using Oblatix.CyveTor.Shared.Multitenancy;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.Reporting;
+using Oblatix.CyveTor.Server.Mailing;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -29,8 +31,10 @@ public static class ServerHost
             container.RegisterModule<AdminModule>();
             container.RegisterModule<Plugins.PluginsModule>();
             container.RegisterModule<ClientSettingsModule>();
+            container.RegisterModule<ReportsModule>();
+            container.RegisterModule<MailingModule>();
         });
-        builder.Services.AddControllers();
+        builder.Services.AddControllersWithViews();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
             .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
         builder.Services.AddAuthorization(options => options.AddPolicy("IsNotCloud", policy => policy.RequireAuthenticatedUser()

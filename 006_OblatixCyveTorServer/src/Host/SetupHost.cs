@@ -10,6 +10,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Server.Timelines;
+using Oblatix.CyveTor.Server.LeaveOfAbsence;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -57,5 +58,6 @@ public static class SetupHost
         container.RegisterModule<ServiceRegistrationModule>();
         container.RegisterModule<UsersModule>();
         container.RegisterModule<TimelinesModule>();
+        container.RegisterModule<LeaveModule>();
     }
 }

@@ -148,7 +148,7 @@ public class SetupController : Controller {
 			await updater.CommitAsync(CancellationToken.None);
 		}
 
-		Response.ContentType = Shared.Http.MediaTypes.ApplicationJson;
+		Response.ContentType = Oblatix.CyveTor.Shared.Http.MediaTypes.ApplicationJson;
 
 		Response.Headers.Append("Content-Disposition", "attachment; filename=CyveTorTrackerSettings.json");
 
