@@ -1,6 +1,7 @@
 using System.Net.Mail;
 using Oblatix.CyveTor.Server;
 using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;

@@ -1,0 +1,11 @@
+namespace Oblatix.CyveTor.Shared.DataExport;
+
+public enum ExportType
+{
+    XLSX,
+}
+
+/// <summary>
+/// How exported cells show dates; times of day follow the date as hours, minutes and seconds.
+/// </summary>
+public record ExportSettings(string DateFormat);
