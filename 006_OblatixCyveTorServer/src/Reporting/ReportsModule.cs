@@ -1,6 +1,13 @@
 using Autofac;
+using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.WorkFreeDays;
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries.LastActiveTime;
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries.TopGroups;
 
 namespace Oblatix.CyveTor.Server.Reporting;
 
@@ -13,5 +20,13 @@ public class ReportsModule : Module
     {
         builder.RegisterType<WorkFreeDaysService>().SingleInstance();
         builder.RegisterType<RangeServiceProvider>().SingleInstance();
+        builder.RegisterType<ClientContextAccessor>().As<IClientContextAccessor>().SingleInstance();
+        builder.RegisterType<ControllerTimelineFilterFactory>().InstancePerLifetimeScope();
+        builder.RegisterType<AnalyticsService>().InstancePerLifetimeScope();
+        builder.RegisterType<DayWorkSummaryCalculator>().InstancePerLifetimeScope();
+        builder.RegisterType<DayWorkSummaryReader>().InstancePerLifetimeScope();
+        builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
+        builder.RegisterType<TopGroupsReports>().InstancePerLifetimeScope();
+        builder.RegisterType<LastActiveTimeReport>().InstancePerLifetimeScope();
     }
 }

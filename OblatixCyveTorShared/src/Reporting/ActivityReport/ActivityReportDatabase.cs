@@ -67,6 +67,12 @@ public interface IActivityReportDatabase
         CancellationToken cancellationToken = default);
 
     Task DeleteTimelineAsync(string publishKey, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The start of the first and the end of the last activity of the types, per timeline that has any.
+    /// </summary>
+    Task<Dictionary<string, (DateTime First, DateTime Last)>> GetActivityBoundsAsync(string[] publishKeys, ReportGroupType[] reportGroupTypes,
+        CancellationToken cancellationToken = default);
 }
 
 public class SqlActivityReportDatabase(SqlDatabases databases) : IActivityReportDatabase
@@ -184,6 +190,30 @@ public class SqlActivityReportDatabase(SqlDatabases databases) : IActivityReport
         await ExecuteAsync(connection, transaction, "DELETE FROM Activities WHERE PublishKey = @key", cancellationToken, ("key", publishKey)).ConfigureAwait(false);
         await ExecuteAsync(connection, transaction, "DELETE FROM ActivityGroups WHERE PublishKey = @key", cancellationToken, ("key", publishKey)).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<Dictionary<string, (DateTime First, DateTime Last)>> GetActivityBoundsAsync(string[] publishKeys, ReportGroupType[] reportGroupTypes,
+        CancellationToken cancellationToken = default)
+    {
+        var bounds = new Dictionary<string, (DateTime First, DateTime Last)>();
+        if (publishKeys.Length == 0 || reportGroupTypes.Length == 0)
+        {
+            return bounds;
+        }
+
+        await using var connection = await Database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        var keys = publishKeys.Select((key, i) => AddParameter(command, "key" + i, key)).ToArray();
+        var types = reportGroupTypes.Select((type, i) => AddParameter(command, "type" + i, (int)type)).ToArray();
+        command.CommandText = "SELECT PublishKey, MIN(StartTime), MAX(EndTime) FROM Activities " +
+            $"WHERE PublishKey IN ({string.Join(", ", keys)}) AND GroupType IN ({string.Join(", ", types)}) GROUP BY PublishKey";
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            bounds[reader.GetString(0)] = (reader.GetDateTime(1), reader.GetDateTime(2));
+        }
+
+        return bounds;
     }
 
     /// <summary>

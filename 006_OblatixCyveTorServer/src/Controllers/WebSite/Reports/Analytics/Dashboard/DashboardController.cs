@@ -1,6 +1,5 @@
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productivity;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
