@@ -47,4 +47,19 @@ public class ReportJobsTests
         Assert.Equal(2, L(dashboard, "noOfEarlyLeaveDays"));
         Assert.Equal(0, L(dashboard, "noOfLateArrivalDays"));
     }
+
+    [Fact]
+    public async Task GroupPickersRankTheGroupsOfAKindByTheirTime()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+
+        var webSites = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForPickerRequest", new { groupType = 3 }));
+        var apps = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForAutoTagRuleGroupPickerRequest", new { timelineSchemaName = "CyveTor/Applications" }));
+
+        Assert.Equal("example.org", webSites["groups"]![0]!["displayName"]!.GetValue<string>());
+        Assert.Equal(2700, L(webSites["groups"]![0]!, "totalTime"));
+        Assert.Single(apps["groups"]!.AsArray());
+        Assert.Equal(("code;Visual Studio Code", 21600L), (apps["groups"]![0]!["displayKey"]!.GetValue<string>(), L(apps["groups"]![0]!, "totalTime")));
+    }
 }

@@ -1,9 +1,5 @@
-using Oblatix.CyveTor.Server.Orm;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
-using Oblatix.CyveTor.Shared.ActiveTime;
-using Oblatix.CyveTor.Shared.ActiveTime.Repository;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.TimePeriods;
 using Oblatix.CyveTor.Shared.Ui;
 using Microsoft.Data.SqlClient;
 

@@ -5,6 +5,7 @@ using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.TopGroups;
 using Oblatix.CyveTor.Shared.Time;
+using JetBrains.Annotations;
 using Microsoft.Extensions.Logging;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.ClientSettings.GroupPicker;
