@@ -62,4 +62,26 @@ public class ReportJobsTests
         Assert.Single(apps["groups"]!.AsArray());
         Assert.Equal(("code;Visual Studio Code", 21600L), (apps["groups"]![0]!["displayKey"]!.GetValue<string>(), L(apps["groups"]![0]!, "totalTime")));
     }
+
+    [Fact]
+    public async Task StartEndReportCountsLateArrivalsAndEarlyLeavesAgainstTheRequiredPresenceWithDetailsAndExport()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync(u => u.SetWorkTimeRequiredPresence(new WorkTimeRequiredPresence(true, new TimeSpan(8, 30, 0), new TimeSpan(12, 0, 0))));
+        await using var _ = server;
+        var range = new { from = "2025-03-03", to = "2025-03-05", userIds = new[] { "0" }, groupBy = 2 };
+
+        var report = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportsRequest", range));
+        var details = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportDetailsRequest", range));
+        var export = await ReadAsync(await admin.GetAsync("ui-api/analytics/startEnd/export?from=2025-03-03&to=2025-03-05&groupBy=2"));
+
+        var row = report["items"]![0]!;
+        Assert.Equal((30600, 44550, 13950, 12150), (L(row, "averageStartTime"), L(row, "averageEndTime"), L(row, "duration"), L(row, "averageActiveTime")));
+        Assert.Equal((1, 1), (L(row, "daysLateForWork"), L(row, "daysEarlyLeave")));
+        Assert.Equal((1, 1), (L(report["header"]!, "totalLateForWork"), L(report["header"]!, "totalEarlyLeave")));
+        var tuesday = details["items"]![1]!;
+        Assert.Equal((28800, 47700, 18900, 8 * 3600, 18900 - 28800), (L(tuesday, "startTime"), L(tuesday, "endTime"), L(tuesday, "duration"), L(tuesday, "expectedDuration"), L(tuesday, "durationDiff")));
+        Assert.Null(details["items"]![2]!["startTime"]);
+        Assert.Equal(4, export.AsArray().Count);
+        Assert.Equal(("08:00", "13:15"), (export[2]![2]!.GetValue<string>(), export[2]![3]!.GetValue<string>()));
+    }
 }

@@ -13,6 +13,8 @@ public static class ServerExportHelper
     public static string GetDateString(DateOnly date, string? exportFormat, string displayFormat) =>
         date.ToString(exportFormat ?? displayFormat, CultureInfo.InvariantCulture);
 
+    public static string GetDateString(DateTime date, string? exportFormat, string displayFormat) => GetDateString(DateOnly.FromDateTime(date), exportFormat, displayFormat);
+
     public static string GetTimeOfDayString(int? secondsOfDay, DisplayHourFormat hourFormat) =>
         secondsOfDay is null ? "" : DateTime.Today.AddSeconds(secondsOfDay.Value)
             .ToString(hourFormat == DisplayHourFormat.Hour12 ? "h:mm tt" : "HH:mm", CultureInfo.InvariantCulture);

@@ -5,6 +5,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.StartEnd;
 using Oblatix.CyveTor.Server.WorkFreeDays;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.TopGroups;
@@ -28,5 +29,6 @@ public class ReportsModule : Module
         builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
         builder.RegisterType<TopGroupsReports>().InstancePerLifetimeScope();
         builder.RegisterType<LastActiveTimeReport>().InstancePerLifetimeScope();
+        builder.RegisterModule<StartEndModule>();
     }
 }

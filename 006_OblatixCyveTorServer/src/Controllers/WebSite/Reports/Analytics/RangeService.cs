@@ -63,4 +63,6 @@ public class RangeService(
         var seconds = (int)(end.Value - start.Value).TotalSeconds;
         return seconds < 0 ? seconds + 86400 : seconds;
     }
+
+    public static int? GetDuration(TimeSpanSeconds start, TimeSpanSeconds end) => GetDuration((TimeSpan)start, (TimeSpan)end);
 }

@@ -25,9 +25,9 @@ public class StartEndReportDetailsRequestHandler : IRequestHandler<StartEndRepor
 			to: request.To,
 			teamId: request.TeamId,
 			userIds: request.UserIds,
-			groupByUnit: GroupByUnit.Day,
+			groupBy: GroupByUnit.Day,
 			daysOfWeek: AnalyticsService.ParseDaysOfWeek(request.DaysOfWeek),
-			includeLeave: IncludeLeaveHelper.ShouldIncludeLeaveType((GroupByUnit?)request.GroupBy),
+			shouldIncludeLeave: IncludeLeaveHelper.ShouldIncludeLeaveType((GroupByUnit?)request.GroupBy),
 			cancellationToken: cancellationToken);
 
 		// Single throws unless the service returned exactly one entry, so this handler relies on
