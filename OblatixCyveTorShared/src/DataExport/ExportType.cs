@@ -1,11 +1,10 @@
 namespace Oblatix.CyveTor.Shared.DataExport;
 
+/// <summary>
+/// The file type of an export.
+/// </summary>
 public enum ExportType
 {
+    CSV,
     XLSX,
 }
-
-/// <summary>
-/// How exported cells show dates; times of day follow the date as hours, minutes and seconds.
-/// </summary>
-public record ExportSettings(string DateFormat);
