@@ -1,6 +1,8 @@
 using Autofac;
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Overtime;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Usage;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
@@ -18,6 +20,8 @@ public class ReportsModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        builder.RegisterType<OvertimeService>().InstancePerLifetimeScope();
+        builder.RegisterType<UsageControllerService>().InstancePerLifetimeScope();
         builder.RegisterType<WorkFreeDaysService>().SingleInstance();
         builder.RegisterType<RangeServiceProvider>().SingleInstance();
         builder.RegisterType<ClientContextAccessor>().As<IClientContextAccessor>().SingleInstance();

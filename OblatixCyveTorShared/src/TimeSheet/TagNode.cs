@@ -19,9 +19,9 @@ public class TagNode
 
     public long[] ActualPartialTotals { get; init; } = [];
 
-    public long Total => RoundedPartialTotals.Sum();
+    public long Total { get; init; }
 
-    public long ActualTotal => ActualPartialTotals.Sum();
+    public long ActualTotal { get; init; }
 
     public string Comments { get; init; } = "";
 }

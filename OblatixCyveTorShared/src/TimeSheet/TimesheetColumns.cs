@@ -9,9 +9,9 @@ public enum ColumnType
 }
 
 /// <summary>
-/// The time a timesheet is built from: a span of time with its tags.
+/// The time a timesheet is built from: a span of time on a day with its tags and notes.
 /// </summary>
-public record TimeSheetActivity(string[] Tags, long Seconds);
+public record TimeSheetActivity(string[] Tags, DateOnly Date, long Seconds, string? Notes);
 
 public interface IColumnOption
 {
