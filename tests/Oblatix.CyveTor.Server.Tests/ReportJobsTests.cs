@@ -84,4 +84,29 @@ public class ReportJobsTests
         Assert.Equal(4, export.AsArray().Count);
         Assert.Equal(("08:00", "13:15"), (export[2]![2]!.GetValue<string>(), export[2]![3]!.GetValue<string>()));
     }
+
+    [Fact]
+    public async Task PersonalDashboardShowsTheDayItsProgressUntaggedTimeAndWorkHistory()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+        var (id, key) = await GetTimelineAsync(admin, "CyveTor/Tags");
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", new
+        {
+            timelineKey = key, newUpdateKey = "t1", groups = new[] { new { id = "w", displayName = "Work", groupType = 4 } },
+            activities = new[] { new { groupId = "w", startTime = "2025-03-04T11:00:00", endTime = "2025-03-04T14:00:00" } },
+        }));
+
+        var dashboard = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetPersonalDashboardRequest", new { date = "2025-03-04" }));
+
+        var (header, progress, untagged, history) = (dashboard["headerData"]!, dashboard["progressData"]!, dashboard["untaggedTimeData"]!, dashboard["workHistoryData"]!);
+        Assert.Equal((18900, 28800, 9000 - 28800 + 18900 - 28800), (L(header, "workTime"), L(header, "expectedWorkTime"), L(header, "monthOvertime")));
+        Assert.Equal((28800, 47700, 9000, 9000), (L(progress, "startTime"), L(progress, "endTime"), L(progress, "avgWorktime"), L(progress, "longestAtWork")));
+        Assert.Equal((15300, 4500, 10800), (L(untagged, "activeTime"), L(untagged, "taggedTime"), L(untagged, "untaggedTime")));
+        var days = history["days"]!.AsArray();
+        Assert.Equal(31 + 28 + 31, days.Count);
+        Assert.Equal("2025-03-03", days[61]!["date"]!.GetValue<string>());
+        Assert.Equal(4, L(days[61]!, "dayStatus"));
+        Assert.Equal(2, L(days[60]!, "dayStatus"));
+    }
 }

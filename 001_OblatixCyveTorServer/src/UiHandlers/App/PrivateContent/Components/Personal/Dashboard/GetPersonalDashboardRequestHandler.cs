@@ -1,6 +1,4 @@
-using Oblatix.CyveTor.Server.ApplicationViews;
 using Oblatix.CyveTor.Server.ServerTagging;
-using Oblatix.CyveTor.Server.Ui;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
@@ -11,9 +9,6 @@ using Oblatix.CyveTor.Shared.Timelines;
 using Oblatix.CyveTor.Shared.Ui;
 using Oblatix.CyveTor.Server.Reporting.Activities;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.Sources;
-using Oblatix.CyveTor.Server.Time;
-using Oblatix.CyveTor.Server.UiActions.Dashboard;
 using Microsoft.AspNetCore.Authorization;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard;

@@ -1,15 +1,10 @@
 using System.Security.Principal;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.CyveTorConfiguration;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Pages.Personal;
-using Oblatix.CyveTor.Server.UiHandlers.Domain;
-using Oblatix.CyveTor.Server.UsersAgents;
 using Oblatix.CyveTor.Server.WorkFreeDays;
 using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Time;
-using Oblatix.CyveTor.Shared.Url;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Personal.Dashboard;
 
