@@ -47,4 +47,66 @@ public class ReportJobsTests
         Assert.Equal(2, L(dashboard, "noOfEarlyLeaveDays"));
         Assert.Equal(0, L(dashboard, "noOfLateArrivalDays"));
     }
+
+    [Fact]
+    public async Task GroupPickersRankTheGroupsOfAKindByTheirTime()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+
+        var webSites = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForPickerRequest", new { groupType = 3 }));
+        var apps = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForAutoTagRuleGroupPickerRequest", new { timelineSchemaName = "CyveTor/Applications" }));
+
+        Assert.Equal("example.org", webSites["groups"]![0]!["displayName"]!.GetValue<string>());
+        Assert.Equal(2700, L(webSites["groups"]![0]!, "totalTime"));
+        Assert.Single(apps["groups"]!.AsArray());
+        Assert.Equal(("code;Visual Studio Code", 21600L), (apps["groups"]![0]!["displayKey"]!.GetValue<string>(), L(apps["groups"]![0]!, "totalTime")));
+    }
+
+    [Fact]
+    public async Task StartEndReportCountsLateArrivalsAndEarlyLeavesAgainstTheRequiredPresenceWithDetailsAndExport()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync(u => u.SetWorkTimeRequiredPresence(new WorkTimeRequiredPresence(true, new TimeSpan(8, 30, 0), new TimeSpan(12, 0, 0))));
+        await using var _ = server;
+        var range = new { from = "2025-03-03", to = "2025-03-05", userIds = new[] { "0" }, groupBy = 2 };
+
+        var report = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportsRequest", range));
+        var details = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportDetailsRequest", range));
+        var export = await ReadAsync(await admin.GetAsync("ui-api/analytics/startEnd/export?from=2025-03-03&to=2025-03-05&groupBy=2"));
+
+        var row = report["items"]![0]!;
+        Assert.Equal((30600, 44550, 13950, 12150), (L(row, "averageStartTime"), L(row, "averageEndTime"), L(row, "duration"), L(row, "averageActiveTime")));
+        Assert.Equal((1, 1), (L(row, "daysLateForWork"), L(row, "daysEarlyLeave")));
+        Assert.Equal((1, 1), (L(report["header"]!, "totalLateForWork"), L(report["header"]!, "totalEarlyLeave")));
+        var tuesday = details["items"]![1]!;
+        Assert.Equal((28800, 47700, 18900, 8 * 3600, 18900 - 28800), (L(tuesday, "startTime"), L(tuesday, "endTime"), L(tuesday, "duration"), L(tuesday, "expectedDuration"), L(tuesday, "durationDiff")));
+        Assert.Null(details["items"]![2]!["startTime"]);
+        Assert.Equal(4, export.AsArray().Count);
+        Assert.Equal(("08:00", "13:15"), (export[2]![2]!.GetValue<string>(), export[2]![3]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task PersonalDashboardShowsTheDayItsProgressUntaggedTimeAndWorkHistory()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+        var (id, key) = await GetTimelineAsync(admin, "CyveTor/Tags");
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", new
+        {
+            timelineKey = key, newUpdateKey = "t1", groups = new[] { new { id = "w", displayName = "Work", groupType = 4 } },
+            activities = new[] { new { groupId = "w", startTime = "2025-03-04T11:00:00", endTime = "2025-03-04T14:00:00" } },
+        }));
+
+        var dashboard = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetPersonalDashboardRequest", new { date = "2025-03-04" }));
+
+        var (header, progress, untagged, history) = (dashboard["headerData"]!, dashboard["progressData"]!, dashboard["untaggedTimeData"]!, dashboard["workHistoryData"]!);
+        Assert.Equal((18900, 28800, 9000 - 28800 + 18900 - 28800), (L(header, "workTime"), L(header, "expectedWorkTime"), L(header, "monthOvertime")));
+        Assert.Equal((28800, 47700, 9000, 9000), (L(progress, "startTime"), L(progress, "endTime"), L(progress, "avgWorktime"), L(progress, "longestAtWork")));
+        Assert.Equal((15300, 4500, 10800), (L(untagged, "activeTime"), L(untagged, "taggedTime"), L(untagged, "untaggedTime")));
+        var days = history["days"]!.AsArray();
+        Assert.Equal(31 + 28 + 31, days.Count);
+        Assert.Equal("2025-03-03", days[61]!["date"]!.GetValue<string>());
+        Assert.Equal(4, L(days[61]!, "dayStatus"));
+        Assert.Equal(2, L(days[60]!, "dayStatus"));
+    }
 }
