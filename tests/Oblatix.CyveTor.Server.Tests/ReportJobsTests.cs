@@ -1,7 +1,11 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.Settings;
+using Oblatix.CyveTor.Server.WorkFreeDays;
+using Oblatix.CyveTor.Shared.DayStartShifting;
+using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Xunit;
 using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
@@ -108,5 +112,36 @@ public class ReportJobsTests
         Assert.Equal("2025-03-03", days[61]!["date"]!.GetValue<string>());
         Assert.Equal(4, L(days[61]!, "dayStatus"));
         Assert.Equal(2, L(days[60]!, "dayStatus"));
+    }
+
+    [Fact]
+    public async Task DaysStartAtTheShiftAndOnlyWorkDaysExpectHours()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync(u =>
+        {
+            u.SetDayStartShift(new DayStartShift(4));
+            u.SetWorkFreeDays([new WorkDayWithName(new DateOnly(2025, 3, 6), "Holiday")]);
+        });
+        await using var _ = server;
+        var (id, key) = await GetTimelineAsync(admin, environmentId: "desktop");
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", new
+        {
+            timelineKey = key, newUpdateKey = "n1", groups = new[] { new { id = "g1", displayName = "Terminal", displayKey = "term", groupType = 1 } },
+            activities = new[]
+            {
+                new { groupId = "g1", startTime = "2025-03-07T22:00:00", endTime = "2025-03-08T01:00:00" },
+                new { groupId = "g1", startTime = "2025-03-08T05:00:00", endTime = "2025-03-08T06:00:00" },
+            },
+        }));
+
+        var days = (await server.App.Services.GetRequiredService<DayWorkSummaryReader>()
+            .GetAsync(DayWorkSummaryQuery.GroupByUser(new DateOnly(2025, 3, 5), new DateOnly(2025, 3, 8), null, false))).Single().Value;
+
+        Assert.Equal([true, false, true, false], days.Select(d => d.ShouldBeAtWork));
+        Assert.Equal([28800L, 0, 28800, 0], days.Select(d => (long)d.ExpectedWorkTime));
+        Assert.Null(days[0].DayInterval);
+        Assert.Equal((new TimeOnlySeconds(79200), new TimeOnlySeconds(3600), 10800L), (days[2].DayInterval!.Start, days[2].DayInterval!.End, (long)days[2].WorkTime));
+        Assert.Equal((new TimeOnlySeconds(18000), 3600L, true), (days[3].DayInterval!.Start, (long)days[3].WorkTime, days[3].IsWeekend));
+        Assert.True(days[1].IsWorkFreeDay);
     }
 }
