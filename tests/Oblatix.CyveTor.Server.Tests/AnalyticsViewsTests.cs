@@ -79,11 +79,13 @@ public class AnalyticsViewsTests
         await using var _ = server;
 
         var row = Assert.Single((await ReadAsync(await admin.GetAsync("ui-api/analytics/today?date=2025-03-04"))).AsArray())!;
+        var none = Assert.Single((await ReadAsync(await admin.GetAsync("ui-api/analytics/today?date=2025-03-05"))).AsArray())!;
 
         Assert.Equal("Present at work", row["status"]!.GetValue<string>());
         Assert.Equal([28800, 47700, 18900, 3600, 28800], Numbers(row, "startTime", "endTime", "duration", "awayDuringWork", "expectedUserWorkHoursInSeconds"));
         Assert.Equal([27900 - 57600, 27900 - 57600], Numbers(row, "deltaWeek", "deltaMonth"));
         Assert.Equal(19, row["percentAway"]!.GetValue<double>());
+        Assert.Equal(("Absent", 0L, "NaN"), (none["status"]!.GetValue<string>(), none["duration"]!.GetValue<long>(), none["percentAway"]!.GetValue<string>()));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
@@ -17,7 +19,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Today;
 
 /// <summary>
 /// One row per user for a day (the client's today by default), with the balances since the start
-/// of its week and month. No device reports stopwatches to this server, so there are none.
+/// of its week and month. No device reports stopwatches to this server, so there are none. The
+/// away percentage of a day without work time is NaN, written as the text "NaN".
 /// </summary>
 [Authorize]
 [Route("ui-api/analytics/today")]
@@ -26,8 +29,10 @@ public class TodayController(
     AnalyticsService analyticsService, LastActiveTimeReport lastActiveTimeReport, IUserDatabase userDatabase,
     IClientContextAccessor clientContextAccessor, TranslationCache translationCache) : Controller
 {
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
+
     [HttpGet("")]
-    public async Task<TodayAllViewModel[]> Get(DateOnly? date, int? teamId, string[]? userIds, CancellationToken cancellationToken)
+    public async Task<IActionResult> Get(DateOnly? date, int? teamId, string[]? userIds, CancellationToken cancellationToken)
     {
         var today = clientContextAccessor.Context.Time.ToDateOnly();
         var day = date ?? today;
@@ -45,9 +50,9 @@ public class TodayController(
         var requiredPresence = settings.GetWorkTimeRequiredPresence();
         var expectedWorkHours = settings.GetWorkTimeExpectedWorkHours();
 
-        return TodayAllViewModel.CreateFromResult(day, today, weekStart, monthStart, lastActive,
+        return Json(TodayAllViewModel.CreateFromResult(day, today, weekStart, monthStart, lastActive,
             requiredPresence.Enabled, requiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(settings.GetDayStartShift()),
             expectedWorkHours.Enabled ? expectedWorkHours.Hours ?? 0 : 0, [], settings.GetExpectedPresenceByUser(), settings.GetExpectedWorkHoursByUser(),
-            summaries, await translationCache.GetTranslationAsync(false, cancellationToken));
+            summaries, await translationCache.GetTranslationAsync(false, cancellationToken)), JsonOptions);
     }
 }
