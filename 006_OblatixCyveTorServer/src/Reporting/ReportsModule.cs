@@ -5,6 +5,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Overtime;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Usage;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.ActiveUsers;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.StartEnd;
@@ -33,6 +34,7 @@ public class ReportsModule : Module
         builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
         builder.RegisterType<TopGroupsReports>().InstancePerLifetimeScope();
         builder.RegisterType<LastActiveTimeReport>().InstancePerLifetimeScope();
+        builder.RegisterType<ActiveUserReader>().InstancePerLifetimeScope();
         builder.RegisterModule<StartEndModule>();
     }
 }
