@@ -118,8 +118,8 @@ public static class AssignmentResolver
 
         // Absent layers become shared empty dictionaries, so callers never see null here even when
         // no assignment matched.
-        var result = new AssignmentsByAssignee(everyoneAssignments ?? ReadOnlyDictionary<AssignmentGroup, AssignmentValue>.Empty,
-            assigneeAssignments?.ToDictionary(static x => x.Key, static y => (IReadOnlyDictionary<AssignmentGroup, AssignmentValue>)y.Value) ??
+        var result = new AssignmentsByAssignee((IReadOnlyDictionary<AssignmentGroup, AssignmentValue>?)everyoneAssignments ?? ReadOnlyDictionary<AssignmentGroup, AssignmentValue>.Empty,
+            (IReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>>?)assigneeAssignments?.ToDictionary(static x => x.Key, static y => (IReadOnlyDictionary<AssignmentGroup, AssignmentValue>)y.Value) ??
             ReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>>.Empty);
 
         return result;

@@ -12,6 +12,16 @@ public record AssignmentValue(
 {
     public static readonly AssignmentValue Empty = new(null, null, null, null);
 
+    public static AssignmentValue CreateManual(ProductivityType? productivityType, int? categoryId) => new(productivityType, categoryId, null, null);
+
+    public static AssignmentValue CreateAutomatic(ProductivityType? productivityType, int categoryId) => new(null, null, productivityType, categoryId);
+
+    /// <summary>
+    /// This value with its manual part replaced; the automatic part stays.
+    /// </summary>
+    public AssignmentValue UpdateManual(ProductivityType? productivityType, int? categoryId) =>
+        this with { ManualProductivityType = productivityType, ManualCategoryId = categoryId };
+
     public ProductivityType? ProductivityType => ManualProductivityType ?? AutomaticProductivityType;
 
     public int? CategoryId => ManualCategoryId ?? AutomaticCategoryId;

@@ -2,6 +2,8 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.TranslationServices;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
+using JetBrains.Annotations;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Multitenancy;

@@ -1,7 +1,6 @@
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.UiHandlers.PrivateContent;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Mediator;

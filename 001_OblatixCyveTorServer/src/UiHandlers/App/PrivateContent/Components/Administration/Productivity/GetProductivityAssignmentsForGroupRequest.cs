@@ -3,10 +3,7 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity.Db;
-using Oblatix.CyveTor.Server.UiHandlers.PrivateContent;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Queries;
 using Oblatix.CyveTor.Shared.Ui;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Administration.Productivity;

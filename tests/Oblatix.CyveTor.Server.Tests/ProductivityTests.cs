@@ -1,0 +1,97 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Oblatix.CyveTor.Server.ProductivityAndCategories;
+using Xunit;
+using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
+
+namespace Oblatix.CyveTor.Server.Tests;
+
+public class ProductivityTests
+{
+    private static async Task<JsonNode?> SendAsync(HttpClient client, string request, object body)
+    {
+        var response = (await client.PostAsJsonAsync("ui-request/" + request, body)).EnsureSuccessStatusCode();
+        return response.StatusCode == HttpStatusCode.NoContent ? null : JsonNode.Parse(await response.Content.ReadAsStringAsync());
+    }
+
+    private static string[] Names(JsonNode? categories) => categories!.AsArray().Select(c => c!["name"]!.GetValue<string>()).ToArray();
+
+    [Fact]
+    public async Task CustomCategoriesAreCreatedRenamedValidatedAndDeletedWithTheirAssignments()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+        await SendAsync(admin, "SaveCategoryRequest", new { categoryName = "Focus", color = "#111111" });
+        await SendAsync(admin, "SaveCategoryRequest", new { categoryName = "Meetings", color = "#222222" });
+        await SendAsync(admin, "SaveCategoryRequest", new { id = 1001, categoryName = "Deep work", color = "#333333" });
+        var code = new { groupType = 1, groupKey = "code;Visual Studio Code" };
+        await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { code }, productivityType = 1, categoryId = 1001 });
+
+        Assert.Equal(["Deep work", "Meetings"], Names((await SendAsync(admin, "GetCategoriesRequest", new { }))!["categoriesForEdit"]));
+        Assert.Equal("A category with this name already exists.",
+            (await SendAsync(admin, "ValidateCategoryNameRequest", new { categoryName = "meetings" }))!["error"]!.GetValue<string>());
+        Assert.Null((await SendAsync(admin, "ValidateCategoryNameRequest", new { categoryId = 1002, categoryName = "meetings" }))!["error"]);
+
+        await SendAsync(admin, "DeleteCategoryRequest", new { id = 1001 });
+        Assert.Equal(["Meetings"], Names((await SendAsync(admin, "GetCategoriesRequest", new { }))!["categoriesForSelection"]));
+        var assignment = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", code))!["assignments"]![0]!;
+        Assert.Equal(1, assignment["productivityType"]!.GetValue<int>());
+        Assert.Null(assignment["categoryId"]);
+    }
+
+    [Fact]
+    public async Task GroupIsProductiveForEveryoneAndUnproductiveForOneUser()
+    {
+        await using var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+        var user = await server.AddUserAsync("ann@example.com");
+        var code = new { groupType = 1, groupKey = "code;Visual Studio Code" };
+        await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { code }, productivityType = 1 });
+        await SendAsync(admin, "AssignProductivityToGroupRequest", new
+        {
+            code.groupType, code.groupKey,
+            assignments = new object[] { new { productivityType = 1 }, new { assignee = new { type = 0, id = user.UserId }, productivityType = 2 } },
+        });
+
+        var group = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", code))!;
+        Assert.Equal(["admin@example.com", "ann@example.com"], group["users"]!.AsArray().Select(u => u!["name"]!.GetValue<string>()).Order());
+        Assert.Equal("[null,{\"type\":0,\"id\":2}]", new JsonArray(group["assignments"]!.AsArray().Select(a => a!["assignee"]?.DeepClone()).ToArray()).ToJsonString());
+        Assert.Equal([1, 2], group["assignments"]!.AsArray().Select(a => a!["productivityType"]!.GetValue<int>()));
+    }
+
+    [Fact]
+    public void UserLayerOverridesTeamWhichOverridesEveryone()
+    {
+        var group = new AssignmentGroup(AssignmentGroupType.Application, "code");
+        var web = new AssignmentGroup(AssignmentGroupType.WebSite, "example.org");
+        Assignment Set(Assignee? assignee, AssignmentGroup g, AssignmentValue value) => new(new AssignmentKey(assignee, g), value);
+        var users = new[] { new Shared.Users.ServerUser { UserId = 1, PrimaryTeamId = 7 }, new Shared.Users.ServerUser { UserId = 2 } };
+
+        var effective = AssignmentResolver.GetEffectiveAssignmentsByUserId(users,
+        [
+            Set(null, group, AssignmentValue.CreateManual(ProductivityType.Productive, 5)),
+            Set(null, web, AssignmentValue.CreateAutomatic(ProductivityType.Unproductive, 9)),
+            Set(new Assignee(AssigneeType.Team, 7), group, AssignmentValue.CreateManual(ProductivityType.Ignore, null)),
+            Set(new Assignee(AssigneeType.User, 1), group, AssignmentValue.CreateManual(ProductivityType.Unproductive, null)),
+            Set(new Assignee(AssigneeType.User, 2), web, AssignmentValue.CreateManual(null, 3)),
+        ]);
+
+        Assert.Equal(new AssignmentValue(ProductivityType.Unproductive, 5, null, null), effective[1][group]);
+        Assert.Equal(new AssignmentValue(ProductivityType.Productive, 5, null, null), effective[2][group]);
+        Assert.Equal(3, effective[2][web].CategoryId);
+        Assert.Equal(ProductivityType.Unproductive, effective[2][web].ProductivityType);
+    }
+
+    [Fact]
+    public void MergeTakesTheMoreSpecificFieldsAndManualWinsOverAutomatic()
+    {
+        var automatic = AssignmentValue.CreateAutomatic(ProductivityType.Productive, 101);
+        var merged = automatic.Merge(AssignmentValue.CreateManual(null, 1001));
+
+        Assert.Equal(new AssignmentValue(null, 1001, ProductivityType.Productive, 101), merged);
+        Assert.Equal(1001, merged.CategoryId);
+        Assert.Equal(ProductivityType.Productive, merged.ProductivityType);
+        Assert.Equal(new AssignmentValue(ProductivityType.Ignore, null, ProductivityType.Productive, 101), automatic.UpdateManual(ProductivityType.Ignore, null));
+    }
+}
