@@ -14,6 +14,7 @@ public static class StubsProgram
         WebSourceFeed.Map(app);
         Office365.Map(app);
         ErrorReportCollector.Map(app);
+        WebCat.Map(app);
         return app;
     }
 }

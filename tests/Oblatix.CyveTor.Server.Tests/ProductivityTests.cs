@@ -61,6 +61,34 @@ public class ProductivityTests
     }
 
     [Fact]
+    public async Task AutomaticCategoriesGiveTheUnassignedGroupsTheCategoriesTheStandInComputed()
+    {
+        await using var stubs = Stubs.StubsProgram.Build(["--urls", "http://127.0.0.1:0"]);
+        await stubs.StartAsync();
+        Environment.SetEnvironmentVariable("WebCat__Url", stubs.Urls.First() + "/webcat");
+        await using var server = await RunningServer.StartAsync();
+        Environment.SetEnvironmentVariable("WebCat__Url", null);
+        var admin = await server.AddAdministratorAsync();
+        var (id, key) = await GetTimelineAsync(admin);
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
+
+        await SendAsync(admin, "SaveEnableAutomaticCategoriesRequest", new { enable = true });
+        Assert.True((await SendAsync(admin, "GetEnableAutomaticCategoriesRequest", new { }))!["enable"]!.GetValue<bool>());
+        await SendAsync(admin, "AssignUnassignedGroupsRequest", new { });
+        JsonNode? web = null;
+        for (var i = 0; i < 100 && web == null; i++, await Task.Delay(100))
+        {
+            web = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", new { groupType = 3, groupKey = "example.org" }))!["assignments"]!.AsArray().FirstOrDefault();
+        }
+
+        var code = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", new { groupType = 1, groupKey = "code;Visual Studio Code" }))!["assignments"]![0]!;
+        Assert.Equal((101, 1), (code["categoryId"]!.GetValue<int>(), code["productivityType"]!.GetValue<int>()));
+        Assert.Equal(106, web!["categoryId"]!.GetValue<int>());
+        Assert.Contains("Development", Names((await SendAsync(admin, "GetCategoriesRequest", new { }))!["categoriesForEdit"]));
+        Assert.False((await SendAsync(admin, "GetIsAutomaticCategoriesServiceRunningRequest", new { }))!["isRunning"]!.GetValue<bool>());
+    }
+
+    [Fact]
     public void UserLayerOverridesTeamWhichOverridesEveryone()
     {
         var group = new AssignmentGroup(AssignmentGroupType.Application, "code");

@@ -7,6 +7,8 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
+using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories;
 
@@ -19,6 +21,8 @@ public static class ProductivityAndCategoriesConfigurationExtensions
     public static ContainerBuilder RegisterProductivityAndCategories(this ContainerBuilder builder)
     {
         builder.RegisterType<UserHourGroupTimeReader>().SingleInstance();
+        builder.RegisterType<CommonReportingQueries>().SingleInstance();
+        builder.RegisterType<AdminTopGroupReport>().SingleInstance();
 
         builder.RegisterType<WebCatClient>().SingleInstance();
         builder.RegisterType<CategoriesAutomaticAssignmentService>().SingleInstance();

@@ -10,6 +10,11 @@ public static class EnumerableExtensions
         where T : struct
         => items.Where(x => x.HasValue).Select(x => x!.Value);
 
+    /// <summary>
+    /// The items in arrays of <paramref name="size" />, the last one shorter.
+    /// </summary>
+    public static IEnumerable<T[]> Batch<T>(this IEnumerable<T> items, int size) => items.Chunk(size);
+
     public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
     {
         foreach (var item in items)

@@ -12,7 +12,6 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Multitenancy;
-using Oblatix.CyveTor.Shared.Productivity;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;

@@ -1,0 +1,87 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.Settings;
+using Oblatix.CyveTor.Shared.AppSettings;
+using Xunit;
+using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
+
+namespace Oblatix.CyveTor.Server.Tests;
+
+/// <summary>
+/// The reports over the activities of <see cref="TimelinesTests.TwoDays" />: Monday 3 March 2025 9:00-11:30 without a
+/// break, Tuesday 8:00-12:00 and 13:00-13:15, Wednesday nothing.
+/// </summary>
+public class ReportJobsTests
+{
+    private static async Task<(RunningServer Server, HttpClient Admin)> StartWithTwoDaysAsync(Action<IGlobalAppSettingsUpdater>? settings = null)
+    {
+        var server = await RunningServer.StartAsync();
+        var admin = await server.AddAdministratorAsync();
+        var (id, key) = await GetTimelineAsync(admin);
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
+        using var updater = await server.App.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync();
+        updater.SetWorkTimeExpectedWorkHours(new WorkTimeExpectedWorkHours(true, 8));
+        settings?.Invoke(updater);
+        await updater.CommitAsync();
+        return (server, admin);
+    }
+
+    private static long L(JsonNode node, string name) => node[name]!.GetValue<long>();
+
+    [Fact]
+    public async Task DashboardCountsWorkTimeAttendanceAndOvertimeOverTheWeekDays()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+
+        var dashboard = await ReadAsync(await admin.GetAsync("ui-api/analytics/dashboard?from=2025-03-03&to=2025-03-05"));
+
+        Assert.Equal(1, L(dashboard, "noOfAllUsers"));
+        Assert.Equal((2, 1), (L(dashboard, "noOfWorkDaysWorked"), L(dashboard, "noOfWorkDaysNotWorked")));
+        Assert.Equal(9000 + 18900, L(dashboard, "actualWorkTime"));
+        Assert.Equal(3 * 8 * 3600, L(dashboard, "requiredWorkTime"));
+        Assert.Equal(27900 - 86400, L(dashboard, "overtime"));
+        Assert.Equal((30600, 44550), (L(dashboard, "avgStartTime"), L(dashboard, "avgEndTime")));
+        Assert.Equal((13950, 12150, 1800), (L(dashboard, "avgDuration"), L(dashboard, "avgActive"), L(dashboard, "avgAway")));
+        Assert.Equal(2, L(dashboard, "noOfEarlyLeaveDays"));
+        Assert.Equal(0, L(dashboard, "noOfLateArrivalDays"));
+    }
+
+    [Fact]
+    public async Task GroupPickersRankTheGroupsOfAKindByTheirTime()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync();
+        await using var _ = server;
+
+        var webSites = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForPickerRequest", new { groupType = 3 }));
+        var apps = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForAutoTagRuleGroupPickerRequest", new { timelineSchemaName = "CyveTor/Applications" }));
+
+        Assert.Equal("example.org", webSites["groups"]![0]!["displayName"]!.GetValue<string>());
+        Assert.Equal(2700, L(webSites["groups"]![0]!, "totalTime"));
+        Assert.Single(apps["groups"]!.AsArray());
+        Assert.Equal(("code;Visual Studio Code", 21600L), (apps["groups"]![0]!["displayKey"]!.GetValue<string>(), L(apps["groups"]![0]!, "totalTime")));
+    }
+
+    [Fact]
+    public async Task StartEndReportCountsLateArrivalsAndEarlyLeavesAgainstTheRequiredPresenceWithDetailsAndExport()
+    {
+        var (server, admin) = await StartWithTwoDaysAsync(u => u.SetWorkTimeRequiredPresence(new WorkTimeRequiredPresence(true, new TimeSpan(8, 30, 0), new TimeSpan(12, 0, 0))));
+        await using var _ = server;
+        var range = new { from = "2025-03-03", to = "2025-03-05", userIds = new[] { "0" }, groupBy = 2 };
+
+        var report = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportsRequest", range));
+        var details = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportDetailsRequest", range));
+        var export = await ReadAsync(await admin.GetAsync("ui-api/analytics/startEnd/export?from=2025-03-03&to=2025-03-05&groupBy=2"));
+
+        var row = report["items"]![0]!;
+        Assert.Equal((30600, 44550, 13950, 12150), (L(row, "averageStartTime"), L(row, "averageEndTime"), L(row, "duration"), L(row, "averageActiveTime")));
+        Assert.Equal((1, 1), (L(row, "daysLateForWork"), L(row, "daysEarlyLeave")));
+        Assert.Equal((1, 1), (L(report["header"]!, "totalLateForWork"), L(report["header"]!, "totalEarlyLeave")));
+        var tuesday = details["items"]![1]!;
+        Assert.Equal((28800, 47700, 18900, 8 * 3600, 18900 - 28800), (L(tuesday, "startTime"), L(tuesday, "endTime"), L(tuesday, "duration"), L(tuesday, "expectedDuration"), L(tuesday, "durationDiff")));
+        Assert.Null(details["items"]![2]!["startTime"]);
+        Assert.Equal(4, export.AsArray().Count);
+        Assert.Equal(("08:00", "13:15"), (export[2]![2]!.GetValue<string>(), export[2]![3]!.GetValue<string>()));
+    }
+}
