@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
+using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
 
@@ -40,24 +42,61 @@ public class ProductivityTests
         Assert.Null(assignment["categoryId"]);
     }
 
-    [Fact]
-    public async Task GroupIsProductiveForEveryoneAndUnproductiveForOneUser()
+    /// <summary>
+    /// An administrator and Ann, each with the two days uploaded, and code made productive for everyone and
+    /// unproductive for Ann; with the keys of their timelines.
+    /// </summary>
+    private static async Task<(RunningServer Server, HttpClient Admin, string AdminKey, string AnnKey)> StartWithVerdictsAsync()
     {
-        await using var server = await RunningServer.StartAsync();
+        var server = await RunningServer.StartAsync();
         var admin = await server.AddAdministratorAsync();
-        var user = await server.AddUserAsync("ann@example.com");
+        var ann = await server.AddUserAsync("ann@example.com");
+        // Unlicensed, a second user is archived at creation; Ann is kept as a licence would keep her.
+        await server.App.Services.GetRequiredService<IUserDatabase>().SaveAsync(ann with { Archived = false });
+        var keys = new List<string>();
+        foreach (var device in new[] { admin, server.SignIn("ann@example.com", "user-pw") })
+        {
+            var (id, key) = await GetTimelineAsync(device);
+            await ReadAsync(await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
+            keys.Add(key);
+        }
+
         var code = new { groupType = 1, groupKey = "code;Visual Studio Code" };
         await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { code }, productivityType = 1 });
         await SendAsync(admin, "AssignProductivityToGroupRequest", new
         {
             code.groupType, code.groupKey,
-            assignments = new object[] { new { productivityType = 1 }, new { assignee = new { type = 0, id = user.UserId }, productivityType = 2 } },
+            assignments = new object[] { new { productivityType = 1 }, new { assignee = new { type = 0, id = ann.UserId }, productivityType = 2 } },
         });
+        return (server, admin, keys[0], keys[1]);
+    }
 
-        var group = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", code))!;
+    [Fact]
+    public async Task GroupIsProductiveForEveryoneAndUnproductiveForOneUser()
+    {
+        var (server, admin, _, _) = await StartWithVerdictsAsync();
+        await using var _ = server;
+
+        var group = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", new { groupType = 1, groupKey = "code;Visual Studio Code" }))!;
         Assert.Equal(["admin@example.com", "ann@example.com"], group["users"]!.AsArray().Select(u => u!["name"]!.GetValue<string>()).Order());
         Assert.Equal("[null,{\"type\":0,\"id\":2}]", new JsonArray(group["assignments"]!.AsArray().Select(a => a!["assignee"]?.DeepClone()).ToArray()).ToJsonString());
         Assert.Equal([1, 2], group["assignments"]!.AsArray().Select(a => a!["productivityType"]!.GetValue<int>()));
+        var top = (await SendAsync(admin, "GetProductivityAssignmentsRequest", new { filter = "" }))!["groups"]!.AsArray();
+        Assert.Equal("code;Visual Studio Code:1:1:43200, example.org::0:5400",
+            string.Join(", ", top.Select(g => $"{g!["key"]}:{g["productivityType"]}:{g["noOfCustomAssignments"]}:{g["totalSeconds"]}")));
+    }
+
+    [Fact]
+    public async Task DayTimelineShowsEachUsersOwnVerdict()
+    {
+        var (server, admin, adminKey, annKey) = await StartWithVerdictsAsync();
+        await using var _ = server;
+
+        async Task<string> DayAsync(string key) => string.Join(", ", (await ReadAsync(await admin.GetAsync($"ui-api/analytics/productivity/getActivities?timelineKey=productivity;{key}&date=2025-03-03")))["activities"]!
+            .AsArray().Select(a => $"{a!["groupId"]} {a["startTime"]}-{a["endTime"]}"));
+
+        Assert.Equal("1 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(adminKey));
+        Assert.Equal("2 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(annKey));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Autofac;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productivity;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
@@ -23,6 +24,7 @@ public static class ProductivityAndCategoriesConfigurationExtensions
         builder.RegisterType<UserHourGroupTimeReader>().SingleInstance();
         builder.RegisterType<CommonReportingQueries>().SingleInstance();
         builder.RegisterType<AdminTopGroupReport>().SingleInstance();
+        builder.RegisterType<ProductivityAndCategoriesActivityReader>().InstancePerLifetimeScope();
 
         builder.RegisterType<WebCatClient>().SingleInstance();
         builder.RegisterType<CategoriesAutomaticAssignmentService>().SingleInstance();

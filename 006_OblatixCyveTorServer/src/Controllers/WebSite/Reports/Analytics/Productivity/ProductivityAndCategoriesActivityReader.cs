@@ -16,7 +16,6 @@ using Oblatix.CyveTor.Shared.Intervals;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines;
-using Oblatix.CyveTor.Shared.Timelines.Diagnostics;
 using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.Users;
 
@@ -87,7 +86,7 @@ public class ProductivityAndCategoriesActivityReader(
 			.Select(a => new
 			{
 				Activity = a, Group = groupByAssignmentGroup.GetValueOrDefault(
-					new AssignmentGroup(a.Group!.ReportGroupType.ToAssignmentGroupType(), a.Group.Key))
+					new AssignmentGroup(ReportGroupTypeExtensions.ToAssignmentGroupType(a.Group!.ReportGroupType), a.Group.Key))
 			})
 			.Where(a => a.Group is not null)
 			.Select(a => new
@@ -198,7 +197,7 @@ public class ProductivityAndCategoriesActivityReader(
 			{
 				// Only activities whose group has report group type 1 or 3 are passed on; all
 				// others, and those with no group, are dropped here.
-				if (r.Group?.ReportGroupType is 1 or 3)
+				if ((byte?)r.Group?.ReportGroupType is 1 or 3)
 				{
 					yield return r;
 				}

@@ -57,7 +57,7 @@ public static class ProductivityByTimeRowFactory
 			// Times are sorted by date so an interval closes once a later date appears; this
 			// assumes each time falls in the next interval, so a gap spanning intervals shifts
 			// totals into an earlier row.
-			if (time.Date > currentInterval.End)
+			while (time.Date > currentInterval.End)
 			{
 				yield return GetProductivityRow();
 				if (!CreateNextInterval())

@@ -18,7 +18,7 @@ public record ProductivityByHourModel(int[] DisplayHours, ProductivityByHourChar
 		// hour add up.
 		var totalTimesByProductivityAndHour = times.GroupBy(a => a.GroupId)
 			.ToDictionary(a => a.Key,
-				a => a.GroupBy(d => d.Hour).ToDictionary(e => e.Key, f => f.Sum(c => (TimeSpanSeconds?)c.TotalTime)));
+				a => a.GroupBy(d => d.Hour).ToDictionary(e => e.Key, f => f.Sum(c => c.TotalTime)));
 
 		var displayHours = Enumerable.Range(0, 24).Select(a => dayStartShift.Hours + a).ToArray();
 		// Only productive and distracting types get a series. A type with no recorded times gets
