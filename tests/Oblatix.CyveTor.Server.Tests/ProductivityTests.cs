@@ -3,6 +3,13 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests;
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
+using Oblatix.CyveTor.Shared.Time;
+using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
@@ -100,6 +107,26 @@ public class ProductivityTests
     }
 
     [Fact]
+    public async Task CategoriesReportAndDrillDownCountTheTimeOfEachUserInTheCategory()
+    {
+        var (server, admin, _, _) = await StartWithVerdictsAsync();
+        await using var _ = server;
+        await SendAsync(admin, "SaveCategoryRequest", new { categoryName = "Coding", color = "#111111" });
+        await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { new { groupType = 1, groupKey = "code;Visual Studio Code" } }, categoryId = 1001 });
+        var filter = new { from = "2025-03-03", to = "2025-03-04", userIds = Array.Empty<string>(), categoryName = "Coding", groupByTime = 0, groupByUnit = 2, daysOfWeek = "", hoursOfDay = "" };
+        string Totals(JsonNode? rows, string field) => string.Join(" ", rows!.AsArray().Select(r => r![field]!.ToJsonString()));
+
+        var report = (await SendAsync(admin, "GetCategoriesReportRequest", filter))!;
+        Assert.Equal("[21600] [21600]", Totals(report["categoriesByUser"], "totalTimes"));
+        Assert.Equal(43200, report["donutChart"]!["totalTime"]!.GetValue<int>());
+        Assert.Equal(4, report["categoriesByHour"]!["chartData"]![0]!["totalHours"]![9]!.GetValue<decimal>());
+        Assert.Equal("[14400] [28800]", Totals((await SendAsync(admin, "GetCategoriesByTimeRequest", filter))!["rows"], "totalTimes"));
+        Assert.Equal("14400 28800", Totals((await SendAsync(admin, "GetSingleCategoryByTimeRequest", filter))!["data"], "totalTime"));
+        Assert.Equal(2, (await SendAsync(admin, "GetSingleCategoryByHourRequest", filter))!["data"]!["totalHours"]![8]!.GetValue<decimal>());
+        Assert.Equal("21600 21600", Totals((await SendAsync(admin, "GetSingleCategoryByUserRequest", filter))!["data"], "totalTime"));
+    }
+
+    [Fact]
     public async Task AutomaticCategoriesGiveTheUnassignedGroupsTheCategoriesTheStandInComputed()
     {
         await using var stubs = Stubs.StubsProgram.Build(["--urls", "http://127.0.0.1:0"]);
@@ -160,5 +187,23 @@ public class ProductivityTests
         Assert.Equal(1001, merged.CategoryId);
         Assert.Equal(ProductivityType.Productive, merged.ProductivityType);
         Assert.Equal(new AssignmentValue(ProductivityType.Ignore, null, ProductivityType.Productive, 101), automatic.UpdateManual(ProductivityType.Ignore, null));
+    }
+
+    private class Keys : ITranslation
+    {
+        public string Translate(string key) => key;
+    }
+
+    [Fact]
+    public void ProductivityRowsCloseEveryPeriodATimeSkipsAndUnproductiveHoursCountBelowZero()
+    {
+        UserHourGroupTime<ProductivityType> Time(int day, ProductivityType type) => new(1, new DateOnly(2025, 3, day), new TimeOnlyHours(9), type, new TimeSpanSeconds(3600));
+        UserHourGroupTime<ProductivityType>[] times = [Time(3, ProductivityType.Productive), Time(12, ProductivityType.Unproductive)];
+
+        var rows = times.CreateProductivityByTimeRows(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 13), GroupByTime.Week, DayOfWeek.Wednesday);
+        var byHour = ProductivityByHourModel.Create(ProductivityTypeNames.Get(new Keys()), times, new DayStartShift(6));
+
+        Assert.Equal("3:3600:0 5:0:0 12:0:3600", string.Join(" ", rows.Select(r => $"{r.Date.Day}:{r.Productive.TotalSeconds}:{r.Unproductive.TotalSeconds}")));
+        Assert.Equal((6, 1m, -1m), (byHour.DisplayHours[0], byHour.ChartData[0].TotalHours[3], byHour.ChartData[1].TotalHours[3]));
     }
 }

@@ -6,6 +6,9 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignme
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.ActiveUsers;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Groups.Single.All;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DocumentDb;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
@@ -25,6 +28,9 @@ public static class ProductivityAndCategoriesConfigurationExtensions
         builder.RegisterType<CommonReportingQueries>().SingleInstance();
         builder.RegisterType<AdminTopGroupReport>().SingleInstance();
         builder.RegisterType<ProductivityAndCategoriesActivityReader>().InstancePerLifetimeScope();
+        builder.RegisterType<ActiveUserReader>().InstancePerLifetimeScope();
+        builder.RegisterType<CategoriesRequestSourceDataReader>().InstancePerLifetimeScope();
+        builder.RegisterType<CategoriesService>().InstancePerLifetimeScope();
 
         builder.RegisterType<WebCatClient>().SingleInstance();
         builder.RegisterType<CategoriesAutomaticAssignmentService>().SingleInstance();

@@ -59,7 +59,7 @@ public class CategoriesRequestSourceDataReader
             to,
             timelineFilter,
             daysOfWeekHashSet,
-            AnalyticsService.ParseHoursOfDays(hoursOfDay));
+            AnalyticsService.ParseHoursOfDay(hoursOfDay));
         
         // Materialized to an array so the result can be enumerated more than once without querying
         // again.

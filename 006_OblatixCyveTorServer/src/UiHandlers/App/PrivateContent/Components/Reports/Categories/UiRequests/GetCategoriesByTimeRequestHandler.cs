@@ -1,5 +1,6 @@
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Shared.Mediator;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 

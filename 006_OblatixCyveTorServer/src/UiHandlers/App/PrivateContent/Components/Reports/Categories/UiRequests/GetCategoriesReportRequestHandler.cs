@@ -44,7 +44,7 @@ public class GetCategoriesReportRequestHandler : IRequestHandler<GetCategoriesRe
 		// Users are keyed by UserId, so the active user query must not yield the same id twice or
 		// ToDictionaryAsync throws.
 		var userById = await _activeUserReader.GetActiveUsersAsync(new ActiveUserQuery(request.From, request.To, null, filter), cancellationToken)
-			.ToDictionaryAsync(a => a.UserId, cancellationToken)
+			.ToDictionaryAsync(a => a.UserId, cancellationToken: cancellationToken)
 			.ConfigureAwait(false);
 
 		var teams      = await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);

@@ -29,6 +29,6 @@ public class GetSingleCategoryByHourRequestHandler : IRequestHandler<GetSingleCa
 			.ConfigureAwait(false);
 
 		// The whole result maps to one model, unlike the by-time handler's per-entry mapping.
-		return new GetSingleCategoryByHourResponse(singleGroupByHoursUsageModel: SingleGroupByHoursUsageModel.FromByHoursViewModel(singleCategoryUsageByHours));
+		return new GetSingleCategoryByHourResponse(Data: SingleGroupByHoursUsageModel.FromByHoursViewModel(singleCategoryUsageByHours));
 	}
 }

@@ -1,8 +1,5 @@
-using Oblatix.CyveTor.Server.UiHandlers.App.PublicContent.Home;
 using Oblatix.CyveTor.Shared.Mediator;
-using Oblatix.CyveTor.Shared.Models;
 using Oblatix.CyveTor.Shared.Ui;
-using Oblatix.CyveTor.Shared.Widgets.Core;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Groups.Single.All;
 
