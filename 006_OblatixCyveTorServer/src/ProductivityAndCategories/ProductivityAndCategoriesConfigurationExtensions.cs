@@ -6,7 +6,6 @@ using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignme
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.ActiveUsers;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Groups.Single.All;
 using Oblatix.CyveTor.Shared;
@@ -28,7 +27,6 @@ public static class ProductivityAndCategoriesConfigurationExtensions
         builder.RegisterType<CommonReportingQueries>().SingleInstance();
         builder.RegisterType<AdminTopGroupReport>().SingleInstance();
         builder.RegisterType<ProductivityAndCategoriesActivityReader>().InstancePerLifetimeScope();
-        builder.RegisterType<ActiveUserReader>().InstancePerLifetimeScope();
         builder.RegisterType<CategoriesRequestSourceDataReader>().InstancePerLifetimeScope();
         builder.RegisterType<CategoriesService>().InstancePerLifetimeScope();
 
