@@ -4,6 +4,7 @@ using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports.Productivity;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity;
 using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Productivity.UiRequests;
@@ -104,6 +105,10 @@ public class ProductivityTests
 
         Assert.Equal("1 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(adminKey));
         Assert.Equal("2 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(annKey));
+        var hours = await server.App.Services.GetRequiredService<UserHourGroupTimeReader>()
+            .GetProductivityAsync(new UserHourGroupTimeQuery(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 4), null!, null!, null!)).ToArrayAsync();
+        Assert.Equal("1 Productive 21600, 2 Unproductive 21600",
+            string.Join(", ", hours.GroupBy(h => (h.UserId, h.GroupId)).Select(g => $"{g.Key.UserId} {g.Key.GroupId} {g.Sum(h => h.TotalTime).TotalSeconds}")));
     }
 
     [Fact]
