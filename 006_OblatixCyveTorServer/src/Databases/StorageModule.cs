@@ -1,5 +1,6 @@
 using Autofac;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.ProductivityAndCategories;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
 using Oblatix.CyveTor.Shared;
@@ -26,9 +27,7 @@ public class StorageModule : Module
         builder.RegisterType<TenantAccessor>().As<ITenantAccessor>().SingleInstance();
         builder.RegisterType<DocumentDatabasesStartupService>().As<IStartupService>().SingleInstance();
 
-        builder.RegisterType<ProductivityAssignmentsDatabase>().AsSelf().As<IDocumentDatabase>().SingleInstance();
-        builder.RegisterType<ProductivityAssignmentsReader>().AsSelf().As<ICacheThings>().SingleInstance();
-        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterProductivityAndCategories();
     }
 }
 

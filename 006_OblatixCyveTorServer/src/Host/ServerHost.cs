@@ -12,6 +12,8 @@ using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.Reporting;
 using Oblatix.CyveTor.Server.Mailing;
+using Oblatix.CyveTor.Server.ProductivityAndCategories;
+using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Server.Host;
 
@@ -33,6 +35,7 @@ public static class ServerHost
             container.RegisterModule<ClientSettingsModule>();
             container.RegisterModule<ReportsModule>();
             container.RegisterModule<MailingModule>();
+            container.RegisterType<CategoriesStartupService>().As<IStartupService>().SingleInstance();
         });
         builder.Services.AddControllersWithViews();
         builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)

@@ -1,12 +1,17 @@
 using Autofac;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productivity;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Reports;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
 using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Categories.UiRequests;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Groups.Single.All;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.DocumentDb;
+using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
+using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
 
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories;
 
@@ -19,6 +24,11 @@ public static class ProductivityAndCategoriesConfigurationExtensions
     public static ContainerBuilder RegisterProductivityAndCategories(this ContainerBuilder builder)
     {
         builder.RegisterType<UserHourGroupTimeReader>().SingleInstance();
+        builder.RegisterType<CommonReportingQueries>().SingleInstance();
+        builder.RegisterType<AdminTopGroupReport>().SingleInstance();
+        builder.RegisterType<ProductivityAndCategoriesActivityReader>().InstancePerLifetimeScope();
+        builder.RegisterType<CategoriesRequestSourceDataReader>().InstancePerLifetimeScope();
+        builder.RegisterType<CategoriesService>().InstancePerLifetimeScope();
 
         builder.RegisterType<WebCatClient>().SingleInstance();
         builder.RegisterType<CategoriesAutomaticAssignmentService>().SingleInstance();

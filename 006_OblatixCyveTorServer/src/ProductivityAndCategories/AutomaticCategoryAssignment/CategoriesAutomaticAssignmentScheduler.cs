@@ -1,0 +1,79 @@
+namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment;
+
+/// <summary>
+/// Runs the automatic category assignment one run at a time: a minute after the start, then every
+/// hour, and after the delay a <see cref="Schedule" /> call names. A pause holds runs off.
+/// </summary>
+public class CategoriesAutomaticAssignmentScheduler(CategoriesAutomaticAssignmentService service, ILogger<CategoriesAutomaticAssignmentScheduler> logger)
+{
+    private static readonly TimeSpan Period = TimeSpan.FromHours(1);
+    private readonly SemaphoreSlim _runLock = new(1, 1);
+    private readonly CancellationTokenSource _stopping = new();
+    private Timer? _timer;
+
+    public bool IsRunning { get; private set; }
+
+    public void Start() => _timer = new Timer(_ => _ = RunAsync(), null, TimeSpan.FromMinutes(1), Period);
+
+    public void Schedule(TimeSpan delay) => _timer?.Change(delay, Period);
+
+    public async Task<IDisposable> PauseAsync()
+    {
+        await _runLock.WaitAsync().ConfigureAwait(false);
+        return new Pause(_runLock);
+    }
+
+    public async Task StopAsync()
+    {
+        await _stopping.CancelAsync().ConfigureAwait(false);
+        if (_timer != null)
+        {
+            await _timer.DisposeAsync().ConfigureAwait(false);
+        }
+
+        await _runLock.WaitAsync().ConfigureAwait(false);
+    }
+
+    private async Task RunAsync()
+    {
+        try
+        {
+            await _runLock.WaitAsync(_stopping.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        try
+        {
+            IsRunning = true;
+            await service.StartAutomaticCategoriesAssignmentAsync(_stopping.Token).ConfigureAwait(false);
+        }
+        catch (Exception e) when (!_stopping.IsCancellationRequested)
+        {
+            logger.LogError(e, "Automatic categories assignment failed");
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        finally
+        {
+            IsRunning = false;
+            _runLock.Release();
+        }
+    }
+
+    private sealed class Pause(SemaphoreSlim runLock) : IDisposable
+    {
+        private int _disposed;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) == 0)
+            {
+                runLock.Release();
+            }
+        }
+    }
+}
