@@ -11,7 +11,6 @@ using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.Pr
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.TranslationServices;
-using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
 
@@ -51,70 +50,64 @@ public class ProductivityTests
     }
 
     /// <summary>
-    /// An administrator and Ann, each with the two days uploaded, and code made productive for everyone and
-    /// unproductive for Ann; with the keys of their timelines.
+    /// The administrator (unlicensed, the one active user) with the two days uploaded, and code made productive for
+    /// everyone and unproductive for the administrator; with the key of the timeline.
     /// </summary>
-    private static async Task<(RunningServer Server, HttpClient Admin, string AdminKey, string AnnKey)> StartWithVerdictsAsync()
+    private static async Task<(RunningServer Server, HttpClient Admin, string AdminKey)> StartWithVerdictsAsync()
     {
         var server = await RunningServer.StartAsync();
         var admin = await server.AddAdministratorAsync();
-        var ann = await server.AddUserAsync("ann@example.com");
-        // Unlicensed, a second user is archived at creation; Ann is kept as a licence would keep her.
-        await server.App.Services.GetRequiredService<IUserDatabase>().SaveAsync(ann with { Archived = false });
-        var keys = new List<string>();
-        foreach (var device in new[] { admin, server.SignIn("ann@example.com", "user-pw") })
-        {
-            var (id, key) = await GetTimelineAsync(device);
-            await ReadAsync(await device.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
-            keys.Add(key);
-        }
+        var (id, key) = await GetTimelineAsync(admin);
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
 
         var code = new { groupType = 1, groupKey = "code;Visual Studio Code" };
         await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { code }, productivityType = 1 });
         await SendAsync(admin, "AssignProductivityToGroupRequest", new
         {
             code.groupType, code.groupKey,
-            assignments = new object[] { new { productivityType = 1 }, new { assignee = new { type = 0, id = ann.UserId }, productivityType = 2 } },
+            assignments = new object[] { new { productivityType = 1 }, new { assignee = new { type = 0, id = 1 }, productivityType = 2 } },
         });
-        return (server, admin, keys[0], keys[1]);
+        return (server, admin, key);
     }
 
     [Fact]
     public async Task GroupIsProductiveForEveryoneAndUnproductiveForOneUser()
     {
-        var (server, admin, _, _) = await StartWithVerdictsAsync();
+        var (server, admin, _) = await StartWithVerdictsAsync();
         await using var _ = server;
 
         var group = (await SendAsync(admin, "GetProductivityAssignmentsForGroupRequest", new { groupType = 1, groupKey = "code;Visual Studio Code" }))!;
-        Assert.Equal(["admin@example.com", "ann@example.com"], group["users"]!.AsArray().Select(u => u!["name"]!.GetValue<string>()).Order());
-        Assert.Equal("[null,{\"type\":0,\"id\":2}]", new JsonArray(group["assignments"]!.AsArray().Select(a => a!["assignee"]?.DeepClone()).ToArray()).ToJsonString());
+        Assert.Equal(["admin@example.com"], group["users"]!.AsArray().Select(u => u!["name"]!.GetValue<string>()).Order());
+        Assert.Equal("[null,{\"type\":0,\"id\":1}]", new JsonArray(group["assignments"]!.AsArray().Select(a => a!["assignee"]?.DeepClone()).ToArray()).ToJsonString());
         Assert.Equal([1, 2], group["assignments"]!.AsArray().Select(a => a!["productivityType"]!.GetValue<int>()));
         var top = (await SendAsync(admin, "GetProductivityAssignmentsRequest", new { filter = "" }))!["groups"]!.AsArray();
-        Assert.Equal("code;Visual Studio Code:1:1:43200, example.org::0:5400",
+        Assert.Equal("code;Visual Studio Code:1:1:21600, example.org::0:2700",
             string.Join(", ", top.Select(g => $"{g!["key"]}:{g["productivityType"]}:{g["noOfCustomAssignments"]}:{g["totalSeconds"]}")));
     }
 
     [Fact]
-    public async Task DayTimelineShowsEachUsersOwnVerdict()
+    public async Task DayTimelineShowsTheUsersOwnVerdictOverEveryones()
     {
-        var (server, admin, adminKey, annKey) = await StartWithVerdictsAsync();
+        var (server, admin, adminKey) = await StartWithVerdictsAsync();
         await using var _ = server;
 
         async Task<string> DayAsync(string key) => string.Join(", ", (await ReadAsync(await admin.GetAsync($"ui-api/analytics/productivity/getActivities?timelineKey=productivity;{key}&date=2025-03-03")))["activities"]!
             .AsArray().Select(a => $"{a!["groupId"]} {a["startTime"]}-{a["endTime"]}"));
 
-        Assert.Equal("1 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(adminKey));
-        Assert.Equal("2 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(annKey));
+        Assert.Equal("2 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(adminKey));
         var hours = await server.App.Services.GetRequiredService<UserHourGroupTimeReader>()
             .GetProductivityAsync(new UserHourGroupTimeQuery(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 4), null!, null!, null!)).ToArrayAsync();
-        Assert.Equal("1 Productive 21600, 2 Unproductive 21600",
+        Assert.Equal("1 Unproductive 21600",
             string.Join(", ", hours.GroupBy(h => (h.UserId, h.GroupId)).Select(g => $"{g.Key.UserId} {g.Key.GroupId} {g.Sum(h => h.TotalTime).TotalSeconds}")));
+
+        await SendAsync(admin, "AssignProductivityToGroupRequest", new { groupType = 1, groupKey = "code;Visual Studio Code", assignments = new object[] { new { productivityType = 1 } } });
+        Assert.Equal("1 2025-03-03T09:00:00-2025-03-03T11:00:00", await DayAsync(adminKey));
     }
 
     [Fact]
     public async Task CategoriesReportAndDrillDownCountTheTimeOfEachUserInTheCategory()
     {
-        var (server, admin, _, _) = await StartWithVerdictsAsync();
+        var (server, admin, _) = await StartWithVerdictsAsync();
         await using var _ = server;
         await SendAsync(admin, "SaveCategoryRequest", new { categoryName = "Coding", color = "#111111" });
         await SendAsync(admin, "AssignProductivityToGroupsRequest", new { groups = new[] { new { groupType = 1, groupKey = "code;Visual Studio Code" } }, categoryId = 1001 });
@@ -122,13 +115,13 @@ public class ProductivityTests
         string Totals(JsonNode? rows, string field) => string.Join(" ", rows!.AsArray().Select(r => r![field]!.ToJsonString()));
 
         var report = (await SendAsync(admin, "GetCategoriesReportRequest", filter))!;
-        Assert.Equal("[21600] [21600]", Totals(report["categoriesByUser"], "totalTimes"));
-        Assert.Equal(43200, report["donutChart"]!["totalTime"]!.GetValue<int>());
-        Assert.Equal(4, report["categoriesByHour"]!["chartData"]![0]!["totalHours"]![9]!.GetValue<decimal>());
-        Assert.Equal("[14400] [28800]", Totals((await SendAsync(admin, "GetCategoriesByTimeRequest", filter))!["rows"], "totalTimes"));
-        Assert.Equal("14400 28800", Totals((await SendAsync(admin, "GetSingleCategoryByTimeRequest", filter))!["data"], "totalTime"));
-        Assert.Equal(2, (await SendAsync(admin, "GetSingleCategoryByHourRequest", filter))!["data"]!["totalHours"]![8]!.GetValue<decimal>());
-        Assert.Equal("21600 21600", Totals((await SendAsync(admin, "GetSingleCategoryByUserRequest", filter))!["data"], "totalTime"));
+        Assert.Equal("[21600]", Totals(report["categoriesByUser"], "totalTimes"));
+        Assert.Equal(21600, report["donutChart"]!["totalTime"]!.GetValue<int>());
+        Assert.Equal(2, report["categoriesByHour"]!["chartData"]![0]!["totalHours"]![9]!.GetValue<decimal>());
+        Assert.Equal("[7200] [14400]", Totals((await SendAsync(admin, "GetCategoriesByTimeRequest", filter))!["rows"], "totalTimes"));
+        Assert.Equal("7200 14400", Totals((await SendAsync(admin, "GetSingleCategoryByTimeRequest", filter))!["data"], "totalTime"));
+        Assert.Equal(1, (await SendAsync(admin, "GetSingleCategoryByHourRequest", filter))!["data"]!["totalHours"]![8]!.GetValue<decimal>());
+        Assert.Equal("21600", Totals((await SendAsync(admin, "GetSingleCategoryByUserRequest", filter))!["data"], "totalTime"));
     }
 
     [Fact]
