@@ -1,13 +1,11 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using Oblatix.CyveTor.Reporting.CommonQueries;
-using Oblatix.CyveTor.Reporting.ReportQueries;
+using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.TopGroups;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Dashboard;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Usage;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Tags;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Timelines.Filtering;

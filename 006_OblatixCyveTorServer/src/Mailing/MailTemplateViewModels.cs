@@ -1,3 +1,5 @@
+using System.Globalization;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.TopGroups;
 using Oblatix.CyveTor.Server.TranslationServices;
 
 namespace Oblatix.CyveTor.Server.Mailing;
@@ -134,6 +136,17 @@ public class MailTemplateGroupViewModel
 
 public class MailTemplateGroupItemViewModel
 {
+    public MailTemplateGroupItemViewModel()
+    {
+    }
+
+    public MailTemplateGroupItemViewModel(TopGroupsReportItem item, string decimalSeparator)
+    {
+        DisplayName = item.Name;
+        Percentage = Convert.ToInt32(item.Percentage);
+        DisplayValue = item.TotalHours.ToString("0.0", new NumberFormatInfo { NumberDecimalSeparator = decimalSeparator }) + " h";
+    }
+
     public string DisplayName { get; set; } = "";
 
     public int Percentage { get; set; }

@@ -1,5 +1,8 @@
 using Autofac;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.TopGroups;
 using Oblatix.CyveTor.Server.Settings;
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries.Tags;
+using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Server.Mailing;
 
@@ -14,5 +17,10 @@ public class MailingModule : Module
         builder.RegisterType<RazorViewToStringRenderer>().SingleInstance();
         builder.RegisterType<MailUrlBuilder>().SingleInstance();
         builder.RegisterType<PredefinedSmtpProviderDic>().SingleInstance();
+        builder.RegisterType<TopGroupsReportService>().InstancePerLifetimeScope();
+        builder.RegisterType<TagReports>().InstancePerLifetimeScope();
+        builder.RegisterType<MailTemplateViewModelInstanceBuilder>().SingleInstance();
+        builder.RegisterType<Mailer>().SingleInstance();
+        builder.RegisterType<MailerStartupService>().As<IStartupService>().SingleInstance();
     }
 }

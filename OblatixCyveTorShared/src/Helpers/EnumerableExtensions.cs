@@ -17,4 +17,6 @@ public static class EnumerableExtensions
             list.Remove(item);
         }
     }
+
+    public static void AddRange<T>(this HashSet<T> set, IEnumerable<T> items) => set.UnionWith(items);
 }

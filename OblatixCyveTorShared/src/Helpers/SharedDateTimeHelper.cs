@@ -7,6 +7,8 @@ public static class SharedDateTimeHelper
     /// </summary>
     public static DateTime ToDate(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
 
+    public static DateTime ToDate(this DateTime time) => time.Date;
+
     public static DateTime ToDateTime(this DateOnly date) => date.ToDateTime(TimeOnly.MinValue);
 
     public static DateOnly ToDateOnly(this DateTime time) => DateOnly.FromDateTime(time);
