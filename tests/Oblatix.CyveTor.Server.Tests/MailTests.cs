@@ -9,6 +9,8 @@ using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.StartupServices;
+using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
 using static Oblatix.CyveTor.Server.Tests.TimelinesTests;
@@ -112,9 +114,9 @@ public sealed class MailTests : IAsyncLifetime
         Assert.Empty((await ReadAsync(await _admin.GetAsync("ui-api/emailReportsSettings/getMailingSettings")))["reports"]!.AsArray());
     }
 
-    private static object Today(string key)
+    private static object Day(string key, DateOnly date)
     {
-        var day = DateTime.Today.ToString("yyyy-MM-dd");
+        var day = date.ToString("yyyy-MM-dd");
         return new
         {
             timelineKey = key, currentUpdateKey = (string?)null, newUpdateKey = "k1", updateData = "k1", clientEnvironment = new { deviceName = "Laptop" },
@@ -128,7 +130,7 @@ public sealed class MailTests : IAsyncLifetime
     {
         await SaveAccountAsync();
         var (id, key) = await GetTimelineAsync(_admin);
-        (await _admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", Today(key))).EnsureSuccessStatusCode();
+        (await _admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", Day(key, DateOnly.FromDateTime(DateTime.Today)))).EnsureSuccessStatusCode();
         (await SaveRuleAsync("ann@example.com", "isAnnualSelected")).EnsureSuccessStatusCode();
         var rule = (await ReadAsync(await _admin.GetAsync("ui-api/emailReportsSettings/getMailingSettings")))["reports"]![0]!["id"]!.GetValue<string>();
 
@@ -151,16 +153,21 @@ public sealed class MailTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ScheduledRunSendsADueWeeklyReportOnceAndStampsIt()
+    public async Task ScheduledRunSendsADueWeeklyReportOfLastWeekOnceAndStampsIt()
     {
         await SaveAccountAsync();
+        var (id, key) = await GetTimelineAsync(_admin);
+        (await _admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", Day(key, DateOnly.FromDateTime(DateTime.Today).WeekStart(DayOfWeek.Monday).AddDays(-6))))
+            .EnsureSuccessStatusCode();
         (await SaveRuleAsync("ann@example.com")).EnsureSuccessStatusCode();
-        var mailer = _server.App.Services.GetRequiredService<Mailer>();
+        var run = _server.App.Services.GetServices<IStartupService>().OfType<MailerStartupService>().Single();
 
-        await mailer.SendMailsAsync(default);
-        await mailer.SendMailsAsync(default);
+        await run.SendMailsAsync(default);
+        await run.SendMailsAsync(default);
 
-        Assert.StartsWith("Report for ", Assert.Single(Received()).Subject);
+        var mail = Assert.Single(Received());
+        Assert.StartsWith("Report for ", mail.Subject);
+        Assert.Contains("<td>Visual Studio Code</td><td>2.5 h</td>", mail.HtmlBody);
         var state = Assert.Single(_server.App.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().GetEmailReportingStateReports());
         Assert.Equal(DateTime.Today, state.WeeklyLastSent?.Date);
     }
