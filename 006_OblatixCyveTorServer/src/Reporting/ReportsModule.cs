@@ -1,10 +1,14 @@
 using Autofac;
 using Oblatix.CyveTor.Server.Client;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Overtime;
+using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Usage;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries.ActiveUsers;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
+using Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.StartEnd;
 using Oblatix.CyveTor.Server.WorkFreeDays;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.LastActiveTime;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.TopGroups;
@@ -18,6 +22,8 @@ public class ReportsModule : Module
 {
     protected override void Load(ContainerBuilder builder)
     {
+        builder.RegisterType<OvertimeService>().InstancePerLifetimeScope();
+        builder.RegisterType<UsageControllerService>().InstancePerLifetimeScope();
         builder.RegisterType<WorkFreeDaysService>().SingleInstance();
         builder.RegisterType<RangeServiceProvider>().SingleInstance();
         builder.RegisterType<ClientContextAccessor>().As<IClientContextAccessor>().SingleInstance();
@@ -28,5 +34,7 @@ public class ReportsModule : Module
         builder.RegisterType<GroupDayWorkSummaryReport>().InstancePerLifetimeScope();
         builder.RegisterType<TopGroupsReports>().InstancePerLifetimeScope();
         builder.RegisterType<LastActiveTimeReport>().InstancePerLifetimeScope();
+        builder.RegisterType<ActiveUserReader>().InstancePerLifetimeScope();
+        builder.RegisterModule<StartEndModule>();
     }
 }
