@@ -7,9 +7,12 @@ using MimeKit;
 using netDumbster.smtp;
 using Oblatix.CyveTor.Server.Mailing;
 using Oblatix.CyveTor.Server.Settings;
+using Oblatix.CyveTor.Server.ServerTagging;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.StartupServices;
+using Oblatix.CyveTor.Shared.Tagging;
+using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Users;
 using Xunit;
@@ -131,6 +134,9 @@ public sealed class MailTests : IAsyncLifetime
         await SaveAccountAsync();
         var (id, key) = await GetTimelineAsync(_admin);
         (await _admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", Day(key, DateOnly.FromDateTime(DateTime.Today)))).EnsureSuccessStatusCode();
+        var tags = await _server.App.Services.GetRequiredService<ServerTagTimelineService>().EnsureServerTagTimelineCreatedForUserAsync(new() { UserId = 1 });
+        await _server.App.Services.GetRequiredService<TagService>().SaveAsync(tags, [new TagActivityToSave(null, "Work, ClientA", null,
+            new ActivityTimeInterval(DateTime.Today.AddHours(8), DateTime.Today.AddHours(9)))], TagMode.Add, null, default);
         (await SaveRuleAsync("ann@example.com", "isAnnualSelected")).EnsureSuccessStatusCode();
         var rule = (await ReadAsync(await _admin.GetAsync("ui-api/emailReportsSettings/getMailingSettings")))["reports"]![0]!["id"]!.GetValue<string>();
 
@@ -140,7 +146,8 @@ public sealed class MailTests : IAsyncLifetime
         var mails = Received().OrderBy(m => m.To.ToString()).ToArray();
         Assert.Equal(["Report for " + DateTime.Today.Year, "CyveTor report for " + DateTime.Today.AddMonths(-1).ToString("MMMM yyyy", CultureInfo.GetCultureInfo("en"))],
             mails.Select(m => m.Subject));
-        Assert.Contains("Visual Studio Code", mails[0].HtmlBody);
+        Assert.Contains("<td>Visual Studio Code</td><td>2.5 h</td><td>100 %</td>", mails[0].HtmlBody);
+        Assert.Contains("<td>Work</td><td>1:00</td><td>100 %</td>", mails[0].HtmlBody);
         Assert.Contains("2:30", mails[0].HtmlBody);
     }
 
