@@ -45,7 +45,7 @@ public class DayWorkSummaryCalculator(
 
         var timelines = (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(filter ?? (_ => true)).ToArray();
         var publishKeys = timelines.Select(t => t.PublishKey).ToArray();
-        var activities = (await activityReportDatabase.GetActivitiesAsync(publishKeys, DayStart(from, shift), DayStart(to.AddDays(1), shift), cancellationToken)
+        var activities = (await activityReportDatabase.GetActivitiesAsync(publishKeys, from.RealDayStartTime(shift), to.RealDayEndTime(shift), cancellationToken)
                 .ConfigureAwait(false))
             .Where(a => a.IsActive && a.Group != null && ActiveTimeReportGroupTypes.Contains(a.Group.ReportGroupType))
             .ToLookup(a => a.PublishKey);
@@ -76,7 +76,7 @@ public class DayWorkSummaryCalculator(
                 var midnight = date.ToDateTime(TimeOnly.MinValue);
                 var intervals = userActivities
                     .Where(a => hoursOfDay == null || hoursOfDay.ContainsStartHour(new TimeOnlyHours(a.StartTime.Hour)))
-                    .Select(a => Interval.Create(a.StartTime, a.EndTime).Clip(DayStart(date, shift), DayStart(date.AddDays(1), shift)))
+                    .Select(a => Interval.Create(a.StartTime, a.EndTime).Clip(date.RealDayStartTime(shift), date.RealDayEndTime(shift)))
                     .OfType<Interval<DateTime>>()
                     .JoinIntervals()
                     .ToArray();
@@ -115,8 +115,6 @@ public class DayWorkSummaryCalculator(
             }).ToArray();
         });
     }
-
-    private static DateTime DayStart(DateOnly date, DayStartShift shift) => date.ToDateTime(TimeOnly.MinValue).AddHours(shift.Hours);
 
     /// <summary>
     /// The clock time of a time of the day that starts at the midnight given; the end of a day is 86400.

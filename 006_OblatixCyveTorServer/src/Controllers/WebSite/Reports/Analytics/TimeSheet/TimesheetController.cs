@@ -36,8 +36,8 @@ public class TimesheetController(
         var translation = await translationCache.GetTranslationAsync(false, cancellationToken);
         var filter = await controllerTimelineFilterFactory.CreateTimelineFilterAsync(Operation.ViewTimelines, teamId, userIds, false, cancellationToken);
         var publishKeys = (await timelineService.GetTimelinesAsync(cancellationToken)).Where(filter).Select(t => t.PublishKey).ToArray();
-        var start = from.ToDateTime(TimeOnly.MinValue).AddHours(shift.Hours);
-        var end = to.ToDateTime(TimeOnly.MinValue).AddDays(1).AddHours(shift.Hours);
+        var start = from.RealDayStartTime(shift);
+        var end = to.RealDayEndTime(shift);
         var activities = (await activityReportDatabase.GetActivitiesAsync(publishKeys, start, end, cancellationToken))
             .Where(a => a.Group?.ReportGroupType == ReportGroupType.Tag)
             .Select(a => (Activity: a, Start: a.StartTime < start ? start : a.StartTime, End: a.EndTime > end ? end : a.EndTime))

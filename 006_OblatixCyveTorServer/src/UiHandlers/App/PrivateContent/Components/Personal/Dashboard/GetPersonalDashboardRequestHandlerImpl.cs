@@ -71,8 +71,8 @@ public class GetPersonalDashboardRequestHandler(
     /// </summary>
     private async Task<PersonalDashboardUntaggedTimeModel> GetUntaggedTimeAsync(int userId, DateOnly date, DayStartShift shift, CancellationToken cancellationToken)
     {
-        var start = date.ToDateTime(TimeOnly.MinValue).AddHours(shift.Hours);
-        var end = start.AddDays(1);
+        var start = date.RealDayStartTime(shift);
+        var end = date.RealDayEndTime(shift);
         var activities = new List<Shared.Reporting.ActivityReport.ActivityReportActivity>();
         foreach (var timeline in (await timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(t => t.OwnerId == userId))
         {
