@@ -57,5 +57,5 @@ public class TagReports(IActivityReportDatabase activityReportDatabase)
 
     private static DateTime Column(DateTime time, TagReportTotalBy totalBy) => totalBy == TagReportTotalBy.ByMonthForMonthlyInterval
         ? new DateTime(time.Year, time.Month, 1)
-        : time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
+        : DateOnly.FromDateTime(time).WeekStart(DayOfWeek.Monday).ToDateTime(TimeOnly.MinValue);
 }

@@ -87,7 +87,7 @@ public class TimesheetController(
     /// </summary>
     private static string GetPeriod(DateOnly date, TotalType totalBy, DayOfWeek firstDayOfWeek) => totalBy switch
     {
-        TotalType.Week => date.AddDays(-(((int)date.DayOfWeek - (int)firstDayOfWeek + 7) % 7)).ToString("yyyy-MM-dd"),
+        TotalType.Week => date.WeekStart(firstDayOfWeek).ToString("yyyy-MM-dd"),
         TotalType.Month => date.ToString("yyyy-MM"),
         _ => date.ToString("yyyy-MM-dd"),
     };

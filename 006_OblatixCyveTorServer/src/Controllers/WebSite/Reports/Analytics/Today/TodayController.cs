@@ -11,6 +11,7 @@ using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Reporting.ReportQueries.LastActiveTime;
+using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Users;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -37,9 +38,9 @@ public class TodayController(
         var today = clientContextAccessor.Context.Time.ToDateOnly();
         var day = date ?? today;
         var settings = globalAppSettings.GetSnapshot();
-        var weekStart = day.AddDays(-(((int)day.DayOfWeek - (int)settings.GetGeneralFirstDayOfWeek() + 7) % 7));
-        var monthStart = new DateOnly(day.Year, day.Month, 1);
-        var query = DayWorkSummaryQuery.GroupByUser(weekStart < monthStart ? weekStart : monthStart, day, null, true) with
+        var weekStart = day.WeekStart(settings.GetGeneralFirstDayOfWeek());
+        var monthStart = day.MonthStart();
+        var query = DayWorkSummaryQuery.GroupByUser(DateOnlyHelper.Min(weekStart, monthStart), day, null, true) with
         {
             Filter = await controllerTimelineFilterFactory.CreateTimelineFilterAsync(Operation.ViewTimelines, teamId, userIds, false, cancellationToken)
         };
