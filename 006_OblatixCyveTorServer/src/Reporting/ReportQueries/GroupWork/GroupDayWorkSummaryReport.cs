@@ -20,6 +20,15 @@ public class GroupDayWorkSummary : DayWorkSummary
 /// <param name="GroupId">"" for all, the team id, the user id, or "userId;environmentId" for a device.</param>
 public record DayWorkSummaryGroup(string GroupId, string Name);
 
+public static class GroupedDayWorkSummaries
+{
+    /// <summary>
+    /// The day summaries of all groups together, by date.
+    /// </summary>
+    public static ILookup<DateOnly, GroupDayWorkSummary> ByDate(this Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> groupedDayWorkSummaries) =>
+        groupedDayWorkSummaries.Values.SelectMany(d => d).SelectMany(d => d.Value, (d, summary) => (d.Key, summary)).ToLookup(a => a.Key, a => a.summary);
+}
+
 public record GroupDayWorkSummaryQuery(
     DateOnly From,
     DateOnly To,

@@ -17,13 +17,12 @@ public record OvertimeDetails(DateOnly Date, int? StartTime, int? EndTime, int W
         Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> groupedDayWorkSummaries,
         DateOnly from, DateOnly toDate, DateOnly today, bool isTodayFirstInRange, bool includeLeaveType)
     {
-        var byDate = groupedDayWorkSummaries.Values.SelectMany(a => a)
-            .GroupBy(a => a.Key, a => a.Value).ToDictionary(a => a.Key, a => a.SelectMany(s => s).ToArray());
+        var byDate = groupedDayWorkSummaries.ByDate();
         return from.Through(toDate)
             .Where(date => OvertimeResult.IsCounted(date, today, isTodayFirstInRange) && (daysOfWeek is not { Length: > 0 } || daysOfWeek.Contains(date.DayOfWeek)))
             .Select(date =>
             {
-                var summaries = byDate.GetValueOrDefault(date) ?? [];
+                var summaries = byDate[date].ToArray();
                 var intervals = summaries.Where(s => s.DayInterval != null).Select(s => s.DayInterval!).ToArray();
                 var work = summaries.Sum(s => (int)s.WorkTime);
                 return new OvertimeDetails(date,

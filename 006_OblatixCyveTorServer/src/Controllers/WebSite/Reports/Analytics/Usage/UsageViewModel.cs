@@ -22,13 +22,12 @@ public class UsageViewModel
         IReadOnlyDictionary<DateOnly, WorkDayWithName> additionalWorkDays,
         Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> groupedDayWorkSummaries, bool shouldIncludeLeave)
     {
-        var byDate = groupedDayWorkSummaries.Values.SelectMany(a => a)
-            .GroupBy(a => a.Key, a => a.Value).ToDictionary(a => a.Key, a => a.SelectMany(s => s).ToArray());
+        var byDate = groupedDayWorkSummaries.ByDate();
         var items = from.Through(to)
             .Where(date => daysOfWeek is not { Length: > 0 } || daysOfWeek.Contains(date.DayOfWeek))
             .Select(date =>
             {
-                var summaries = byDate.GetValueOrDefault(date) ?? [];
+                var summaries = byDate[date].ToArray();
                 var active = summaries.Sum(s => (int)s.ActiveTime);
                 var away = summaries.Sum(s => (int)s.AwayTime);
                 return new UsageDetailsGridDataItem(date, active, summaries.Sum(s => s.Interruptions), away, GetPercentAway(active, away),

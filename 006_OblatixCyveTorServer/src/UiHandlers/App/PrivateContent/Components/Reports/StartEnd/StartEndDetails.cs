@@ -29,11 +29,11 @@ public class StartEndDetails
         var presence = userId == null
             ? new Tuple<int?, int?>(requiredPresenceFrom, requiredPresenceTo)
             : CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(userId.Value, requiredPresenceFrom, requiredPresenceTo, expectedPresenceByUser);
-        var summaries = groupedDayWorkSummaries.Values.SelectMany(d => d).ToLookup(d => d.Key, d => d.Value);
+        var summaries = groupedDayWorkSummaries.ByDate();
 
         var items = from.Through(to).Where(date => daysOfWeek == null || daysOfWeek.Contains(date.DayOfWeek)).Select(date =>
         {
-            var days = summaries[date].SelectMany(d => d).ToArray();
+            var days = summaries[date].ToArray();
             var worked = days.Where(d => d.DayInterval != null).ToArray();
             var isWorkDay = rangeService.IsWorkDay(date);
             var duration = worked.Length == 0 ? null : (int?)worked.Average(d => (int)d.WorkTime);
