@@ -1,12 +1,9 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Overtime;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.TimeSheet;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
-using Oblatix.CyveTor.Server.Settings;
-using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
@@ -26,24 +23,12 @@ public class AnalyticsViewsTests
 {
     private const string Range = "from=2025-03-03&to=2025-03-05";
 
-    private static async Task<(RunningServer Server, HttpClient Admin)> StartAsync()
-    {
-        var server = await RunningServer.StartAsync();
-        var admin = await server.AddAdministratorAsync();
-        var (id, key) = await GetTimelineAsync(admin);
-        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", TwoDays(key, null, "k1")));
-        using var updater = await server.App.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync();
-        updater.SetWorkTimeExpectedWorkHours(new WorkTimeExpectedWorkHours(true, 8));
-        await updater.CommitAsync();
-        return (server, admin);
-    }
-
     private static long[] Numbers(JsonNode? node, params string[] names) => [.. names.Select(n => node![n]!.GetValue<long>())];
 
     [Fact]
     public async Task OvertimeIsWorkLessExpectedPerGroupAndDayAndExported()
     {
-        var (server, admin) = await StartAsync();
+        var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
         await using var _ = server;
 
         var overtime = await ReadAsync(await admin.GetAsync($"ui-api/analytics/overtime?{Range}&groupBy=User"));
@@ -60,7 +45,7 @@ public class AnalyticsViewsTests
     [Fact]
     public async Task UsageCountsActiveInterruptionsAndAwayPerDayAndExportsThem()
     {
-        var (server, admin) = await StartAsync();
+        var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
         await using var _ = server;
 
         var usage = (await ReadAsync(await admin.GetAsync($"ui-api/analytics/usage?{Range}")))[""]!;
@@ -75,7 +60,7 @@ public class AnalyticsViewsTests
     [Fact]
     public async Task TodayGivesARowPerUserWithTheDayAndTheWeekAndMonthBalances()
     {
-        var (server, admin) = await StartAsync();
+        var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
         await using var _ = server;
 
         var row = Assert.Single((await ReadAsync(await admin.GetAsync("ui-api/analytics/today?date=2025-03-04"))).AsArray())!;
@@ -91,7 +76,7 @@ public class AnalyticsViewsTests
     [Fact]
     public async Task TimesheetHasARowPerTagCombinationWithDayTotalsAndATotalsRow()
     {
-        var (server, admin) = await StartAsync();
+        var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
         await using var _ = server;
         var tags = await server.App.Services.GetRequiredService<ServerTagTimelineService>().EnsureServerTagTimelineCreatedForUserAsync(new() { UserId = 1 });
         TagActivityToSave Tag(string name, int from, int to) =>

@@ -18,7 +18,10 @@ namespace Oblatix.CyveTor.Server.Tests;
 /// </summary>
 public class ReportJobsTests
 {
-    private static async Task<(RunningServer Server, HttpClient Admin)> StartWithTwoDaysAsync(Action<IGlobalAppSettingsUpdater>? settings = null)
+    /// <summary>
+    /// A server with the administrator's <see cref="TimelinesTests.TwoDays" /> and 8 expected hours, and the settings given.
+    /// </summary>
+    internal static async Task<(RunningServer Server, HttpClient Admin)> StartWithTwoDaysAsync(Action<IGlobalAppSettingsUpdater>? settings = null)
     {
         var server = await RunningServer.StartAsync();
         var admin = await server.AddAdministratorAsync();
