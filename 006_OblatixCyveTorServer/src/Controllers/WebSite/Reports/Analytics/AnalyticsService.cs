@@ -1,4 +1,5 @@
 using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
+using Oblatix.CyveTor.Server.Reporting.ReportQueries;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.CommonQueries;
@@ -18,7 +19,7 @@ public class AnalyticsService(ITimelineService timelineService, ControllerTimeli
     /// <summary>
     /// Time in applications and on web sites is active time at the computer.
     /// </summary>
-    public ReportGroupType[] GetActiveTimeReportGroupTypes() => [ReportGroupType.Application, ReportGroupType.WebSite];
+    public ReportGroupType[] GetActiveTimeReportGroupTypes() => [.. DayWorkSummaryCalculator.ActiveTimeReportGroupTypes];
 
     public Task<CommonReportQuery> CreateReportQueryAsync(ReportGroupType reportGroupType, int? teamId = null, string[]? userIds = null,
         CancellationToken cancellationToken = default, bool checkPrimaryTeamOnly = false) =>
