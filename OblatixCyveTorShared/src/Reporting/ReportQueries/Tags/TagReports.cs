@@ -33,11 +33,7 @@ public class TagReports(IActivityReportDatabase activityReportDatabase)
         var from = query.From.Date;
         var to = query.To.Date.AddDays(1);
         var activities = (await activityReportDatabase.GetActivitiesAsync(query.CommonReportQuery.PublishKeys, from, to, cancellationToken).ConfigureAwait(false))
-            .Where(a => query.CommonReportQuery.Counts(a.Group?.ReportGroupType)
-                        && (query.DaysOfWeek == null || query.DaysOfWeek.Contains(a.StartTime.DayOfWeek))
-                        && (query.MonthsOfYear == null || query.MonthsOfYear.Contains(a.StartTime.Month))
-                        && (query.DaysOfMonth == null || query.DaysOfMonth.Contains(a.StartTime.Day))
-                        && (query.HoursOfDay == null || query.HoursOfDay.ContainsStartHour(new TimeOnlyHours(a.StartTime.Hour))))
+            .Where(a => query.CommonReportQuery.Counts(a, query.DaysOfWeek, query.MonthsOfYear, query.DaysOfMonth, query.HoursOfDay))
             .ToArray();
         var columns = activities.Select(a => Column(a.StartTime, query.TotalBy)).Distinct().Order().ToList();
         var rows = activities.GroupBy(a => a.Group!.Name ?? a.Group.Key ?? "").OrderBy(g => g.Key).ToArray();

@@ -34,11 +34,7 @@ public class TopGroupsReports(IActivityReportDatabase activityReportDatabase)
         var activities = await activityReportDatabase.GetActivitiesAsync(query.CommonReportQuery.PublishKeys, query.From, query.To, cancellationToken)
             .ConfigureAwait(false);
         var groups = activities
-            .Where(a => query.CommonReportQuery.Counts(a.Group?.ReportGroupType)
-                        && (query.DaysOfWeek == null || query.DaysOfWeek.Contains(a.StartTime.DayOfWeek))
-                        && (query.MonthsOfYear == null || query.MonthsOfYear.Contains(a.StartTime.Month))
-                        && (query.DaysOfMonth == null || query.DaysOfMonth.Contains(a.StartTime.Day))
-                        && (query.HoursOfDay == null || query.HoursOfDay.ContainsStartHour(new TimeOnlyHours(a.StartTime.Hour))))
+            .Where(a => query.CommonReportQuery.Counts(a, query.DaysOfWeek, query.MonthsOfYear, query.DaysOfMonth, query.HoursOfDay))
             .GroupBy(a => (a.Group!.ReportGroupType, Key: a.Group.Key ?? a.Group.Name ?? ""))
             .Select(g => new GroupReportResult(g.Key.ReportGroupType, g.Key.Key, g.First().Group!.Name ?? g.Key.Key,
                 g.Sum(a => (Clip(a.EndTime, query) - Clip(a.StartTime, query)).TotalHours),
