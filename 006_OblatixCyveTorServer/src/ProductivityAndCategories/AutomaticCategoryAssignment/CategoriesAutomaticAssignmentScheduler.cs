@@ -1,3 +1,5 @@
+using Oblatix.CyveTor.Shared.AsyncHelpers;
+
 namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssignment;
 
 /// <summary>
@@ -7,7 +9,7 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
 public class CategoriesAutomaticAssignmentScheduler(CategoriesAutomaticAssignmentService service, ILogger<CategoriesAutomaticAssignmentScheduler> logger)
 {
     private static readonly TimeSpan Period = TimeSpan.FromHours(1);
-    private readonly SemaphoreSlim _runLock = new(1, 1);
+    private readonly AsyncLock _runLock = new();
     private readonly CancellationTokenSource _stopping = new();
     private Timer? _timer;
 
@@ -17,11 +19,7 @@ public class CategoriesAutomaticAssignmentScheduler(CategoriesAutomaticAssignmen
 
     public void Schedule(TimeSpan delay) => _timer?.Change(delay, Period);
 
-    public async Task<IDisposable> PauseAsync()
-    {
-        await _runLock.WaitAsync().ConfigureAwait(false);
-        return new Pause(_runLock);
-    }
+    public Task<IDisposable> PauseAsync() => _runLock.LockAsync();
 
     public async Task StopAsync()
     {
@@ -31,14 +29,15 @@ public class CategoriesAutomaticAssignmentScheduler(CategoriesAutomaticAssignmen
             await _timer.DisposeAsync().ConfigureAwait(false);
         }
 
-        await _runLock.WaitAsync().ConfigureAwait(false);
+        await _runLock.LockAsync().ConfigureAwait(false);
     }
 
     private async Task RunAsync()
     {
+        IDisposable runLock;
         try
         {
-            await _runLock.WaitAsync(_stopping.Token).ConfigureAwait(false);
+            runLock = await _runLock.LockAsync(_stopping.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -60,20 +59,7 @@ public class CategoriesAutomaticAssignmentScheduler(CategoriesAutomaticAssignmen
         finally
         {
             IsRunning = false;
-            _runLock.Release();
-        }
-    }
-
-    private sealed class Pause(SemaphoreSlim runLock) : IDisposable
-    {
-        private int _disposed;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _disposed, 1) == 0)
-            {
-                runLock.Release();
-            }
+            runLock.Dispose();
         }
     }
 }
