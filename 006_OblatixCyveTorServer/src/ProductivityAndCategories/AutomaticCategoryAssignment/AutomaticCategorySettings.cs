@@ -8,21 +8,18 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
 /// </summary>
 public record AutomaticCategorySetting(int Id, string Name, string TranslationKey, string? ProductivityType, string Color);
 
-public static class AutomaticCategorySettingsExtensions
+public static class AutomaticCategoriesSettingsExtensions
 {
+    private const string Key = "productivityAndCategories.categories.automatic";
+
     public static AutomaticCategorySetting[]? GetAutomaticCategories(this IGlobalAppSettingsSnapshot snapshot) =>
-        snapshot.Get<AutomaticCategorySetting[]>("productivityAndCategories.categories.automatic");
+        snapshot.Get<AutomaticCategorySetting[]>(Key);
 
     /// <summary>
     /// Automatic categories are not the administrator's own, so they count as default ones.
     /// </summary>
     public static IEnumerable<Category> GetAutomaticCategoriesAsCategories(this IGlobalAppSettingsSnapshot snapshot, ITranslation translation) =>
         (snapshot.GetAutomaticCategories() ?? []).Select(c => new Category(c.Id, c.Name, c.Color, true));
-}
-
-public static class AutomaticCategoriesSettingsExtensions
-{
-    private const string Key = "productivityAndCategories.categories.automatic";
 
     public static bool GetAutomaticCategoriesEnabled(this IGlobalAppSettingsSnapshot snapshot) =>
         snapshot.Get<bool?>("productivityAndCategories.automaticCategories.enabled") ?? false;
