@@ -25,15 +25,7 @@ public class SettingsService(GlobalAppSettings appSettings)
     private async Task SaveAsync(string key, object? value)
     {
         using var updater = await appSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None).ConfigureAwait(false);
-        if (value == null)
-        {
-            updater.Delete(key);
-        }
-        else
-        {
-            updater.Update(key, value);
-        }
-
+        updater.Update(key, value, UpdateOptions.RemoveIfNull);
         await updater.CommitAsync(CancellationToken.None).ConfigureAwait(false);
     }
 }
