@@ -1,3 +1,6 @@
+using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Time;
+
 namespace Oblatix.CyveTor.Server.Mailing;
 
 /// <summary>
@@ -12,7 +15,7 @@ public class MailPeriod
         var today = now.Date;
         var currentStart = reportType switch
         {
-            MailReportType.Weekly => today.AddDays(-(((int)today.DayOfWeek - (int)firstDayOfWeek + 7) % 7)),
+            MailReportType.Weekly => today.ToDateOnly().WeekStart(firstDayOfWeek).ToDateTime(TimeOnly.MinValue),
             MailReportType.Monthly => new DateTime(today.Year, today.Month, 1),
             _ => new DateTime(today.Year, 1, 1),
         };
