@@ -23,12 +23,22 @@ public class SqlDatabases
 
     public SqlDatabase Get(DatabaseTypes databaseType) => _databases.GetOrAdd(databaseType, Create);
 
+    /// <summary>
+    /// The dialect and connection string of a database as <paramref name="settings" /> name it: the
+    /// stored connection string, else the provider's default in <paramref name="dataFolder" />.
+    /// </summary>
+    public static (SqlDialect Dialect, string ConnectionString) GetConnection(IGlobalAppSettingsSnapshot settings, DatabaseTypes databaseType, string dataFolder)
+    {
+        var info = settings.GetConnectionInfo(databaseType);
+        var dialect = SqlDialect.ForProvider(info.Provider);
+        var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(dataFolder, databaseType)
+            ?? throw new InvalidOperationException($"The settings file has no connection string for the {databaseType} database");
+        return (dialect, connectionString);
+    }
+
     private SqlDatabase Create(DatabaseTypes databaseType)
     {
-        var info = _settingsFile.GetSnapshot().GetConnectionInfo(databaseType);
-        var dialect = SqlDialect.ForProvider(info.Provider);
-        var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(_dataFolder, databaseType)
-            ?? throw new InvalidOperationException($"The settings file has no connection string for the {databaseType} database");
+        var (dialect, connectionString) = GetConnection(_settingsFile.GetSnapshot(), databaseType, _dataFolder);
         return new SqlDatabase(dialect, connectionString, databaseType == DatabaseTypes.Core ? [dialect.CreateDocumentsTable] : dialect.CreateReportsTables);
     }
 }

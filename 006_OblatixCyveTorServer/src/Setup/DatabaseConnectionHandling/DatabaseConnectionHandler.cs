@@ -2,7 +2,6 @@ using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.Databases.Sql;
 
 namespace Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 
@@ -42,10 +41,7 @@ public class DatabaseConnectionHandler(
         var settings = new DynamicSettingsSnapshot((SettingsScope.Global, candidate));
         foreach (var databaseType in Enum.GetValues<DatabaseTypes>())
         {
-            var info = settings.GetConnectionInfo(databaseType);
-            var dialect = SqlDialect.ForProvider(info.Provider);
-            var connectionString = info.ConnectionString ?? dialect.GetDefaultConnectionString(Paths.DataFolder, databaseType)
-                ?? throw new InvalidOperationException($"No connection string for the {databaseType} database");
+            var (dialect, connectionString) = SqlDatabases.GetConnection(settings, databaseType, Paths.DataFolder);
             await using var connection = dialect.CreateConnection(connectionString);
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
