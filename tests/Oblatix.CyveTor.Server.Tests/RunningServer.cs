@@ -32,6 +32,12 @@ public sealed class RunningServer : IAsyncDisposable
 
     private bool OwnsDataFolder { get; init; }
 
+    /// <summary>
+    /// The PostgreSQL server that .ci/run starts, as an Npgsql connection string of a user that may create databases.
+    /// </summary>
+    public static string PostgresConnectionString => Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
+        ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does");
+
     public static async Task<RunningServer> StartAsync(string command = "start", string? dataFolder = null)
     {
         var ownsDataFolder = dataFolder == null;

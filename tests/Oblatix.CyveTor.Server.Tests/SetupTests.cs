@@ -50,8 +50,7 @@ public class SetupTests
     [Fact]
     public async Task PostgreSqlNewDatabasesThenExistingOnes()
     {
-        var admin = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
-            ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does"));
+        var admin = new NpgsqlConnectionStringBuilder(RunningServer.PostgresConnectionString);
         var name = "setup" + Guid.NewGuid().ToString("N")[..8];
         var info = new DatabaseSetupConnectionInfo("PostgreSql", $"{admin.Host}:{admin.Port}", name, "p'w;=", name + "core", name + "reports");
 
@@ -76,8 +75,7 @@ public class SetupTests
     [Fact]
     public async Task WrongAdministratorPasswordIsRefusedWithTheServersMessage()
     {
-        var admin = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
-            ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does"));
+        var admin = new NpgsqlConnectionStringBuilder(RunningServer.PostgresConnectionString);
         using var services = new DatabaseServiceProviderFactory().Create("PostgreSql");
 
         var error = await Assert.ThrowsAsync<PostgresException>(() =>

@@ -123,8 +123,7 @@ public class StorageTests
     /// </summary>
     internal static async Task PointSettingsFileAtNewPostgresDatabasesAsync(string dataFolder)
     {
-        var server = Environment.GetEnvironmentVariable("CYVETOR_TEST_POSTGRES")
-            ?? throw new InvalidOperationException("CYVETOR_TEST_POSTGRES is not set: start PostgreSQL as .ci/run does");
+        var server = RunningServer.PostgresConnectionString;
         var settings = new DynamicSettings().Update("database.provider", "PostgreSql");
         await using var connection = new NpgsqlConnection(server);
         await connection.OpenAsync();
