@@ -1,14 +1,15 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Modules;
+using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
-/// What both hosts share: the data folder, the settings file, the listening address and the
-/// Autofac container.
+/// What both hosts share: the data folder, the settings file, the listening address, the
+/// translations and the Autofac container.
 /// </summary>
 public static class HostBuilderFactory
 {
@@ -32,6 +33,8 @@ public static class HostBuilderFactory
         {
             container.RegisterInstance(settingsFile);
             container.RegisterType<StartupServiceController>().AsSelf().As<IHostedService>().SingleInstance();
+            container.RegisterType<TranslationService>().SingleInstance();
+            container.RegisterType<LanguagesEnumerator>().SingleInstance();
             configureContainer(container);
         });
         return builder;

@@ -26,8 +26,6 @@ public static class ServerHost
     {
         var builder = HostBuilderFactory.Create(args, container =>
         {
-            container.RegisterType<TranslationService>().SingleInstance();
-            container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.RegisterType<TranslationCache>().SingleInstance();
             SetupHost.RegisterDatabaseServices(container);
             container.RegisterModule<AdminModule>();

@@ -1,6 +1,5 @@
 using System.Reactive.Subjects;
 using Autofac;
-using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Server.Databases;
 using Oblatix.CyveTor.Server.Setup;
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
@@ -24,8 +23,6 @@ public static class SetupHost
     {
         var builder = HostBuilderFactory.Create(args, container =>
         {
-            container.RegisterType<TranslationService>().SingleInstance();
-            container.RegisterType<LanguagesEnumerator>().SingleInstance();
             container.Register(c => new SetupDatabaseServiceProvider(
                     c.Resolve<ILifetimeScope>(), c.Resolve<SettingsFileUpdater>(), RegisterDatabaseServices, c.Resolve<ILogger<SetupDatabaseServiceProvider>>()))
                 .AsSelf().As<ISetupDatabaseServiceProvider>().As<IHostedService>().SingleInstance();
