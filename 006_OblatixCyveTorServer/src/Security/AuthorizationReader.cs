@@ -24,16 +24,9 @@ public class AuthorizationReader(ServerRoleDatabase serverRoleDatabase)
     /// </summary>
     public async Task<ServerUser[]> GetAuthorizedUsersAsync(ResourceKey resource, Operation operation, IEnumerable<ServerUser> users, CancellationToken cancellationToken = default)
     {
-        var result = new List<ServerUser>();
-        foreach (var user in users)
-        {
-            var roles = await serverRoleDatabase.GetUserRolesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
-            if (roles.Any(r => r.Resource == resource && ServerRole.Get(r.RoleId).Operations.Contains(operation)))
-            {
-                result.Add(user);
-            }
-        }
-
-        return result.ToArray();
+        var roles = await serverRoleDatabase.GetAllUserRolesAsync(cancellationToken).ConfigureAwait(false);
+        return users
+            .Where(user => roles.GetValueOrDefault(user.UserId, []).Any(r => r.Resource == resource && ServerRole.Get(r.RoleId).Operations.Contains(operation)))
+            .ToArray();
     }
 }
