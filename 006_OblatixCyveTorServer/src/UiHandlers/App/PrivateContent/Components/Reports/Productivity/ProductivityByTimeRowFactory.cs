@@ -54,9 +54,8 @@ public static class ProductivityByTimeRowFactory
 
 		foreach (var time in times.OrderBy(x => x.Date))
 		{
-			// Times are sorted by date so an interval closes once a later date appears; this
-			// assumes each time falls in the next interval, so a gap spanning intervals shifts
-			// totals into an earlier row.
+			// Times are sorted by date so an interval closes once a later date appears; a gap
+			// spanning intervals closes each of them in turn.
 			while (time.Date > currentInterval.End)
 			{
 				yield return GetProductivityRow();
