@@ -85,10 +85,12 @@ public class AnalyticsViewsTests
 
         var text = (await ReadAsync(await admin.GetAsync("ui-api/analytics/timesheet?from=2025-03-03&to=2025-03-04&totalBy=Day"))).AsArray();
         var export = (await ReadAsync(await admin.GetAsync("ui-api/analytics/timesheet?from=2025-03-03&to=2025-03-04&totalBy=Day&export=true"))).AsArray();
+        var plain = (await ReadAsync(await admin.GetAsync("ui-api/analytics/timesheet?from=2025-03-03&to=2025-03-04"))).AsArray();
 
         Assert.Equal(["Tag 1", "Tag 2", "2025-03-03", "2025-03-04", "Total"], text[0]!.AsArray().Select(h => h!["value"]!.GetValue<string>()));
         Assert.Equal("""["Work","ClientA","2:00","0:00","2:00"]""", text[2]!.ToJsonString());
         Assert.Equal("""["Total","","3:00","0:00","3:00"]""", export[3]!.ToJsonString());
+        Assert.Equal("""["Total","","3:00"]""", plain[3]!.ToJsonString());
     }
 
     [Fact]

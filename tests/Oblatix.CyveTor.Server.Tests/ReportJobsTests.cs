@@ -60,12 +60,22 @@ public class ReportJobsTests
     {
         var (server, admin) = await StartWithTwoDaysAsync();
         await using var _ = server;
+        var (id, key) = await GetTimelineAsync(admin, environmentId: "desktop");
+        await ReadAsync(await admin.PostAsJsonAsync($"api/timelines/{id}/activityUpdates", new
+        {
+            timelineKey = key, newUpdateKey = "n1", groups = new[] { new { id = "g1", displayName = "docs.example.net", displayKey = "docs.example.net", groupType = 3 } },
+            activities = new[]
+            {
+                new { groupId = "g1", startTime = "2025-03-05T09:00:00", endTime = "2025-03-05T09:01:00" },
+                new { groupId = "g1", startTime = "2025-03-05T10:00:00", endTime = "2025-03-05T10:05:00" },
+            },
+        }));
 
         var webSites = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForPickerRequest", new { groupType = 3 }));
         var apps = await ReadAsync(await admin.PostAsJsonAsync("ui-request/GetGroupsForAutoTagRuleGroupPickerRequest", new { timelineSchemaName = "CyveTor/Applications" }));
 
         Assert.Equal("example.org", webSites["groups"]![0]!["displayName"]!.GetValue<string>());
-        Assert.Equal(2700, L(webSites["groups"]![0]!, "totalTime"));
+        Assert.Equal((2700, 360), (L(webSites["groups"]![0]!, "totalTime"), L(webSites["groups"]![1]!, "totalTime")));
         Assert.Single(apps["groups"]!.AsArray());
         Assert.Equal(("code;Visual Studio Code", 21600L), (apps["groups"]![0]!["displayKey"]!.GetValue<string>(), L(apps["groups"]![0]!, "totalTime")));
     }
@@ -79,7 +89,7 @@ public class ReportJobsTests
 
         var report = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportsRequest", range));
         var details = await ReadAsync(await admin.PostAsJsonAsync("ui-request/StartEndReportDetailsRequest", range));
-        var export = await ReadAsync(await admin.GetAsync("ui-api/analytics/startEnd/export?from=2025-03-03&to=2025-03-05&groupBy=2"));
+        var export = await ReadAsync(await admin.GetAsync("ui-api/analytics/startEnd/export?from=2025-03-03&to=2025-03-05&groupBy=2&daysOfWeek=1,2"));
 
         var row = report["items"]![0]!;
         Assert.Equal((30600, 44550, 13950, 12150), (L(row, "averageStartTime"), L(row, "averageEndTime"), L(row, "duration"), L(row, "averageActiveTime")));
@@ -88,7 +98,7 @@ public class ReportJobsTests
         var tuesday = details["items"]![1]!;
         Assert.Equal((28800, 47700, 18900, 8 * 3600, 18900 - 28800), (L(tuesday, "startTime"), L(tuesday, "endTime"), L(tuesday, "duration"), L(tuesday, "expectedDuration"), L(tuesday, "durationDiff")));
         Assert.Null(details["items"]![2]!["startTime"]);
-        Assert.Equal(4, export.AsArray().Count);
+        Assert.Equal(3, export.AsArray().Count);
         Assert.Equal(("08:00", "13:15"), (export[2]![2]!.GetValue<string>(), export[2]![3]!.GetValue<string>()));
     }
 

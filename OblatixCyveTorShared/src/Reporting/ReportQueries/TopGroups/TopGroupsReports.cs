@@ -37,7 +37,7 @@ public class TopGroupsReports(IActivityReportDatabase activityReportDatabase)
             .Where(a => query.CommonReportQuery.Counts(a, query.DaysOfWeek, query.MonthsOfYear, query.DaysOfMonth, query.HoursOfDay))
             .GroupBy(a => (a.Group!.ReportGroupType, Key: a.Group.Key ?? a.Group.Name ?? ""))
             .Select(g => new GroupReportResult(g.Key.ReportGroupType, g.Key.Key, g.First().Group!.Name ?? g.Key.Key,
-                g.Sum(a => (Clip(a.EndTime, query) - Clip(a.StartTime, query)).TotalHours),
+                TimeSpan.FromTicks(g.Sum(a => (Clip(a.EndTime, query) - Clip(a.StartTime, query)).Ticks)).TotalHours,
                 query.Color ?? RandomColorGenerator.GetRandomColor(g.Key.Key).ToRgbString(), ReportHelper.CreateKeyHash(g.Key.Key)))
             .Where(g => g.TotalHours > 0)
             .OrderByDescending(g => g.TotalHours)

@@ -13,7 +13,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Attendanc
 public class StartEndController(StartEndService startEndService) : Controller
 {
     [HttpGet("export")]
-    public IAsyncEnumerable<object[]> Export(DateOnly from, DateOnly to, int[]? teamIds, string[]? userIds, GroupByUnit groupBy, DayOfWeek[]? daysOfWeek,
+    public IAsyncEnumerable<object[]> Export(DateOnly from, DateOnly to, int[]? teamIds, string[]? userIds, GroupByUnit groupBy, string? daysOfWeek,
         CancellationToken cancellationToken) =>
-        startEndService.GetExportTableWithDetailsForUsersAsync(from, to, teamIds!, userIds!, groupBy, daysOfWeek is { Length: > 0 } ? daysOfWeek : null!, cancellationToken);
+        startEndService.GetExportTableWithDetailsForUsersAsync(from, to, teamIds!, userIds!, groupBy, AnalyticsService.ParseDaysOfWeek(daysOfWeek)!, cancellationToken);
 }

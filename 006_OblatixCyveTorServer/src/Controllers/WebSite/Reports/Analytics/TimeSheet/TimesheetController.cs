@@ -64,17 +64,17 @@ public class TimesheetController(
                 Comments = string.Join("; ", g.Select(a => a.Notes).Where(n => !string.IsNullOrEmpty(n)).Distinct()),
             };
         }).ToList();
+        object[] totalsNames = totalBy == TotalType.None ? [] : [.. periods];
         nodes.Add(new TagNode
         {
             IsTotalsNode = true,
             Values = columns.Length == 0 ? [] : new() { [columns[0].Name] = translation.Translate("total") },
-            RoundedPartialTotals = [.. periods.Select((_, i) => nodes.Sum(n => n.RoundedPartialTotals.ElementAtOrDefault(i)))],
-            ActualPartialTotals = [.. periods.Select((_, i) => nodes.Sum(n => n.ActualPartialTotals.ElementAtOrDefault(i)))],
+            RoundedPartialTotals = [.. totalsNames.Select((_, i) => nodes.Sum(n => n.RoundedPartialTotals.ElementAtOrDefault(i)))],
+            ActualPartialTotals = [.. totalsNames.Select((_, i) => nodes.Sum(n => n.ActualPartialTotals.ElementAtOrDefault(i)))],
             Total = nodes.Sum(n => n.Total),
             ActualTotal = nodes.Sum(n => n.ActualTotal),
         });
 
-        object[] totalsNames = totalBy == TotalType.None ? [] : [.. periods];
         var format = settings.GetDisplayStatisticsTimeSpanFormat();
         var separator = settings.GetDisplayDecimalSeparator();
         return export
