@@ -2,6 +2,8 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using Oblatix.CyveTor.Server.Users;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Users;
@@ -28,7 +30,7 @@ public class AdminSettingsTests
         (await admin.PostAsync(url, Form(("screenshotsEnabled", "false")))).EnsureSuccessStatusCode();
         Assert.Equal("""{"enabled":false,"dir":"/srv/shots","keepDays":30}""", await admin.GetStringAsync(url));
 
-        using (var updater = await server.App.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync())
+        using (var updater = await server.App.Services.GetRequiredService<SettingsFileUpdater>().GetUpdaterAsync())
         {
             updater.Update("web.authentication.type", "OpenIdConnect");
             await updater.CommitAsync();
@@ -39,7 +41,7 @@ public class AdminSettingsTests
     }
 
     [Fact]
-    public async Task ErrorReportReachesTheCollector()
+    public async Task ErrorReportReachesTheCollectorAndWhileItIsDownTheLog()
     {
         await using var collector = Stubs.StubsProgram.Build(["--urls", "http://127.0.0.1:0"]);
         await collector.StartAsync();
@@ -52,6 +54,12 @@ public class AdminSettingsTests
         var reports = await GetJsonAsync(new HttpClient(), collector.Urls.First() + "/error-reports");
         var report = JsonNode.Parse(reports.AsArray().Single()!["content"]!.GetValue<string>())!;
         Assert.Equal(("ann@example.com", "It broke", "at Page.Load"), (report["email"]!.GetValue<string>(), report["comment"]!.GetValue<string>(), report["errorDetails"]!.GetValue<string>()));
+
+        using var log = new FakeLoggerProvider();
+        server.App.Services.GetRequiredService<ILoggerFactory>().AddProvider(log);
+        await collector.StopAsync();
+        (await admin.PostAsync("ui-api/errorReport", Form(("comment", "Again")))).EnsureSuccessStatusCode();
+        Assert.Contains(log.Collector.GetSnapshot(), r => r.Level == LogLevel.Error && r.Category == "CyveTor");
     }
 
     [Fact]
@@ -60,6 +68,7 @@ public class AdminSettingsTests
         await using var server = await RunningServer.StartAsync();
         var admin = await server.AddAdministratorAsync();
         var client = await server.AddUserAsync("client@example.com");
+        await server.AddUserAsync("Carol@Example.com");
         await server.App.Services.GetRequiredService<IUserService>().CreateUserAsync(new CyveTorUser("locked@example.com", null, "pw", "t", "c", "lock"), default);
 
         var response = await admin.PostAsync("ui-api/setup", Form(("serverUrl", " http://tracker.example:8080 "), ("dataFolderOption", "custom"), ("dataFolder", "/data"), ("clientUsername", "Client@example.com")));
@@ -68,13 +77,15 @@ public class AdminSettingsTests
         var expected = $$$"""{"paths":{"dataDir":"/data"},"server":{"url":"http://tracker.example:8080","username":"Client@example.com","accessToken":"{{{client.Token}}}"}}""";
         Assert.Equal(expected, JsonNode.Parse(await response.Content.ReadAsStringAsync())!.ToJsonString());
         Assert.Equal("http://tracker.example:8080", (await GetJsonAsync(admin, "ui-api/setup"))["server"]!["url"]!.GetValue<string>());
+        var adminFile = JsonNode.Parse(await (await admin.PostAsync("ui-api/setup", Form(("serverUrl", "http://tracker.example:8080"), ("clientUsername", "Admin@Example.com")))).Content.ReadAsStringAsync())!;
+        await TimelinesTests.GetTimelineAsync(server.SignIn("Admin@Example.com", adminFile["server"]!["accessToken"]!.GetValue<string>()));
         var statuses = new List<string>();
-        foreach (var user in new[] { "client@example.com", "locked@example.com", "nobody@example.com" })
+        foreach (var user in new[] { "client@example.com", "locked@example.com", "nobody@example.com", "Carol@Example.com" })
         {
             statuses.Add(await admin.GetStringAsync($"ui-api/setup/checkUser?clientUsername={user}&clientPassword=x&updateClientPassword=true"));
         }
 
-        Assert.Equal(["0", "1", "2"], statuses); // Valid, NotFound (locked), Invalid
+        Assert.Equal(["0", "1", "2", "0"], statuses); // Valid, NotFound (locked), Invalid, Valid
     }
 
     [Fact]

@@ -3,13 +3,14 @@ using Autofac.Extensions.DependencyInjection;
 using Oblatix.CyveTor.Server.Modules;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.CyveTor.Shared.Logging;
 using Oblatix.CyveTor.Shared.StartupServices;
 
 namespace Oblatix.CyveTor.Server.Host;
 
 /// <summary>
 /// What both hosts share: the data folder, the settings file, the listening address, the
-/// translations and the Autofac container.
+/// translations, the Autofac container and the program's log.
 /// </summary>
 public static class HostBuilderFactory
 {
@@ -23,6 +24,7 @@ public static class HostBuilderFactory
         Paths.DataFolder = dataFolder;
 
         var settingsFile = new SettingsFileUpdater(Path.Combine(dataFolder, SettingsFileName));
+        AuthenticationSettingsExtensions.SettingsFile = settingsFile;
         if (string.IsNullOrEmpty(builder.Configuration[WebHostDefaults.ServerUrlsKey]))
         {
             builder.WebHost.UseUrls(new WebHostConfiguration(settingsFile.GetSnapshot()).ListenUrl);
@@ -35,6 +37,7 @@ public static class HostBuilderFactory
             container.RegisterType<StartupServiceController>().AsSelf().As<IHostedService>().SingleInstance();
             container.RegisterType<TranslationService>().SingleInstance();
             container.RegisterType<LanguagesEnumerator>().SingleInstance();
+            container.RegisterBuildCallback(scope => ApplicationLog.Factory = scope.Resolve<ILoggerFactory>());
             configureContainer(container);
         });
         return builder;

@@ -10,7 +10,8 @@ using Oblatix.CyveTor.Shared.Users;
 namespace Oblatix.CyveTor.Server.Security;
 
 /// <summary>
-/// HTTP Basic sign-in of CyveTor users: username with password, or with a device's access token.
+/// HTTP Basic sign-in of CyveTor users: username with password, or with a device's access token (the token it
+/// gave, or the stored one that the deployment file carries).
 /// Archived users, and locked ones (they have no password), cannot sign in. The user's context is
 /// kept on the request for <see cref="UseUserContext" />.
 /// </summary>
@@ -51,10 +52,10 @@ public class BasicAuthenticationHandler(
             return AuthenticateResult.Fail("Malformed credentials");
         }
 
-        var query = UserDatabaseQuery.All.WithUserTypeAndKey(CyveTorUser.Type, username) with { IncludeArchived = false };
+        var query = UserDatabaseQuery.All.WithUserTypeAndKey(CyveTorUser.Type, username.ToLower()) with { IncludeArchived = false };
         var user = (await userDatabase.GetAsync(query, Context.RequestAborted).ConfigureAwait(false)).SingleOrDefault();
         var byPassword = user?.Password != null && passwordHasher.VerifyPassword(user.Password, secret);
-        if (user == null || !byPassword && (user.Token == null || CyveTorSecret.Create(user.Token) != secret))
+        if (user == null || !byPassword && (user.Token == null || user.Token != secret && CyveTorSecret.Create(user.Token) != secret))
         {
             return AuthenticateResult.Fail("Wrong username or password");
         }

@@ -3,11 +3,17 @@ namespace Oblatix.CyveTor.Shared.AppSettings;
 public static class AuthenticationSettingsExtensions
 {
     /// <summary>
-    /// web.authentication.type: "CyveTor" (server users with passwords), "Windows" or "OpenIdConnect";
-    /// by default Windows on Windows and CyveTor elsewhere.
+    /// The settings file, where the setup wizard stores the type; the host sets it.
+    /// </summary>
+    public static SettingsFileUpdater? SettingsFile { private get; set; }
+
+    /// <summary>
+    /// web.authentication.type of the settings file where the host set one, else of the settings given:
+    /// "CyveTor" (server users with passwords), "Windows" or "OpenIdConnect"; by default Windows on Windows
+    /// and CyveTor elsewhere.
     /// </summary>
     public static string AuthenticationType(this IGlobalAppSettingsSnapshot settings) =>
-        settings.Get<string>("web.authentication.type") ?? (OperatingSystem.IsWindows() ? "Windows" : "CyveTor");
+        (SettingsFile?.GetSnapshot() ?? settings).Get<string>("web.authentication.type") ?? (OperatingSystem.IsWindows() ? "Windows" : "CyveTor");
 
     public static string GetAuthenticationTypeOrDefault(this IGlobalAppSettingsSnapshot settings) => settings.AuthenticationType();
 

@@ -23,7 +23,7 @@ public interface IUserSource
 public record UserDetails(string? Name);
 
 /// <summary>
-/// A user of the server's own sign-in: the username is an e-mail address and the key. Its secrets
+/// A user of the server's own sign-in: the username is an e-mail address, lower-cased the key. Its secrets
 /// are plain, as given by the client or the administrator.
 /// </summary>
 public class CyveTorUser(
@@ -39,7 +39,7 @@ public class CyveTorUser(
 
     public string UserType => Type;
 
-    public string UserKey => Username;
+    public string UserKey => Username.ToLower();
 
     public string Username { get; } = username;
 
