@@ -53,6 +53,7 @@ public class JiraReportMailTests
         await attachment.Content!.DecodeToAsync(xlsx);
         using var book = new XLWorkbook(xlsx);
         Assert.Equal(["Issue key", "CT-1", "CT-2"], book.Worksheet(1).Column(4).CellsUsed().Select(c => c.GetString()));
+        Assert.Equal(("90", "30"), (book.Worksheet(1).Cell(2, 6).GetString(), book.Worksheet(1).Cell(3, 5).GetString()));
         Assert.NotNull((await database.GetAllAsync(default)).Single().SentUtcTime);
 
         var second = await RunAsync(scheduler, smtp);

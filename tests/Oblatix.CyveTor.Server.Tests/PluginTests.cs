@@ -53,6 +53,7 @@ public class PluginTests
         var warning = await PostAsync(admin, "ui-api/webSource/testconnection", new { url = "", title = "" });
         Assert.Equal("public/message?message=Connection+failed%3a+The+web+source+URL+is+required.&messageType=warning", (string)warning["url"]!);
         Assert.EndsWith("messageType=success", (string)(await PostAsync(admin, "ui-api/webSource/testconnection", new { url = feed, title = "" }))["url"]!);
+        Assert.EndsWith("messageType=warning", (string)(await PostAsync(admin, "ui-api/webSource/testconnection", new { url = stubs.Urls.First() + "/webcat/categories", title = "" }))["url"]!);
         Assert.Equal("connected", (string)(await PostAsync(admin, "ui-api/webSource/settings?id=c1", new { url = feed, title = "Team" }))["name"]!);
         Assert.Equal("Team", (string)(await GetAsync(admin, "ui-api/connections/my"))[0]!["name"]!);
 
@@ -60,6 +61,9 @@ public class PluginTests
         var activities = await ReadAsync(server, timeline, new DateTime(2025, 3, 10, 9, 0, 0), new DateTime(2025, 3, 11));
         Assert.Equal([("Ticket", "Support", 9, 10), ("Team", "Team", 23, 0)],
             activities.Select(a => (a.Name, a.Group!.Name, a.StartTime.Hour, a.EndTime.Hour)));
+
+        await PostAsync(admin, "ui-api/webSource/settings?id=c1", new { url = feed, title = "Support team" });
+        Assert.Equal("Support team", (await server.App.Services.GetRequiredService<ITimelineService>().GetTimelineAsync(timeline.TimelineKey))!.Name);
 
         await admin.GetAsync("ui-api/webSource/disconnect?id=c1");
         Assert.Equal("[]", await admin.GetStringAsync("ui-api/connections/my"));

@@ -28,7 +28,7 @@ public class DataAccessApi(IHttpClientFactory httpClientFactory)
     public async Task TestConnection(string url, CancellationToken cancellationToken)
     {
         var today = DateTime.Today;
-        _ = await GetWebSourceData(url, today, today.AddDays(1), cancellationToken).ConfigureAwait(false)
+        _ = (await GetWebSourceData(url, today, today.AddDays(1), cancellationToken).ConfigureAwait(false))?.Activities
             ?? throw new InvalidOperationException("The web source sent no data.");
     }
 }

@@ -99,8 +99,8 @@ public class SettingsService(
         string? UrlError = null);
 
     /// <summary>
-    /// Creates the timeline of a new connection first and commits the settings entry second. If
-    /// timeline creation throws, no settings are written.
+    /// Creates the timeline of a new connection (renames an existing one's) first and commits the settings
+    /// entry second. If that throws, no settings are written.
     /// </summary>
     public async Task<ConnectionAction> SaveSettingsFormAsync(SettingsForm form, string id, CancellationToken cancellationToken = default)
     {
@@ -110,10 +110,7 @@ public class SettingsService(
         // An existing connection keeps its timeline key. A new one gets a key packed from a fresh
         // Guid.
         var timelineKey = !isNew ? settings!.TimelineKey! : TimelineIdConverter.FromPack(Guid.NewGuid().ToString());
-        if (isNew)
-        {
-            await CreateTimelineAsync(timelineKey, form.Title, cancellationToken).ConfigureAwait(false);
-        }
+        await CreateTimelineAsync(timelineKey, form.Title, cancellationToken).ConfigureAwait(false);
         // CancellationToken.None is used here. Once the timeline exists, a cancelled request
         // cannot leave its settings entry unwritten.
         var updater = await globalAppSettings.GetUpdaterAsync(CancellationToken.None)

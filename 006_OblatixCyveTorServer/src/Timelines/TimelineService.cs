@@ -37,6 +37,11 @@ public class TimelineService(
 
     public async Task<Timeline> CreateTimelineAsync(CreateTimeline createTimeline, CancellationToken cancellationToken = default)
     {
+        if (await timelineDatabase.GetAsync(createTimeline.TimelineKey, cancellationToken).ConfigureAwait(false) is { } existing)
+        {
+            return await timelineDatabase.UpdateAsync(existing with { Name = createTimeline.Name }, cancellationToken).ConfigureAwait(false);
+        }
+
         var environmentId = createTimeline.Environment?.EnvironmentId;
         var timeline = await timelineDatabase.CreateAsync(new Timeline
         {

@@ -13,6 +13,9 @@ public interface ITimelineService
     /// </summary>
     Task<Timeline[]> GetTimelinesAsync(CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// Creates the timeline; one of the same key that exists already is given the new name.
+    /// </summary>
     Task<Timeline> CreateTimelineAsync(CreateTimeline createTimeline, CancellationToken cancellationToken = default);
 
     /// <summary>
