@@ -73,7 +73,7 @@ public class ActivityReader(DataProvider dataProvider): IExternalSourceActivityR
 
                 var externalActivity = new ExternalSourceActivity(
                     Guid.NewGuid().ToString(),
-                    activity.GroupId != null ? groups[activity.GroupId] : customGroup,
+                    activity.GroupId != null && groups.TryGetValue(activity.GroupId, out var group) ? group : customGroup,
                     activity.Name ?? timeline.Name,
                     activityStartTime: fromLocalTime > activityStartTime ? fromLocalTime : activityStartTime,
                     activityEndTime: toLocalTime < activityEndTime ? toLocalTime : activityEndTime
