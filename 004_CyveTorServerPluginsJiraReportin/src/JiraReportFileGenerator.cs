@@ -45,6 +45,12 @@ public class JiraReportFileGenerator(
             await exporter.CloseAsync(cancellationToken).ConfigureAwait(false);
             return fileName;
         }
+        catch
+        {
+            // The caller never gets the path of a file that failed, so it is deleted here.
+            File.Delete(fileName);
+            throw;
+        }
         finally
         {
             exporter?.Dispose();
