@@ -1,6 +1,6 @@
 namespace CyveTor.Office365Calendar.Models;
 
 /// <summary>
-/// When built by GetTimes, both times share the offset taken at the item's start.
+/// When built by GetTimes, each time carries the offset in force at that time.
 /// </summary>
 public record Office365CalendarItemStartEnd(DateTimeOffset StartTime, DateTimeOffset EndTime);
