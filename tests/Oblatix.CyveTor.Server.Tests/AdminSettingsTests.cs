@@ -89,6 +89,17 @@ public class AdminSettingsTests
     }
 
     [Fact]
+    public async Task ClientUsersAreCheckedOnlyWithTheSetupRight()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await server.AddUserAsync("ann@example.com");
+
+        var response = await server.SignIn("ann@example.com", "user-pw").GetAsync("ui-api/setup/checkUser?clientUsername=ann@example.com&clientPassword=x&updateClientPassword=true");
+
+        Assert.Equal(System.Net.HttpStatusCode.Forbidden, response.StatusCode);
+    }
+
+    [Fact]
     public async Task LegacyDeploymentFileHoldsThePostedValuesAndAWrongClientPasswordIsInvalid()
     {
         await using var server = await RunningServer.StartAsync();

@@ -47,6 +47,8 @@ public class SetupController : Controller {
 	[HttpGet]
 	[Route("checkUser")]
 	public async Task<object> CheckUser(string clientUsername, string clientPassword, bool updateClientPassword, CancellationToken cancellationToken) {
+		_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
 		try {
 			if (string.IsNullOrEmpty(clientUsername)) {
 				return ClientValidStatus.Invalid;
@@ -112,7 +114,7 @@ public class SetupController : Controller {
 				if (!string.IsNullOrEmpty(model.ClientUsername?.Trim())) {
 					server.Username = model.ClientUsername!.Trim();
 
-					var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("CyveTor", model.ClientUsername.ToLower()));
+					var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("CyveTor", server.Username.ToLower()));
 					var user = users.SingleOrDefault(a => a.LockSecret == null);
 					server.AccessToken = user?.Token;
 				}
