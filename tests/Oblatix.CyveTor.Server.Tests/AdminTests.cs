@@ -31,6 +31,27 @@ public class AdminTests
     }
 
     [Fact]
+    public async Task KeyFileLockedAtAStartIsKept()
+    {
+        var dataFolder = Directory.CreateTempSubdirectory("cyvetor-test-").FullName;
+        string secret;
+        await using (var server = await RunningServer.StartAsync(dataFolder: dataFolder))
+        {
+            secret = server.App.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Protect("kept");
+        }
+
+        using (File.Open(Directory.GetFiles(Path.Combine(dataFolder, "Auth"), "*.xml").Single(), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            await using var server = await RunningServer.StartAsync(dataFolder: dataFolder);
+        }
+
+        await using (var server = await RunningServer.StartAsync(dataFolder: dataFolder))
+        {
+            Assert.Equal("kept", server.App.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Unprotect(secret));
+        }
+    }
+
+    [Fact]
     public async Task BluetoothDisconnectsBecomeOneChatMessage()
     {
         await using var server = await RunningServer.StartAsync();

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.DataProtection.Repositories;
 using Oblatix.CyveTor.Shared;
@@ -84,10 +86,15 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "XmlRepository.GetElementFromFile. Error retrieving {FileName}. Deleting damaged file.", fileName);
-                // Deleting the file makes it disappear from the next listing, letting Data
-                // Protection generate a replacement key instead of failing on every read.
-                File.Delete(fileName);
+                _logger.LogError(ex, "XmlRepository.GetElementFromFile. Error retrieving {FileName}.", fileName);
+                // Only a file whose content cannot be decrypted or parsed is damaged; deleting it
+                // makes it disappear from the next listing, letting Data Protection generate a
+                // replacement key instead of failing on every read. A file that cannot be read
+                // just now (locked, an IO error, crypto not yet initialized) is kept.
+                if (ex is CryptographicException || ex is XmlException)
+                {
+                    File.Delete(fileName);
+                }
 
                 // Do not propagate error, just silently re-create key file
                 element = null;
