@@ -45,7 +45,8 @@ public class ErrorReportController : Controller
         {
             // Forwarding failures, including non-success status codes via EnsureSuccessStatusCode,
             // are only logged, so the client never sees an error once the report is saved.
-            var response = await new HttpClient().PostAsync(details.Url,
+            using var httpClient = new HttpClient();
+            using var response = await httpClient.PostAsync(details.Url,
                 new StringContent(details.Content, Encoding.UTF8, details.ContentType));
             response.EnsureSuccessStatusCode();
         }
