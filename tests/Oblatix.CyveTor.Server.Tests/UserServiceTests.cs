@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Oblatix.CyveTor.Server.ProductivityAndCategories;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings;
+using Oblatix.CyveTor.Server.ProductivityAndCategories.Settings.Database;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.Security.ServerRoles;
 using Oblatix.CyveTor.Server.Settings;
@@ -96,6 +99,14 @@ public class UserServiceTests
             await updater.CommitAsync();
         }
 
+        var web = new AssignmentGroup(AssignmentGroupType.WebSite, "example.org");
+        using (var updater = await services.GetRequiredService<AssignmentUpdaterFactory>().CreateAsync())
+        {
+            var value = new AssignmentValue(ProductivityType.Productive, null, null, null);
+            updater.Update(new AssignmentKey(new Assignee(AssigneeType.User, ann.UserId), web), value).Update(new AssignmentKey(new Assignee(AssigneeType.Team, 3), web), value);
+            await updater.CommitAsync();
+        }
+
         await services.GetRequiredService<IUserService>().Delete(ann.UserId);
 
         Assert.Empty(await services.GetRequiredService<IUserDatabase>().GetAsync(UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true }));
@@ -103,6 +114,7 @@ public class UserServiceTests
         Assert.Empty(await services.GetRequiredService<ServerRoleDatabase>().GetUserRolesAsync(ann.UserId));
         Assert.Null(settings.GetSnapshot(ann.UserId, false).Get<string>("display.language"));
         Assert.Empty(settings.GetSnapshotForGlobalScope().GetWorkTimeCustomWorkTime());
+        Assert.Equal([new Assignee(AssigneeType.Team, 3)], (await services.GetRequiredService<ProductivityAssignmentsReader>().GetAsync()).All.Select(a => a.Key.Assignee));
     }
 
     [Fact]
