@@ -57,7 +57,7 @@ public class SetupController : Controller {
 			var snapshot = _globalAppSettings.GetSnapshot();
 
 			if (snapshot.AuthenticationType() == "CyveTor") {
-				var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("CyveTor", clientUsername.ToLower()), cancellationToken);
+				var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("CyveTor", clientUsername.Trim().ToLower()), cancellationToken);
 
 				if (users.Length == 0) {
 					return ClientValidStatus.Invalid;
