@@ -38,6 +38,11 @@ public partial class Https
         }
         proc.Start();
         proc.WaitForExit();
+        // A process made here is released here; a passed-in one stays with its caller.
+        if (process == null)
+        {
+            proc.Dispose();
+        }
     }
 
     public Translation? Translation;
@@ -136,7 +141,8 @@ public partial class Https
                 ExecuteCmdCommand(deleteCertCommand);
                 ExecuteCmdCommand(registerCertCommand);
 
-                // just checking 
+                // The check lists the binding of the port; without the certificate's hash there
+                // the binding failed.
                 using var cmd = new Process
                 {
                     StartInfo = new ProcessStartInfo
@@ -158,6 +164,10 @@ public partial class Https
                 cmd.Start();
                 cmd.BeginOutputReadLine();
                 await cmd.WaitForExitAsync();
+                if (!certOutputBuilder.ToString().Contains(certThumbprint, StringComparison.OrdinalIgnoreCase))
+                {
+                    throw new InvalidOperationException($"{checkCertCommand}: {certOutputBuilder}");
+                }
             }
 
             NavigationManager.NavigateTo(Urls.Index());

@@ -89,6 +89,8 @@ public partial class PortNumber : ComponentBase {
     /// "&amp; exit" closes the /K shell once the command finishes. Blocks until cmd exits.
     /// </summary>
     public static void ExecuteCmdCommand(string command, string workingDir = "", Process? process = null) {
+        // A process made here is released here; a passed-in one stays with its caller.
+        var created = process == null;
         process ??= new Process {
             StartInfo = {
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -101,6 +103,9 @@ public partial class PortNumber : ComponentBase {
         };
         process!.Start();
         process.WaitForExit();
+        if (created) {
+            process.Dispose();
+        }
     }
 
     /// <summary>
@@ -109,6 +114,7 @@ public partial class PortNumber : ComponentBase {
     /// </summary>
     async Task OnOk() {
         IsLoading = true;
+        ErrorMessage = null;
         await InvokeAsync(StateHasChanged);
         try {
             using (var updater = await SettingsFileUpdater.GetUpdaterAsync(CancellationToken.None)) {
