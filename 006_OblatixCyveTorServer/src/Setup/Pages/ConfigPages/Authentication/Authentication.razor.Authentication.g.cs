@@ -179,7 +179,7 @@ using Microsoft.Extensions.Logging;
     
     public bool IsWindows = false;
     
-    public string? AuthenticationType = null;
+    public string? AuthenticationType = "CyveTor";
     
     public bool IsLoading = false; 
 

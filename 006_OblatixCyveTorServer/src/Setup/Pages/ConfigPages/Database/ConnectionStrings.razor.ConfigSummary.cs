@@ -32,13 +32,13 @@ public class ConnectionStringsConfigSummary : IConfigSummary
         var provider = s.Get<string>("database.provider") ?? "SQLite";
 
         return new ConfigSummaryViewModel(
-            TitleString: translation.Mapper.GetValueOrDefault("setup.databaseTitle")!,
-            Content: provider,
+            Title: translation.Mapper.GetValueOrDefault("setup.databaseTitle")!,
+            Value: provider,
             Description: provider != "SQLite"
                 ? ""
                 : translation.Mapper.GetValueOrDefault("setup.databaseDescription")!,
-            NavigationAction: m => m.NavigateTo(Urls.ConnectionStrings()),
-            ActionButtonText: translation.Mapper.GetValueOrDefault("change")!,
-            IsDisableAction: false);
+            Action: m => m.NavigateTo(Urls.ConnectionStrings()),
+            ButtonText: translation.Mapper.GetValueOrDefault("change")!,
+            IsRequired: false);
     }
 }

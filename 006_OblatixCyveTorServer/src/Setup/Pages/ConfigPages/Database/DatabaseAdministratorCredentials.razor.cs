@@ -50,10 +50,11 @@ public class DatabaseAdministratorCredentials : ComponentBase
         Translation = await TranslationService.GetTranslationWithoutInvoice("en", CancellationToken.None);
 
         // MsSql starts on Windows authentication, which matches the option marked selected in the
-        // authentication dropdown.
+        // authentication dropdown. The dropdown is shown only on Windows; elsewhere the login is a
+        // database one.
         if (DatabaseSetupState.DatabaseProvider == "MsSql")
         {
-            AuthenticationType = "Windows";
+            AuthenticationType = SystemInfo.Current.IsWindows() ? "Windows" : "Database";
 
         }
 
