@@ -9,7 +9,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
     /// <summary>
     /// Settings Layout
     /// </summary>
-    public class SettingsLayout : ComponentBase
+    public class SettingsLayout : ComponentBase, IDisposable
     {
         /// <summary>
         /// Backing field for the two-way bound CancellationTokenSource. When it is non-null, the
@@ -18,6 +18,8 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
         private CancellationTokenSource _cancellationTokenSource;
 
         private bool _isLoading;
+
+        private IDisposable _subscription;
 
         public Translation Translation;
 
@@ -169,12 +171,12 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
         public IObservable<LoadingContextChanged> LogObservable { get; set; }
 
         /// <summary>
-        /// The subscription is never disposed, so this component keeps receiving loading-text
-        /// updates for as long as the injected observable holds it.
+        /// The subscription is disposed with the component, so a left layout no longer receives
+        /// loading-text updates.
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
-            LogObservable.Subscribe(OnLoadingContextChanged);
+            _subscription = LogObservable.Subscribe(OnLoadingContextChanged);
             // The labels are always fetched in English. Until this await completes, Translation is
             // null, and every label lookup renders as empty through the null-conditional access.
             Translation = await TranslationService.GetTranslationWithoutInvoice("en", CancellationToken.None);
@@ -201,6 +203,9 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts
             LoadingText = loadingContextChanged.LoadingText;
             InvokeAsync(StateHasChanged);
         }
+
+        /// <inheritdoc />
+        public void Dispose() => _subscription?.Dispose();
 
         /// <inheritdoc />
         protected override void BuildRenderTree(RenderTreeBuilder __builder)

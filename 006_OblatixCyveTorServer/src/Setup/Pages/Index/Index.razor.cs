@@ -16,7 +16,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Index;
 [Authorize(Roles = "Admin")]
 [PublicAPI]
 [Route("/")]
-public partial class Index : ComponentBase
+public partial class Index : ComponentBase, IDisposable
 {
     [Inject] public ISetupDatabaseServiceProvider SetupDatabaseServiceProvider { get; set; }
     [Inject] public NavigationManager NavigationManager { get; set; }
@@ -32,6 +32,7 @@ public partial class Index : ComponentBase
 
     public bool IsLoading;
     public string? LoadingText;
+    private IDisposable? _subscription;
 
     protected override async Task OnInitializedAsync()
     {
@@ -48,7 +49,7 @@ public partial class Index : ComponentBase
         {
             // Loading messages pushed from the observable show up in LoadingText while the
             // summaries are being built.
-            LogObservable.Subscribe(OnLoadingContextChanged);
+            _subscription = LogObservable.Subscribe(OnLoadingContextChanged);
 
             Translation = await TranslationService.GetTranslationWithoutInvoice("en");
 
@@ -134,4 +135,6 @@ public partial class Index : ComponentBase
             NavigationManager.NavigateTo(Urls.Exit());
         }
     }
+
+    public void Dispose() => _subscription?.Dispose();
 }

@@ -14,7 +14,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.Layouts;
 /// Page frame shared by the setup wizard pages: title, page content, loading overlay with optional
 /// cancel, and footer buttons chosen by the Show/Hide flags and OnOk.
 /// </summary>
-public class SettingsLayout : ComponentBase
+public class SettingsLayout : ComponentBase, IDisposable
 {
     #region Private Fields
 
@@ -27,6 +27,8 @@ public class SettingsLayout : ComponentBase
     private CancellationTokenSource _cancellationTokenSource;
 
     private bool _isLoading;
+
+    private IDisposable _subscription;
 
     #endregion
 
@@ -129,9 +131,8 @@ public class SettingsLayout : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // The subscription is not disposed here, so it stays live for as long as the observable
-        // holds it.
-        LogObservable.Subscribe(OnLoadingContextChanged);
+        // The subscription ends when the layout is disposed.
+        _subscription = LogObservable.Subscribe(OnLoadingContextChanged);
 
         // Until this completes Translation is null and the button captions render empty through
         // the null-conditional lookups.
@@ -343,6 +344,8 @@ public class SettingsLayout : ComponentBase
 
         InvokeAsync(StateHasChanged);
     }
+
+    public void Dispose() => _subscription?.Dispose();
 
     #endregion
 }
