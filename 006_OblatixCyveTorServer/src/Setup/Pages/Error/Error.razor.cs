@@ -3,7 +3,6 @@ using Oblatix.CyveTor.Server.TranslationServices;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using System.Collections.Generic;
-using System.Net;
 using System.Threading.Tasks;
 
 namespace Oblatix.CyveTor.Server.Setup.Pages.Error;
@@ -54,7 +53,7 @@ public class Error : ComponentBase
     private void BuildFooterButtons(RenderTreeBuilder builder)
     {
         builder.OpenElement(7, "a");
-        builder.AddAttribute(8, "href", NavigationManager.BaseUri + WebUtility.UrlDecode(ReturnUrl));
+        builder.AddAttribute(8, "href", NavigationManager.BaseUri + ReturnUrl);
         builder.AddAttribute(9, "class", "btn btn-reports order-1");
         builder.AddContent(10, Translation?.Mapper.GetValueOrDefault("ok"));
         builder.CloseElement();

@@ -97,8 +97,7 @@ namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database
                                             updater.Update("reporting.database.connectionString", Reports);
                                             await updater.CommitAsync(ct).ConfigureAwait(false);
                                         },
-                                        CancellationToken.None)
-                                    .ConfigureAwait(false);
+                                        CancellationToken.None);
 
                 // Navigation happens only once the setup database service is initialized;
                 // otherwise the user stays on this page.

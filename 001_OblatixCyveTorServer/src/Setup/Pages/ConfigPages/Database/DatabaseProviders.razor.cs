@@ -1,5 +1,6 @@
 using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
+using Oblatix.CyveTor.Server.Setup.ErrorMessageHandling;
 using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Microsoft.AspNetCore.Components;
@@ -34,6 +35,7 @@ public partial class DatabaseProviders : ComponentBase
     public Translation Translation;
     public string SelectedDatabaseProvider;
     public bool IsLoading;
+    public string ErrorMessage;
     /// <summary>
     /// Defaults to true to match the "new" radio button, which is checked initially and may never
     /// raise a change event.
@@ -76,6 +78,7 @@ public partial class DatabaseProviders : ComponentBase
         catch (Exception e)
         {
             Logger.LogError(e, default);
+            ErrorMessage = ErrorMessageHelper.GetMessage(e, Translation);
         }
 
         // Reached on success and on failure, so the loading indicator is always turned off,

@@ -88,10 +88,14 @@ public class DatabaseSettings : ComponentBase
         {
             Logger.LogError(e, e.Message);
             // The unsupported-provider case is recognised by matching its message text. Changing
-            // the text at 69 would stop this redirect, and other errors are only logged.
+            // the text at 69 would stop this redirect, and other errors are shown on the page.
             if (e.Message.Contains("Database provider not supported"))
             {
                 NavigationManager.NavigateTo(Urls.DatabaseProviders());
+            }
+            else
+            {
+                ErrorMessage = ErrorMessageHelper.GetMessage(e, Translation);
             }
         }
         finally

@@ -96,8 +96,7 @@ public partial class ConnectionStrings : ComponentBase
                         updater.Update("reporting.database.connectionString", Reports!);
 
                         await updater.CommitAsync(ct).ConfigureAwait(false);
-                    })
-                .ConfigureAwait(false);
+                    });
 
             // Navigation happens only once the setup database service is initialized; otherwise
             // the page stays put with its loading flag cleared.

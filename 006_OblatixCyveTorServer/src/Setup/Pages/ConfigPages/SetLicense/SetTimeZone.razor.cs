@@ -88,6 +88,9 @@ public partial class SetLicense : ComponentBase {
                 IsLoading = false;
             }
         }
+        else {
+            IsLoading = false;
+        }
     }
 
     /// <summary>
