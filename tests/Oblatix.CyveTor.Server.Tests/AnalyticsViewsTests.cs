@@ -4,9 +4,11 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Overtime;
 using Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.TimeSheet;
 using Oblatix.CyveTor.Server.Security;
 using Oblatix.CyveTor.Server.ServerTagging;
+using Oblatix.CyveTor.Server.TranslationServices;
 using Oblatix.CyveTor.Shared.Tagging;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines.ChangeLogs;
+using Oblatix.CyveTor.Shared.Teams;
 using Oblatix.CyveTor.Shared.TimeSheet;
 using Oblatix.CyveTor.Shared.TranslationServices;
 using Oblatix.CyveTor.Shared.Users;
@@ -58,6 +60,21 @@ public class AnalyticsViewsTests
     }
 
     [Fact]
+    public async Task UsageExportOfTeamsHasEachTeamsRowsAndNoneForATeamWithoutData()
+    {
+        var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
+        await using var _ = server;
+        var teams = server.App.Services.GetRequiredService<TeamDatabase>();
+        var (dev, ops) = (await teams.SaveAsync(new Team(0, "Dev", [new TeamMember(1)])), await teams.SaveAsync(new Team(0, "Ops", [])));
+
+        var both = (await ReadAsync(await admin.GetAsync($"ui-api/analytics/usage/export?{Range}&teamIds={dev.TeamId}&teamIds={ops.TeamId}"))).AsArray();
+        var byUser = (await ReadAsync(await admin.GetAsync($"ui-api/analytics/usage/export?{Range}&groupBy=User&teamIds={dev.TeamId}&teamIds={ops.TeamId}"))).AsArray();
+
+        Assert.Equal(7, both.Count);
+        Assert.Equal(4, byUser.Count);
+    }
+
+    [Fact]
     public async Task TodayGivesARowPerUserWithTheDayAndTheWeekAndMonthBalances()
     {
         var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
@@ -94,6 +111,18 @@ public class AnalyticsViewsTests
     }
 
     [Fact]
+    public void TimesheetExportWithNotRoundedTimesHasAHeaderOverEachCell()
+    {
+        var words = new Translation(null!, null!, new Dictionary<string, string> { ["total"] = "Total", ["timesheet.notRounded"] = "not rounded" });
+        var node = new TagNode { RoundedPartialTotals = [900], ActualPartialTotals = [600], Total = 900, ActualTotal = 600 };
+
+        var data = TimeSheetToText.GetExportData([node], [], ["2025-03-03"], true, false, true, ".", default, words);
+
+        Assert.Equal(["2025-03-03", "2025-03-03 (not rounded)", "Total", "Total (not rounded)"], data[0]);
+        Assert.Equal(4, data[1].Length);
+    }
+
+    [Fact]
     public void TimesheetEmailSettingsTravelThroughTheFormAndBecomeTheJob()
     {
         var form = new TimesheetEmailReportModel(null, "Weekly", 2, ["1;laptop-1"], "Tag", 1, true, true, false, true, 900, 1, null, false,
@@ -107,6 +136,7 @@ public class AnalyticsViewsTests
         Assert.Equal([new(2, null, null), new(null, 1, "laptop-1")], settings.Timesheet.DataSources);
         Assert.Equal(("day", "up", new TimeOnly(7, 30)), (settings.Timesheet.TotalBy, settings.Timesheet.Rounding!.Type, settings.Schedule.TimeOfDay));
         Assert.Equal((TimesheetDateRangeType.PreviousWeek, TotalType.Day, "tag 2"), (job.Parameters.DateRangeType, job.Parameters.TotalBy, job.Parameters.Columns[0].GetIndexName(1)));
+        Assert.Equal("tag 2", (form with { ShowColumns = "tag" }).CreateSettings(new HashSet<string>(), user).CreateEmail(new Words()).Parameters.Columns[0].GetIndexName(1));
     }
 
     [Fact]

@@ -202,6 +202,7 @@ public class ProductivityTests
         var byHour = ProductivityByHourModel.Create(ProductivityTypeNames.Get(new Keys()), times, new DayStartShift(6));
 
         Assert.Equal("3:3600:0 5:0:0 12:0:3600", string.Join(" ", rows.Select(r => $"{r.Date.Day}:{r.Productive.TotalSeconds}:{r.Unproductive.TotalSeconds}")));
+        Assert.Equal([3, 5, 12], times[..1].CreateProductivityByTimeRows(new DateOnly(2025, 3, 3), new DateOnly(2025, 3, 13), GroupByTime.Week, DayOfWeek.Wednesday).Select(r => r.Date.Day));
         Assert.Equal((6, 1m, -1m), (byHour.DisplayHours[0], byHour.ChartData[0].TotalHours[3], byHour.ChartData[1].TotalHours[3]));
     }
 }

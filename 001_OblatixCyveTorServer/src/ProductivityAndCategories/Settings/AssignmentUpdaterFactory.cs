@@ -42,10 +42,18 @@ public class AssignmentUpdaterFactory
         key ??= string.Empty;
         // The lock is taken before the read so the values passed to the updater cannot be changed
         // by another updater for the same user. The handle outlives this method and is passed to
-        // the updater.
+        // the updater; if the read fails, no updater holds it, so it is released here.
         IDisposable updateLock = await _updateLocks.LockAsync(key, cancellationToken);
-        ProductivityAssignments productivityAssignments =
-            await _reader.GetAsync(cancellationToken).ConfigureAwait(false);
+        ProductivityAssignments productivityAssignments;
+        try
+        {
+            productivityAssignments = await _reader.GetAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            updateLock.Dispose();
+            throw;
+        }
         ProductivityAssignments values = productivityAssignments;
         return new AssignmentUpdater(values.All, _database, _reader, updateLock);
     }

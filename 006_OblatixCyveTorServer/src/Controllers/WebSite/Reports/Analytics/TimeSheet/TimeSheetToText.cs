@@ -101,7 +101,14 @@ public class TimeSheetToText
     {
         var actualColumns = columns as ICollection<GeneratedColumn> ?? columns.ToArray();
         var header = actualColumns.Select(a => (object)a.Name).ToList();
-        totalsNames.Each(header.Add);
+        totalsNames.Each(a =>
+        {
+            header.Add(a);
+            if (includeNotRounded)
+            {
+                header.Add(a + " (" + translation.Mapper["timesheet.notRounded"] + ")");
+            }
+        });
         if (includeTotal)
         {
             header.Add(translation.Mapper["total"]);
@@ -132,8 +139,8 @@ public class TimeSheetToText
                     row.Add("");
                 }
             });
-            // With not-rounded times on, each partial total takes two cells but only one header
-            // per totals name is added above, so rows are then wider than the header.
+            // With not-rounded times on, each partial total takes two cells, under the two
+            // headers of its totals name.
             node.RoundedPartialTotals.Each((a, index) =>
             {
                 row.Add(TimeSpanSeconds.FromSeconds(a).ToTimeSpanString(new FormatTimeSpanOptions(decimalSeparator, timeSpanFormat)));

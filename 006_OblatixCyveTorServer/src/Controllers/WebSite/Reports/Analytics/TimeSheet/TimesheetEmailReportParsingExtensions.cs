@@ -135,9 +135,9 @@ public static class TimesheetEmailReportParsingExtensions
 
     public static TimesheetEmail CreateEmail(this TimesheetEmailReportSettings settings, ITranslation translation)
     {
-        // Column names here are parsed case-sensitively, unlike the form path, so stored names
-        // must match the enum exactly.
-        var columnTypes = settings.Timesheet.GroupBy.Split(',', StringSplitOptions.TrimEntries).Select(Enum.Parse<ColumnType>).ToArray();
+        // Column names are parsed ignoring case, as on the form path, so the names it stored
+        // parse here too.
+        var columnTypes = settings.Timesheet.GroupBy.Split(',', StringSplitOptions.TrimEntries).Select(a => Enum.Parse<ColumnType>(a, ignoreCase: true)).ToArray();
         var columns = ColumnOptions.GetColumns(translation, columnTypes);
         var attachmentType = Enum.Parse<ExportType>(settings.Email.AttachmentType, ignoreCase: true);
         var dateRangeType = Enum.Parse<TimesheetDateRangeType>(settings.Timesheet.DateRangeType, ignoreCase: true);

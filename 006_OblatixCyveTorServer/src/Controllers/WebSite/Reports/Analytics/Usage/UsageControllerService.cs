@@ -84,24 +84,23 @@ public class UsageControllerService
                 ];
         yield return header;
 
-        Dictionary<string, UsageViewModel> usageViewModels = new();
+        List<KeyValuePair<string, UsageViewModel>> usageViewModels = new();
         if (teamIds is { Length: > 0 })
         {
             foreach (var teamId in teamIds)
             {
                 var usageForTeam = await GetUsageViewModelAsync(from, to, teamId, userIds, groupBy, daysOfWeek, hoursOfDay, true, false, cancellationToken);
                 // With includeDetails true and a non-default groupBy there is one entry per group
-                // name, so Single throws unless each team yields exactly one group; with a default
-                // groupBy the single entry is keyed by the empty string.
-                var singleGroup = usageForTeam.Single();
-                // Add throws if two teams produce the same group name.
-                usageViewModels.Add(singleGroup.Key, singleGroup.Value);
+                // name, none when the team has no data; with a default groupBy the single entry is
+                // keyed by the empty string. Each team's groups follow the previous team's, so a
+                // name two teams share keeps both teams' rows.
+                usageViewModels.AddRange(usageForTeam);
             }
         }
         else
         {
             // Without team ids, one call covers the users given and may return several groups.
-            usageViewModels = await GetUsageViewModelAsync(from, to, null, userIds, groupBy, daysOfWeek, hoursOfDay, true, false, cancellationToken);
+            usageViewModels = [.. await GetUsageViewModelAsync(from, to, null, userIds, groupBy, daysOfWeek, hoursOfDay, true, false, cancellationToken)];
         }
 
         var timeSpanFormat = settings.GetDisplayStatisticsTimeSpanFormat();

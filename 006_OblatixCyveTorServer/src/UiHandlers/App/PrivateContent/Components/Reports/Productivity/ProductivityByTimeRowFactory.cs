@@ -68,7 +68,12 @@ public static class ProductivityByTimeRowFactory
 			AddTimeToCurrentInterval(time);
 		}
 
-		// Always emits the final open interval, even when no times reached it.
+		// Always emits the final open interval, even when no times reached it, and an empty row
+		// for each interval after it.
 		yield return GetProductivityRow();
+		while (CreateNextInterval())
+		{
+			yield return GetProductivityRow();
+		}
 	}
 }

@@ -50,6 +50,11 @@ public class SaveAutoTagRequestHandler : IRequestHandler<SaveAutoTagRequest, Uni
 
         // The match is on Id only, so the edited auto-tag keeps its position in the array.
         var indexOfOldAutoTag = Array.FindIndex(autoTagSettings.AutoTags, a => a.Id == autoTag.Id);
+        if (indexOfOldAutoTag < 0)
+        {
+            throw new Shared.NotFoundException("AutoTag " + autoTag.Id + " not found for timeline " + timeline.TimelineKey);
+        }
+
         // The array returned by GetAutoTagSettings is modified in place before it is written back.
         autoTagSettings.AutoTags[indexOfOldAutoTag] = autoTag;
 
