@@ -60,18 +60,18 @@ public class AnalyticsViewsTests
     }
 
     [Fact]
-    public async Task UsageExportOfTeamsHasEachTeamsRowsAndNoneForATeamWithoutData()
+    public async Task ExportsOfTeamsHaveEachTeamsRowsAndNoneForATeamWithoutData()
     {
         var (server, admin) = await ReportJobsTests.StartWithTwoDaysAsync();
         await using var _ = server;
         var teams = server.App.Services.GetRequiredService<TeamDatabase>();
         var (dev, ops) = (await teams.SaveAsync(new Team(0, "Dev", [new TeamMember(1)])), await teams.SaveAsync(new Team(0, "Ops", [])));
+        async Task<int> RowsAsync(string export, string groupBy) =>
+            (await ReadAsync(await admin.GetAsync($"ui-api/analytics/{export}?{Range}&groupBy={groupBy}&teamIds={dev.TeamId}&teamIds={ops.TeamId}"))).AsArray().Count;
 
-        var both = (await ReadAsync(await admin.GetAsync($"ui-api/analytics/usage/export?{Range}&teamIds={dev.TeamId}&teamIds={ops.TeamId}"))).AsArray();
-        var byUser = (await ReadAsync(await admin.GetAsync($"ui-api/analytics/usage/export?{Range}&groupBy=User&teamIds={dev.TeamId}&teamIds={ops.TeamId}"))).AsArray();
-
-        Assert.Equal(7, both.Count);
-        Assert.Equal(4, byUser.Count);
+        Assert.Equal((7, 4), (await RowsAsync("usage/export", "None"), await RowsAsync("usage/export", "User")));
+        Assert.Equal((4, 4), (await RowsAsync("overtime/export", "None"), await RowsAsync("overtime/export", "User")));
+        Assert.Equal((4, 4), (await RowsAsync("startEnd/export", "None"), await RowsAsync("startEnd/export", "User")));
     }
 
     [Fact]

@@ -73,27 +73,23 @@ public class OvertimeService
         // the same order as the row built below.
         yield return [translation.Mapper["name"], translation.Mapper["date"], translation.Mapper["startTime"], translation.Mapper["endTime"],  translation.Mapper["administration.worktime.title"], translation.Mapper["overtime.title"]];
 
-        var overtime = new Dictionary<string, OvertimeDetails[]>();
+        var overtime = new List<KeyValuePair<string, OvertimeDetails[]>>();
         // A null or empty team list falls back to a single query over the user ids without a team.
         if (teamIds is not null && teamIds.Length > 0)
         {
             foreach (var teamId in teamIds)
             {
                 var teamOvertime = await GetOvertimeDetailsAsync(from, to, teamId, userIds, groupBy, daysOfWeek, today, false, cancellationToken);
-                // Passing a single team id is expected to give exactly one group. Single() throws
-                // if the result has zero or several entries, which ends the export stream partway
-                // through.
-                var single = teamOvertime.Single();
-                // Add throws on a duplicate key, so two teams resolving to the same group name
-                // stop the export.
-                overtime.Add(single.Key, single.Value);
+                // A team gives one group per name, or none without data; each team's groups follow
+                // the previous team's, so a group name two teams share keeps both teams' rows.
+                overtime.AddRange(teamOvertime);
             }
         }
         else
         {
-            // The whole dictionary is replaced here instead of merged, which is fine because the
+            // The whole list is replaced here instead of merged, which is fine because the
             // empty one created above holds nothing yet.
-            overtime = await GetOvertimeDetailsAsync(from, to, null, userIds, groupBy, daysOfWeek, today, false, cancellationToken);
+            overtime = [.. await GetOvertimeDetailsAsync(from, to, null, userIds, groupBy, daysOfWeek, today, false, cancellationToken)];
         }
 
         var decimalDisplayHourFormat = snapshot.GetDisplayHourFormat();

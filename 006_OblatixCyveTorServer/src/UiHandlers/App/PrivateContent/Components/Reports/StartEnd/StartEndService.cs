@@ -205,28 +205,25 @@ public class StartEndService
             translation.Mapper["administration.worktime.title"],
         ];
 
-        Dictionary<string, StartEndDetails> detailsResult;
+        List<KeyValuePair<string, StartEndDetails>> detailsResult;
         // A null or empty team list falls back to one unscoped query over the given users,
         // producing one group per result rather than one per team.
         if(teamIds is not null && teamIds.Length > 0)
         {
-            detailsResult = new Dictionary<string, StartEndDetails>();
+            detailsResult = new List<KeyValuePair<string, StartEndDetails>>();
             foreach(var i in teamIds)
             {
                 // Leave is always excluded from export rows, whatever the details view would show.
                 var detailResult = await GetDetailsAsync(from, to, i, userIds, groupBy, daysOfWeek, false, cancellationToken);
-                // Each call is scoped to one team, so exactly one group is expected back; Single
-                // throws if a team yields no group or several, which ends the export partway
-                // through.
-                var detail = detailResult.Single();
-                // Dictionary.Add throws if two teams produce the same group name, so team names
-                // must be distinct across the requested teams.
-                detailsResult.Add(detail.Key, detail.Value);
+                // Each call is scoped to one team and gives one group per name, or none without
+                // data; each team's groups follow the previous team's, so a group name two teams
+                // share keeps both teams' rows.
+                detailsResult.AddRange(detailResult);
             }
         }
         else
         {
-            detailsResult = await GetDetailsAsync(from, to, null, userIds, groupBy, daysOfWeek, false, cancellationToken);
+            detailsResult = [.. await GetDetailsAsync(from, to, null, userIds, groupBy, daysOfWeek, false, cancellationToken)];
         }
 
         var displayHourFormat = settingsSnapshot.GetDisplayHourFormat();
