@@ -117,6 +117,26 @@ public sealed class MailTests : IAsyncLifetime
         Assert.Empty((await ReadAsync(await _admin.GetAsync("ui-api/emailReportsSettings/getMailingSettings")))["reports"]!.AsArray());
     }
 
+    [Fact]
+    public async Task DemoMailNeedsTheRightToEditSettings()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await server.AddUserAsync("ann@example.com");
+        using (var updater = await server.App.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(default))
+        {
+            updater.SetEmailHostName("127.0.0.1");
+            updater.SetEmailPort(_smtp.Configuration.Port);
+            updater.SetEmailFromAddress("server@example.com");
+            await updater.CommitAsync(default);
+        }
+
+        var response = await server.SignIn("ann@example.com", "user-pw").PostAsync("ui-api/mailingSettings/sendDemoMail",
+            new FormUrlEncodedContent([KeyValuePair.Create("email", "eve@example.com")]));
+
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Empty(Received());
+    }
+
     private static object Day(string key, DateOnly date)
     {
         var day = date.ToString("yyyy-MM-dd");

@@ -162,6 +162,8 @@ public class MailingSettingsController(
 	[Route("sendDemoMail")]
 	public async Task SendDemoMail(string email, CancellationToken cancellationToken)
 	{
+		AuthorizationTokenExtensions.AssertAuthorized(_authorizationTokenAccessor.Token, Operation.EditSettings);
+
 		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
 		var emailSettings = globalAppSettingsSnapshot.GetEmail();
 
