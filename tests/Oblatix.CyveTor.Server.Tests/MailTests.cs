@@ -81,6 +81,17 @@ public sealed class MailTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RecipientsEnteredWithCrLfAndATrailingEmptyLineGetTheMail()
+    {
+        await SaveAccountAsync();
+
+        (await PostAsync("mailingSettings/sendDemoMail", ("email", "bob@example.com\r\n"))).EnsureSuccessStatusCode();
+        (await PostAsync("mailingSettings/sendTestMail", ("recipients", "ann@example.com\r\ncarl@example.com\r\n"))).EnsureSuccessStatusCode();
+
+        Assert.Equal(["ann@example.com", "bob@example.com", "carl@example.com"], Received().SelectMany(m => m.To.Mailboxes).Select(m => m.Address).Order());
+    }
+
+    [Fact]
     public async Task AccountMailsCarryTheSetPasswordLinkAndAFailedOneIsNotedOnTheUser()
     {
         var users = _server.App.Services.GetRequiredService<IUserDatabase>();

@@ -429,10 +429,9 @@ namespace Oblatix.CyveTor.Server.Mailing
             {
                 var mailTemplateViewModel = await _mailTemplateViewModelBuilder.BuildAsync(currentDate, r, teamId, forceCurrentPeriod, subjectTemplate, translation, cancellationToken).ConfigureAwait(false);
 
-                // Splitting on "\n" only leaves a trailing '\r' from CRLF input on each address,
-                // and an empty line produces an empty address. Both go to the MailAddress
-                // constructor as they are.
-                var msgs = GenerateMailMessages(fromEmail, recipients.Split("\n"), mailTemplateViewModel);
+                // Splitting on "\n" trims each address, so a trailing '\r' from CRLF input goes,
+                // and drops the empty lines.
+                var msgs = GenerateMailMessages(fromEmail, recipients.Split("\n", StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries), mailTemplateViewModel);
 
                 foreach (var mail in msgs)
                 {
@@ -454,7 +453,7 @@ namespace Oblatix.CyveTor.Server.Mailing
 
             var fromEmail = _globalAppSettings.GetSnapshot().GetFromMailAddress();
 
-            var msgs = GenerateMailMessages(fromEmail, recipients.Split("\n"), reportTestTemplateViewModel);
+            var msgs = GenerateMailMessages(fromEmail, recipients.Split("\n", StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries), reportTestTemplateViewModel);
 
             foreach (var mail in msgs)
             {

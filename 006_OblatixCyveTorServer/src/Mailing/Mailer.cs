@@ -522,9 +522,9 @@ namespace Oblatix.CyveTor.Server.Mailing
                         cancellationToken)
                     .ConfigureAwait(false);
                 
-                // Recipients are separated by newlines. A "\r" left from CRLF input, or an empty
-                // line, reaches MailAddress unchanged.
-                var messages = GenerateMailMessages(fromEmail, recipients.Split("\n"), viewModel);
+                // Recipients are separated by newlines. The blanks around each, such as the "\r" of
+                // CRLF input, and empty lines are dropped.
+                var messages = GenerateMailMessages(fromEmail, recipients.Split("\n", StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries), viewModel);
                 
                 foreach (var m in messages)
                 {
@@ -547,7 +547,7 @@ namespace Oblatix.CyveTor.Server.Mailing
 
             var fromEmail = snapshot.GetFromMailAddress();
             
-            var messages = GenerateMailMessages(fromEmail, recipients.Split("\n"), viewModel);
+            var messages = GenerateMailMessages(fromEmail, recipients.Split("\n", StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries), viewModel);
             
             foreach (var m in messages)
             {
