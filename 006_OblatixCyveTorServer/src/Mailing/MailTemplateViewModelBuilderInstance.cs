@@ -82,7 +82,7 @@ public class MailTemplateViewModelBuilderInstance
         _appSettingsSnapshot = appSettingsSnapshot;
         _translation = translation;
         _reportType = reportType;
-        _teamId = teamId;
+        _teamId = teamId == 0 ? null : teamId;
         _subjectTemplate = subjectTemplate;
         _dayWorkSummaryReader = dayWorkSummaryReader;
         _userDatabase = userDatabase;
