@@ -133,7 +133,7 @@ public class MailTemplateViewModelBuilderInstance
         // Only a real team gets the "team: name" subtitle.
         if (_teamId is not null && _teamId != 0)
         {
-            model.Subtitle = await GetSubtitleAsync(_teamId.Value, CancellationToken.None).ConfigureAwait(false);
+            model.Subtitle = await GetSubtitleAsync(_teamId.Value, cancellationToken).ConfigureAwait(false);
         }
 
         var tables = new List<MailTemplateTableViewModel>

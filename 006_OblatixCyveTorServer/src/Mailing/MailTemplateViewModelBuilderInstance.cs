@@ -127,8 +127,7 @@ public class MailTemplateViewModelBuilderInstance
             Translation = _translation,
         };
 
-        // The team name lookup here runs without the caller's cancellation token.
-        if (_teamId is not null and not 0) model.Subtitle = await GetSubtitleAsync(_teamId.Value, CancellationToken.None).ConfigureAwait(false);
+        if (_teamId is not null and not 0) model.Subtitle = await GetSubtitleAsync(_teamId.Value, cancellationToken).ConfigureAwait(false);
 
         // The insertion order does not matter, because the tables are sorted by their Order values
         // below. Those values are 1 attendance, 2 work time, 3 alerts, 4 averages and 5 top
