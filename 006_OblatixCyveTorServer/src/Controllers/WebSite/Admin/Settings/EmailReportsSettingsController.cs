@@ -97,9 +97,11 @@ public class EmailReportsSettingsController(
 		if (!ValidateMailReportParams(isWeeklySelected, isMonthlySelected, isAnnualSelected, recipientsArray))
 			throw new Exception("Mailing rule validation failed.");
 
-		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
-		var emailReports = globalAppSettingsSnapshot.GetEmailReportingReports().ToList();
-		var emailReportStates = globalAppSettingsSnapshot.GetEmailReportingStateReports().ToList();
+		using var updater = _multitenancySettings.Enabled
+			? await _globalAppSettings.GetUpdaterAsync(default) // Active tenant scope
+			: await _globalAppSettings.GetUpdaterForGlobalScopeAsync(default); // Server-wide scope
+		var emailReports = updater.GetEmailReportingReports().ToList();
+		var emailReportStates = updater.GetEmailReportingStateReports().ToList();
 
 		EmailReport report;
 		EmailReportState state;
@@ -132,10 +134,6 @@ public class EmailReportsSettingsController(
 		emailReportStates.Add(state);
 		emailReports.Add(report);
 
-		using var updater = _multitenancySettings.Enabled
-			? await _globalAppSettings.GetUpdaterAsync(default) // Active tenant scope
-			: await _globalAppSettings.GetUpdaterForGlobalScopeAsync(default); // Server-wide scope
-
 		updater.SetEmailReportingReports(emailReports.ToArray());
 		updater.SetEmailReportingStateReports(emailReportStates.ToArray());
 		await updater.CommitAsync(default);
@@ -154,10 +152,12 @@ public class EmailReportsSettingsController(
 		if (string.IsNullOrEmpty(mailReportId))
 			return;
 
-		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
+		using var updater = _multitenancySettings.Enabled
+			? await _globalAppSettings.GetUpdaterAsync(default) // Active tenant scope
+			: await _globalAppSettings.GetUpdaterForGlobalScopeAsync(default); // Server-wide scope
 
-		var reports = globalAppSettingsSnapshot.GetEmailReportingReports().ToList();
-		var states = globalAppSettingsSnapshot.GetEmailReportingStateReports().ToList();
+		var reports = updater.GetEmailReportingReports().ToList();
+		var states = updater.GetEmailReportingStateReports().ToList();
 
 		var report = reports.SingleOrDefault(a => a.Id == mailReportId);
 		var state = states.SingleOrDefault(a => a.Id == mailReportId);
@@ -167,10 +167,6 @@ public class EmailReportsSettingsController(
 
 		reports.Remove(report);
 		states.Remove(state);
-
-		using var updater = _multitenancySettings.Enabled
-			? await _globalAppSettings.GetUpdaterAsync(default) // Active tenant scope
-			: await _globalAppSettings.GetUpdaterForGlobalScopeAsync(default); // Server-wide scope
 
 		updater.SetEmailReportingReports(reports.ToArray());
 		updater.SetEmailReportingStateReports(states.ToArray());
