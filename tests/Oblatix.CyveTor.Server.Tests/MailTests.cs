@@ -81,6 +81,17 @@ public sealed class MailTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RecipientsEnteredWithCrLfAndATrailingEmptyLineGetTheMail()
+    {
+        await SaveAccountAsync();
+
+        (await PostAsync("mailingSettings/sendDemoMail", ("email", "bob@example.com\r\n"))).EnsureSuccessStatusCode();
+        (await PostAsync("mailingSettings/sendTestMail", ("recipients", "ann@example.com\r\ncarl@example.com\r\n"))).EnsureSuccessStatusCode();
+
+        Assert.Equal(["ann@example.com", "bob@example.com", "carl@example.com"], Received().SelectMany(m => m.To.Mailboxes).Select(m => m.Address).Order());
+    }
+
+    [Fact]
     public async Task AccountMailsCarryTheSetPasswordLinkAndAFailedOneIsNotedOnTheUser()
     {
         var users = _server.App.Services.GetRequiredService<IUserDatabase>();
@@ -115,6 +126,26 @@ public sealed class MailTests : IAsyncLifetime
 
         (await PostAsync("emailReportsSettings/deleteMailReport", ("mailReportId", id))).EnsureSuccessStatusCode();
         Assert.Empty((await ReadAsync(await _admin.GetAsync("ui-api/emailReportsSettings/getMailingSettings")))["reports"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task DemoMailNeedsTheRightToEditSettings()
+    {
+        await using var server = await RunningServer.StartAsync();
+        await server.AddUserAsync("ann@example.com");
+        using (var updater = await server.App.Services.GetRequiredService<GlobalAppSettings>().GetUpdaterForGlobalScopeAsync(default))
+        {
+            updater.SetEmailHostName("127.0.0.1");
+            updater.SetEmailPort(_smtp.Configuration.Port);
+            updater.SetEmailFromAddress("server@example.com");
+            await updater.CommitAsync(default);
+        }
+
+        var response = await server.SignIn("ann@example.com", "user-pw").PostAsync("ui-api/mailingSettings/sendDemoMail",
+            new FormUrlEncodedContent([KeyValuePair.Create("email", "eve@example.com")]));
+
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Empty(Received());
     }
 
     private static object Day(string key, DateOnly date)

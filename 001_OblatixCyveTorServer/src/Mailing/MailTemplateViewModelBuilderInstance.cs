@@ -77,7 +77,7 @@ public class MailTemplateViewModelBuilderInstance
         _appSettingsSnapshot = appSettingsSnapshot;
         _translation = translation;
         _reportType = reportType;
-        _teamId = teamId;
+        _teamId = teamId == 0 ? null : teamId;
         _subjectTemplate = subjectTemplate;
         _dayWorkSummaryReader = dayWorkSummaryReader;
         _userDatabase = userDatabase;
@@ -133,7 +133,7 @@ public class MailTemplateViewModelBuilderInstance
         // Only a real team gets the "team: name" subtitle.
         if (_teamId is not null && _teamId != 0)
         {
-            model.Subtitle = await GetSubtitleAsync(_teamId.Value, CancellationToken.None).ConfigureAwait(false);
+            model.Subtitle = await GetSubtitleAsync(_teamId.Value, cancellationToken).ConfigureAwait(false);
         }
 
         var tables = new List<MailTemplateTableViewModel>
