@@ -29,14 +29,14 @@ public partial class Authentication : ComponentBase
 
     public bool IsWindows;
 
-    public string AuthenticationType;
+    public string AuthenticationType = "CyveTor";
 
     public bool IsLoading;
 
     protected override async Task OnInitializedAsync()
     {
-        // Before the setup database is initialized the page stays empty: no translation, no
-        // preselected option, and AuthenticationType stays null.
+        // Before the setup database is initialized the page stays empty: no translation, and the
+        // CyveTor option shown checked is the AuthenticationType that OK saves.
         if (!SetupDatabaseServiceProvider.IsInitialized)
         {
             return;
