@@ -13,7 +13,7 @@ namespace Oblatix.CyveTor.Server.Tests;
 public class AdminTests
 {
     [Fact]
-    public async Task KeyRingSurvivesARestart()
+    public async Task KeyRingSurvivesARestartAndALockedKeyFile()
     {
         var dataFolder = Directory.CreateTempSubdirectory("cyvetor-test-").FullName;
         string secret;
@@ -28,18 +28,8 @@ public class AdminTests
         }
 
         Assert.Single(Directory.GetFiles(Path.Combine(dataFolder, "Auth"), "*.xml"));
-    }
 
-    [Fact]
-    public async Task KeyFileLockedAtAStartIsKept()
-    {
-        var dataFolder = Directory.CreateTempSubdirectory("cyvetor-test-").FullName;
-        string secret;
-        await using (var server = await RunningServer.StartAsync(dataFolder: dataFolder))
-        {
-            secret = server.App.Services.GetRequiredService<IDataProtectionProvider>().CreateProtector("test").Protect("kept");
-        }
-
+        // A key file that cannot be read at a start, such as a locked one, is kept.
         using (File.Open(Directory.GetFiles(Path.Combine(dataFolder, "Auth"), "*.xml").Single(), FileMode.Open, FileAccess.Read, FileShare.None))
         {
             await using var server = await RunningServer.StartAsync(dataFolder: dataFolder);
