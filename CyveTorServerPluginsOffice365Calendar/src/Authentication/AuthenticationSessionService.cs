@@ -52,7 +52,7 @@ namespace CyveTor.Server.Plugins.Office365Calendar.Authentication
 
             // The session key is sent as state, which the callback returns so the session can be
             // found.
-            var codeChallenge = CreteCodeChallenge(codeVerifier);
+            var codeChallenge = CreateCodeChallenge(codeVerifier);
             
             return "https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" +
                 "client_id=" + session.Configuration.ClientId + 
@@ -134,7 +134,7 @@ namespace CyveTor.Server.Plugins.Office365Calendar.Authentication
             return new string(randomChars);
         }
 
-        private string CreteCodeChallenge(string codeVerifier)
+        private string CreateCodeChallenge(string codeVerifier)
         {
             // S256: SHA-256 of the ASCII verifier, base64url without padding.
             using var sha256 = SHA256.Create();
