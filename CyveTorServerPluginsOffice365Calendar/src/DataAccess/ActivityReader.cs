@@ -43,7 +43,7 @@ namespace CyveTor.Server.Plugins.Office365Calendar.DataAccess
             
             // A new group id is created on every call.
             var group = new ExternalSourceGroup(Guid.NewGuid().ToString(), "Office 365 Calendar", 
-                ColorHelper.ToRgbString(ColorHelper.RgbValuesToColor((byte)249, (byte)186, (byte)137)));
+                ColorHelper.ToRgbString(ColorHelper.RgbValuesToColor(249, 186, 137)));
             
             IEnumerable<ExternalSourceActivity> GetActivities()
             {
