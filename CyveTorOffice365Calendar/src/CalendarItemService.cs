@@ -14,11 +14,11 @@ public static class CalendarItemService
     {
         // Each time takes the offset in force at that time, so an item or window spanning a
         // daylight-saving change keeps its wall-clock times. The item's times are UTC.
-        TimeSpan itemOffset = timeZone.GetUtcOffset(DateTime.SpecifyKind((item.Start).DateTime, DateTimeKind.Utc)); 
-        TimeSpan itemEndOffset = timeZone.GetUtcOffset(DateTime.SpecifyKind((item.End).DateTime, DateTimeKind.Utc));
+        TimeSpan itemOffset = timeZone.GetUtcOffset(DateTime.SpecifyKind(item.Start.DateTime, DateTimeKind.Utc)); 
+        TimeSpan itemEndOffset = timeZone.GetUtcOffset(DateTime.SpecifyKind(item.End.DateTime, DateTimeKind.Utc));
         // Example: an offset of +02:00 turns 08:00 into 10:00+02:00.
-        DateTimeOffset itemStart = new DateTimeOffset((item.Start).DateTime.Add(itemOffset), itemOffset);
-        DateTimeOffset itemEnd = new DateTimeOffset((item.End).DateTime.Add(itemEndOffset), itemEndOffset);
+        DateTimeOffset itemStart = new DateTimeOffset(item.Start.DateTime.Add(itemOffset), itemOffset);
+        DateTimeOffset itemEnd = new DateTimeOffset(item.End.DateTime.Add(itemEndOffset), itemEndOffset);
         DateTimeOffset from = new DateTimeOffset(fromLocalTime, timeZone.GetUtcOffset(fromLocalTime));
         DateTimeOffset to = new DateTimeOffset(toLocalTime, timeZone.GetUtcOffset(toLocalTime));
         
