@@ -59,27 +59,27 @@ public record PersonalDashboardProgressModel(
             : null;
         // Zero-work days are dropped so days off do not pull the average down or add empty start
         // times.
-        DayWorkSummary[] tmpSummaries = summaries.Where(a => a.WorkTime > TimeSpanSeconds.Zero).ToArray();
+        DayWorkSummary[] workedDaySummaries = summaries.Where(a => a.WorkTime > TimeSpanSeconds.Zero).ToArray();
         TimeSpanSeconds? avgWorktime = null;
         TimeSpanSeconds? longest = null;
         DateOnly? avgFromDate = null;
         DateOnly? avgToDate = null;
         // With no worked days in the window, average, longest and the date range stay null rather
         // than zero.
-        if (tmpSummaries.Length > 0)
+        if (workedDaySummaries.Length > 0)
         {
-            avgWorktime = (TimeSpanSeconds)tmpSummaries.Average(a => a.WorkTime);
-            longest = tmpSummaries.Max(a => a.WorkTime);
+            avgWorktime = (TimeSpanSeconds)workedDaySummaries.Average(a => a.WorkTime);
+            longest = workedDaySummaries.Max(a => a.WorkTime);
             // The dates cover only the days that were averaged, so they can be narrower than the
             // window.
-            avgFromDate = tmpSummaries.Min(a => (DateOnly?)a.Date);
-            avgToDate = tmpSummaries.Max(a => (DateOnly?)a.Date);
+            avgFromDate = workedDaySummaries.Min(a => (DateOnly?)a.Date);
+            avgToDate = workedDaySummaries.Max(a => (DateOnly?)a.Date);
         }
 
         // Today's start time is listed only once some work has been recorded today.
         IEnumerable<DayWorkSummary> displaySummaries = currentDaySummary.WorkTime > TimeSpanSeconds.Zero
-            ? tmpSummaries.Concat(new[] { currentDaySummary })
-            : tmpSummaries;
+            ? workedDaySummaries.Concat(new[] { currentDaySummary })
+            : workedDaySummaries;
         PersonalDashboardStartTimeModel[] startTimes = displaySummaries.Select(PersonalDashboardStartTimeModel.Create)
             .ToArray();
 

@@ -9,46 +9,46 @@ public static class PersonalDashboardWorkHistoryTypeFactory
   /// Checks run in priority order: leave wins over everything, then future days, then days before
   /// the first activity.
   /// </summary>
-  public static PersonalDashboardWorkHistoryType Create(DayWorkSummary ds, DateOnly today)
+  public static PersonalDashboardWorkHistoryType Create(DayWorkSummary daySummary, DateOnly today)
   {
-    if (ds.LeaveType != null)
+    if (daySummary.LeaveType != null)
     {
       return PersonalDashboardWorkHistoryType.Leave;
     }
 
-    if (ds.Date > today)
+    if (daySummary.Date > today)
     {
       return PersonalDashboardWorkHistoryType.NoStatus;
     }
 
-    if (!ds.IsAfterFirstActivityTime)
+    if (!daySummary.IsAfterFirstActivityTime)
     {
       return PersonalDashboardWorkHistoryType.NotInsideFirstActiveTime;
     }
 
     // A weekend or work-free day counts unless it is marked as an additional work day; any work on
     // it counts as achieved, and none leaves it without status.
-    if (ds is { AdditionalWorkDay: null, IsWeekend: true } or { AdditionalWorkDay: null, IsWorkFreeDay: true })
+    if (daySummary is { AdditionalWorkDay: null, IsWeekend: true } or { AdditionalWorkDay: null, IsWorkFreeDay: true })
     {
-      return ds.WorkTime > TimeSpanSeconds.Zero
+      return daySummary.WorkTime > TimeSpanSeconds.Zero
           ? PersonalDashboardWorkHistoryType.ExpectedWorktimeAchieved
           : PersonalDashboardWorkHistoryType.NoStatus;
     }
 
     // A required day with no work is Unknown rather than failed; zero overtime counts as achieved.
-    if (ds.ShouldBeAtWork)
+    if (daySummary.ShouldBeAtWork)
     {
-      if (ds.WorkTime == TimeSpanSeconds.Zero)
+      if (daySummary.WorkTime == TimeSpanSeconds.Zero)
       {
         return PersonalDashboardWorkHistoryType.Unknown;
       }
 
-      if (ds.Overtime >= TimeSpanSeconds.Zero)
+      if (daySummary.Overtime >= TimeSpanSeconds.Zero)
       {
         return PersonalDashboardWorkHistoryType.ExpectedWorktimeAchieved;
       }
 
-      if (ds.Overtime < TimeSpanSeconds.Zero)
+      if (daySummary.Overtime < TimeSpanSeconds.Zero)
       {
         return PersonalDashboardWorkHistoryType.ExpectedWorktimeNotAchieved;
       }
