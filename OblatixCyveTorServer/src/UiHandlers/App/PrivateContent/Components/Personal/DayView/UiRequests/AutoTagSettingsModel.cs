@@ -14,9 +14,8 @@ public record AutoTagSettingsModel(SaveAutoTagSettingsAutoTagModel[] AutoTags,
     {
         // Tags are converted in submitted order; a null AutoTags array throws here, and one bad
         // tag fails the whole save.
-        var autoTagSettings = new AutoTagSettings(AutoTags.Select(a => a.CreateAutoTag()).ToArray(), AutoFillInSeconds,
+        return new AutoTagSettings(AutoTags.Select(a => a.CreateAutoTag()).ToArray(), AutoFillInSeconds,
             CopyTagsToAutoTags, MarkConjecture,
             MatchFirst, AppendRuleData);
-        return autoTagSettings;
     }
 }

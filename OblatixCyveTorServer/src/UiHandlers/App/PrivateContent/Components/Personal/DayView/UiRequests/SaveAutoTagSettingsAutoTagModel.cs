@@ -22,7 +22,7 @@ public record SaveAutoTagSettingsAutoTagModel(
     {
         // Order is accepted from the request but not passed to AutoTag, so stored order follows
         // the array position alone.
-        var result = new AutoTag(Id,
+        return new AutoTag(Id,
             Name,
             Notes,
             IsBillable,
@@ -32,35 +32,33 @@ public record SaveAutoTagSettingsAutoTagModel(
             ConvertApplyTo(AutoTagModelApplyTo),
             ApplyToTheseAutoTags,
             IsEnabled);
-
-        return result;
     }
 
     /// <summary>
     /// Unknown enum values throw rather than falling back to Regular, so a request with an
     /// unrecognised type is rejected.
     /// </summary>
-    private AutoTagType ConvertAutoTagType(SaveAutoTagSettingsAutoTagModelType a) =>
-        a switch
+    private AutoTagType ConvertAutoTagType(SaveAutoTagSettingsAutoTagModelType type) =>
+        type switch
         {
             SaveAutoTagSettingsAutoTagModelType.Regular => AutoTagType.Regular,
             SaveAutoTagSettingsAutoTagModelType.Absorb => AutoTagType.Absorb,
             SaveAutoTagSettingsAutoTagModelType.Append => AutoTagType.Append,
             SaveAutoTagSettingsAutoTagModelType.Prepend => AutoTagType.Prepend,
             SaveAutoTagSettingsAutoTagModelType.Default2 => AutoTagType.Default2,
-            _ => throw new ArgumentOutOfRangeException("type", a, null)
+            _ => throw new ArgumentOutOfRangeException("type", type, null)
         };
 
     /// <summary>
     /// Same rule as the type conversion: any value outside All, Selected or NotSelected throws.
     /// </summary>
-    private static ApplyTo ConvertApplyTo(SaveAutoTagSettingsAutoTagModelApplyTo a) =>
-        a switch
+    private static ApplyTo ConvertApplyTo(SaveAutoTagSettingsAutoTagModelApplyTo applyTo) =>
+        applyTo switch
         {
             SaveAutoTagSettingsAutoTagModelApplyTo.All => ApplyTo.All,
             SaveAutoTagSettingsAutoTagModelApplyTo.Selected => ApplyTo.Selected,
             SaveAutoTagSettingsAutoTagModelApplyTo.NotSelected => ApplyTo.NotSelected,
             SaveAutoTagSettingsAutoTagModelApplyTo.NextEvent => ApplyTo.NextEvent,
-            _ => throw new ArgumentOutOfRangeException("applyTo", a, null)
+            _ => throw new ArgumentOutOfRangeException("applyTo", applyTo, null)
         };
 }
