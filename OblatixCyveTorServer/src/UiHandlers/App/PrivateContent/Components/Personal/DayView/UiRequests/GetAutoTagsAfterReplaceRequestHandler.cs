@@ -52,13 +52,13 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
                         .ThenBy(i => i.Order) // then by order
                         .ToArray();
 
-                    var by = singleReduceIdCandidates.First();
-                    by = by with { Name = a.Key.Name };
+                    var survivor = singleReduceIdCandidates.First();
+                    survivor = survivor with { Name = a.Key.Name };
                     // Remaining candidates contribute only rules the survivor does not already
                     // hold, so merging never duplicates a rule.
-                    foreach (var c in singleReduceIdCandidates.Skip(1)) by = by with { Rules = by.Rules.Concat(ReplaceAutoTagModel.GetUniqueRules(by, c.Rules)).ToArray() };
+                    foreach (var c in singleReduceIdCandidates.Skip(1)) survivor = survivor with { Rules = survivor.Rules.Concat(ReplaceAutoTagModel.GetUniqueRules(survivor, c.Rules)).ToArray() };
 
-                    return by;
+                    return survivor;
                 })
                 .ToArray();
 
