@@ -43,7 +43,7 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
             var rangeService = _rangeServiceProvider.Create();
 
             // Receives the resolved year, so a 0 reads this year's leaves.
-            var result = await _leaveControllerService.GetLeavesForYearForCurrentUserAsync(from.Year, currentUserId, cancellationToken).ConfigureAwait(false);
+            var leaves = await _leaveControllerService.GetLeavesForYearForCurrentUserAsync(from.Year, currentUserId, cancellationToken).ConfigureAwait(false);
 
             var settings = _appSettings.GetSnapshot();
             // Only days inside the chart year are kept, so day types are classified from the same
@@ -53,24 +53,22 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
 
             // The leaves are filtered again to the current user's own entries before the chart is
             // built.
-            var map = GetPersonalLeaveChartResponseFactory.Create(result.Where(a => a.User.UserId == currentUserId).ToArray(), rangeService, from, to, workFreeDays, additionalWorkDays);
-            var weekends = GetWeekendsAndWorkFreeDaysAsync(from, to);
+            var response = GetPersonalLeaveChartResponseFactory.Create(leaves.Where(a => a.User.UserId == currentUserId).ToArray(), rangeService, from, to, workFreeDays, additionalWorkDays);
+            var weekends = GetWeekendsAndWorkFreeDays(from, to);
 
             // Weekend and non-working day items are appended after the leave items, so one date
             // can appear twice: once with its leaves and once as a plain day type.
-            map = map with { Items = map.Items.Concat(weekends).ToArray() };
+            response = response with { Items = response.Items.Concat(weekends).ToArray() };
 
-            return map;
+            return response;
         }
 
         /// <summary>
         /// Returns one item per weekend day and per configured non-working day in the range, with
         /// no leave data.
         /// </summary>
-        private LeaveChartModelItem[] GetWeekendsAndWorkFreeDaysAsync(DateOnly fromDate, DateOnly toDate)
+        private LeaveChartModelItem[] GetWeekendsAndWorkFreeDays(DateOnly from, DateOnly to)
         {
-            var from = fromDate;
-            var to = toDate;
             var rangeService = _rangeServiceProvider.Create();
 
             var weekends = rangeService.GetWeekendDays(from, to);

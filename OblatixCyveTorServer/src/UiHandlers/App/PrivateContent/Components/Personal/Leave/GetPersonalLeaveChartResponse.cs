@@ -31,14 +31,14 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Person
             // carrying its day type.
             var leaveByDates = leaves.SelectMany(a => LeavesByDate.CreateFromResult(a, rangeService, fromDate, toDate, workFreeDays, additionalWorkDays)).ToArray();
 
-            var leaveByDatesGroupByYears = leaveByDates.GroupBy(a => a.Date).ToArray();
+            var leaveByDatesGroupByDate = leaveByDates.GroupBy(a => a.Date).ToArray();
             var leaveByDatesGroupByType = leaveByDates.GroupBy(a => a.Type).ToArray();
 
             var leaveItems = new List<LeaveChartModelItem>();
 
             // Day type, name and approval state are all taken from the first entry of the date, so
             // other leaves on that date do not affect them.
-            foreach (var leaveItem in leaveByDatesGroupByYears)
+            foreach (var leaveItem in leaveByDatesGroupByDate)
             {
                 var firstLeave = leaveItem.First();
 
