@@ -15,7 +15,7 @@ public class GetSingleCategoryByTimeRequestHandler : IRequestHandler<GetSingleCa
 	public async Task<GetSingleCategoryByTimeResponse> Handle(GetSingleCategoryByTimeRequest request, CancellationToken cancellationToken)
 	{
 		// Same arguments as the by-hour call, plus GroupByTime.
-		var categoriesByTimeAsync = await _categoriesService.GetCategoriesByTimeAsync(
+		var categoriesByTime = await _categoriesService.GetCategoriesByTimeAsync(
 				categoryName: request.CategoryName,
 				from: request.From,
 				to: request.To,
@@ -29,7 +29,7 @@ public class GetSingleCategoryByTimeRequestHandler : IRequestHandler<GetSingleCa
 
 		// ToArray evaluates the mapping once, so the response holds a fixed array, not a deferred
 		// query; an empty result yields an empty array.
-		var singleGroupByTimeUsageModels = categoriesByTimeAsync.Select(s => SingleGroupByTimeUsageModel.FromGroupByTimeReportResult(s)).ToArray();
+		var singleGroupByTimeUsageModels = categoriesByTime.Select(s => SingleGroupByTimeUsageModel.FromGroupByTimeReportResult(s)).ToArray();
 		return new GetSingleCategoryByTimeResponse(singleGroupByTimeUsageModels);
 	}
 }
