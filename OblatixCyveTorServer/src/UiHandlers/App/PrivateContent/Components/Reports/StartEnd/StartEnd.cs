@@ -6,6 +6,7 @@ using Oblatix.CyveTor.Server.Controllers.WebSite.Shared;
 using Oblatix.CyveTor.Server.Reporting.ReportQueries.GroupWork;
 using Oblatix.CyveTor.Server.Settings;
 using Oblatix.CyveTor.Shared.Helpers;
+using Oblatix.CyveTor.Shared.Reporting.ReportQueries;
 using Oblatix.CyveTor.Shared.Time;
 
 namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Reports.StartEnd
@@ -33,29 +34,29 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
                 // Days with no active time are dropped, so every average below covers only days
                 // the group actually worked; a group with none gets DataExists false and null
                 // values.
-                var s = g.Value.SelectMany(@get => @get.Value)
-                    .Where(s => s.ActiveTime > TimeSpanSeconds.Zero).ToArray();
+                var activeDays = g.Value.SelectMany(day => day.Value)
+                    .Where(summary => summary.ActiveTime > TimeSpanSeconds.Zero).ToArray();
 
-                StartEndItem dto = new() {GroupId = g.Key.GroupId, GroupName = g.Key.Name, DataExists = s.Any()};
+                StartEndItem dto = new() {GroupId = g.Key.GroupId, GroupName = g.Key.Name, DataExists = activeDays.Any()};
 
-                dto.AverageStartTime = !s.Any()
+                dto.AverageStartTime = !activeDays.Any()
                     ? null
-                    : s.AverageStartTime(t => t.DayInterval.Start, dayStartShift).ToTimeSpanSeconds()
+                    : activeDays.AverageStartTime(t => t.DayInterval.Start, dayStartShift).ToTimeSpanSeconds()
                     .StartTimeSpanToSecondsWithDayStartShift(dayStartShift);
 
-                dto.AverageEndTime = !s.Any()
+                dto.AverageEndTime = !activeDays.Any()
                     ? null
-                    : s.AverageEndTime(t => t.DayInterval.End, dayStartShift).ToTimeSpanSeconds()
+                    : activeDays.AverageEndTime(t => t.DayInterval.End, dayStartShift).ToTimeSpanSeconds()
                     .EndTimeSpanToSecondsWithDayStartShift(dayStartShift);
 
                 // Integer division truncates: active totals of 100 and 101 seconds over two days
                 // give 100.
-                dto.AverageActiveTime = !s.Any() ? null : (int) s.Sum(x => x.ActiveTime) / s.Length;
-                dto.AverageAwayTime = !s.Any() ? null : (int) s.Sum(by => by.AwayTime) / s.Length;
-                dto.Duration = !s.Any() ? null : (int?) s.Average(cb => RangeService.GetDuration(
-                    cb.DayInterval.Start.ToTimeSpanSeconds(), cb.DayInterval.End.ToTimeSpanSeconds()));
+                dto.AverageActiveTime = !activeDays.Any() ? null : (int) activeDays.Sum(x => x.ActiveTime) / activeDays.Length;
+                dto.AverageAwayTime = !activeDays.Any() ? null : (int) activeDays.Sum(x => x.AwayTime) / activeDays.Length;
+                dto.Duration = !activeDays.Any() ? null : (int?) activeDays.Average(x => RangeService.GetDuration(
+                    x.DayInterval.Start.ToTimeSpanSeconds(), x.DayInterval.End.ToTimeSpanSeconds()));
 
-                // Only groupBy 2 and 3 yield a user, so expected duration and required presence
+                // Only grouping by user or by device yields a user, so expected duration and required presence
                 // stay null for other groupings.
                 var userId = GetUserIdFromGroupId(dto.GroupId, groupBy);
 
@@ -75,14 +76,14 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
                 {
                     // Weekend days are excluded from late and early counts but still count toward
                     // the averages above.
-                    var countable = s.Where(ds => !ds.IsWeekend).ToArray();
+                    var countable = activeDays.Where(x => !x.IsWeekend).ToArray();
                     dto.ExpectedStartTime = requiredFromTo.Item1;
                     dto.ExpectedEndTime = requiredFromTo.Item2;
-                    dto.DaysEarlyLeave = !countable.Any() ? null : countable.Count(ex =>
-                        ex.DayInterval.End.ToTimeSpanSeconds().EndTimeSpanToSecondsWithDayStartShift(dayStartShift) <
+                    dto.DaysEarlyLeave = !countable.Any() ? null : countable.Count(x =>
+                        x.DayInterval.End.ToTimeSpanSeconds().EndTimeSpanToSecondsWithDayStartShift(dayStartShift) <
                         requiredFromTo.Item2);
-                    dto.DaysLateForWork = !countable.Any() ? null : countable.Count(on =>
-                        on.DayInterval.Start.ToTimeSpanSeconds().StartTimeSpanToSecondsWithDayStartShift(dayStartShift) >
+                    dto.DaysLateForWork = !countable.Any() ? null : countable.Count(x =>
+                        x.DayInterval.Start.ToTimeSpanSeconds().StartTimeSpanToSecondsWithDayStartShift(dayStartShift) >
                         requiredFromTo.Item1);
                 }
 
@@ -91,8 +92,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
         }
 
         /// <summary>
-        /// Throws FormatException if the id is not numeric for groupBy 2, or its first
-        /// ';'-separated part is not numeric for groupBy 3.
+        /// Throws FormatException if the id is not numeric when grouped by user, or its first
+        /// ';'-separated part is not numeric when grouped by device.
         /// </summary>
         private static int? GetUserIdFromGroupId(string groupId, int groupBy)
         {
@@ -103,9 +104,9 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
 
             switch (groupBy)
             {
-                case 2:
+                case (int)GroupByUnit.User:
                     return int.Parse(groupId);
-                case 3:
+                case (int)GroupByUnit.Device:
                     // For "12;x" this returns 12.
                     return int.Parse(groupId.Split(';')[0]);
                 default:
@@ -126,8 +127,8 @@ namespace Oblatix.CyveTor.Server.UiHandlers.App.PrivateContent.Components.Report
                 expectedUserWorkHours, groupBy, expectedPresenceByUser, expectedDurationByUser, groupedDayWorkSummaries)
                 .ToArray();
 
-            // Presence totals are shown only when both global bounds are set and groupBy is not 1.
-            var presenceEnabled = requiredPresenceFrom != null && requiredPresenceTo != null && groupBy != 1;
+            // Presence totals are shown only when both global bounds are set and groupBy is not Team.
+            var presenceEnabled = requiredPresenceFrom != null && requiredPresenceTo != null && groupBy != (int)GroupByUnit.Team;
 
             var header = CreateHeader(items, presenceEnabled);
 

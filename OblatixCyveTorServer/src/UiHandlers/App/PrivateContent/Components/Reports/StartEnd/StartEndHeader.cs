@@ -40,23 +40,23 @@ public class StartEndHeader
         // Flattens all groups into one entry per date, keeping only dates where at least one
         // summary has a DayInterval. ToDictionary throws if the same date appears in more than one
         // group.
-        var dict = groupedDayWorkSummaries.SelectMany(a => a.Value.Where(d => d.Value.Any(c => c.DayInterval != null))).ToDictionary(a => a.Key, a => a.Value);
+        var summariesByDate = groupedDayWorkSummaries.SelectMany(a => a.Value.Where(d => d.Value.Any(c => c.DayInterval != null))).ToDictionary(a => a.Key, a => a.Value);
         
         // Each date is averaged first, then the dates are averaged, so a date with many summaries
         // weighs the same as a date with one. Per-date start and end use DayStartShift.Zero;
         // dayStartShift is applied only when converting to seconds.
         var header = new StartEndHeader
         {
-            AverageStartTime = dict.Any()
-                ? (int?)dict.Average(a => StartTimeToSeconds(a.Value
+            AverageStartTime = summariesByDate.Any()
+                ? (int?)summariesByDate.Average(a => StartTimeToSeconds(a.Value
                     .AverageStartTime(d => d.DayInterval?.Start, DayStartShift.Zero), dayStartShift))
                 : null,
-            AverageEndTime = dict.Any()
-                ? (int?)dict.Average(a => EndTimeToSeconds(a.Value
+            AverageEndTime = summariesByDate.Any()
+                ? (int?)summariesByDate.Average(a => EndTimeToSeconds(a.Value
                     .AverageEndTime(d => d.DayInterval?.End, DayStartShift.Zero), dayStartShift))
                 : null,
-            AverageDuration = dict.Any()
-                ? (int?)dict.Average(a => a.Value.Average(static i => GetDuration(i)))
+            AverageDuration = summariesByDate.Any()
+                ? (int?)summariesByDate.Average(a => a.Value.Average(static i => GetDuration(i)))
                 : null,
             
             AverageStartTimeOk = true,
@@ -68,7 +68,7 @@ public class StartEndHeader
         {
             // A date counts as a workday if any of its summaries is not a weekend. All summaries
             // of that date are then counted, including weekend ones.
-            var workDaySummaries = dict.Where(a => a.Value.Any(c => !c.IsWeekend)).SelectMany(a => a.Value).ToArray();
+            var workDaySummaries = summariesByDate.Where(a => a.Value.Any(c => !c.IsWeekend)).SelectMany(a => a.Value).ToArray();
             var userRequiredFromTo = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(
                 userIds![0],
                 requiredPresenceFrom,

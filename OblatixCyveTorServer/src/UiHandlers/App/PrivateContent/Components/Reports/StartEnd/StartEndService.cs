@@ -211,10 +211,10 @@ public class StartEndService
         if(teamIds is not null && teamIds.Length > 0)
         {
             detailsResult = new List<KeyValuePair<string, StartEndDetails>>();
-            foreach(var i in teamIds)
+            foreach(var teamId in teamIds)
             {
                 // Leave is always excluded from export rows, whatever the details view would show.
-                var detailResult = await GetDetailsAsync(from, to, i, userIds, groupBy, daysOfWeek, false, cancellationToken);
+                var detailResult = await GetDetailsAsync(from, to, teamId, userIds, groupBy, daysOfWeek, false, cancellationToken);
                 // Each call is scoped to one team and gives one group per name, or none without
                 // data; each team's groups follow the previous team's, so a group name two teams
                 // share keeps both teams' rows.
