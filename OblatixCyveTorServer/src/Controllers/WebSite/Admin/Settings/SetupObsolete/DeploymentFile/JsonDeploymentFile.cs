@@ -17,8 +17,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolet
             Licensing = new LicensingSettings();
             Database = new DatabaseSettings();
             AutomaticVersionCheck = new AutomaticVersionCheckSettings();
-            General = new GeneralSettingses();
-            Screenshots = new ScreenshotsSettingses();
+            General = new GeneralSettings();
+            Screenshots = new ScreenshotsSettings();
             PrivacyAndNotifications = new PrivacyAndNotificationsSettings();
             Tracking = new TrackingSettings();
         }
@@ -26,8 +26,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolet
         public LicensingSettings Licensing { get; set; }
         public PathsSettings Paths { get; set; }
         public AutomaticVersionCheckSettings AutomaticVersionCheck { get; set; }
-        public GeneralSettingses General { get; set; }
-        public ScreenshotsSettingses Screenshots { get; set; }
+        public GeneralSettings General { get; set; }
+        public ScreenshotsSettings Screenshots { get; set; }
         public PrivacyAndNotificationsSettings PrivacyAndNotifications { get; set; }
         public TrackingSettings Tracking { get; set; }
         public DatabaseSettings Database { get; set; }

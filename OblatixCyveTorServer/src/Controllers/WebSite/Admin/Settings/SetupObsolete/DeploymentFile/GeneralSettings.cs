@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolet
     /// <summary>
     /// Section of the deployment file with the general edit and exit permissions.
     /// </summary>
-    public class GeneralSettingses
+    public class GeneralSettings
     {
         public Boolean? AllowEdit { get; set; }
         public Boolean? AllowExit { get; set; }

@@ -5,7 +5,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolet
     /// <summary>
     /// Section of the deployment file with the screenshot switch.
     /// </summary>
-    public class ScreenshotsSettingses
+    public class ScreenshotsSettings
 
     {
         public Boolean? EnableScreenshots { get; set; }
