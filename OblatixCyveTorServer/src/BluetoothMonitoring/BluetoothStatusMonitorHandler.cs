@@ -15,14 +15,14 @@ public class BluetoothStatusMonitorHandler(IChatMessageSender chatMessageSender,
   public Task HandleAsync(BluetoothNewStatusesEvent domainEvent)
   {
     // Materialised once so the emptiness check and the join enumerate the same sequence.
-    var lggotOutDevices = domainEvent.LoggedOutDevices.ToArray();
+    var loggedOutDevices = domainEvent.LoggedOutDevices.ToArray();
 
-    if (lggotOutDevices.Any())
+    if (loggedOutDevices.Any())
     {
       var timeString = clock.Now.ToString("HH:mm");
 
       // Two devices give "'A' disconnected and 'B' disconnected".
-      var deviceEvents = string.Join(" and ", lggotOutDevices.Select(a => $"'{a.Name}' disconnected"));
+      var deviceEvents = string.Join(" and ", loggedOutDevices.Select(device => $"'{device.Name}' disconnected"));
 
       return chatMessageSender.SendToIndex($"{timeString} - {deviceEvents}");
     }

@@ -67,14 +67,14 @@ public static class LegacyEntityTextDataHelper
         }
     }
 
-    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
-        return GetTextData(schemaName: schemaName, entityTypeName: entityTypeName, relactedActivityId: relactedActivityId, activityNotes: activityNotes, other: other);
+        return GetTextData(schemaName: schemaName, entityTypeName: entityTypeName, relatedActivityId: relatedActivityId, activityNotes: activityNotes, other: other);
     }
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other)
     {
-        return GetTextData(schemaName: schemaName, entityTypeName: entityTypeName, relactedActivityId: null, activityNotes: null, other: other);
+        return GetTextData(schemaName: schemaName, entityTypeName: entityTypeName, relatedActivityId: null, activityNotes: null, other: other);
     }
 
 
@@ -83,11 +83,11 @@ public static class LegacyEntityTextDataHelper
     /// result. Otherwise it returns one unformatted XML element, for example
     /// &lt;TagActivityTextData&gt;&lt;Notes&gt;x&lt;/Notes&gt;&lt;/TagActivityTextData&gt;.
     /// </summary>
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other)
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other)
     {
         // An empty ExpandoObject counts as nothing, so no empty root element is written.
         if ((other == null || !other.Any())
-            && relactedActivityId == null
+            && relatedActivityId == null
             && activityNotes == null)
         {
             return null;
@@ -99,8 +99,8 @@ public static class LegacyEntityTextDataHelper
 
 
         IEnumerable<KeyValuePair<string, object>> properties = other ?? Enumerable.Empty<KeyValuePair<string, object>>();
-        if (relactedActivityId != null)
-            properties = properties.Append(new("RelatedActivityId", relactedActivityId));
+        if (relatedActivityId != null)
+            properties = properties.Append(new("RelatedActivityId", relatedActivityId));
         if (activityNotes != null)
             properties = properties.Append(new("Notes", activityNotes));
 

@@ -10,7 +10,7 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
     /// </summary>
     internal static class XmlCryptography
     {
-        private static Func<byte[]> _getIntializationVector;
+        private static Func<byte[]> _getInitializationVector;
         private static Func<byte[]> _getKey;
 
 
@@ -24,7 +24,7 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
 
         internal static void InitIv(byte[] iv)
         {
-            _getIntializationVector = () => iv;
+            _getInitializationVector = () => iv;
         }
 
 
@@ -34,13 +34,13 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
         /// </summary>
         public static byte[] Encrypt(XElement element)
         {
-            if (_getKey == null || _getIntializationVector == null)
+            if (_getKey == null || _getInitializationVector == null)
             {
                 throw new InvalidOperationException("XmlCryptography is not initialized");
             }
             using (var algorithm = Aes.Create())
             {
-                using (var encryptor = algorithm.CreateEncryptor(_getKey(), _getIntializationVector()))
+                using (var encryptor = algorithm.CreateEncryptor(_getKey(), _getInitializationVector()))
                 using (var memoryStream = new MemoryStream())
                 using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
                 {
@@ -57,14 +57,14 @@ namespace Oblatix.CyveTor.Server.Authentication.DataProtection
 
         public static XElement Decrypt(byte[] bytes)
         {
-            if (_getKey == null || _getIntializationVector == null)
+            if (_getKey == null || _getInitializationVector == null)
             {
                 throw new InvalidOperationException("XmlCryptography is not initialized");
             }
             // Algorithm defaults (CBC with PKCS7 padding) must match between Encrypt and Decrypt.
             using (var algorithm = Aes.Create())
             {
-                using (var decryptor = algorithm.CreateDecryptor(_getKey(), _getIntializationVector()))
+                using (var decryptor = algorithm.CreateDecryptor(_getKey(), _getInitializationVector()))
                 {
                     using (var memoryStream = new MemoryStream())
                     using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write))

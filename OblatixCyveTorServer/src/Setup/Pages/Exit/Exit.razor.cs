@@ -102,9 +102,9 @@ public class Exit : ComponentBase
                         await StartupServiceController.StopAllServicesAsync(TimeSpan.FromMinutes(1),
                             CancellationToken.None);
                     }
-                    catch (Exception exportWorkerError)
+                    catch (Exception stopServicesError)
                     {
-                        Logger.LogError(exportWorkerError, "Error stopping all services");
+                        Logger.LogError(stopServicesError, "Error stopping all services");
                     }
 
                     // Restart waits for ApplicationStopped so the service starts only after this

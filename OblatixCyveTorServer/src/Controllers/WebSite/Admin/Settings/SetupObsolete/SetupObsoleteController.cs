@@ -135,7 +135,7 @@ public class SetupObsoleteController : Controller
 
         deploymentFile.General.AllowEdit = allowUserSettingsEdit;
 
-        ParseJsonTackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
+        ParseJsonTrackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays, trackingScheduleFrom, trackingScheduleTo);
 
         deploymentFile.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
         // The away notification is shown only when the tray icon is also shown.
@@ -315,7 +315,7 @@ public class SetupObsoleteController : Controller
         return list.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(r => r.Trim()).ToArray();
     }
 
-    private void ParseJsonTackingSchedule(JsonDeploymentFile json, bool trackingScheduleEnabled, string[]? trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
+    private void ParseJsonTrackingSchedule(JsonDeploymentFile json, bool trackingScheduleEnabled, string[]? trackingScheduleWeekdays, string trackingScheduleFrom, string trackingScheduleTo)
     {
         // A disabled schedule or no weekdays leaves Schedule unset; an empty array still creates a
         // schedule with no days.
