@@ -75,7 +75,7 @@ public partial class Index : ComponentBase, IDisposable
         }
     }
 
-    private async Task ExecuteActionAsync(Action<NavigationManager> a)
+    private async Task ExecuteActionAsync(Action<NavigationManager> action)
     {
         IsLoading = true;
         await InvokeAsync(StateHasChanged);
@@ -85,7 +85,7 @@ public partial class Index : ComponentBase, IDisposable
         {
             // The action runs on a thread-pool thread, so the page can keep rendering loading text
             // while it works.
-            await Task.Run(() => a(NavigationManager));
+            await Task.Run(() => action(NavigationManager));
 
             // The list is rebuilt after every action so required flags and values reflect the new
             // settings.
@@ -119,9 +119,9 @@ public partial class Index : ComponentBase, IDisposable
     {
         // Required summaries are listed by title in the browser confirm dialog, and leaving
         // happens only if the user accepts.
-        if (ConfigSummaryViewModel.Any(a => a.IsRequired))
+        if (ConfigSummaryViewModel.Any(summary => summary.IsRequired))
         {
-            var text = string.Join("\n", ConfigSummaryViewModel.Where(a => a.IsRequired).Select(a => a.Title));
+            var text = string.Join("\n", ConfigSummaryViewModel.Where(summary => summary.IsRequired).Select(summary => summary.Title));
             var message =
                 $"{Translation?.Mapper.GetValueOrDefault("setup.notAllFieldsConfigured")}\n{text}\n{Translation?.Mapper.GetValueOrDefault("setup.areYouSureYouWantToExit")}";
             var confirmed = await JsRuntime.InvokeAsync<bool>("confirm", message);

@@ -323,11 +323,11 @@ public class SettingsLayout : ComponentBase, IDisposable
 
     #region Private Methods
 
-    private async Task OnEnter(KeyboardEventArgs a)
+    private async Task OnEnter(KeyboardEventArgs args)
     {
         // Enter is ignored while loading so a running OnOk cannot be started twice, and when the
         // page sets AllowOnEnter false.
-        if (a.Code?.ToLowerInvariant() != "enter" || !AllowOnEnter || IsLoading || OnOk == null)
+        if (args.Code?.ToLowerInvariant() != "enter" || !AllowOnEnter || IsLoading || OnOk == null)
             return;
 
         await OnOk();

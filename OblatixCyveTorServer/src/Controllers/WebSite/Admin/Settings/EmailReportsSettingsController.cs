@@ -60,8 +60,8 @@ public class EmailReportsSettingsController(
 		var reports = globalAppSettingsSnapshot.GetEmailReportingReports();
 		var states = globalAppSettingsSnapshot.GetEmailReportingStateReports();
 
-		var report = reports.SingleOrDefault(a => a.Id == mailReportId);
-		var state = states.SingleOrDefault(a => a.Id == mailReportId);
+		var report = reports.SingleOrDefault(savedReport => savedReport.Id == mailReportId);
+		var state = states.SingleOrDefault(savedState => savedState.Id == mailReportId);
 
 		//Combine report and its state
 		var combinedReport = report.ToServerMailReportSettings(state) ?? new ServerMailReportSettings();
@@ -114,8 +114,8 @@ public class EmailReportsSettingsController(
 		}
 		else
 		{
-			report = emailReports.SingleOrDefault(a => a.Id == mailReportId);
-			state = emailReportStates.SingleOrDefault(a => a.Id == mailReportId);
+			report = emailReports.SingleOrDefault(emailReport => emailReport.Id == mailReportId);
+			state = emailReportStates.SingleOrDefault(emailReportState => emailReportState.Id == mailReportId);
 			if (state == null || report == null)
 				return;
 
@@ -159,8 +159,8 @@ public class EmailReportsSettingsController(
 		var reports = updater.GetEmailReportingReports().ToList();
 		var states = updater.GetEmailReportingStateReports().ToList();
 
-		var report = reports.SingleOrDefault(a => a.Id == mailReportId);
-		var state = states.SingleOrDefault(a => a.Id == mailReportId);
+		var report = reports.SingleOrDefault(savedReport => savedReport.Id == mailReportId);
+		var state = states.SingleOrDefault(savedState => savedState.Id == mailReportId);
 
 		if (report == null || state == null) 
 			return;
@@ -185,7 +185,7 @@ public class EmailReportsSettingsController(
 
 		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
 
-		var report = globalAppSettingsSnapshot.GetEmailReportingReports().SingleOrDefault(a => a.Id == mailReportId);
+		var report = globalAppSettingsSnapshot.GetEmailReportingReports().SingleOrDefault(emailReport => emailReport.Id == mailReportId);
 		if (report == null) 
 			return;
 

@@ -78,8 +78,8 @@ public partial class Https
             if (OperatingSystem.IsWindows())
                 store.Open(OpenFlags.ReadOnly);
             Certificates = store.Certificates
-                .Select(a => new CertificateOption
-                    { Title = a.Subject ?? string.Empty, Certificate = a }).ToArray();
+                .Select(certificate => new CertificateOption
+                    { Title = certificate.Subject ?? string.Empty, Certificate = certificate }).ToArray();
             
             Translation = await TranslationService.GetTranslationWithoutInvoice("en");
 
@@ -124,7 +124,7 @@ public partial class Https
                 // Single throws if no certificate or several certificates have this serial. The
                 // catch below reports that.
                 var certThumbprint = regex.Replace(
-                    Certificates?.Single(a => a.Certificate.SerialNumber == CertificateSerialNumber).Certificate
+                    Certificates?.Single(option => option.Certificate.SerialNumber == CertificateSerialNumber).Certificate
                         .Thumbprint ?? string.Empty,
                     string.Empty);
                 var httpPortNumber = regex.Replace(

@@ -26,7 +26,7 @@ public class HttpsConfigSummary : IConfigSummary
                 ? translation.Mapper.GetValueOrDefault("yes")
                 : translation.Mapper.GetValueOrDefault("no"),
             translation.Mapper.GetValueOrDefault("setup.httpsDescription"),
-            a => { a.NavigateTo(Urls.Https("")); },
+            navigationManager => { navigationManager.NavigateTo(Urls.Https("")); },
             translation.Mapper.GetValueOrDefault("setup.httpsButtonText"),
             false);
     }

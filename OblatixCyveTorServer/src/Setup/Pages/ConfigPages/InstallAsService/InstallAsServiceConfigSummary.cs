@@ -22,7 +22,7 @@ public class InstallAsServiceConfigSummary(
     {
         // The service is looked up once, when the card is built, so the action and labels show the
         // state at that moment.
-        var service = ServiceController.GetServices().FirstOrDefault(a => a.ServiceName == "CyveTor Server");
+        var service = ServiceController.GetServices().FirstOrDefault(controller => controller.ServiceName == "CyveTor Server");
 
         var translation = await translationService.GetTranslationWithoutInvoice("en", cancellationToken);
 

@@ -88,11 +88,11 @@ public class Language : ComponentBase
     /// <summary>
     /// A null value leaves the current choice unchanged.
     /// </summary>
-    private void SetLanguage(ChangeEventArgs obj)
+    private void SetLanguage(ChangeEventArgs args)
     {
-        if (obj.Value is not null)
+        if (args.Value is not null)
         {
-            _language = obj.Value.ToString() ?? string.Empty;
+            _language = args.Value.ToString() ?? string.Empty;
         }
     }
 
@@ -205,13 +205,13 @@ public class LanguageConfigSummary(
         return new ConfigSummaryViewModel(
             translation.Mapper.GetValueOrDefault("setup.languageTitle"),
             languagesEnumerator.GetAllLanguages()
-                .SingleOrDefault(a =>
-                    a.ShortName ==
+                .SingleOrDefault(language =>
+                    language.ShortName ==
                     setupDatabaseServiceProvider.GetRequiredService<GlobalAppSettings>().GetSnapshot()
                         .GetDisplayLanguage())?
                 .LongName,
             translation.Mapper.GetValueOrDefault("setup.languageDescription"),
-            a => a.NavigateTo(Urls.Language("")),
+            navigationManager => navigationManager.NavigateTo(Urls.Language("")),
             translation.Mapper.GetValueOrDefault("change")
         );
     }

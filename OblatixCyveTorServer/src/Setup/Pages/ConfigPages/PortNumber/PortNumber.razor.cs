@@ -59,9 +59,9 @@ public partial class PortNumber : ComponentBase {
         }
     }
 
-    void OnChange(ChangeEventArgs a) {
-        if (a.Value != null) {
-            _setFirewall = a.Value.ToString() == "yes";
+    void OnChange(ChangeEventArgs args) {
+        if (args.Value != null) {
+            _setFirewall = args.Value.ToString() == "yes";
         }
     }
 
