@@ -40,8 +40,7 @@ public class EmailReportsSettingsController(
 		AuthorizationTokenExtensions.AssertAuthorized(_authorizationTokenAccessor.Token, Operation.EditEmailReportsSettings);
 
 		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
-		var emailReportsSettings = new EmailReportsSettings(globalAppSettingsSnapshot);
-		return emailReportsSettings;
+		return new EmailReportsSettings(globalAppSettingsSnapshot);
 	}
 
 	/// <summary>

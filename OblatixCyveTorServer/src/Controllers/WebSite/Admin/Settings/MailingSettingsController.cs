@@ -55,8 +55,7 @@ public class MailingSettingsController(
 
 		var globalAppSettingsSnapshot = _globalAppSettings.GetSnapshot();
 
-		var emailSettings = new EmailSettings(globalAppSettingsSnapshot);
-		return emailSettings;
+		return new EmailSettings(globalAppSettingsSnapshot);
 	}
 
 	/// <summary>
