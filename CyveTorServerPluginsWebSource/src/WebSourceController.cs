@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.CyveTor.Server.Plugins.Connections;
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
+using CyveTor.Server.WebSource;
 using CyveTor.Server.Plugins.WebSource.Settings;
 using Oblatix.CyveTor.Shared.Plugins;
 using Microsoft.AspNetCore.Authorization;
@@ -24,8 +25,8 @@ namespace CyveTor.Server.Plugins.WebSource
         {
             // The plugin's services live in their own container, so they are fetched by plugin id.
             // This throws when no provider is registered under that name.
-            var provider = pluginServiceProvider.GetServiceProvider("CyveTor.Server.WebSource")
-                ?? throw new InvalidOperationException("Service provider for plugin 'CyveTor.Server.WebSource' not found");
+            var provider = pluginServiceProvider.GetServiceProvider(WebSourcePlugin.Id)
+                ?? throw new InvalidOperationException($"Service provider for plugin '{WebSourcePlugin.Id}' not found");
             _settingsService = provider.GetRequiredService<SettingsService>();
         }
 

@@ -7,6 +7,7 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Plugins;
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
+using CyveTor.Server.WebSource;
 
 namespace CyveTor.Server.Plugins.WebSource.Settings
 {
@@ -84,7 +85,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 			if (webSourceConnections == null || webSourceConnections.Length == 0)
 			{
 				return new HelpConnection(
-					"CyveTor.Server.WebSource",
+					WebSourcePlugin.Id,
 					context.Translation["webSource.name"],
 					context.Translation["webSource.onboardingDescription"],
 					false,
@@ -93,13 +94,13 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 						_connectionUrls.MyConnectionsForm("settings", Guid.NewGuid().ToString()),
 						default(ConnectionActionType)
 					),
-					"web-source.svg"
+					WebSourcePlugin.IconName
 				);
 			}
 
 			// Once connected, the action is only a label, with no URL or type.
 			return new HelpConnection(
-				"CyveTor.Server.WebSource",
+				WebSourcePlugin.Id,
 				context.Translation["webSource.name"],
 				context.Translation["webSource.onboardingDescription"],
 				true,
@@ -108,7 +109,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					null,
 					null
 				),
-				"web-source.svg"
+				WebSourcePlugin.IconName
 			);
 		}
 	}

@@ -19,8 +19,8 @@ namespace CyveTor.Server.WebSource
 	public class WebSourcePlugin
 	{
 		/// <summary>
-		/// Also written as a literal in WebSourceController and in both HelpConnection results, so
-		/// all of them must change together.
+		/// Also used by WebSourceController to find the plug-in's services and by both
+		/// HelpConnection results.
 		/// </summary>
 		public const string Id = "CyveTor.Server.WebSource";
 		public const string IconName = "web-source.svg";
