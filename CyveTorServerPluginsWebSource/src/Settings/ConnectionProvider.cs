@@ -54,7 +54,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					Actions:
 						[
 							new ConnectionAction(context.Translation["webSource.editSettings"],
-								_connectionUrls.MyConnectionsForm("settings", connection.Id), default(ConnectionActionType)),
+								_connectionUrls.MyConnectionsForm("settings", connection.Id), ConnectionActionType.Default),
 							new ConnectionAction(context.Translation["webSource.disconnect"],
 								_connectionUrls.ApiAction("disconnect", connection.Id), ConnectionActionType.Danger),
 						]));
@@ -72,7 +72,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					new ConnectionAction(
 						context.Translation["webSource.connect"],
 						_connectionUrls.MyConnectionsForm("settings", Guid.NewGuid().ToString()),
-						default(ConnectionActionType)
+						ConnectionActionType.Default
 					)
 				),
 			];
@@ -92,7 +92,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					new ConnectionAction(
 						context.Translation["webSource.connect"],
 						_connectionUrls.MyConnectionsForm("settings", Guid.NewGuid().ToString()),
-						default(ConnectionActionType)
+						ConnectionActionType.Default
 					),
 					WebSourcePlugin.IconName
 				);
