@@ -26,12 +26,12 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 		{
 			var snapshot = context.AppSettingsSnapshot;
 			var scopes = snapshot.Scopes;
-			var webSourceConnection = snapshot.GetWebSourceConnections();
-			if (webSourceConnection == null)
+			var webSourceConnections = snapshot.GetWebSourceConnections();
+			if (webSourceConnections == null)
 				return Array.Empty<Connection>();
 
 			var result = new List<Connection>();
-			foreach (var connection in webSourceConnection)
+			foreach (var connection in webSourceConnections)
 			{
 				// Connections without a timeline key are skipped but kept. Only a key with no
 				// matching timeline triggers deletion.

@@ -19,9 +19,9 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
         /// Removes one connection from the given scopes. If it was the last one, the whole
         /// "webSource" setting is deleted.
         /// </summary>
-        public async Task DeletePluginDataAsync(string id, IReadOnlyList<SettingsScope> readOnlyList)
+        public async Task DeletePluginDataAsync(string id, IReadOnlyList<SettingsScope> scopes)
         {
-            var updater = await _appSettings.GetUpdaterAsync(readOnlyList.ToArray()).ConfigureAwait(false);
+            var updater = await _appSettings.GetUpdaterAsync(scopes.ToArray()).ConfigureAwait(false);
             try
             {
                 updater.DeleteWebSourceConnection(id);

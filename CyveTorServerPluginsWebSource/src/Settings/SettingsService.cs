@@ -189,11 +189,11 @@ public class SettingsService(
                     UrlMessageType.Success),
                 ConnectionActionType.Html);
         }
-        catch (Exception ee)
+        catch (Exception ex)
         {
             return new ConnectionAction(
                 "test connection error",
-                connectionUrls.Message(CreateErrorMessage(translation, ee.Message), 
+                connectionUrls.Message(CreateErrorMessage(translation, ex.Message), 
                     UrlMessageType.Warning),
                 ConnectionActionType.Html);
         }

@@ -25,9 +25,9 @@ namespace CyveTor.Server.WebSource
 		public const string Id = "CyveTor.Server.WebSource";
 		public const string IconName = "web-source.svg";
 
-		public WebSourcePlugin(ConnectionRegistry pluginAppRegistry, TimelineSourceRegistry timelineSourceRegistry, ConnectionProvider connectionProvider, ActivityReader activityReader)
+		public WebSourcePlugin(ConnectionRegistry connectionRegistry, TimelineSourceRegistry timelineSourceRegistry, ConnectionProvider connectionProvider, ActivityReader activityReader)
 		{
-			pluginAppRegistry.Register(Id, connectionProvider);
+			connectionRegistry.Register(Id, connectionProvider);
 			// Timelines whose source key is SettingsService.DefaultTimelineSourceKey read their
 			// activities through this reader.
 			timelineSourceRegistry.RegisterExternalSourceActivityReader(SettingsService.DefaultTimelineSourceKey, activityReader);
