@@ -49,8 +49,7 @@ public class ActivityReader(DataProvider dataProvider): IExternalSourceActivityR
 
         IEnumerable<ExternalSourceActivity> ReadActivities()
         {
-            var activities = webSourceData.Activities;
-            foreach (var activity in activities)
+            foreach (var activity in webSourceData.Activities)
             {
                 // Skips an activity whose start and end carry different offsets, or whose length
                 // is zero or negative.
@@ -71,14 +70,13 @@ public class ActivityReader(DataProvider dataProvider): IExternalSourceActivityR
                     continue;
                 }
 
-                var externalActivity = new ExternalSourceActivity(
+                yield return new ExternalSourceActivity(
                     Guid.NewGuid().ToString(),
                     activity.GroupId != null && groups.TryGetValue(activity.GroupId, out var group) ? group : customGroup,
                     activity.Name ?? timeline.Name,
                     activityStartTime: fromLocalTime > activityStartTime ? fromLocalTime : activityStartTime,
                     activityEndTime: toLocalTime < activityEndTime ? toLocalTime : activityEndTime
                     );
-                yield return externalActivity;
             }
         }
     }
