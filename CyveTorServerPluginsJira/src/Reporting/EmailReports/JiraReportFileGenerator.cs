@@ -20,14 +20,14 @@ public class JiraReportFileGenerator(
     /// of a new xlsx file the caller must delete.
     /// </summary>
     public async Task<string?> CreateTempReportFile(
-        JiraSyncReportItem[] syncReports,
+        JiraSyncReportItem[] syncReportItems,
         Translation translation,
         CancellationToken cancellationToken)
     {
-        if (syncReports.IsNullOrEmpty())
+        if (syncReportItems.IsNullOrEmpty())
             return null;
 
-        var reportRows = GenerateReportRows(syncReports, translation);
+        var reportRows = GenerateReportRows(syncReportItems, translation);
         tempFileHandler.EnsureTempDirectoryExists();
 
         // A fresh GUID name keeps concurrent reports from writing to the same temp file.
@@ -60,7 +60,7 @@ public class JiraReportFileGenerator(
     /// <summary>
     /// Builds a header row plus one row per item, seven columns each, in the order of the header.
     /// </summary>
-    private object[][] GenerateReportRows(JiraSyncReportItem[] syncReports, Translation translation)
+    private object[][] GenerateReportRows(JiraSyncReportItem[] syncReportItems, Translation translation)
     {
         var rows = new List<object[]>();
         
@@ -76,7 +76,7 @@ public class JiraReportFileGenerator(
             translation?.Mapper.GetValueOrDefault("jira.error") ?? "Error"
         });
 
-        rows.AddRange(syncReports.Select(syncItem =>
+        rows.AddRange(syncReportItems.Select(syncItem =>
         {
             var row = new List<object>
             {

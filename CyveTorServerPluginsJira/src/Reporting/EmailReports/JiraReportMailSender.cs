@@ -39,10 +39,10 @@ public class JiraReportMailSender(
         var from = settings.GetFromMailAddressFromSettings();
         // Flattens all new reports into one item list, treating null reports or null item lists as
         // empty.
-        var syncReports = newSyncReports?.SelectMany(x => x.SyncReportItems ?? Array.Empty<JiraSyncReportItem>()).ToArray() ?? Array.Empty<JiraSyncReportItem>();
-        var emailViewModel = EmailReportMailTemplateViewModelExtensions.Create(syncReports, translation);
+        var syncReportItems = newSyncReports?.SelectMany(x => x.SyncReportItems ?? Array.Empty<JiraSyncReportItem>()).ToArray() ?? Array.Empty<JiraSyncReportItem>();
+        var emailViewModel = EmailReportMailTemplateViewModelExtensions.Create(syncReportItems, translation);
 
-        var fileName = await jiraReportFileGenerator.CreateTempReportFile(syncReports, translation, cancellationToken).ConfigureAwait(false);
+        var fileName = await jiraReportFileGenerator.CreateTempReportFile(syncReportItems, translation, cancellationToken).ConfigureAwait(false);
         var attachment = fileName is null ? null : new Oblatix.CyveTor.Server.Mailing.Attachment()
         {
             FileName = fileName,
