@@ -7,6 +7,7 @@ using Oblatix.CyveTor.Shared;
 using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.Plugins;
 using Oblatix.CyveTor.Server.Plugins.Connections.Forms;
+using CyveTor.Server.WebSource;
 
 namespace CyveTor.Server.Plugins.WebSource.Settings
 {
@@ -25,12 +26,12 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 		{
 			var snapshot = context.AppSettingsSnapshot;
 			var scopes = snapshot.Scopes;
-			var webSourceConnection = snapshot.GetWebSourceConnections();
-			if (webSourceConnection == null)
+			var webSourceConnections = snapshot.GetWebSourceConnections();
+			if (webSourceConnections == null)
 				return Array.Empty<Connection>();
 
 			var result = new List<Connection>();
-			foreach (var connection in webSourceConnection)
+			foreach (var connection in webSourceConnections)
 			{
 				// Connections without a timeline key are skipped but kept. Only a key with no
 				// matching timeline triggers deletion.
@@ -53,7 +54,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					Actions:
 						[
 							new ConnectionAction(context.Translation["webSource.editSettings"],
-								_connectionUrls.MyConnectionsForm("settings", connection.Id), default(ConnectionActionType)),
+								_connectionUrls.MyConnectionsForm("settings", connection.Id), ConnectionActionType.Default),
 							new ConnectionAction(context.Translation["webSource.disconnect"],
 								_connectionUrls.ApiAction("disconnect", connection.Id), ConnectionActionType.Danger),
 						]));
@@ -71,7 +72,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					new ConnectionAction(
 						context.Translation["webSource.connect"],
 						_connectionUrls.MyConnectionsForm("settings", Guid.NewGuid().ToString()),
-						default(ConnectionActionType)
+						ConnectionActionType.Default
 					)
 				),
 			];
@@ -84,22 +85,22 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 			if (webSourceConnections == null || webSourceConnections.Length == 0)
 			{
 				return new HelpConnection(
-					"CyveTor.Server.WebSource",
+					WebSourcePlugin.Id,
 					context.Translation["webSource.name"],
 					context.Translation["webSource.onboardingDescription"],
 					false,
 					new ConnectionAction(
 						context.Translation["webSource.connect"],
 						_connectionUrls.MyConnectionsForm("settings", Guid.NewGuid().ToString()),
-						default(ConnectionActionType)
+						ConnectionActionType.Default
 					),
-					"web-source.svg"
+					WebSourcePlugin.IconName
 				);
 			}
 
 			// Once connected, the action is only a label, with no URL or type.
 			return new HelpConnection(
-				"CyveTor.Server.WebSource",
+				WebSourcePlugin.Id,
 				context.Translation["webSource.name"],
 				context.Translation["webSource.onboardingDescription"],
 				true,
@@ -108,7 +109,7 @@ namespace CyveTor.Server.Plugins.WebSource.Settings
 					null,
 					null
 				),
-				"web-source.svg"
+				WebSourcePlugin.IconName
 			);
 		}
 	}

@@ -19,15 +19,15 @@ namespace CyveTor.Server.WebSource
 	public class WebSourcePlugin
 	{
 		/// <summary>
-		/// Also written as a literal in WebSourceController and in both HelpConnection results, so
-		/// all of them must change together.
+		/// Also used by WebSourceController to find the plug-in's services and by both
+		/// HelpConnection results.
 		/// </summary>
 		public const string Id = "CyveTor.Server.WebSource";
 		public const string IconName = "web-source.svg";
 
-		public WebSourcePlugin(ConnectionRegistry pluginAppRegistry, TimelineSourceRegistry timelineSourceRegistry, ConnectionProvider connectionProvider, ActivityReader activityReader)
+		public WebSourcePlugin(ConnectionRegistry connectionRegistry, TimelineSourceRegistry timelineSourceRegistry, ConnectionProvider connectionProvider, ActivityReader activityReader)
 		{
-			pluginAppRegistry.Register(Id, connectionProvider);
+			connectionRegistry.Register(Id, connectionProvider);
 			// Timelines whose source key is SettingsService.DefaultTimelineSourceKey read their
 			// activities through this reader.
 			timelineSourceRegistry.RegisterExternalSourceActivityReader(SettingsService.DefaultTimelineSourceKey, activityReader);
