@@ -13,7 +13,7 @@ public static class AssignmentUpdaterExtensions
     this AssignmentUpdater updater,
     Func<Assignment, bool> deleteAssignment)
   {
-    foreach (Assignment assignment in updater.GetAssignments().Where<Assignment>(deleteAssignment))
+    foreach (Assignment assignment in updater.GetAssignments().Where(deleteAssignment))
     {
       updater.Delete(assignment.Key);
     }

@@ -30,7 +30,7 @@ public class AssignProductivityToGroupsRequestHandler(
         // same productivity and category.
         var updates = request.Groups.Select(g => new AssignmentUpdate(
             new AssignmentKey(
-                (Assignee)null,
+                null,
                 new AssignmentGroup(g.GroupType.ToAssignmentGroupType(), g.GroupKey)
             ),
             requestProductivityType,

@@ -13,6 +13,6 @@ public record GroupReportModel(int GroupType, string Key, string Name, string Co
   public static GroupReportModel Create(TopGroup group, ProductivityType? productivityType, int? categoryId, int noOfCustomAssignments)
   {
     // productivityType may be null, in which case the result depends on ToProductivityTypeModel.
-    return new GroupReportModel((int)group.ReportGroupType.ToIntValue(), group.Key, group.Name, group.Color, group.HasIcon, productivityType.ToProductivityTypeModel(), categoryId, noOfCustomAssignments, group.TotalTime);
+    return new GroupReportModel(group.ReportGroupType.ToIntValue(), group.Key, group.Name, group.Color, group.HasIcon, productivityType.ToProductivityTypeModel(), categoryId, noOfCustomAssignments, group.TotalTime);
   }
 }
