@@ -54,7 +54,6 @@ public class AssignmentUpdaterFactory
             updateLock.Dispose();
             throw;
         }
-        ProductivityAssignments values = productivityAssignments;
-        return new AssignmentUpdater(values.All, _database, _reader, updateLock);
+        return new AssignmentUpdater(productivityAssignments.All, _database, _reader, updateLock);
     }
 }

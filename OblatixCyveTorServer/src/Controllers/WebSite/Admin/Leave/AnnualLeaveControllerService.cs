@@ -213,12 +213,10 @@ public class AnnualLeaveControllerService
         // as both start and end year.
         var year = model.CurrentYear - 1;
         
-        var result = await _annualLeaveReader.GetAnnualLeaveRemainingAsync(year, year, model.UserIds, cancellationToken)
+        return await _annualLeaveReader.GetAnnualLeaveRemainingAsync(year, year, model.UserIds, cancellationToken)
             .Select(r => new GetUserRemainingAnnualLeaveForYearModel(year, r.UserId, r.TotalDaysRemaining))
             .ToArrayAsync(cancellationToken)
             .ConfigureAwait(false);
-        
-        return result;
     }
     
     public async Task<int[]> GetUsersWithDefinedAnnualLeaveForYear(int year, CancellationToken cancellationToken = default)

@@ -38,8 +38,7 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Leave
 		[HttpGet]
 		public async Task<LeaveTypeModel> Get(int id, CancellationToken cancellationToken)
 		{
-			var result = await _leaveTypeControllerService.GetLeaveTypeAsync(id, cancellationToken);
-			return result;
+			return await _leaveTypeControllerService.GetLeaveTypeAsync(id, cancellationToken);
 		}
 
 		/// <summary>
@@ -96,9 +95,8 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Leave
 			// Checks whether any user holds the edit-leave permission on the server.
 			var authorizedUsers = await _authorizationReader.GetAuthorizedUsersAsync(ResourceKey.Server, Operation.EditLeave, users, cancellationToken);
 			// A null result counts as no access, because null > 0 is false.
-			var isLeaveEditAaccessAllowed = authorizedUsers?.Length > 0;
-			var result = new LeaveViewModelAdmin(orderedLeaveTypes, approvalRequired, isLeaveEditAaccessAllowed);
-			return result;
+			var isLeaveEditAccessAllowed = authorizedUsers?.Length > 0;
+			return new LeaveViewModelAdmin(orderedLeaveTypes, approvalRequired, isLeaveEditAccessAllowed);
 		}
 	}
 }
