@@ -11,7 +11,7 @@ namespace Oblatix.CyveTor.Server.Plugins.Connections;
 /// </summary>
 public class ConnectionRegistry
 {
-    private readonly Dictionary<string, object> _getListItems = new();
+    private readonly Dictionary<string, object> _connectionsByPluginId = new();
     private readonly GlobalAppSettings _appSettings;
     private readonly TranslationCache _translationCache;
     private readonly Lazy<ITimelineService> _timelineService;
@@ -28,13 +28,13 @@ public class ConnectionRegistry
     /// </summary>
     public void Register(string pluginId, object connection)
     {
-        _getListItems.Add(pluginId, connection);
+        _connectionsByPluginId.Add(pluginId, connection);
     }
 
     public void Unregister(string pluginId)
     {
         // Removing an id that was never registered is a no-op.
-        _getListItems.Remove(pluginId);
+        _connectionsByPluginId.Remove(pluginId);
     }
 
     public async Task<Connection[]> GetMyConnections()
@@ -45,7 +45,7 @@ public class ConnectionRegistry
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, timelines);
         // Only registered objects that implement IConnectionProvider contribute. Others are
         // skipped, and an empty registry yields an empty array.
-        return _getListItems.Values.OfType<IConnectionProvider>().SelectMany(x => x.GetConnections(context)).ToArray();
+        return _connectionsByPluginId.Values.OfType<IConnectionProvider>().SelectMany(x => x.GetConnections(context)).ToArray();
     }
 
     public async Task<ConnectionType[]> GetConnectionTypes()
@@ -54,7 +54,7 @@ public class ConnectionRegistry
         var timelines = await _timelineService.Value.GetTimelinesAsync(CancellationToken.None);
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, timelines);
 
-        return _getListItems.Values.OfType<IConnectionProvider>()
+        return _connectionsByPluginId.Values.OfType<IConnectionProvider>()
             .SelectMany(x => x.GetConnectionTypes(context)).ToArray();
     }
 
@@ -64,7 +64,7 @@ public class ConnectionRegistry
         // Timelines is passed as null here, so configuration providers must not rely on it.
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, null);
         // Providers may return null for no configuration, and those entries are dropped.
-        return _getListItems.Values.OfType<IConnectionConfigurationProvider>().Select(x => x.GetConnectionConfiguration(context)).WhereNotNull().ToArray();
+        return _connectionsByPluginId.Values.OfType<IConnectionConfigurationProvider>().Select(x => x.GetConnectionConfiguration(context)).WhereNotNull().ToArray();
     }
 
     public async Task<HelpConnection[]> GetConnectionsForHelp()
@@ -73,7 +73,7 @@ public class ConnectionRegistry
         // Timelines is null here too, and providers returning no help entry are filtered out.
         var context = new ConnectionContext(_appSettings.GetSnapshot(), translation.Mapper, null);
 
-        return _getListItems.Values.OfType<IConnectionProvider>().Select(x => x.GetHelpConnection(context))
+        return _connectionsByPluginId.Values.OfType<IConnectionProvider>().Select(x => x.GetHelpConnection(context))
             .WhereNotNull().ToArray();
     }
 }

@@ -208,10 +208,10 @@ namespace Oblatix.CyveTor.Server.ProductivityAndCategories.AutomaticCategoryAssi
                 .GroupBy(a => a.Key.Group)
                 .ToDictionary(a => a.Key, a => a.First().Value);
 
-            var getGroupTasks = _adminTopGroupReport
+            var topGroups = _adminTopGroupReport
                 .GetAsync(new AdminTopGroupQuery(GroupTypesExtensions.ReportGroupTypes,null), cancellationToken)
                 .ConfigureAwait(false);
-            await foreach (TopGroup group in getGroupTasks)
+            await foreach (TopGroup group in topGroups)
             {
                 // Browser applications are never sent for categorization.
                 if (group.IsBrowserApp())

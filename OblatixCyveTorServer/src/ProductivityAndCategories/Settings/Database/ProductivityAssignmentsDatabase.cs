@@ -44,13 +44,13 @@ public class ProductivityAssignmentsDatabase : IDocumentDatabase
     {
         // Ids are built from the current tenant, so another user's category ids never match; a
         // null category id maps to the "uncategorized" document.
-        var computedIndexes = categoryIds.Select(id => ProductivityAssignmentsDocument.FormatComputedId(Tenant.UserId,id))
+        var computedIds = categoryIds.Select(id => ProductivityAssignmentsDocument.FormatComputedId(Tenant.UserId,id))
             .ToArray();
 
         // An empty id list returns an empty array rather than querying, because an empty id filter
         // could otherwise read every document.
-        return computedIndexes.Any()
-            ? await GetAsync(DocumentQuery.All.WithIds(computedIndexes), cancellationToken)
+        return computedIds.Any()
+            ? await GetAsync(DocumentQuery.All.WithIds(computedIds), cancellationToken)
                 .ConfigureAwait(false)
             : [];
     }
@@ -209,7 +209,7 @@ public class ProductivityAssignmentsDatabase : IDocumentDatabase
             .Create<ProductivityAssignmentsDocument>()
             .SetDocumentType("ProductivityAssignments")
             .SetComputedId(e => ProductivityAssignmentsDocument.FormatComputedId(e.OwnerId, e.CategoryId))
-            .SetComputedOwner(lt => lt.OwnerId.HasValue ? lt.OwnerId.Value.ToString() : null)
+            .SetComputedOwner(e => e.OwnerId.HasValue ? e.OwnerId.Value.ToString() : null)
             .SetComputedTimestamp(e => e.Timestamp, t=>RandomSequence.Parse(t).Next().Format())
             .SetUpdatedUtcTime(e => e.UpdatedUtcTime, excludeFromSerializedContent: false)
                 .DoNotSerialize(e=>e.Timestamp)

@@ -69,9 +69,9 @@ public class ProductivityAssignmentsDocument
     /// Reads the category from an id like "5/12" (category 12) or "12"; the empty part in "5/"
     /// gives a null category.
     /// </summary>
-    public static int? ParseCategoryIdFromComputedId(string computedIndex)
+    public static int? ParseCategoryIdFromComputedId(string computedId)
     {
-        var value = computedIndex.Contains('/') ? computedIndex.Split('/')[1] : computedIndex;
+        var value = computedId.Contains('/') ? computedId.Split('/')[1] : computedId;
         return value == "" ? null : Convert.ToInt32(value);
     }
 

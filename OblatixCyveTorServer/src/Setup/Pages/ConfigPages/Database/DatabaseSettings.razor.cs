@@ -135,7 +135,7 @@ public class DatabaseSettings : ComponentBase
 
             // The null-forgiving operators assume initialisation succeeded. If the provider was
             // unsupported, initialisation navigated away before _databaseProvider was assigned.
-            var setupDatabaseConIfo = new DatabaseSetupConnectionInfo(_databaseProvider!, ServerName!, Username!, Password!, CoreDbName!, ReportsDbName!);
+            var setupDatabaseConnectionInfo = new DatabaseSetupConnectionInfo(_databaseProvider!, ServerName!, Username!, Password!, CoreDbName!, ReportsDbName!);
 
             string navigationUrl;
             if (NewDatabase)
@@ -143,11 +143,11 @@ public class DatabaseSettings : ComponentBase
                 // Creating databases also needs the administrator credentials collected on an
                 // earlier step and held in DatabaseSetupState. The Back link at 164 returns to
                 // that step for this reason.
-                navigationUrl = await DatabaseConnectionHandler!.HandleCreateDatabaseAndGetNavigationUrl(setupDatabaseConIfo, DatabaseSetupState.AdminUsername!, DatabaseSetupState.AdminPassword!, CancellationTokenSource.Token);
+                navigationUrl = await DatabaseConnectionHandler!.HandleCreateDatabaseAndGetNavigationUrl(setupDatabaseConnectionInfo, DatabaseSetupState.AdminUsername!, DatabaseSetupState.AdminPassword!, CancellationTokenSource.Token);
             }
             else
             {
-                navigationUrl = await DatabaseConnectionHandler!.HandleExistingDatabaseAndGetNavigationUrl(setupDatabaseConIfo, this.CancellationTokenSource.Token);
+                navigationUrl = await DatabaseConnectionHandler!.HandleExistingDatabaseAndGetNavigationUrl(setupDatabaseConnectionInfo, this.CancellationTokenSource.Token);
             }
 
 			// Navigation happens only after the handler returns a URL. Any exception keeps the

@@ -56,16 +56,16 @@ public class GetProductivityAssignmentsForGroupRequestHandler : IRequestHandler<
     assigneeTypeNames.AddRange(AssigneeTypeNames.Get(translation).Select(AssigneeTypeNameModel.Create));
     var assigneeTypeNameModels = assigneeTypeNames.ToArray();
 
-    var teamNames = new List<AssigneeNameModel>();
+    var assigneeNames = new List<AssigneeNameModel>();
     // Sorted by display name for the picker, not by id. The assignments are still ordered by id.
-    teamNames.AddRange(teams.Select(AssigneeNameModel.Create).OrderBy(a => a.Name));
-    var teamNameModels = teamNames.ToArray();
+    assigneeNames.AddRange(teams.Select(AssigneeNameModel.Create).OrderBy(a => a.Name));
+    var teamNameModels = assigneeNames.ToArray();
 
     // The list variable is reused for user names. The team array has already been copied out by
     // ToArray, so replacing the list does not change it.
-    teamNames = new List<AssigneeNameModel>();
-    teamNames.AddRange(users.Select(AssigneeNameModel.Create).OrderBy(a => a.Name));
-    var userNameModels = teamNames.ToArray();
+    assigneeNames = new List<AssigneeNameModel>();
+    assigneeNames.AddRange(users.Select(AssigneeNameModel.Create).OrderBy(a => a.Name));
+    var userNameModels = assigneeNames.ToArray();
 
     var groupModels = new List<GroupAssignmentModel>();
     groupModels.AddRange(assignments.Select(GroupAssignmentModel.Create));

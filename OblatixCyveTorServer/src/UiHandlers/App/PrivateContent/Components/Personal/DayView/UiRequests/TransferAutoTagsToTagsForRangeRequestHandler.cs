@@ -58,11 +58,11 @@ public class TransferAutoTagsToTagsForRangeService
 		
 		// Each day is saved separately; if a later day fails or is cancelled, the days already
 		// saved stay saved.
-		foreach (var dateOnly in from.Through(to))
+		foreach (var date in from.Through(to))
 		{
 			// Day bounds come from the shifted day start and end, so activities are read per
 			// shifted day rather than per calendar midnight.
-			var activities = await _autoTagActivityReader.GetActivitiesAsync(autoTagTimeline, dateOnly.RealDayStartTime(dayStartShift), dateOnly.RealDayEndTime(dayStartShift), null, cancellationToken).ConfigureAwait(false);
+			var activities = await _autoTagActivityReader.GetActivitiesAsync(autoTagTimeline, date.RealDayStartTime(dayStartShift), date.RealDayEndTime(dayStartShift), null, cancellationToken).ConfigureAwait(false);
 			var activitiesToSave = activities.Select(a => new TagActivityToSave(null, a.Name, a.Notes, ActivityTimeInterval.CreateValidOrNull(a.StartTime, a.EndTime)));
 			
 			// The username is passed only when tagging for another user; when the target is the
