@@ -88,7 +88,7 @@ public class DatabaseSettings : ComponentBase
         {
             Logger.LogError(e, e.Message);
             // The unsupported-provider case is recognised by matching its message text. Changing
-            // the text at 69 would stop this redirect, and other errors are shown on the page.
+            // the text thrown above would stop this redirect, and other errors are shown on the page.
             if (e.Message.Contains("Database provider not supported"))
             {
                 NavigationManager.NavigateTo(Urls.DatabaseProviders());
@@ -141,8 +141,8 @@ public class DatabaseSettings : ComponentBase
             if (NewDatabase)
             {
                 // Creating databases also needs the administrator credentials collected on an
-                // earlier step and held in DatabaseSetupState. The Back link at 164 returns to
-                // that step for this reason.
+                // earlier step and held in DatabaseSetupState. The Back link set in BuildRenderTree
+                // returns to that step for this reason.
                 navigationUrl = await DatabaseConnectionHandler!.HandleCreateDatabaseAndGetNavigationUrl(setupDatabaseConnectionInfo, DatabaseSetupState.AdminUsername!, DatabaseSetupState.AdminPassword!, CancellationTokenSource.Token);
             }
             else
@@ -156,8 +156,8 @@ public class DatabaseSettings : ComponentBase
         }
         catch (Exception e)
 		{
-			// ErrorMessage is cleared at 109 before each attempt, so only the latest failure is
-			// shown.
+			// ErrorMessage is cleared at the start of OnOk before each attempt, so only the latest
+			// failure is shown.
 			ErrorMessage = ErrorMessageHelper.GetMessage(e, Translation);
 			Logger.LogError(e, e.Message);
 		}
