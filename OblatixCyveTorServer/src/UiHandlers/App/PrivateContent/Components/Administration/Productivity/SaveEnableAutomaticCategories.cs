@@ -57,7 +57,7 @@ public class SaveEnableAutomaticCategoriesRequestHandler : IRequestHandler<SaveE
 
       // Under multitenancy the setting is written for the current scope; otherwise it is written
       // globally.
-      using (var updater = _multitenancySettings.Enabled == true
+      using (var updater = _multitenancySettings.Enabled
           ? await _appSettings.GetUpdaterAsync(cancellationToken).ConfigureAwait(false)
           : await _appSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false))
       {

@@ -21,7 +21,7 @@ public record SaveNewAutoTagRequest(string TimelineKey, int? UserId, string Auto
     {
         // The color is chosen from the display key of the tag name.
         return new AutoTag(Guid.NewGuid().ToString(), AutoTagName, Notes, IsBillable, RandomColorGenerator.GetRandomColor(TagUtil.GetTagCombinationDisplayKeyFromName(AutoTagName)),
-            new[] { new AutoTagRule(Guid.NewGuid().ToString(), CreateAutoTagRuleTimeline(timeline), IsGroupKey, Group, Title, CustomRule, DateTimeUtcNow.Invoke()) },
+            new[] { new AutoTagRule(Guid.NewGuid().ToString(), CreateAutoTagRuleTimeline(timeline), IsGroupKey, Group, Title, CustomRule, DateTimeUtcNow()) },
             AutoTagType.Default2, ApplyTo.NextEvent, null, IsEnabled: true);
     }
 
