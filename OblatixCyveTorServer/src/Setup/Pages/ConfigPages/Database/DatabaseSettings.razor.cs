@@ -88,7 +88,7 @@ public class DatabaseSettings : ComponentBase
         {
             Logger.LogError(e, e.Message);
             // The unsupported-provider case is recognised by matching its message text. Changing
-            // the text at 69 would stop this redirect, and other errors are shown on the page.
+            // the text thrown above would stop this redirect, and other errors are shown on the page.
             if (e.Message.Contains("Database provider not supported"))
             {
                 NavigationManager.NavigateTo(Urls.DatabaseProviders());
@@ -135,19 +135,19 @@ public class DatabaseSettings : ComponentBase
 
             // The null-forgiving operators assume initialisation succeeded. If the provider was
             // unsupported, initialisation navigated away before _databaseProvider was assigned.
-            var setupDatabaseConIfo = new DatabaseSetupConnectionInfo(_databaseProvider!, ServerName!, Username!, Password!, CoreDbName!, ReportsDbName!);
+            var setupDatabaseConnectionInfo = new DatabaseSetupConnectionInfo(_databaseProvider!, ServerName!, Username!, Password!, CoreDbName!, ReportsDbName!);
 
             string navigationUrl;
             if (NewDatabase)
             {
                 // Creating databases also needs the administrator credentials collected on an
-                // earlier step and held in DatabaseSetupState. The Back link at 164 returns to
-                // that step for this reason.
-                navigationUrl = await DatabaseConnectionHandler!.HandleCreateDatabaseAndGetNavigationUrl(setupDatabaseConIfo, DatabaseSetupState.AdminUsername!, DatabaseSetupState.AdminPassword!, CancellationTokenSource.Token);
+                // earlier step and held in DatabaseSetupState. The Back link set in BuildRenderTree
+                // returns to that step for this reason.
+                navigationUrl = await DatabaseConnectionHandler!.HandleCreateDatabaseAndGetNavigationUrl(setupDatabaseConnectionInfo, DatabaseSetupState.AdminUsername!, DatabaseSetupState.AdminPassword!, CancellationTokenSource.Token);
             }
             else
             {
-                navigationUrl = await DatabaseConnectionHandler!.HandleExistingDatabaseAndGetNavigationUrl(setupDatabaseConIfo, this.CancellationTokenSource.Token);
+                navigationUrl = await DatabaseConnectionHandler!.HandleExistingDatabaseAndGetNavigationUrl(setupDatabaseConnectionInfo, this.CancellationTokenSource.Token);
             }
 
 			// Navigation happens only after the handler returns a URL. Any exception keeps the
@@ -156,8 +156,8 @@ public class DatabaseSettings : ComponentBase
         }
         catch (Exception e)
 		{
-			// ErrorMessage is cleared at 109 before each attempt, so only the latest failure is
-			// shown.
+			// ErrorMessage is cleared at the start of OnOk before each attempt, so only the latest
+			// failure is shown.
 			ErrorMessage = ErrorMessageHelper.GetMessage(e, Translation);
 			Logger.LogError(e, e.Message);
 		}
