@@ -107,11 +107,11 @@ public class MailTemplateViewModelBuilderInstance
         // through.
         var mailPeriod = new MailPeriod(_reportType, currentDate, _appSettingsSnapshot.GetGeneralFirstDayOfWeek(), forceCurrentPeriod);
         // The two dashboard loads run one after the other on the same RangeService instance.
-        var currDashbrd = await GetDashboardViewModelAsync(mailPeriod.Current, _teamId, rangeService, cancellationToken).ConfigureAwait(false);
-        var prevDashbrd = await GetDashboardViewModelAsync(mailPeriod.Previous, _teamId, rangeService, cancellationToken).ConfigureAwait(false);
+        var currentDashboard = await GetDashboardViewModelAsync(mailPeriod.Current, _teamId, rangeService, cancellationToken).ConfigureAwait(false);
+        var previousDashboard = await GetDashboardViewModelAsync(mailPeriod.Previous, _teamId, rangeService, cancellationToken).ConfigureAwait(false);
         // A second user in either period is enough to show the per-user parts: the top achievers
         // table and the user counts in the alerts rows.
-        var multipleUsers = currDashbrd.NoOfAllUsers > 1 || prevDashbrd.NoOfAllUsers > 1;
+        var multipleUsers = currentDashboard.NoOfAllUsers > 1 || previousDashboard.NoOfAllUsers > 1;
         var serverUrl = _appSettingsSnapshot.GetActualServerUrl();
 
         var model = new MailTemplateViewModel
@@ -120,9 +120,9 @@ public class MailTemplateViewModelBuilderInstance
             DashboardUrl = GetDashboardUrl(mailPeriod.Current, serverUrl),
             Title = await GetSubjectAsync(mailPeriod, cancellationToken).ConfigureAwait(false),
             Subject = await GetSubjectAsync(mailPeriod, cancellationToken).ConfigureAwait(false),
-            WeekendDays = currDashbrd.WeekendDays.Length,
-            WorkFreeDays = currDashbrd.WorkFreeDays.Length,
-            WorkTotalDays = currDashbrd.WorkTotalDays.Length,
+            WeekendDays = currentDashboard.WeekendDays.Length,
+            WorkFreeDays = currentDashboard.WorkFreeDays.Length,
+            WorkTotalDays = currentDashboard.WorkTotalDays.Length,
             Period = GetPeriodName(mailPeriod),
             Translation = _translation,
         };
@@ -134,17 +134,17 @@ public class MailTemplateViewModelBuilderInstance
         // achievers.
         var items = new List<MailTemplateTableViewModel>
         {
-            GetAttendanceDetailsTable(mailPeriod, currDashbrd, prevDashbrd),
-            GetWorktimeDetailsTable(mailPeriod, currDashbrd, prevDashbrd),
-            GetAverageWorkdayTable(mailPeriod, currDashbrd, prevDashbrd),
+            GetAttendanceDetailsTable(mailPeriod, currentDashboard, previousDashboard),
+            GetWorktimeDetailsTable(mailPeriod, currentDashboard, previousDashboard),
+            GetAverageWorkdayTable(mailPeriod, currentDashboard, previousDashboard),
         };
 
-        if (multipleUsers) items.Add(GetTopAchieversTable(mailPeriod, currDashbrd, prevDashbrd));
+        if (multipleUsers) items.Add(GetTopAchieversTable(mailPeriod, currentDashboard, previousDashboard));
         // The alerts table exists only when at least one of its row groups can be filled. Expected
         // work hours adds the "less than expected" row, and required presence adds the late
         // arrival and early leave rows.
         if (_appSettingsSnapshot.GetWorkTimeRequiredPresence().Enabled || _appSettingsSnapshot.GetWorkTimeExpectedWorkHours().Enabled)
-            items.Add(GetWorktimeAlertsTable(mailPeriod, currDashbrd, prevDashbrd, multipleUsers));
+            items.Add(GetWorktimeAlertsTable(mailPeriod, currentDashboard, previousDashboard, multipleUsers));
 
         // Sorting by Order keeps the table sequence fixed regardless of which optional tables were
         // added.
@@ -400,10 +400,9 @@ public class MailTemplateViewModelBuilderInstance
         if (_teamId is null or 0) body = GetTitle(period, _subjectTemplate);
         else
         {
-            var tmp = _subjectTemplate;
             // The team name is inserted before "[range]" is replaced, so a team name that itself
             // contains "[range]" also receives the date range text.
-            body = GetTitle(period, tmp.Replace("[team]", await GetTeamNameAsync(_teamId.Value, cancellationToken).ConfigureAwait(false)));
+            body = GetTitle(period, _subjectTemplate.Replace("[team]", await GetTeamNameAsync(_teamId.Value, cancellationToken).ConfigureAwait(false)));
         }
 
         return body.Substring(0, Math.Min(body.Length, 512));
@@ -455,11 +454,11 @@ public class MailTemplateViewModelBuilderInstance
         RangeService rangeService,
         CancellationToken cancellationToken)
     {
-        var rp = _appSettingsSnapshot.GetWorkTimeRequiredPresence();
-        var exp = _appSettingsSnapshot.GetWorkTimeExpectedWorkHours();
-        var dss = _appSettingsSnapshot.GetDayStartShift();
+        var requiredPresence = _appSettingsSnapshot.GetWorkTimeRequiredPresence();
+        var expectedWorkHours = _appSettingsSnapshot.GetWorkTimeExpectedWorkHours();
+        var dayStartShift = _appSettingsSnapshot.GetDayStartShift();
         var customTimes = _appSettingsSnapshot.GetExpectedPresenceByUser();        
-        var tz = _appSettingsSnapshot.GetTimeZoneInfoOrLocal();
+        var timeZone = _appSettingsSnapshot.GetTimeZoneInfoOrLocal();
 
         // The query is grouped by user as a team summary. Its Filter is replaced below depending
         // on the tenancy mode.
@@ -480,14 +479,14 @@ public class MailTemplateViewModelBuilderInstance
         {
             var users = await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false);
             allUsers = users.ToDictionary(a => a.UserId);
-            var tfs = new HashSet<TimelineFilter>(); 
+            var timelineFilters = new HashSet<TimelineFilter>(); 
 
             // With a team, one team filter covers all its members. Without a team, every known
             // user gets a filter of their own, which covers everybody.
-            if (teamId.HasValue) tfs.Add(new TimelineFilter(teamId.Value, null, null));
-            else tfs.AddRange(allUsers.Keys.Select(a => new TimelineFilter(null, a, null))); // all users is the same as per user 
+            if (teamId.HasValue) timelineFilters.Add(new TimelineFilter(teamId.Value, null, null));
+            else timelineFilters.AddRange(allUsers.Keys.Select(a => new TimelineFilter(null, a, null))); // all users is the same as per user 
 
-            var filter = await _timelineFilterFactory.CreateForTimelineFiltersAsync(tfs, false, cancellationToken).ConfigureAwait(false);
+            var filter = await _timelineFilterFactory.CreateForTimelineFiltersAsync(timelineFilters, false, cancellationToken).ConfigureAwait(false);
             query = query with { Filter = filter };
         }
 
@@ -495,11 +494,11 @@ public class MailTemplateViewModelBuilderInstance
         var result = await _dayWorkSummaryReader.GetAsync(query, cancellationToken).ConfigureAwait(false);
         // Every key returned by the reader must exist in allUsers, otherwise the indexer throws
         // KeyNotFoundException. ToDictionary above also throws if two users share an id.
-        var res = result.ToDictionary(a => allUsers[a.Key], a => a.Value);       
+        var resultByUser = result.ToDictionary(a => allUsers[a.Key], a => a.Value);       
 
         var from = range.Item1.ToDateOnly();
         var to = range.Item2.ToDateOnly();
-        var today = tz.Today();
+        var today = timeZone.Today();
 
         // Required presence start and end are converted to seconds with the day start shift
         // applied. Expected hours are passed as null when that feature is off.
@@ -507,11 +506,11 @@ public class MailTemplateViewModelBuilderInstance
             from,
             to,
             today,
-            res,
-            exp.Enabled ? exp.Hours : null,
-            rp.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dss),
-            rp.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dss),
-            dss,
+            resultByUser,
+            expectedWorkHours.Enabled ? expectedWorkHours.Hours : null,
+            requiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShift),
+            requiredPresence.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dayStartShift),
+            dayStartShift,
             rangeService,
             customTimes,
             false);
@@ -553,7 +552,7 @@ public class MailTemplateViewModelBuilderInstance
         // Row i lines up with TotalSeconds[i]. The group key is the first tag seen in that group,
         // so its casing depends on row order. For example, "Work, ClientA" and "work" are added
         // together under "Work".
-        var items = reportResult.Rows
+        return reportResult.Rows
             .Select((a, i) => new { TopTag = a.Key.GetAllSingleTagsInSingleCasingFromTagCombination()[0], Duration = reportResult.TotalSeconds[i].Sum() }).GroupBy(a => a.TopTag, StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(a => a.Sum(a => a.Duration))
             .Select(a =>
@@ -565,14 +564,12 @@ public class MailTemplateViewModelBuilderInstance
                 return new MailTemplateGroupItemViewModel
                 {
                     DisplayName = a.Key,
-                    Percentage = Convert.ToInt32(((double)sum / (double)total) * 100),
+                    Percentage = Convert.ToInt32(((double)sum / total) * 100),
                     DisplayValue = FormatDuration(sum, _appSettingsSnapshot.GetDisplayDecimalSeparator(), _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat())
                 };
             })
             .Take(10)
             .ToArray();
-
-        return items;
     }
 
     /// <summary>
@@ -698,7 +695,7 @@ public class MailTemplateViewModelBuilderInstance
             });
         }
 
-        var result = new MailTemplateTableViewModel
+        return new MailTemplateTableViewModel
         {
             Title = _translation.Mapper.GetValueOrDefault("dashboard.worktime"),
             TitleUrl = GetOvertimeUrl(period.Current, serverUrl),
@@ -706,8 +703,6 @@ public class MailTemplateViewModelBuilderInstance
             Rows = rows.OrderBy(a => a.Order).ToArray(),
             Order = 2
         };
-        
-        return result;
     }
 
     /// <summary>
@@ -733,7 +728,7 @@ public class MailTemplateViewModelBuilderInstance
             result.Add(new MailTemplateTableRowViewModel
             {
                 Title = _translation.Mapper.GetValueOrDefault("overview.worktimeLessThanExpected"),
-                Subtitle = _appSettingsSnapshot.CanUpdateWorkTimeCustomWorkTime() || _appSettingsSnapshot.GetWorkTimeCustomWorkTime().Count == 0 ? _translation.Mapper.GetValueOrDefault("dashboard.expected").ToUpper() + ": " + FormatDuration((long)expected.Hours.ExpectedWorkHoursToSeconds(), decimalSeparator, _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat()) : null,
+                Subtitle = _appSettingsSnapshot.CanUpdateWorkTimeCustomWorkTime() || _appSettingsSnapshot.GetWorkTimeCustomWorkTime().Count == 0 ? _translation.Mapper.GetValueOrDefault("dashboard.expected").ToUpper() + ": " + FormatDuration(expected.Hours.ExpectedWorkHoursToSeconds(), decimalSeparator, _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat()) : null,
                 Current = current.PercentWorkdaysWorked == null ? null : FormatDays(current.NoOfWorkedLessThanRequiredTimeDays) + (multipleUsers ? " (" + FormatUser(current.NoOfWorkedLessThanRequiredTimeUsers) + ")" : ""),
                 CurrentSubInfo = multipleUsers ? FormatUserNoOfDays(current.WorkedLessThanRequiredTimeDaysByUsers) : null,
                 CurrentUrl = GetOvertimeUrl(period.Current, serverUrl),
@@ -801,10 +796,10 @@ public class MailTemplateViewModelBuilderInstance
     private MailTemplateTableViewModel GetAverageWorkdayTable(MailPeriod period, DashboardViewModel current, DashboardViewModel previous)
     {
         var serverUrl = _appSettingsSnapshot.GetActualServerUrl();
-        var timeOfDay = _appSettingsSnapshot.GetDisplayHourFormat() == DisplayHourFormat.Hour24;
+        var is24HourFormat = _appSettingsSnapshot.GetDisplayHourFormat() == DisplayHourFormat.Hour24;
         var decimalSeparator = _appSettingsSnapshot.GetDisplayDecimalSeparator();
         var timeSpanFormat = _appSettingsSnapshot.GetDisplayStatisticsTimeSpanFormat();
-        var result = new MailTemplateTableViewModel
+        return new MailTemplateTableViewModel
         {
             Title = _translation.Mapper.GetValueOrDefault("startEnd.avgWorkTime"),
             TitleUrl = GetDashboardUrl(period.Current, serverUrl),
@@ -817,9 +812,9 @@ public class MailTemplateViewModelBuilderInstance
                     // The start, end and duration rows do not check PercentWorkdaysWorked. They
                     // become empty only through their own null values.
                     Title = _translation.Mapper.GetValueOrDefault("startEnd.avgStartTime"), 
-                    Current = FormatTime(current.AvgStartTime, timeOfDay), 
+                    Current = FormatTime(current.AvgStartTime, is24HourFormat), 
                     CurrentUrl = GetStartEndUrl(period.Current, serverUrl), 
-                    Previous = FormatTime(previous.AvgStartTime, timeOfDay), 
+                    Previous = FormatTime(previous.AvgStartTime, is24HourFormat), 
                     PreviousUrl = GetStartEndUrl(period.Previous, serverUrl), 
                     Trend = FormatDuration(current.AvgStartTime - previous.AvgStartTime, decimalSeparator, timeSpanFormat, true, true),
                     TrendOk = (current.AvgStartTime - previous.AvgStartTime) <= 0
@@ -827,9 +822,9 @@ public class MailTemplateViewModelBuilderInstance
                 new MailTemplateTableRowViewModel
                 {
                     Title = _translation.Mapper.GetValueOrDefault("startEnd.avgEndTime"), 
-                    Current = FormatTime(current.AvgEndTime,  timeOfDay), 
+                    Current = FormatTime(current.AvgEndTime,  is24HourFormat), 
                     CurrentUrl = GetStartEndUrl(period.Current, serverUrl), 
-                    Previous = FormatTime(previous.AvgEndTime,  timeOfDay), 
+                    Previous = FormatTime(previous.AvgEndTime,  is24HourFormat), 
                     PreviousUrl = GetStartEndUrl(period.Previous,serverUrl), 
                     Trend = FormatDuration(current.AvgEndTime - previous.AvgEndTime, decimalSeparator, timeSpanFormat, true, true),
                     TrendOk = (current.AvgEndTime - previous.AvgEndTime) >= 0
@@ -876,7 +871,6 @@ public class MailTemplateViewModelBuilderInstance
                 },                                
             }
         };
-        return result;
     }
 
     /// <summary>

@@ -154,15 +154,15 @@ namespace Oblatix.CyveTor.Server.Mailing
                 return false;
             }
 
-            var combinedMonthNow = today.MonthStart();
+            var currentMonthStart = today.MonthStart();
 
             // Compares month starts, so any stamp from an earlier month allows one send in the
             // current month.
             var sinceLast = !state.MonthlyLastSent.HasValue ||
-                            state.MonthlyLastSent.Value.ToDateOnly().MonthStart() < combinedMonthNow;
+                            state.MonthlyLastSent.Value.ToDateOnly().MonthStart() < currentMonthStart;
             // The earliest activity must come before the first day of this month, so the previous
             // month can have data.
-            var hasData = activeTimeRange == null || activeTimeRange.Item1 < combinedMonthNow;
+            var hasData = activeTimeRange == null || activeTimeRange.Item1 < currentMonthStart;
 
             return hasData && sinceLast;
         }
@@ -232,9 +232,9 @@ namespace Oblatix.CyveTor.Server.Mailing
         private bool CanSend(RangeService rangeService, DateOnly now)
         {
             var snapshot = _globalAppSettings.GetSnapshot();
-            var emailReportingReports = snapshot.GetEmail();
+            var emailAccount = snapshot.GetEmail();
             
-            if (emailReportingReports == null)
+            if (emailAccount == null)
             {
                 return false;
             }
@@ -410,29 +410,29 @@ namespace Oblatix.CyveTor.Server.Mailing
             var timeZone = snapshot.GetTimeZoneInfoOrLocal();
 
             var translation = await _translationCache.GetTranslationAsync(withInvoiceTranslation: false, cancellationToken).ConfigureAwait(false);
-            foreach (var er in emailReports)
+            foreach (var emailReport in emailReports)
             {
                 // SingleOrDefault throws if two states share an Id; the catch in the caller then
                 // skips this tenant's whole run.
                 var emailStateWithSameId =
                     emailReportingStateReports.SingleOrDefault(
-                        c => c.Id == er.Id);
+                        c => c.Id == emailReport.Id);
 
                 var reportTypes =
-                    GetReportTypes(emailStateWithSameId, er, activeTimeRange, firstDayOfWeek, timeZone.Today());
-                foreach (var rt in reportTypes)
+                    GetReportTypes(emailStateWithSameId, emailReport, activeTimeRange, firstDayOfWeek, timeZone.Today());
+                foreach (var reportType in reportTypes)
                 {
                     var viewModel = await _mailTemplateViewModelBuilder.BuildAsync(
                             timeZone.Now(),
-                            rt,
-                            er.TeamId == 0 ? null : er.TeamId,
+                            reportType,
+                            emailReport.TeamId == 0 ? null : emailReport.TeamId,
                             false,
-                            er.Subject,
+                            emailReport.Subject,
                             translation,
                             cancellationToken)
                         .ConfigureAwait(false);
-                    var buildMailMessages = GenerateMailMessages(fromEmail, er.Recipients, viewModel)
-                        .Select(a => Tuple.Create(a, er, emailStateWithSameId, rt));
+                    var buildMailMessages = GenerateMailMessages(fromEmail, emailReport.Recipients, viewModel)
+                        .Select(a => Tuple.Create(a, emailReport, emailStateWithSameId, reportType));
                     
                     messages.AddRange(buildMailMessages);
                 }
@@ -447,7 +447,7 @@ namespace Oblatix.CyveTor.Server.Mailing
         /// </summary>
         private MailReportType[] GetReportTypes(
             EmailReportState stateReport,
-            EmailReport er,
+            EmailReport emailReport,
             Tuple<DateOnly, DateOnly>? activeTimeRange,
             DayOfWeek firstDayOfWeek,
             DateOnly today)
@@ -457,7 +457,7 @@ namespace Oblatix.CyveTor.Server.Mailing
             var shouldSendAnnualMail =
                 ShouldSendAnnualMail(
                     stateReport,
-                    er.IsYearlySelected,
+                    emailReport.IsYearlySelected,
                     activeTimeRange,
                     today);
 
@@ -469,7 +469,7 @@ namespace Oblatix.CyveTor.Server.Mailing
             var shouldSendMonthlyMail =
                 ShouldSendMonthlyMail(
                     stateReport,
-                    er.IsMonthlySelected,
+                    emailReport.IsMonthlySelected,
                     activeTimeRange,
                     today);
 
@@ -481,7 +481,7 @@ namespace Oblatix.CyveTor.Server.Mailing
             var shouldSendWeeklyMail =
                 ShouldSendWeeklyMail(
                     stateReport,
-                    er.IsWeeklySelected,
+                    emailReport.IsWeeklySelected,
                     activeTimeRange,
                     firstDayOfWeek,
                     today);
