@@ -77,12 +77,11 @@ public class DashboardController : Controller
 
         // Expected hours are passed as null when disabled; presence bounds are converted to
         // seconds with the day start shift applied.
-        var response = DashboardViewModel.CreateFromResult(
+        return DashboardViewModel.CreateFromResult(
             from, overtimeCalculationToDate, todayLocalDate, summariesWithUsers,
             expectedWorkHours.Enabled ? expectedWorkHours.Hours : null,
-            Convert.ToInt32(requiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShift)),
-            Convert.ToInt32(requiredPresence.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dayStartShift)), dayStartShift,
+            requiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShift),
+            requiredPresence.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dayStartShift), dayStartShift,
             rangeService, expectedPresenceByUser, workTimeNetPresenceIsFuture);
-        return response;
     }
 }

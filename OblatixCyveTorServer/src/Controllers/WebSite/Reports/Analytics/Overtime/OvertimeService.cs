@@ -50,12 +50,12 @@ public class OvertimeService
         var overtimeDetails = new Dictionary<string, OvertimeDetails[]>();
         var snapshot = _globalAppSettings.GetSnapshot();
 
-        foreach (var (item, unit) in overtime.GroupedDayWorkSummaries)
+        foreach (var (summaryGroup, summariesByDate) in overtime.GroupedDayWorkSummaries)
         {
             // Each group gets its own details computed from a one-entry dictionary, so the
             // per-name results stay separate. The work-free days and additional work days come
             // from one settings snapshot taken before the loop.
-            overtimeDetails.Add(item.Name, OvertimeDetails.CreateFromResult(overtime.RangeService, daysOfWeek, snapshot.GetWorkFreeDays(), snapshot.GetAdditionalWorkDays(), new Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> { { item, unit } }, from, overtime.ToDate, today, overtime.IsTodayFirstInRange, includeLeaveType));
+            overtimeDetails.Add(summaryGroup.Name, OvertimeDetails.CreateFromResult(overtime.RangeService, daysOfWeek, snapshot.GetWorkFreeDays(), snapshot.GetAdditionalWorkDays(), new Dictionary<DayWorkSummaryGroup, Dictionary<DateOnly, GroupDayWorkSummary[]>> { { summaryGroup, summariesByDate } }, from, overtime.ToDate, today, overtime.IsTodayFirstInRange, includeLeaveType));
         }
 
         return overtimeDetails;
@@ -92,14 +92,14 @@ public class OvertimeService
             overtime = [.. await GetOvertimeDetailsAsync(from, to, null, userIds, groupBy, daysOfWeek, today, false, cancellationToken)];
         }
 
-        var decimalDisplayHourFormat = snapshot.GetDisplayHourFormat();
+        var hourFormat = snapshot.GetDisplayHourFormat();
         var timespanFormat = snapshot.GetDisplayStatisticsTimeSpanFormat();
         var decimalSeparator = snapshot.GetDisplayDecimalSeparator();
         // This flattens to one row per group and day. Each row repeats the group name as its key,
         // and groups keep the dictionary's enumeration order.
         foreach (var item in overtime.SelectMany(x => x.Value, (a, c) => new { Key = a.Key, Item = c }))
         {
-            yield return [item.Key, ServerExportHelper.GetDateString(item.Item.Date, snapshot.GetExportDateTimeFormat(), snapshot.GetDisplayDateFormat()), ServerExportHelper.GetTimeOfDayString(item.Item.StartTime, decimalDisplayHourFormat), ServerExportHelper.GetTimeOfDayString(item.Item.EndTime, decimalDisplayHourFormat), ServerExportHelper.GetTimespanString(item.Item.WorkTime, timespanFormat, decimalSeparator), ServerExportHelper.GetTimespanString(item.Item.Overtime, timespanFormat, decimalSeparator)];
+            yield return [item.Key, ServerExportHelper.GetDateString(item.Item.Date, snapshot.GetExportDateTimeFormat(), snapshot.GetDisplayDateFormat()), ServerExportHelper.GetTimeOfDayString(item.Item.StartTime, hourFormat), ServerExportHelper.GetTimeOfDayString(item.Item.EndTime, hourFormat), ServerExportHelper.GetTimespanString(item.Item.WorkTime, timespanFormat, decimalSeparator), ServerExportHelper.GetTimespanString(item.Item.Overtime, timespanFormat, decimalSeparator)];
         }
     }
 

@@ -13,6 +13,7 @@ using Oblatix.CyveTor.Shared.AppSettings;
 using Oblatix.CyveTor.Shared.DayStartShifting;
 using Oblatix.CyveTor.Shared.Helpers;
 using Oblatix.CyveTor.Shared.Intervals;
+using Oblatix.CyveTor.Shared.Reporting;
 using Oblatix.CyveTor.Shared.Reporting.ActivityReport;
 using Oblatix.CyveTor.Shared.Time;
 using Oblatix.CyveTor.Shared.Timelines;
@@ -39,11 +40,11 @@ public class ProductivityAndCategoriesActivityReader(
 	{
 		var appSettingsSnapshot = appSettings.GetSnapshot();
 
-		var (timelineType, timelineIds) = ProductivityAndCategoriesTimelineKeyFormatter.Parse(timelineKey);
+		var (timelineType, referencedTimelineKeys) = ProductivityAndCategoriesTimelineKeyFormatter.Parse(timelineKey);
 
 		// Every requested timeline must exist and be readable; one missing or forbidden timeline
 		// fails the whole request instead of being skipped.
-		var referencedTimelines = await GetTimelinesAsync(timelineIds, cancellationToken).ToArrayAsync(cancellationToken);
+		var referencedTimelines = await GetTimelinesAsync(referencedTimelineKeys, cancellationToken).ToArrayAsync(cancellationToken);
 
 		if (!referencedTimelines.Any()) return null;
 
@@ -195,9 +196,9 @@ public class ProductivityAndCategoriesActivityReader(
 
 			foreach (var r in response)
 			{
-				// Only activities whose group has report group type 1 or 3 are passed on; all
-				// others, and those with no group, are dropped here.
-				if ((byte?)r.Group?.ReportGroupType is 1 or 3)
+				// Only activities whose group has report group type Application or WebSite are
+				// passed on; all others, and those with no group, are dropped here.
+				if (r.Group?.ReportGroupType is ReportGroupType.Application or ReportGroupType.WebSite)
 				{
 					yield return r;
 				}

@@ -8,9 +8,9 @@ namespace Oblatix.CyveTor.Server.Controllers.WebSite.Reports.Analytics.Productiv
 /// </summary>
 public static class ProductivityAndCategoriesTimelineKeyFormatter
 {
-    public static string Format(ProductivityAndCategoriesType TimelineType, IEnumerable<string> ReferencedTimelineKeys)
+    public static string Format(ProductivityAndCategoriesType timelineType, IEnumerable<string> referencedTimelineKeys)
     {
-        return $"{TimelineType.ToString().ToLowerInvariant()};{string.Join(",", ReferencedTimelineKeys)}";
+        return $"{timelineType.ToString().ToLowerInvariant()};{string.Join(",", referencedTimelineKeys)}";
     }
 
     /// <summary>

@@ -22,7 +22,6 @@ public class ProductivityController : Controller
     [Route("getActivities")]
     public async Task<object> GetActivities(string timelineKey, DateOnly date, string cacheId, CancellationToken cancellationToken)
     {
-        var timelineData = await _activityReader.GetActivitiesAsync(timelineKey, date, cacheId, cancellationToken);
-        return timelineData;
+        return await _activityReader.GetActivitiesAsync(timelineKey, date, cacheId, cancellationToken);
     }
 }
