@@ -62,11 +62,11 @@ public class AnnualLeaveReader
         // get no taken days.
         if (leaves is null)
         {
-            var uIds = allowedDaysPerUserAndYear.Keys
+            var userIdsWithAllowance = allowedDaysPerUserAndYear.Keys
                 .Select(a => a.Item1)
                 .Distinct()
                 .ToArray();
-            var query = new LeaveQuery(uIds, new(fromYear, 1, 1), new(toYear, 12, 31), excludeRejected: true);
+            var query = new LeaveQuery(userIdsWithAllowance, new(fromYear, 1, 1), new(toYear, 12, 31), excludeRejected: true);
             var dbLeaves = await _leaveService.GetAnnualLeavesAsync(query, cancellationToken).ConfigureAwait(false);
             leaves = dbLeaves
                 .Select(a => new UserLeaveInterval(a.UserId, a.From, a.To));
@@ -83,30 +83,30 @@ public class AnnualLeaveReader
         var workFreeDays = range.WorkFreeDays;
         var additionalWorkDays = range.AdditionalWorkDays;
 
-        foreach (var uId in userIdSet)
+        foreach (var userId in userIdSet)
         {
             // A user with no leave gets an empty interval list rather than null.
-            var takenInTervals = takenIntervalsPerUser
-                .GetValueOrDefault(uId) ?? Array.Empty<Interval<DateOnly>>();
+            var takenIntervals = takenIntervalsPerUser
+                .GetValueOrDefault(userId) ?? Array.Empty<Interval<DateOnly>>();
             
-            foreach (var y in ArrayExtensions.Through(fromYear, toYear))
+            foreach (var year in ArrayExtensions.Through(fromYear, toYear))
             {
-                var aId = allowedDaysPerUserAndYear.GetValueOrDefault((uId, y));
+                var allowance = allowedDaysPerUserAndYear.GetValueOrDefault((userId, year));
 
                 // Carry-over defaults to 0 days with no expiry when the year has no allowance
                 // record.
                 var taken = AnnualLeaveTaken.Create(
-                    y,
-                    aId?.CarryOver?.Days ?? 0,
-                    aId?.CarryOver?.ExpirationDate,
-                    takenInTervals, workFreeDays, additionalWorkDays);
+                    year,
+                    allowance?.CarryOver?.Days ?? 0,
+                    allowance?.CarryOver?.ExpirationDate,
+                    takenIntervals, workFreeDays, additionalWorkDays);
 
                 // Total remaining can go negative when taken days exceed the allowance, e.g. 20
                 // allowed minus 23 taken gives -3.
-                yield return new AnnualLeaveRemaining(UserId: uId, Year: y,
-                    TotalDaysRemaining: (aId?.Days ?? 0) - taken.Days,
-                    CarryOverDaysRemaining: aId?.CarryOver?.Days - taken.CarryOverDays,
-                    CarryOverExpirationDate: aId?.CarryOver?.ExpirationDate);
+                yield return new AnnualLeaveRemaining(UserId: userId, Year: year,
+                    TotalDaysRemaining: (allowance?.Days ?? 0) - taken.Days,
+                    CarryOverDaysRemaining: allowance?.CarryOver?.Days - taken.CarryOverDays,
+                    CarryOverExpirationDate: allowance?.CarryOver?.ExpirationDate);
             }
         }
     }

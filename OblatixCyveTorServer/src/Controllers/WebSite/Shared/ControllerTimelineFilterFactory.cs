@@ -44,10 +44,8 @@ public class ControllerTimelineFilterFactory
         // A null result means no team or user restriction; only the operation and team checks in
         // the filter func factory apply.
         var teamUserFilters = CreateTimelineFilters(teamId, userIds);
-        var filter =
-            await _timelineFilterFactory.CreateAsync(operation, teamUserFilters, checkPrimaryTeamOnly, cancellationToken)
-                .ConfigureAwait(false);
-        return filter;
+        return await _timelineFilterFactory.CreateAsync(operation, teamUserFilters, checkPrimaryTeamOnly, cancellationToken)
+            .ConfigureAwait(false);
     }
 
     /// <summary>

@@ -82,13 +82,12 @@ public static class CustomWorkTimeSettingsHelper
         }
 
         // Map user ID to expected duration in seconds.
-        var expectedUserWorkHoursByUser = settingsSnapshot
+        return settingsSnapshot
             .GetWorkTimeCustomWorkTime()
             .ToDictionary(a => a.OwnerId, a =>
                 a.ExpectedWorkHours?.Enabled ?? false
                     ? Convert.ToInt32(TimeSpan.FromHours(a.ExpectedWorkHours.Hours!.Value).TotalSeconds)
                     : workTimeExpectedWorkHours.Hours.ExpectedWorkHoursToSeconds());
-        return expectedUserWorkHoursByUser;
     }
 
     public static Dictionary<int, Tuple<int, int>> GetExpectedPresenceByUser(this IGlobalAppSettingsSnapshot settingsSnapshot)
@@ -103,7 +102,7 @@ public static class CustomWorkTimeSettingsHelper
         }
 
         // Map user ID to presence start and end (first tuple value is start, second is end) in seconds.
-        var expectedPresenceByUser = settingsSnapshot
+        return settingsSnapshot
             .GetWorkTimeCustomWorkTime()
             .ToDictionary(a => a.OwnerId, a =>
                 a.RequiredPresence?.Enabled ?? false
@@ -113,6 +112,5 @@ public static class CustomWorkTimeSettingsHelper
                     : new Tuple<int, int>(
                         workTimeRequiredPresence.StartTimeOfDay.StartTimeSpanToSecondsWithDayStartShift(dayStartShift),
                         workTimeRequiredPresence.EndTimeOfDay.EndTimeSpanToSecondsWithDayStartShift(dayStartShift)));
-        return expectedPresenceByUser;
     }
 }

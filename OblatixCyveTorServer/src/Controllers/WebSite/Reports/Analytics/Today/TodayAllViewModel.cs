@@ -64,7 +64,7 @@ public class TodayAllViewModel
 
                 var model = new TodayAllViewModel();
                 // SingleOrDefault throws if a user has two summaries for the same date.
-                var dto = dayWorkSummaries.SingleOrDefault(summary => summary.Date == date);
+                var daySummary = dayWorkSummaries.SingleOrDefault(summary => summary.Date == date);
 
                 // User information
                 model.UserId = pair.Key.UserId.ToString();
@@ -72,7 +72,7 @@ public class TodayAllViewModel
                 
                 // Calculate status
                 var leaveType = pair.Value.SingleOrDefault(summary => summary.Date == date)?.LeaveType;
-                var status = GetUserDayState(date, today, dto);
+                var status = GetUserDayState(date, today, daySummary);
                 {
                     // Leave overrides the computed state; an active past day reads as present at
                     // work instead of active.
@@ -92,8 +92,8 @@ public class TodayAllViewModel
                 // Calculate start time.
                 var requiredPresence = CustomWorkTimeSettingsHelper.GetRequiredPresenceForUser(pair.Key.UserId, requiredPresenceFrom, null, expectedPresenceByUser);
                 model.ExpectedStartTime = requiredPresenceEnabled ? requiredPresence.Item1 : null;
-                model.StartTime = dto?.DayInterval is not null ? (int)dto.DayInterval.Start.ToTimeSpanSeconds() : null;
-                model.EndTime = dto?.DayInterval is not null ? (int)dto.DayInterval.End.ToTimeSpanSeconds() : null;
+                model.StartTime = daySummary?.DayInterval is not null ? (int)daySummary.DayInterval.Start.ToTimeSpanSeconds() : null;
+                model.EndTime = daySummary?.DayInterval is not null ? (int)daySummary.DayInterval.End.ToTimeSpanSeconds() : null;
                 // Without both a start and a required start there is nothing to compare, so the
                 // start counts as on time.
                 model.IsStartTimeOk = model.StartTime is not null && model.ExpectedStartTime is not null
@@ -104,13 +104,13 @@ public class TodayAllViewModel
                 model.Stopwatch = clientStates.Where(clientState => clientState.UserId == pair.Key.UserId).Select(clientState => new StopwatchViewModel(clientState.StopwatchState)).ToArray();
             
                 // Duration
-                model.Duration = dto?.WorkTime is not null ? (int)dto.WorkTime : null;
+                model.Duration = daySummary?.WorkTime is not null ? (int)daySummary.WorkTime : null;
                 
                 // Duration expected.
                 model.ExpectedUserWorkHoursInSeconds = CustomWorkTimeSettingsHelper.GetExpectedDurationForUser(pair.Key.UserId, expectedWorkHoursByUser) ?? generalExpectedUserWorkHoursInSeconds;
                 
                 // Away time.
-                model.AwayDuringWork = dto?.AwayTime is not null ? (int)dto.AwayTime : null;
+                model.AwayDuringWork = daySummary?.AwayTime is not null ? (int)daySummary.AwayTime : null;
                 // Away time as a percentage of work time, one decimal: 1800 away over 28800 worked
                 // gives 6.3. A zero duration yields infinity or NaN rather than null.
                 model.PercentAway = model.AwayDuringWork is not null && model.Duration is not null
@@ -158,15 +158,15 @@ public class TodayAllViewModel
         return Convert.ToInt32((DateTime.Now - lastActiveTime.Value).TotalSeconds);
     }
 
-    private static UserDayState GetUserDayState(DateOnly date, DateOnly today, DayWorkSummary dto)
+    private static UserDayState GetUserDayState(DateOnly date, DateOnly today, DayWorkSummary daySummary)
     {
         // No day interval means the user recorded nothing that day.
-        if (dto?.DayInterval == null) return UserDayState.Absent;
+        if (daySummary?.DayInterval == null) return UserDayState.Absent;
         if (date != today) return UserDayState.Active;
         // The same ten-minute grace as last activity: a day ending within it still counts as
         // active.
         var time = DateTime.Now.AddMinutes(-10);
-        if (time.TimeOfDay >= dto.DayInterval.End.ToTimeSpan()) return UserDayState.Away;
+        if (time.TimeOfDay >= daySummary.DayInterval.End.ToTimeSpan()) return UserDayState.Away;
         return UserDayState.Active;
     }
 }

@@ -72,15 +72,15 @@ public class UsageControllerService
     public async IAsyncEnumerable<object[]?> GetExportTableWithActiveTimeDetailsForUsersAsync(DateOnly from, DateOnly to, int[]? teamIds, string[]? userIds, GroupByUnit groupBy, DayOfWeek[]? daysOfWeek, TimeOnlyHoursInterval hoursOfDay, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         var settings = _globalAppSettings.GetSnapshot();
-        var dataToExport = await _translationService.GetTranslationWithoutInvoice(settings.GetDisplayLanguage(), cancellationToken);
+        var translation = await _translationService.GetTranslationWithoutInvoice(settings.GetDisplayLanguage(), cancellationToken);
 
         object?[] header = [
-                    dataToExport.Mapper["name"],
-                    dataToExport.Mapper["date"],
-                    dataToExport.Mapper["usage.active"],
-                    dataToExport.Mapper["usage.interruptions"],
-                    dataToExport.Mapper["usage.away"],
-                    dataToExport.Mapper["usage.percentAway"],
+                    translation.Mapper["name"],
+                    translation.Mapper["date"],
+                    translation.Mapper["usage.active"],
+                    translation.Mapper["usage.interruptions"],
+                    translation.Mapper["usage.away"],
+                    translation.Mapper["usage.percentAway"],
                 ];
         yield return header;
 
