@@ -18,19 +18,19 @@ public static class AssignmentResolver
     {
         using var task = Profiler.Task("AssignmentResolver.GetEffectiveAssignmentsByUserId");
 
-        var assignementsByAssignee = GetAssignementsByAssignee(assignments);
+        var assignmentsByAssignee = GetAssignmentsByAssignee(assignments);
 
         // ToDictionary throws on a duplicate UserId, so each user must appear once. A user without
         // a primary team gets only the everyone and user layers.
         return users.ToDictionary(
             a => a.UserId,
             a => GetEffectiveAssignments(
-                assignementsByAssignee.EveryoneAssignments,
+                assignmentsByAssignee.EveryoneAssignments,
                 a.PrimaryTeamId == null
                     ? null
-                    : assignementsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.Team,
+                    : assignmentsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.Team,
                         a.PrimaryTeamId.Value)),
-                assignementsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.User, a.UserId))
+                assignmentsByAssignee.AssigneeAssignments.GetValueOrDefault(new Assignee(AssigneeType.User, a.UserId))
             )
         );
     }
@@ -76,16 +76,16 @@ public static class AssignmentResolver
     /// Groups assignments once so each user's lookup is a dictionary hit instead of a scan over all
     /// assignments.
     /// </summary>
-    private static AssignmentsByAssignee GetAssignementsByAssignee(IEnumerable<Assignment> a)
+    private static AssignmentsByAssignee GetAssignmentsByAssignee(IEnumerable<Assignment> assignments)
     {
-        using var task = Profiler.Task("AssignmentResolver.GetAssignementsByAssignee");
+        using var task = Profiler.Task("AssignmentResolver.GetAssignmentsByAssignee");
 
         Dictionary<AssignmentGroup, AssignmentValue>? everyoneAssignments = null;
         Dictionary<Assignee, Dictionary<AssignmentGroup, AssignmentValue>>? assigneeAssignments = null;
 
         // Empty values are dropped here so they never reach Merge or create an entry for an
         // assignee.
-        foreach (var assignment in a.Where(static assignment => assignment.Value != AssignmentValue.Empty))
+        foreach (var assignment in assignments.Where(static assignment => assignment.Value != AssignmentValue.Empty))
         {
             // A null assignee means the assignment applies to everyone.
             if (assignment.Key.Assignee == null)
@@ -118,10 +118,8 @@ public static class AssignmentResolver
 
         // Absent layers become shared empty dictionaries, so callers never see null here even when
         // no assignment matched.
-        var result = new AssignmentsByAssignee((IReadOnlyDictionary<AssignmentGroup, AssignmentValue>?)everyoneAssignments ?? ReadOnlyDictionary<AssignmentGroup, AssignmentValue>.Empty,
+        return new AssignmentsByAssignee((IReadOnlyDictionary<AssignmentGroup, AssignmentValue>?)everyoneAssignments ?? ReadOnlyDictionary<AssignmentGroup, AssignmentValue>.Empty,
             (IReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>>?)assigneeAssignments?.ToDictionary(static x => x.Key, static y => (IReadOnlyDictionary<AssignmentGroup, AssignmentValue>)y.Value) ??
             ReadOnlyDictionary<Assignee, IReadOnlyDictionary<AssignmentGroup, AssignmentValue>>.Empty);
-
-        return result;
     }
 }

@@ -82,7 +82,7 @@ public class UserHourGroupTimeReader(
 
             foreach (var (assignmentGroups, userIds) in userIdsByAssignment)
             {
-                var ownerIds = timelines.Where(a => userIds.Contains(a.OwnerId)).Select(a => a.PublishKey).ToArray();
+                var publishKeys = timelines.Where(a => userIds.Contains(a.OwnerId)).Select(a => a.PublishKey).ToArray();
 
                 // Groups are split by report group type because each database call takes one group
                 // type with its matching group ids.
@@ -92,7 +92,7 @@ public class UserHourGroupTimeReader(
                     // are dropped rather than failing the lookup.
                     var groupIds = group.Where(a => groupIdByAssignmentKey.ContainsKey(a)).Select(a => groupIdByAssignmentKey[a]).ToArray();
 
-                    var timelineHours = await activityReportDatabase.GetTotalSecondsByTimelineHourAsync(ownerIds, groupIds, group.Key, hourQueryByTable, cancellationToken).ConfigureAwait(false);
+                    var timelineHours = await activityReportDatabase.GetTotalSecondsByTimelineHourAsync(publishKeys, groupIds, group.Key, hourQueryByTable, cancellationToken).ConfigureAwait(false);
 
                     foreach (var timelineHour in timelineHours)
                     {
@@ -127,11 +127,11 @@ public class UserHourGroupTimeReader(
         }
     }
 
-    private async Task<Dictionary<AssignmentGroup, int>> GetGroupIdByAssignmentKeyAsync(IEnumerable<AssignmentGroup> assignementGroupKeys, CancellationToken cancellationToken)
+    private async Task<Dictionary<AssignmentGroup, int>> GetGroupIdByAssignmentKeyAsync(IEnumerable<AssignmentGroup> assignmentGroupKeys, CancellationToken cancellationToken)
     {
         // Keys pair the report group type with a hash of the group key; ToDictionary throws if two
         // assignment groups produce the same pair.
-        var commonKeyByAssignmentKey = assignementGroupKeys.ToDictionary(a => new ActivityReportCommonKey((byte)a.GroupType.ToReportGroupType(), ReportHelper.CreateKeyHash(a.GroupKey)), a => a);
+        var commonKeyByAssignmentKey = assignmentGroupKeys.ToDictionary(a => new ActivityReportCommonKey((byte)a.GroupType.ToReportGroupType(), ReportHelper.CreateKeyHash(a.GroupKey)), a => a);
 
         var groupIdByCommonKey = await activityReportDatabase.GetCommonGroupIdsAsync(commonKeyByAssignmentKey.Keys, cancellationToken).ConfigureAwait(false);
 

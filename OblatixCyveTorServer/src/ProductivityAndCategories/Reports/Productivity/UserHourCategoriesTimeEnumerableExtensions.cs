@@ -27,8 +27,8 @@ public static class UserHourCategoriesTimeEnumerableExtensions {
 	public static IEnumerable<(int, TimeSpanSeconds)> TotalTimeByCategoryId(
 		this IEnumerable<UserHourGroupTime<int>> source
 	) =>
-		from schedule in source
-		group schedule by schedule.GroupId
-		into scheduleGroup
-		select (scheduleGroup.Key, scheduleGroup.Sum(a => a.TotalTime));
+		from hourGroupTime in source
+		group hourGroupTime by hourGroupTime.GroupId
+		into categoryGroup
+		select (categoryGroup.Key, categoryGroup.Sum(a => a.TotalTime));
 }
