@@ -33,7 +33,7 @@ namespace Oblatix.CyveTor.Server.Users
 				{
 					throw new NotFoundException($"User with id {userId} could not be found.");
 				}
-				if (user.UserType != "CyveTor")
+				if (user.UserType != CyveTorUser.Type)
 				{
 					throw new UserNotFoundException();
 				}
@@ -65,7 +65,7 @@ namespace Oblatix.CyveTor.Server.Users
 					throw new ArgumentException("CreateUser arguments are invalid or missing.");
 				}
 				string lockSecret = newUser.LockSecret.ToSecretHash();
-				ServerUser serverUser = ServerUser.CreateNew("CyveTor", newUser.UserKey, newUser.Username, newUser.DisplayName, null, null, null, lockSecret, 1, null);
+				ServerUser serverUser = ServerUser.CreateNew(CyveTorUser.Type, newUser.UserKey, newUser.Username, newUser.DisplayName, null, null, null, lockSecret, 1, null);
 				bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
 				if (!isUserCountBelowLicenseLimit)
 				{

@@ -90,11 +90,11 @@ namespace Oblatix.CyveTor.Server.Users
             using var task = Profiler.Task("UserService.LockUserAsync");
 
             // Throws InvalidCastException for any other source type.
-            var mtUser = (CyveTorUser)user;
-            if (string.IsNullOrEmpty(mtUser.LockSecret))
+            var cyveTorUser = (CyveTorUser)user;
+            if (string.IsNullOrEmpty(cyveTorUser.LockSecret))
                 throw new ArgumentException("LockUser arguments are missing.");
 
-            var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(mtUser.UserType, mtUser.UserKey), cancellationToken).ConfigureAwait(false);
+            var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), cancellationToken).ConfigureAwait(false);
             var serverUser = serverUsers.SingleOrDefault();
 
             // An unknown user gives null rather than an exception.
@@ -102,10 +102,8 @@ namespace Oblatix.CyveTor.Server.Users
                 return null;
 
             // Only the SHA-256 hash of the secret is stored.
-            var updatedUser = serverUser.Lock(mtUser.LockSecret.ToSecretHash());
-            var response = await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
-            
-            return response;
+            var updatedUser = serverUser.Lock(cyveTorUser.LockSecret.ToSecretHash());
+            return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
         }
 
         public async Task<bool> IsUserCountBelowLicenseLimitAsync (CancellationToken cancellationToken)

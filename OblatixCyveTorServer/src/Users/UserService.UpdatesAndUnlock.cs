@@ -18,7 +18,7 @@ namespace Oblatix.CyveTor.Server.Users
       var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
       if (user == null)
         throw new ArgumentException($"User with id {userId} could not be found.");
-      if (user.UserType != "CyveTor")
+      if (user.UserType != CyveTorUser.Type)
         throw new InvalidOperationException("Invalid user type");
       // Mail errors are recorded only for CyveTor accounts that still hold a lock secret.
       if (string.IsNullOrEmpty(user.LockSecret))
@@ -40,23 +40,23 @@ namespace Oblatix.CyveTor.Server.Users
     public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
       using var task = Profiler.Task($"{nameof(UserService)}.{nameof(UnlockUserAsync)}");
-      var su = (CyveTorUser)user;
+      var cyveTorUser = (CyveTorUser)user;
       // All four values are required. Unlocking replaces the password, token and cookie secret
       // together, so one missing value would leave the account half-updated.
-      if (string.IsNullOrEmpty(su.LockSecret) || string.IsNullOrEmpty(su.Password) || string.IsNullOrEmpty(su.Token) || string.IsNullOrEmpty(su.CookieSecret))
+      if (string.IsNullOrEmpty(cyveTorUser.LockSecret) || string.IsNullOrEmpty(cyveTorUser.Password) || string.IsNullOrEmpty(cyveTorUser.Token) || string.IsNullOrEmpty(cyveTorUser.CookieSecret))
         throw new ArgumentException("UnlockUser arguments are missing.");
       // This lookup passes CancellationToken.None, so it cannot be cancelled. Only the final save
       // honours the caller's token.
-      var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(su.UserType, su.UserKey), CancellationToken.None).ConfigureAwait(false);
+      var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(cyveTorUser.UserType, cyveTorUser.UserKey), CancellationToken.None).ConfigureAwait(false);
       var currentUser = users.SingleOrDefault();
       // Returns null rather than throwing when the account is missing, was never locked, or the
       // supplied lock secret does not match the stored hash.
-      if (currentUser?.LockSecret == null || CyveTorSecret.Create(currentUser.LockSecret) != su.LockSecret)
+      if (currentUser?.LockSecret == null || CyveTorSecret.Create(currentUser.LockSecret) != cyveTorUser.LockSecret)
         return null;
       // The password is stored hashed, the token and cookie secret as secret hashes.
-      var hashedPassword = _passwordHasher.HashPassword(su.Password);
-      var token = CyveTorSecret.Token(su.Token);
-      var cookieSecret = CyveTorSecret.Token(su.CookieSecret);
+      var hashedPassword = _passwordHasher.HashPassword(cyveTorUser.Password);
+      var token = CyveTorSecret.Token(cyveTorUser.Token);
+      var cookieSecret = CyveTorSecret.Token(cyveTorUser.CookieSecret);
       var updatedUser = currentUser.Unlock(hashedPassword, token, cookieSecret);
       return await _userDatabase.SaveAsync(updatedUser, cancellationToken).ConfigureAwait(false);
     }
