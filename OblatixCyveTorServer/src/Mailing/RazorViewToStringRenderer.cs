@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Routing;
 namespace Oblatix.CyveTor.Server.Mailing;
 
 /// <summary>
-/// Renders the mail views shipped with the program (006 src/Views) to HTML.
+/// Renders the mail views shipped with the program (src/Views) to HTML.
 /// </summary>
 public class RazorViewToStringRenderer(IRazorViewEngine viewEngine, ITempDataProvider tempDataProvider, IServiceScopeFactory scopeFactory)
 {

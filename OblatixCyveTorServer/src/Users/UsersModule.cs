@@ -37,7 +37,7 @@ public class UsersModule : Module
         builder.RegisterType<ClientSettingsCache>().As<IClientSettingsCache>().SingleInstance();
         UiRequestEndpoint.RegisterHandlers(builder);
 
-        // Stand-ins of the services of other parts until those parts are written.
+        // The notifications, tag combination lists and screenshots that the user service uses.
         builder.RegisterType<NotificationService>().SingleInstance();
         builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
